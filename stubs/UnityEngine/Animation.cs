@@ -1,0 +1,152 @@
+// Stand-in for Unity's animation (UnityEngine.AnimationModule): Animator keeps its parameters and
+// controller, AnimatorOverrideController maps clips; no pose is evaluated.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public class AnimationClip : Object
+    {
+        public float length { get; set; }
+        public float frameRate { get; set; } = 60f;
+        public bool legacy { get; set; }
+        public AnimationEvent[] events { get; set; } = Array.Empty<AnimationEvent>();
+        public void AddEvent(AnimationEvent evt) => events = events.Append(evt).ToArray();
+        public bool isLooping { get; set; }
+    }
+
+    public class AnimationEvent
+    {
+        public string functionName { get; set; }
+        public float time { get; set; }
+        public string stringParameter { get; set; }
+        public int intParameter { get; set; }
+    }
+
+    public class RuntimeAnimatorController : Object
+    {
+        public virtual AnimationClip[] animationClips { get; set; } = Array.Empty<AnimationClip>();
+    }
+
+    public class AnimatorOverrideController : RuntimeAnimatorController
+    {
+        private readonly Dictionary<AnimationClip, AnimationClip> overrides = new Dictionary<AnimationClip, AnimationClip>();
+        public AnimatorOverrideController() { }
+        public AnimatorOverrideController(RuntimeAnimatorController controller) => runtimeAnimatorController = controller;
+        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        public override AnimationClip[] animationClips { get => runtimeAnimatorController?.animationClips ?? Array.Empty<AnimationClip>(); set { } }
+        public AnimationClip this[AnimationClip original]
+        {
+            get => overrides.TryGetValue(original, out var c) ? c : original;
+            set => overrides[original] = value;
+        }
+        public AnimationClip this[string name]
+        {
+            get => animationClips.Where(c => c.name == name).Select(c => this[c]).FirstOrDefault();
+            set { foreach (var c in animationClips.Where(c => c.name == name)) overrides[c] = value; }
+        }
+        public int overridesCount => animationClips.Length;
+        public void GetOverrides(List<KeyValuePair<AnimationClip, AnimationClip>> list)
+        {
+            list.Clear();
+            list.AddRange(animationClips.Select(c => new KeyValuePair<AnimationClip, AnimationClip>(c, overrides.TryGetValue(c, out var o) ? o : null)));
+        }
+        public void ApplyOverrides(IList<KeyValuePair<AnimationClip, AnimationClip>> list)
+        {
+            foreach (var pair in list) if (pair.Value != null) overrides[pair.Key] = pair.Value;
+        }
+    }
+
+    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+
+    public class AnimatorControllerParameter
+    {
+        public string name { get; set; }
+        public AnimatorControllerParameterType type { get; set; }
+        public int nameHash => Animator.StringToHash(name);
+    }
+
+    public struct AnimatorClipInfo
+    {
+        public AnimationClip clip { get; set; }
+        public float weight { get; set; }
+    }
+
+    public struct AnimatorStateInfo
+    {
+        public int fullPathHash { get; set; }
+        public int shortNameHash { get; set; }
+        public float normalizedTime { get; set; }
+        public float length { get; set; }
+        public bool IsName(string name) => shortNameHash == Animator.StringToHash(name) || fullPathHash == Animator.StringToHash(name);
+        public bool IsTag(string tag) => false;
+    }
+
+    public class Animator : Behaviour
+    {
+        private readonly Dictionary<int, float> floats = new Dictionary<int, float>();
+        private readonly Dictionary<int, int> ints = new Dictionary<int, int>();
+        private readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
+        private readonly Dictionary<int, Transform> bones = new Dictionary<int, Transform>();
+        private readonly Dictionary<int, string> state = new Dictionary<int, string>();
+
+        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        public float speed { get; set; } = 1f;
+        public bool applyRootMotion { get; set; }
+        public AnimatorCullingMode cullingMode { get; set; }
+        public Avatar avatar { get; set; }
+        public bool isHuman => avatar != null;
+        public int layerCount { get; set; } = 1;
+        public AnimatorControllerParameter[] parameters { get; set; } = Array.Empty<AnimatorControllerParameter>();
+
+        public static int StringToHash(string name)
+        {
+            unchecked { var h = 0; foreach (var ch in name ?? "") h = h * 31 + ch; return h; }
+        }
+
+        public void SetFloat(string name, float value) => floats[StringToHash(name)] = value;
+        public void SetFloat(int id, float value) => floats[id] = value;
+        public float GetFloat(string name) => floats.TryGetValue(StringToHash(name), out var v) ? v : 0f;
+        public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
+        public void SetInteger(string name, int value) => ints[StringToHash(name)] = value;
+        public void SetInteger(int id, int value) => ints[id] = value;
+        public int GetInteger(string name) => ints.TryGetValue(StringToHash(name), out var v) ? v : 0;
+        public void SetBool(string name, bool value) => bools[StringToHash(name)] = value;
+        public void SetBool(int id, bool value) => bools[id] = value;
+        public bool GetBool(string name) => bools.TryGetValue(StringToHash(name), out var v) && v;
+        public bool GetBool(int id) => bools.TryGetValue(id, out var v) && v;
+        public void SetTrigger(string name) => bools[StringToHash(name)] = true;
+        public void SetTrigger(int id) => bools[id] = true;
+        public void ResetTrigger(string name) => bools[StringToHash(name)] = false;
+        public void ResetTrigger(int id) => bools[id] = false;
+        public void Play(string stateName, int layer = -1, float normalizedTime = 0f) => state[Math.Max(layer, 0)] = stateName;
+        public void Play(int stateNameHash, int layer = -1, float normalizedTime = 0f) => state[Math.Max(layer, 0)] = stateNameHash.ToString();
+        public void CrossFade(string stateName, float normalizedTransitionDuration) => Play(stateName);
+        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration) => Play(stateName);
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) =>
+            new AnimatorStateInfo { shortNameHash = state.TryGetValue(layerIndex, out var s) ? StringToHash(s) : 0 };
+        public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) => Array.Empty<AnimatorClipInfo>();
+        public bool IsInTransition(int layerIndex) => false;
+        public float GetLayerWeight(int layerIndex) => 1f;
+        public void SetLayerWeight(int layerIndex, float weight) { }
+        public int GetLayerIndex(string layerName) => -1;
+        public void Rebind() { floats.Clear(); ints.Clear(); bools.Clear(); }
+        public void Update(float deltaTime) { }
+        public void WriteDefaultValues() { }
+
+        /// <summary>The host's rig tells which bone stands for each humanoid body part.</summary>
+        public void SetBoneTransform(HumanBodyBones bone, Transform t) => bones[(int)bone] = t;
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => bones.TryGetValue((int)humanBoneId, out var t) ? t : null;
+    }
+
+    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public class Avatar : Object { }
+
+    public enum HumanBodyBones
+    {
+        Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head,
+        LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand,
+        LeftToes, RightToes, LeftEye, RightEye, Jaw, UpperChest = 54, LastBone = 55
+    }
+}

@@ -1,0 +1,577 @@
+// Stand-in for Unity's object model (UnityEngine.CoreModule): Object, GameObject, Component, Behaviour,
+// MonoBehaviour and Transform, plus Time, Debug, Application, LayerMask and the attributes src/ uses.
+// GameObject.AddComponent creates the component and runs its Awake as the engine would; a destroyed
+// Object compares equal to null, as in Unity. Transform keeps a real parent/child hierarchy.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public class Object
+    {
+        private bool destroyed;
+        internal static readonly List<Object> Live = new List<Object>();
+        public string name { get; set; } = "";
+        public HideFlags hideFlags { get; set; }
+
+        protected Object() => Live.Add(this);
+
+        public int GetInstanceID() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
+
+        public static bool operator ==(Object a, Object b)
+        {
+            bool aNull = a is null || a.destroyed, bNull = b is null || b.destroyed;
+            if (aNull || bNull) return aNull && bNull;
+            return ReferenceEquals(a, b);
+        }
+
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public static implicit operator bool(Object o) => o != null;
+        public override bool Equals(object other) => other is Object o ? this == o : other is null && this == null;
+        public override int GetHashCode() => GetInstanceID();
+        public override string ToString() => name;
+
+        public static void Destroy(Object obj) => DestroyImmediate(obj);
+        public static void Destroy(Object obj, float delay) => DestroyImmediate(obj);
+
+        public static void DestroyImmediate(Object obj)
+        {
+            if (obj is null || obj.destroyed) return;
+            obj.OnDestroying();
+            obj.destroyed = true;
+            Live.Remove(obj);
+        }
+
+        internal virtual void OnDestroying() { }
+
+        public static void DontDestroyOnLoad(Object target) { }
+
+        public static T Instantiate<T>(T original) where T : Object => (T)original.CloneObject(null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)original.CloneObject(parent);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        {
+            var clone = (T)original.CloneObject(null);
+            var transform = clone is GameObject go ? go.transform : (clone as Component)?.transform;
+            if (transform != null) { transform.position = position; transform.rotation = rotation; }
+            return clone;
+        }
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
+        {
+            var clone = Instantiate(original, position, rotation);
+            var transform = clone is GameObject go ? go.transform : (clone as Component)?.transform;
+            transform?.SetParent(parent, true);
+            return clone;
+        }
+
+        internal virtual Object CloneObject(Transform parent)
+        {
+            var copy = (Object)MemberwiseClone();
+            Live.Add(copy);
+            copy.name = name + "(Clone)";
+            return copy;
+        }
+
+        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+        public static T[] FindObjectsOfType<T>() where T : Object => Live.OfType<T>().Where(o => o != null).ToArray();
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => FindObjectsOfType<T>();
+    }
+
+    public enum FindObjectsSortMode { None, InstanceID }
+
+    [Flags]
+    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+
+    public sealed class GameObject : Object
+    {
+        internal readonly List<Component> components = new List<Component>();
+        private bool activeSelf_ = true;
+
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name)
+        {
+            this.name = name;
+            AddComponentInternal(typeof(Transform));
+        }
+        public GameObject(string name, params Type[] components) : this(name)
+        {
+            foreach (var type in components) AddComponent(type);
+        }
+
+        public Transform transform => (Transform)components[0];
+        public GameObject gameObject => this;
+        public int layer { get; set; }
+        public string tag { get; set; } = "Untagged";
+        public bool activeSelf => activeSelf_;
+        public bool activeInHierarchy => activeSelf_ && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public UnityEngine.SceneManagement.Scene scene => default;
+
+        public void SetActive(bool value)
+        {
+            if (activeSelf_ == value) return;
+            activeSelf_ = value;
+            foreach (var behaviour in components.OfType<MonoBehaviour>().ToArray())
+                Component.Invoke(behaviour, value ? "OnEnable" : "OnDisable");
+        }
+
+        public bool CompareTag(string other) => tag == other;
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type type)
+        {
+            var component = AddComponentInternal(type);
+            Component.Invoke(component, "Awake");
+            if (activeInHierarchy && component is Behaviour { enabled: true }) Component.Invoke(component, "OnEnable");
+            return component;
+        }
+
+        private Component AddComponentInternal(Type type)
+        {
+            var component = (Component)Activator.CreateInstance(type, true);
+            component.gameObject = this;
+            component.name = name;
+            components.Add(component);
+            return component;
+        }
+
+        public T GetComponent<T>() => components.Where(c => c != null).OfType<T>().FirstOrDefault();
+        public Component GetComponent(Type type) => components.FirstOrDefault(c => c != null && type.IsInstanceOfType(c));
+        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
+        public T[] GetComponents<T>() => components.Where(c => c != null).OfType<T>().ToArray();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
+
+        public static GameObject Find(string name) => FindObjectsOfType<GameObject>().FirstOrDefault(g => g.name == name);
+
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
+            go.AddComponent<MeshRenderer>();
+            switch (type)
+            {
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
+                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
+                default: go.AddComponent<MeshCollider>(); break;
+            }
+            return go;
+        }
+
+        internal override void OnDestroying()
+        {
+            foreach (Transform child in transform.Cast<Transform>().ToArray()) DestroyImmediate(child.gameObject);
+            foreach (var component in components.ToArray().Reverse()) DestroyImmediate(component);
+            transform.SetParent(null);
+        }
+
+        internal override Object CloneObject(Transform parent)
+        {
+            var copy = new GameObject(name + "(Clone)") { layer = layer, tag = tag };
+            copy.activeSelf_ = activeSelf_;
+            var t = copy.transform;
+            t.localPosition = transform.localPosition; t.localRotation = transform.localRotation; t.localScale = transform.localScale;
+            foreach (var component in components.Skip(1))
+            {
+                var clone = (Component)component.CloneComponent();
+                clone.gameObject = copy;
+                copy.components.Add(clone);
+            }
+            foreach (Transform child in transform.Cast<Transform>().ToArray()) child.gameObject.CloneObject(t);
+            if (parent != null) t.SetParent(parent, false);
+            foreach (var component in copy.components.Skip(1).ToArray()) Component.Invoke(component, "Awake");
+            return copy;
+        }
+    }
+
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+
+    public class Component : Object
+    {
+        public GameObject gameObject { get; internal set; }
+        public Transform transform => gameObject.transform;
+        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
+
+        public T GetComponent<T>() => gameObject.GetComponent<T>();
+        public Component GetComponent(Type type) => gameObject.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
+        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        {
+            var found = new List<T>();
+            void Walk(Transform t)
+            {
+                if (!includeInactive && !t.gameObject.activeSelf) return;
+                found.AddRange(t.gameObject.GetComponents<T>());
+                foreach (var child in t.children) Walk(child);
+            }
+            Walk(transform);
+            return found.ToArray();
+        }
+        public T GetComponentInParent<T>()
+        {
+            for (var t = transform; t != null; t = t.parent)
+            {
+                var c = t.gameObject.GetComponent<T>();
+                if (c != null) return c;
+            }
+            return default;
+        }
+        public T[] GetComponentsInParent<T>()
+        {
+            var found = new List<T>();
+            for (var t = transform; t != null; t = t.parent) found.AddRange(t.gameObject.GetComponents<T>());
+            return found.ToArray();
+        }
+        public bool CompareTag(string other) => gameObject.CompareTag(other);
+
+        internal virtual Component CloneComponent() => (Component)MemberwiseClone();
+
+        internal override void OnDestroying()
+        {
+            Invoke(this, "OnDestroy");
+            gameObject?.components.Remove(this);
+        }
+
+        internal static void Invoke(object target, string method)
+        {
+            for (var type = target.GetType(); type != null && type != typeof(Component); type = type.BaseType)
+            {
+                var m = type.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                if (m == null) continue;
+                try { m.Invoke(target, null); }
+                catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+                return;
+            }
+        }
+    }
+
+    public class Behaviour : Component
+    {
+        private bool enabled_ = true;
+        public bool enabled
+        {
+            get => enabled_;
+            set
+            {
+                if (enabled_ == value) return;
+                enabled_ = value;
+                if (this is MonoBehaviour) Invoke(this, value ? "OnEnable" : "OnDisable");
+            }
+        }
+        public bool isActiveAndEnabled => enabled_ && gameObject.activeInHierarchy;
+    }
+
+    public class Coroutine : YieldInstruction
+    {
+        internal IEnumerator routine;
+    }
+
+    public class YieldInstruction { }
+
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        public readonly float seconds;
+        public WaitForSeconds(float seconds) => this.seconds = seconds;
+    }
+
+    public sealed class WaitForEndOfFrame : YieldInstruction { }
+
+    public class CustomYieldInstruction : IEnumerator
+    {
+        public virtual bool keepWaiting => false;
+        public object Current => null;
+        public bool MoveNext() => keepWaiting;
+        public void Reset() { }
+    }
+
+    public class WaitUntil : CustomYieldInstruction
+    {
+        private readonly Func<bool> predicate;
+        public WaitUntil(Func<bool> predicate) => this.predicate = predicate;
+        public override bool keepWaiting => !predicate();
+    }
+
+    /// <summary>
+    /// Runs coroutines step by step: StartCoroutine advances the routine to its first yield, and
+    /// the host's frame loop (Time.Advance) resumes every live routine once per frame.
+    /// </summary>
+    public class MonoBehaviour : Behaviour
+    {
+        private static readonly List<(MonoBehaviour owner, Coroutine coroutine)> Running = new List<(MonoBehaviour, Coroutine)>();
+
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            var coroutine = new Coroutine { routine = routine };
+            if (routine.MoveNext()) Running.Add((this, coroutine));
+            return coroutine;
+        }
+
+        public void StopCoroutine(Coroutine coroutine) { if (coroutine != null) Running.RemoveAll(r => r.coroutine == coroutine); }
+        public void StopCoroutine(IEnumerator routine) => Running.RemoveAll(r => r.coroutine.routine == routine);
+        public void StopAllCoroutines() => Running.RemoveAll(r => r.owner == this);
+
+        public void Invoke(string methodName, float time) => Invoke(this, methodName);
+
+        internal static void StepCoroutines()
+        {
+            foreach (var (owner, coroutine) in Running.ToArray())
+            {
+                if (owner == null || !coroutine.routine.MoveNext()) Running.RemoveAll(r => r.coroutine == coroutine);
+            }
+        }
+
+        internal override void OnDestroying()
+        {
+            StopAllCoroutines();
+            base.OnDestroying();
+        }
+    }
+
+    public class Transform : Component, IEnumerable
+    {
+        private Transform parent_;
+        internal readonly List<Transform> children = new List<Transform>();
+        public Vector3 localPosition { get; set; }
+        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        public Vector3 localScale { get; set; } = Vector3.one;
+
+        public Transform parent { get => parent_; set => SetParent(value); }
+        public Transform root => parent_ == null ? this : parent_.root;
+        public int childCount => children.Count;
+        public Transform GetChild(int index) => children[index];
+        public int GetSiblingIndex() => parent_ == null ? 0 : parent_.children.IndexOf(this);
+        public void SetSiblingIndex(int index) { if (parent_ == null) return; parent_.children.Remove(this); parent_.children.Insert(Mathf.Clamp(index, 0, parent_.children.Count), this); }
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
+
+        public Vector3 lossyScale => parent_ == null ? localScale : Vector3.Scale(parent_.lossyScale, localScale);
+
+        public Vector3 position
+        {
+            get => parent_ == null ? localPosition : parent_.TransformPoint(localPosition);
+            set => localPosition = parent_ == null ? value : parent_.InverseTransformPoint(value);
+        }
+
+        public Quaternion rotation
+        {
+            get => parent_ == null ? localRotation : parent_.rotation * localRotation;
+            set => localRotation = parent_ == null ? value : Quaternion.Inverse(parent_.rotation) * value;
+        }
+
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+
+        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+
+        public void SetParent(Transform newParent) => SetParent(newParent, true);
+
+        public void SetParent(Transform newParent, bool worldPositionStays)
+        {
+            Vector3 worldPosition = position, worldScale = lossyScale;
+            var worldRotation = rotation;
+            parent_?.children.Remove(this);
+            parent_ = newParent;
+            newParent?.children.Add(this);
+            if (!worldPositionStays) return;
+            position = worldPosition;
+            rotation = worldRotation;
+            var parentScale = newParent == null ? Vector3.one : newParent.lossyScale;
+            localScale = new Vector3(Div(worldScale.x, parentScale.x), Div(worldScale.y, parentScale.y), Div(worldScale.z, parentScale.z));
+        }
+
+        private static float Div(float a, float b) => b == 0f ? a : a / b;
+
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
+        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
+
+        public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
+        public Vector3 InverseTransformPoint(Vector3 point)
+        {
+            var local = Quaternion.Inverse(rotation) * (point - position);
+            var s = lossyScale;
+            return new Vector3(Div(local.x, s.x), Div(local.y, s.y), Div(local.z, s.z));
+        }
+        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
+        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
+        public Vector3 TransformVector(Vector3 vector) => rotation * Vector3.Scale(lossyScale, vector);
+
+        public void Translate(Vector3 translation) => position += rotation * translation;
+        public void Translate(Vector3 translation, Space relativeTo) => position += relativeTo == Space.World ? translation : rotation * translation;
+        public void Rotate(Vector3 eulers) => localRotation = localRotation * Quaternion.Euler(eulers);
+        public void Rotate(Vector3 eulers, Space relativeTo) => rotation = relativeTo == Space.World ? Quaternion.Euler(eulers) * rotation : rotation * Quaternion.Euler(eulers);
+        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
+        public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
+        public void RotateAround(Vector3 point, Vector3 axis, float angle)
+        {
+            var q = Quaternion.AngleAxis(angle, axis);
+            position = point + q * (position - point);
+            rotation = q * rotation;
+        }
+        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
+        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
+        {
+            var direction = worldPosition - position;
+            if (direction.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(direction, worldUp);
+        }
+        public void LookAt(Transform target) => LookAt(target.position);
+
+        public Transform Find(string n)
+        {
+            var current = this;
+            foreach (var part in n.Split('/'))
+            {
+                current = current.children.FirstOrDefault(c => c.name == part || c.gameObject.name == part);
+                if (current == null) return null;
+            }
+            return current;
+        }
+
+        public Transform FindChild(string n) => Find(n);
+
+        public bool IsChildOf(Transform ancestor)
+        {
+            for (var t = this; t != null; t = t.parent_) if (t == ancestor) return true;
+            return false;
+        }
+
+        internal override Component CloneComponent() => throw new InvalidOperationException("Transforms are cloned with their GameObject.");
+    }
+
+    public enum Space { World, Self }
+
+    public static class Time
+    {
+        public static float time { get; private set; }
+        public static float deltaTime { get; private set; } = 0.02f;
+        public static float unscaledTime => time;
+        public static float unscaledDeltaTime => deltaTime;
+        public static float realtimeSinceStartup => time;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float timeScale { get; set; } = 1f;
+        public static int frameCount { get; private set; }
+
+        /// <summary>The host's frame step: moves the clock on and resumes coroutines.</summary>
+        public static void Advance(float seconds)
+        {
+            deltaTime = seconds;
+            time += seconds;
+            frameCount++;
+            MonoBehaviour.StepCoroutines();
+        }
+    }
+
+    public static class Debug
+    {
+        public static void Log(object message) => Console.WriteLine(message);
+        public static void LogWarning(object message) => Console.WriteLine(message);
+        public static void LogError(object message) => Console.Error.WriteLine(message);
+        public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
+        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
+        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
+    }
+
+    public static class Application
+    {
+        public static string persistentDataPath => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "CompanyItemsHost");
+        public static string dataPath => AppContext.BaseDirectory;
+        public static bool isEditor => false;
+        public static bool isFocused => true;
+        public static string version => "0";
+        public static event Action quitting;
+        public static int targetFrameRate { get; set; } = -1;
+    }
+
+    public struct LayerMask
+    {
+        public int value;
+        public static implicit operator int(LayerMask mask) => mask.value;
+        public static implicit operator LayerMask(int value) => new LayerMask { value = value };
+
+        private static readonly string[] Names = new string[32];
+
+        /// <summary>The host names its layers; unnamed layers answer -1 to NameToLayer.</summary>
+        public static void SetLayerName(int layer, string name) => Names[layer] = name;
+        public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
+        public static string LayerToName(int layer) => layer is >= 0 and < 32 ? Names[layer] ?? "" : "";
+        public static int GetMask(params string[] layerNames)
+        {
+            var mask = 0;
+            foreach (var n in layerNames) { var layer = NameToLayer(n); if (layer >= 0) mask |= 1 << layer; }
+            return mask;
+        }
+    }
+
+    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
+    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
+    [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute
+    {
+        public DefaultExecutionOrder(int order) => this.order = order;
+        public int order { get; }
+    }
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute
+    {
+        public RequireComponent(Type type) { }
+    }
+    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public struct Scene
+    {
+        public string name { get; internal set; }
+        public bool isLoaded => name != null;
+        public int buildIndex { get; internal set; }
+    }
+
+    public enum LoadSceneMode { Single, Additive }
+
+    public static class SceneManager
+    {
+        public static event UnityEngine.Events.UnityAction<Scene, LoadSceneMode> sceneLoaded;
+        public static event UnityEngine.Events.UnityAction<Scene> sceneUnloaded;
+        private static Scene active = new Scene { name = "SampleSceneRelay" };
+        public static Scene GetActiveScene() => active;
+
+        /// <summary>The host's scene change: makes the scene active and tells the listeners.</summary>
+        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
+        {
+            active = new Scene { name = sceneName };
+            sceneLoaded?.Invoke(active, mode);
+        }
+    }
+}
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
+
+    public class UnityEvent
+    {
+        private readonly List<UnityAction> listeners = new List<UnityAction>();
+        public void AddListener(UnityAction call) => listeners.Add(call);
+        public void RemoveListener(UnityAction call) => listeners.Remove(call);
+        public void RemoveAllListeners() => listeners.Clear();
+        public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
+    }
+
+    public class UnityEvent<T0>
+    {
+        private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
+        public void AddListener(UnityAction<T0> call) => listeners.Add(call);
+        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
+        public void RemoveAllListeners() => listeners.Clear();
+        public void Invoke(T0 arg0) { foreach (var l in listeners.ToArray()) l(arg0); }
+    }
+}

@@ -1,0 +1,396 @@
+// Stand-in for Unity's rendering types (UnityEngine.CoreModule, UnityEngine.Rendering, HDRP): renderers,
+// meshes, materials, shaders, textures, cameras and lights. No pixels are drawn: these hold the values
+// src/ sets and reads, and a camera's projection does its real math.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public class Shader : Object
+    {
+        private static readonly Dictionary<string, int> Ids = new Dictionary<string, int>();
+        private static readonly Dictionary<string, Shader> Shaders = new Dictionary<string, Shader>();
+
+        public static int PropertyToID(string name)
+        {
+            if (!Ids.TryGetValue(name, out var id)) Ids[name] = id = Ids.Count + 1;
+            return id;
+        }
+
+        internal static string IdToName(int id) => Ids.First(p => p.Value == id).Key;
+
+        /// <summary>Shaders are the host's; a name the host never loaded answers null, as in Unity.</summary>
+        public static Shader Find(string name) => Shaders.TryGetValue(name, out var s) ? s : null;
+        public static void Register(string name) => Shaders[name] = new Shader { name = name };
+    }
+
+    public class Material : Object
+    {
+        private readonly Dictionary<string, object> properties = new Dictionary<string, object>();
+        private readonly HashSet<string> keywords = new HashSet<string>();
+
+        public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
+        public Material(Material source)
+        {
+            shader = source.shader;
+            name = source.name;
+            properties = new Dictionary<string, object>(source.properties);
+            keywords = new HashSet<string>(source.keywords);
+            renderQueue = source.renderQueue;
+        }
+
+        public Shader shader { get; set; }
+        public int renderQueue { get; set; } = -1;
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public bool enableInstancing { get; set; }
+
+        public void SetColor(string name, Color value) => properties[name] = value;
+        public void SetColor(int id, Color value) => SetColor(Shader.IdToName(id), value);
+        public Color GetColor(string name) => properties.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
+        public Color GetColor(int id) => GetColor(Shader.IdToName(id));
+        public void SetFloat(string name, float value) => properties[name] = value;
+        public void SetFloat(int id, float value) => SetFloat(Shader.IdToName(id), value);
+        public float GetFloat(string name) => properties.TryGetValue(name, out var v) && v is float f ? f : 0f;
+        public void SetInt(string name, int value) => properties[name] = (float)value;
+        public int GetInt(string name) => (int)GetFloat(name);
+        public void SetVector(string name, Vector4 value) => properties[name] = value;
+        public void SetTexture(string name, Texture value) => properties[name] = value;
+        public void SetTexture(int id, Texture value) => SetTexture(Shader.IdToName(id), value);
+        public Texture GetTexture(string name) => properties.TryGetValue(name, out var v) ? v as Texture : null;
+        public bool HasProperty(string name) => properties.ContainsKey(name);
+        public bool HasProperty(int id) => HasProperty(Shader.IdToName(id));
+        public bool HasColor(string name) => properties.TryGetValue(name, out var v) && v is Color;
+        public bool HasFloat(string name) => properties.TryGetValue(name, out var v) && v is float;
+        public void EnableKeyword(string keyword) => keywords.Add(keyword);
+        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
+        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+        public void SetOverrideTag(string tag, string value) => properties["tag:" + tag] = value;
+        public void SetShaderPassEnabled(string passName, bool enabled) => properties["pass:" + passName] = enabled;
+    }
+
+    public sealed class MaterialPropertyBlock
+    {
+        private readonly Dictionary<int, object> values = new Dictionary<int, object>();
+        public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
+        public void SetColor(int id, Color value) => values[id] = value;
+        public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
+        public void SetFloat(int id, float value) => values[id] = value;
+        public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = value;
+        public Color GetColor(int id) => values.TryGetValue(id, out var v) && v is Color c ? c : default;
+        public void Clear() => values.Clear();
+        public bool isEmpty => values.Count == 0;
+    }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+        public FilterMode filterMode { get; set; }
+        public TextureWrapMode wrapMode { get; set; }
+    }
+
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+
+    public class Texture2D : Texture
+    {
+        private Color[] pixels;
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
+        {
+            this.width = width; this.height = height;
+            pixels = new Color[width * height];
+        }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) : this(width, height, format, mipChain) { }
+
+        public static Texture2D whiteTexture
+        {
+            get { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); return t; }
+        }
+
+        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
+        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+        public Color GetPixelBilinear(float u, float v) => GetPixel(Mathf.FloorToInt(Mathf.Repeat(u, 1f) * width), Mathf.FloorToInt(Mathf.Repeat(v, 1f) * height));
+        public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
+        public Color[] GetPixels() => (Color[])pixels.Clone();
+        public void SetPixels32(Color32[] colors) => pixels = colors.Select(c => (Color)c).ToArray();
+        public void Apply() { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+        public bool LoadImage(byte[] data)
+        {
+            // A blank placeholder of the image's declared size is enough for src/, which only shows it.
+            if (data == null || data.Length < 24) return false;
+            width = Math.Max(1, data[16] << 24 | data[17] << 16 | data[18] << 8 | data[19]);
+            height = Math.Max(1, data[20] << 24 | data[21] << 16 | data[22] << 8 | data[23]);
+            pixels = new Color[width * height];
+            return true;
+        }
+    }
+
+    public class RenderTexture : Texture
+    {
+        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { this.format = format; }
+        public int depth { get; set; }
+        public RenderTextureFormat format { get; set; }
+        public bool IsCreated() => created;
+        public bool Create() => created = true;
+        public void Release() => created = false;
+        private bool created;
+        public static RenderTexture active { get; set; }
+    }
+
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, DefaultHDR = 9 }
+
+    public class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+    }
+
+    public sealed class Mesh : Object
+    {
+        public Vector3[] vertices { get; set; } = Array.Empty<Vector3>();
+        public Vector3[] normals { get; set; } = Array.Empty<Vector3>();
+        public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
+        public Color[] colors { get; set; } = Array.Empty<Color>();
+        public int[] triangles { get; set; } = Array.Empty<int>();
+        public int vertexCount => vertices.Length;
+        public Bounds bounds { get; set; }
+        public bool isReadable => true;
+        public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
+        public void SetNormals(List<Vector3> n) => normals = n.ToArray();
+        public void SetUVs(int channel, List<Vector2> uvs) => uv = uvs.ToArray();
+        public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
+        public void SetTriangles(int[] t, int submesh) => triangles = t;
+        public void SetColors(List<Color> c) => colors = c.ToArray();
+        public void Clear() { vertices = Array.Empty<Vector3>(); normals = Array.Empty<Vector3>(); uv = Array.Empty<Vector2>(); triangles = Array.Empty<int>(); colors = Array.Empty<Color>(); }
+        public void RecalculateBounds()
+        {
+            if (vertices.Length == 0) { bounds = default; return; }
+            var b = new Bounds(vertices[0], Vector3.zero);
+            foreach (var v in vertices) b.Encapsulate(v);
+            bounds = b;
+        }
+        public void RecalculateNormals()
+        {
+            var n = new Vector3[vertices.Length];
+            for (var i = 0; i + 2 < triangles.Length; i += 3)
+            {
+                int a = triangles[i], b = triangles[i + 1], c = triangles[i + 2];
+                var face = Vector3.Cross(vertices[b] - vertices[a], vertices[c] - vertices[a]);
+                n[a] += face; n[b] += face; n[c] += face;
+            }
+            normals = n.Select(v => v.normalized).ToArray();
+        }
+        public void RecalculateTangents() { }
+        public void MarkDynamic() { }
+    }
+
+    public sealed class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
+    }
+
+    public class Renderer : Component
+    {
+        private Material[] materials_ = new Material[1];
+        public bool enabled { get; set; } = true;
+        public Material sharedMaterial { get => materials_.Length > 0 ? materials_[0] : null; set { if (materials_.Length == 0) materials_ = new Material[1]; materials_[0] = value; } }
+        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
+        public Material[] sharedMaterials { get => (Material[])materials_.Clone(); set => materials_ = (Material[])value.Clone(); }
+        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public bool forceRenderingOff { get; set; }
+        public int sortingOrder { get; set; }
+        public uint renderingLayerMask { get; set; } = 1;
+        public bool isVisible => enabled && gameObject.activeInHierarchy;
+        public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => propertyBlock = properties;
+        public void GetPropertyBlock(MaterialPropertyBlock properties) { }
+        private MaterialPropertyBlock propertyBlock;
+    }
+
+    public class MeshRenderer : Renderer { }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+        public Transform[] bones { get; set; } = Array.Empty<Transform>();
+        public Transform rootBone { get; set; }
+        public bool updateWhenOffscreen { get; set; }
+    }
+
+    public class LineRenderer : Renderer
+    {
+        private Vector3[] points = Array.Empty<Vector3>();
+        public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
+        public float widthMultiplier { get; set; } = 1f;
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
+        public bool useWorldSpace { get; set; } = true;
+        public bool loop { get; set; }
+        public int numCapVertices { get; set; }
+        public int numCornerVertices { get; set; }
+        public void SetPosition(int index, Vector3 position) => points[index] = position;
+        public Vector3 GetPosition(int index) => points[index];
+        public void SetPositions(Vector3[] positions) => points = (Vector3[])positions.Clone();
+    }
+
+    public class TrailRenderer : Renderer
+    {
+        public float time { get; set; } = 5f;
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
+        public void Clear() { }
+    }
+
+    public sealed class Camera : Behaviour
+    {
+        public static Camera main { get; set; }
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public float aspect { get; set; } = 16f / 9f;
+        public int cullingMask { get; set; } = -1;
+        public int pixelWidth => targetTexture?.width ?? 1920;
+        public int pixelHeight => targetTexture?.height ?? 1080;
+        public RenderTexture targetTexture { get; set; }
+        public Color backgroundColor { get; set; }
+        public CameraClearFlags clearFlags { get; set; }
+        public float depth { get; set; }
+        public bool orthographic { get; set; }
+        public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
+        public void Render() { }
+
+        /// <summary>Perspective projection of a world point to screen pixels (z = distance along the view).</summary>
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            var local = transform.InverseTransformDirection(position - transform.position);
+            if (local.z == 0f) local.z = 1E-05f;
+            var tanHalf = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            var ndcX = local.x / (local.z * tanHalf * aspect);
+            var ndcY = local.y / (local.z * tanHalf);
+            return new Vector3((ndcX + 1f) * 0.5f * pixelWidth, (ndcY + 1f) * 0.5f * pixelHeight, local.z);
+        }
+
+        public Vector3 WorldToViewportPoint(Vector3 position)
+        {
+            var s = WorldToScreenPoint(position);
+            return new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z);
+        }
+
+        public Ray ViewportPointToRay(Vector3 position)
+        {
+            var tanHalf = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            var local = new Vector3((position.x * 2f - 1f) * tanHalf * aspect, (position.y * 2f - 1f) * tanHalf, 1f);
+            return new Ray(transform.position, transform.TransformDirection(local));
+        }
+
+        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(new Vector3(position.x / pixelWidth, position.y / pixelHeight, 0f));
+    }
+
+    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+
+    public sealed class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public float spotAngle { get; set; } = 30f;
+        public float innerSpotAngle { get; set; }
+        public LightShadows shadows { get; set; }
+        public int cullingMask { get; set; } = -1;
+        public float bounceIntensity { get; set; } = 1f;
+    }
+
+    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightShadows { None, Hard, Soft }
+
+    public class ParticleSystem : Component
+    {
+        public bool isPlaying { get; private set; }
+        public void Play() => isPlaying = true;
+        public void Stop() => isPlaying = false;
+        public void Emit(int count) { }
+        public void Clear() { }
+    }
+
+    public static class Screen
+    {
+        public static int width { get; set; } = 1920;
+        public static int height { get; set; } = 1080;
+    }
+
+    public static class Cursor
+    {
+        public static bool visible { get; set; }
+        public static CursorLockMode lockState { get; set; }
+    }
+
+    public enum CursorLockMode { None, Locked, Confined }
+
+    public static class Resources
+    {
+        public static T Load<T>(string path) where T : Object => null;
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>();
+    }
+
+    public class AssetBundle : Object
+    {
+        private readonly Dictionary<string, Object> assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>Reads a bundle file; the host's bundles are not shipped, so a missing file answers null as Unity does.</summary>
+        public static AssetBundle LoadFromFile(string path) => System.IO.File.Exists(path) ? new AssetBundle { name = System.IO.Path.GetFileName(path) } : null;
+        public static AssetBundle LoadFromMemory(byte[] binary) => binary == null || binary.Length == 0 ? null : new AssetBundle();
+        public T LoadAsset<T>(string name) where T : Object => assets.TryGetValue(name, out var a) ? a as T : null;
+        public Object[] LoadAllAssets() => assets.Values.ToArray();
+        public T[] LoadAllAssets<T>() where T : Object => assets.Values.OfType<T>().ToArray();
+        public string[] GetAllAssetNames() => assets.Keys.ToArray();
+        public void Unload(bool unloadAllLoadedObjects) { }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
+    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+    public struct ScriptableRenderContext { }
+
+    public static class RenderPipelineManager
+    {
+        public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
+        public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
+    }
+}
+
+namespace UnityEngine.Rendering.HighDefinition
+{
+    public class HDAdditionalLightData : MonoBehaviour
+    {
+        public float intensity { get; set; }
+        public void SetIntensity(float value) => intensity = value;
+        public void SetRange(float value) => range = value;
+        public float range { get; set; }
+    }
+
+    public class HDAdditionalCameraData : MonoBehaviour
+    {
+        public bool customRenderingSettings { get; set; }
+    }
+
+    public class CustomPassVolume : MonoBehaviour { }
+}

@@ -1,0 +1,270 @@
+// Stand-in for Unity's physics (UnityEngine.PhysicsModule): colliders, rigid bodies, the character
+// controller and the Physics queries. Queries test the live colliders' world bounds (boxes, spheres,
+// capsules as boxes) with real ray/sphere/box math; there is no simulation step.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+
+    public struct RaycastHit
+    {
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider { get; set; }
+        public Transform transform => collider?.transform;
+        public Rigidbody rigidbody => collider?.attachedRigidbody;
+    }
+
+    public class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+        public PhysicMaterial material { get; set; }
+        public virtual Bounds bounds => new Bounds(transform.position, transform.lossyScale);
+        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
+        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
+    }
+
+    public class PhysicMaterial : Object { }
+
+    public class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+        public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(transform.lossyScale, size));
+    }
+
+    public class SphereCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public override Bounds bounds
+        {
+            get { var s = transform.lossyScale; var r = radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z))); return new Bounds(transform.TransformPoint(center), Vector3.one * (2f * r)); }
+        }
+    }
+
+    public class CapsuleCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        public int direction { get; set; } = 1;
+        public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(transform.lossyScale, new Vector3(radius * 2f, height, radius * 2f)));
+    }
+
+    public class MeshCollider : Collider
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool convex { get; set; }
+    }
+
+    public class CharacterController : Collider
+    {
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        public Vector3 center { get; set; }
+        public bool isGrounded { get; set; }
+        public Vector3 velocity { get; private set; }
+        public CollisionFlags Move(Vector3 motion)
+        {
+            transform.position += motion;
+            velocity = Time.deltaTime > 0f ? motion / Time.deltaTime : Vector3.zero;
+            return CollisionFlags.None;
+        }
+    }
+
+    [Flags] public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
+
+    public class ControllerColliderHit
+    {
+        public CharacterController controller { get; set; }
+        public Collider collider { get; set; }
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public Vector3 moveDirection { get; set; }
+        public GameObject gameObject => collider?.gameObject;
+        public Transform transform => collider?.transform;
+    }
+
+    public class Rigidbody : Component
+    {
+        public Vector3 velocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
+        public float mass { get; set; } = 1f;
+        public float drag { get; set; }
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+        public bool detectCollisions { get; set; } = true;
+        public RigidbodyConstraints constraints { get; set; }
+        public RigidbodyInterpolation interpolation { get; set; }
+        public CollisionDetectionMode collisionDetectionMode { get; set; }
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
+        public void AddForce(Vector3 force, ForceMode mode) => velocity += mode is ForceMode.VelocityChange or ForceMode.Acceleration ? force : force / mass;
+        public void MovePosition(Vector3 position) => transform.position = position;
+        public void MoveRotation(Quaternion rotation) => transform.rotation = rotation;
+    }
+
+    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
+    [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
+    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+
+    public static class Physics
+    {
+        public const int DefaultRaycastLayers = -5;
+        public const int AllLayers = -1;
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+
+        private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction triggers) =>
+            Object.FindObjectsOfType<Collider>().Where(c => c.enabled && c.gameObject.activeInHierarchy
+                && (layerMask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore));
+
+        /// <summary>Slab test of a ray against an axis-aligned box; answers the entry distance.</summary>
+        private static bool RayBox(Ray ray, Bounds box, float maxDistance, out float distance, out Vector3 normal)
+        {
+            float tMin = 0f, tMax = maxDistance;
+            normal = Vector3.zero;
+            for (var axis = 0; axis < 3; axis++)
+            {
+                float o = ray.origin[axis], d = ray.direction[axis], lo = box.min[axis], hi = box.max[axis];
+                if (Mathf.Abs(d) < 1E-08f)
+                {
+                    if (o < lo || o > hi) { distance = 0f; return false; }
+                    continue;
+                }
+                float t1 = (lo - o) / d, t2 = (hi - o) / d;
+                var n = new Vector3(); n[axis] = -1f;
+                if (t1 > t2) { (t1, t2) = (t2, t1); n[axis] = 1f; }
+                if (t1 > tMin) { tMin = t1; normal = n; }
+                tMax = Mathf.Min(tMax, t2);
+                if (tMin > tMax) { distance = 0f; return false; }
+            }
+            distance = tMin;
+            return true;
+        }
+
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var hits = new List<RaycastHit>();
+            foreach (var c in Candidates(layerMask, queryTriggerInteraction))
+                if (RayBox(ray, c.bounds, maxDistance, out var d, out var n))
+                    hits.Add(new RaycastHit { collider = c, distance = d, point = ray.GetPoint(d), normal = n });
+            return hits.OrderBy(h => h.distance).ToArray();
+        }
+
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            RaycastAll(new Ray(origin, direction), maxDistance, layerMask, queryTriggerInteraction);
+
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var hits = RaycastAll(ray, maxDistance, layerMask, queryTriggerInteraction);
+            var n = Math.Min(hits.Length, results.Length);
+            Array.Copy(hits, results, n);
+            return n;
+        }
+
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var hits = RaycastAll(ray, maxDistance, layerMask, queryTriggerInteraction);
+            hitInfo = hits.FirstOrDefault();
+            return hits.Length > 0;
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Raycast(new Ray(origin, direction), out _, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Raycast(ray, out _, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Raycast(start, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction);
+
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
+
+        /// <summary>Sphere cast as a ray against boxes grown by the radius.</summary>
+        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var hits = new List<RaycastHit>();
+            foreach (var c in Candidates(layerMask, queryTriggerInteraction))
+            {
+                var b = c.bounds; b.Expand(radius * 2f);
+                if (RayBox(ray, b, maxDistance, out var d, out var n))
+                    hits.Add(new RaycastHit { collider = c, distance = d, point = c.bounds.ClosestPoint(ray.GetPoint(d)), normal = n });
+            }
+            return hits.OrderBy(h => h.distance).ToArray();
+        }
+
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            SphereCastAll(new Ray(origin, direction), radius, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var hits = SphereCastAll(ray, radius, maxDistance, layerMask, queryTriggerInteraction);
+            hitInfo = hits.FirstOrDefault();
+            return hits.Length > 0;
+        }
+
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            SphereCast(new Ray(origin, direction), radius, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Candidates(layerMask, queryTriggerInteraction).Where(c => (c.bounds.ClosestPoint(position) - position).sqrMagnitude <= radius * radius).ToArray();
+
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var found = OverlapSphere(position, radius, layerMask, queryTriggerInteraction);
+            var n = Math.Min(found.Length, results.Length);
+            Array.Copy(found, results, n);
+            return n;
+        }
+
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
+
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var box = new Bounds(center, halfExtents * 2f);
+            return Candidates(layerMask, queryTriggerInteraction).Where(c => c.bounds.Intersects(box)).ToArray();
+        }
+
+        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction).Length > 0;
+
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var b = new Bounds(start, Vector3.zero); b.Encapsulate(end); b.Expand(radius * 2f);
+            return Candidates(layerMask, queryTriggerInteraction).Any(c => c.bounds.Intersects(b));
+        }
+
+        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var b = new Bounds(point0, Vector3.zero); b.Encapsulate(point1); b.Expand(radius * 2f);
+            return Candidates(layerMask, queryTriggerInteraction).Where(c => c.bounds.Intersects(b)).ToArray();
+        }
+
+        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
+        public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
+        {
+            var a = new Bounds(positionA, colliderA.bounds.size);
+            var b = new Bounds(positionB, colliderB.bounds.size);
+            direction = Vector3.zero; distance = 0f;
+            if (!a.Intersects(b)) return false;
+            var delta = a.center - b.center;
+            direction = delta.sqrMagnitude > 0f ? delta.normalized : Vector3.up;
+            distance = (a.extents + b.extents).magnitude - delta.magnitude;
+            return distance > 0f;
+        }
+    }
+}
