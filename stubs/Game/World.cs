@@ -1,0 +1,76 @@
+// Stand-in for the host game's round, HUD, network and terminal classes (Assembly-CSharp). They hold
+// the state src/ reads and writes; the game's own logic is not rebuilt.
+using System;
+using System.Collections.Generic;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+
+public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning, Abandoned, Electrocution, Kicking, Burning, Stabbing, Fan, Inertia, Snipped }
+
+public class StartOfRound : NetworkBehaviour
+{
+    public static StartOfRound Instance { get; set; }
+    public AllItemsList allItemsList;
+    public PlayerControllerB[] allPlayerScripts = Array.Empty<PlayerControllerB>();
+    public PlayerControllerB localPlayerController;
+    public Transform elevatorTransform;
+    public Transform propsContainer;
+    public bool inShipPhase = true;
+    public bool shipHasLanded;
+    public bool shipIsLeaving;
+    public int currentLevelID;
+    public SelectableLevel currentLevel;
+    public int connectedPlayersAmount;
+}
+
+public class SelectableLevel : ScriptableObject
+{
+    public string PlanetName;
+    public int levelID;
+    public List<SpawnableItemWithRarity> spawnableScrap = new List<SpawnableItemWithRarity>();
+    public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
+}
+
+public class SpawnableItemWithRarity { public Item spawnableItem; public int rarity; }
+public class SpawnableEnemyWithRarity { public EnemyType enemyType; public int rarity; }
+
+public class RoundManager : NetworkBehaviour
+{
+    public static RoundManager Instance { get; set; }
+    public int scrapCollectedInLevel;
+    public float totalScrapValueInLevel;
+    public System.Random LevelRandom = new System.Random();
+    public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
+    public SelectableLevel currentLevel;
+    public GameObject[] insideAINodes = Array.Empty<GameObject>();
+    public GameObject[] outsideAINodes = Array.Empty<GameObject>();
+    public DunGen.Dungeon dungeonGenerator;
+}
+
+public class GameNetworkManager : MonoBehaviour
+{
+    public static GameNetworkManager Instance { get; set; }
+    public PlayerControllerB localPlayerController;
+    public string currentSaveFileName = "LCSaveFile1";
+    public bool isHostingGame;
+    public int gameVersionNum = 1;
+}
+
+public class HUDManager : NetworkBehaviour
+{
+    public static HUDManager Instance { get; set; }
+    public readonly List<string> Tips = new List<string>();
+    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1") =>
+        Tips.Add(headerText + ": " + bodyText);
+    public void ChangeControlTipMultiple(string[] allLines, bool holdingItem = false, Item itemProperties = null) { }
+    public void ShakeCamera(ScreenShakeType shakeType) { }
+}
+
+public enum ScreenShakeType { Small, Big, Long, VeryStrong }
+
+public class Terminal : NetworkBehaviour
+{
+    public int groupCredits;
+    public Item[] buyableItemsList = Array.Empty<Item>();
+}

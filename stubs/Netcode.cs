@@ -1,0 +1,262 @@
+// Stand-in for Unity Netcode for GameObjects (Unity.Netcode) and Unity.Collections: a single-process
+// network where this machine is the host. Spawning gives objects ids, named messages written with
+// FastBufferWriter are delivered to the handlers registered for the target client, and
+// FastBufferReader reads the same bytes back.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using UnityEngine;
+
+namespace Unity.Collections
+{
+    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+}
+
+namespace Unity.Netcode
+{
+    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+
+    public class NetworkManager : MonoBehaviour
+    {
+        public const ulong ServerClientId = 0;
+        public static NetworkManager Singleton { get; private set; }
+
+        private readonly Dictionary<ulong, NetworkObject> spawned = new Dictionary<ulong, NetworkObject>();
+        private ulong nextId = 1;
+
+        public bool IsServer { get; private set; }
+        public bool IsHost { get; private set; }
+        public bool IsClient { get; private set; }
+        public bool IsListening => IsServer || IsClient;
+        public bool ShutdownInProgress => false;
+        public ulong LocalClientId { get; private set; }
+        public List<ulong> ConnectedClientsIds { get; } = new List<ulong>();
+        public CustomMessagingManager CustomMessagingManager { get; private set; }
+        public NetworkSpawnManager SpawnManager { get; private set; }
+        public NetworkConfig NetworkConfig { get; } = new NetworkConfig();
+
+        private void Awake() => Singleton = this;
+
+        /// <summary>Starts this machine as the host: server and client 0 at once.</summary>
+        public bool StartHost()
+        {
+            IsServer = IsHost = IsClient = true;
+            LocalClientId = ServerClientId;
+            ConnectedClientsIds.Clear();
+            ConnectedClientsIds.Add(ServerClientId);
+            CustomMessagingManager = new CustomMessagingManager(this);
+            SpawnManager = new NetworkSpawnManager(spawned);
+            return true;
+        }
+
+        public void Shutdown()
+        {
+            IsServer = IsHost = IsClient = false;
+            CustomMessagingManager = null;
+            spawned.Clear();
+        }
+
+        internal ulong Spawn(NetworkObject networkObject)
+        {
+            var id = nextId++;
+            spawned[id] = networkObject;
+            return id;
+        }
+
+        internal void Despawn(NetworkObject networkObject) => spawned.Remove(networkObject.NetworkObjectId);
+    }
+
+    public class NetworkConfig
+    {
+        public NetworkPrefabs Prefabs { get; } = new NetworkPrefabs();
+    }
+
+    public class NetworkPrefabs
+    {
+        public List<NetworkPrefab> m_Prefabs { get; } = new List<NetworkPrefab>();
+        public void Add(NetworkPrefab prefab) => m_Prefabs.Add(prefab);
+    }
+
+    public class NetworkPrefab
+    {
+        public GameObject Prefab;
+    }
+
+    public class NetworkSpawnManager
+    {
+        public NetworkSpawnManager(Dictionary<ulong, NetworkObject> spawned) => SpawnedObjects = spawned;
+        public Dictionary<ulong, NetworkObject> SpawnedObjects { get; }
+        public List<NetworkObject> SpawnedObjectsList => SpawnedObjects.Values.ToList();
+    }
+
+    public class NetworkObject : MonoBehaviour
+    {
+        public ulong NetworkObjectId { get; private set; }
+        public ulong OwnerClientId { get; private set; }
+        public bool IsSpawned { get; private set; }
+        public bool IsOwner => NetworkManager.Singleton != null && OwnerClientId == NetworkManager.Singleton.LocalClientId;
+        public bool DontDestroyWithOwner { get; set; }
+        public bool AutoObjectParentSync { get; set; } = true;
+
+        public void Spawn(bool destroyWithScene = false)
+        {
+            var manager = NetworkManager.Singleton;
+            if (manager == null || !manager.IsServer) throw new NotServerException("Only the server can spawn NetworkObjects");
+            NetworkObjectId = manager.Spawn(this);
+            IsSpawned = true;
+            foreach (var behaviour in GetComponentsInChildren<NetworkBehaviour>(true)) behaviour.OnNetworkSpawn();
+        }
+
+        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) { Spawn(destroyWithScene); OwnerClientId = clientId; }
+
+        public void Despawn(bool destroy = true)
+        {
+            if (!IsSpawned) throw new SpawnStateException("Object is not spawned");
+            foreach (var behaviour in GetComponentsInChildren<NetworkBehaviour>(true)) behaviour.OnNetworkDespawn();
+            NetworkManager.Singleton?.Despawn(this);
+            IsSpawned = false;
+            if (destroy) Destroy(gameObject);
+        }
+
+        public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
+        public void RemoveOwnership() => OwnerClientId = NetworkManager.ServerClientId;
+        public bool TrySetParent(Transform parent, bool worldPositionStays = true) { transform.SetParent(parent, worldPositionStays); return true; }
+        public bool TrySetParent(GameObject parent, bool worldPositionStays = true) => TrySetParent(parent?.transform, worldPositionStays);
+    }
+
+    public class NotServerException : Exception { public NotServerException(string message) : base(message) { } }
+    public class SpawnStateException : Exception { public SpawnStateException(string message) : base(message) { } }
+
+    public abstract class NetworkBehaviour : MonoBehaviour
+    {
+        public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
+        public NetworkManager NetworkManager => NetworkManager.Singleton;
+        public ulong NetworkObjectId => NetworkObject?.NetworkObjectId ?? 0;
+        public ulong OwnerClientId => NetworkObject?.OwnerClientId ?? 0;
+        public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
+        public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
+        public bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost;
+        public bool IsClient => NetworkManager.Singleton != null && NetworkManager.Singleton.IsClient;
+        public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
+        public virtual void OnNetworkSpawn() { }
+        public virtual void OnNetworkDespawn() { }
+        public virtual void OnDestroy() { }
+    }
+
+    public struct NetworkObjectReference
+    {
+        public ulong NetworkObjectId { get; private set; }
+
+        public NetworkObjectReference(NetworkObject networkObject) => NetworkObjectId = networkObject.NetworkObjectId;
+        public NetworkObjectReference(GameObject gameObject) : this(gameObject.GetComponent<NetworkObject>()) { }
+
+        public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
+        {
+            networkManager ??= NetworkManager.Singleton;
+            networkObject = null;
+            return networkManager?.SpawnManager != null && networkManager.SpawnManager.SpawnedObjects.TryGetValue(NetworkObjectId, out networkObject);
+        }
+
+        public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
+        public static implicit operator NetworkObjectReference(GameObject gameObject) => new NetworkObjectReference(gameObject);
+        public static implicit operator NetworkObject(NetworkObjectReference reference) => reference.TryGet(out var o) ? o : null;
+    }
+
+    public struct FastBufferWriter : IDisposable
+    {
+        private byte[] buffer;
+        private int position;
+
+        public FastBufferWriter(int size, Unity.Collections.Allocator allocator, int maxSize = -1)
+        {
+            buffer = new byte[size];
+            position = 0;
+        }
+
+        public int Length => position;
+        public int Capacity => buffer.Length;
+
+        public void WriteValueSafe<T>(in T value) where T : unmanaged
+        {
+            var size = Marshal.SizeOf<T>();
+            if (position + size > buffer.Length) throw new OverflowException("Writing past the end of the buffer");
+            MemoryMarshal.Write(buffer.AsSpan(position), in value);
+            position += size;
+        }
+
+        public void WriteValueSafe(string value, bool oneByteChars = false)
+        {
+            var bytes = System.Text.Encoding.UTF8.GetBytes(value ?? "");
+            WriteValueSafe(bytes.Length);
+            if (position + bytes.Length > buffer.Length) throw new OverflowException("Writing past the end of the buffer");
+            bytes.CopyTo(buffer, position);
+            position += bytes.Length;
+        }
+
+        public byte[] ToArray() => buffer.AsSpan(0, position).ToArray();
+        public void Dispose() { }
+    }
+
+    public struct FastBufferReader : IDisposable
+    {
+        private readonly byte[] buffer;
+        private int position;
+
+        public FastBufferReader(byte[] data) { buffer = data; position = 0; }
+        public FastBufferReader(FastBufferWriter writer, Unity.Collections.Allocator allocator) : this(writer.ToArray()) { }
+
+        public int Length => buffer.Length;
+        public int Position => position;
+
+        public void ReadValueSafe<T>(out T value) where T : unmanaged
+        {
+            var size = Marshal.SizeOf<T>();
+            if (position + size > buffer.Length) throw new OverflowException("Reading past the end of the buffer");
+            value = MemoryMarshal.Read<T>(buffer.AsSpan(position));
+            position += size;
+        }
+
+        public void ReadValueSafe(out string value, bool oneByteChars = false)
+        {
+            ReadValueSafe(out int length);
+            if (position + length > buffer.Length) throw new OverflowException("Reading past the end of the buffer");
+            value = System.Text.Encoding.UTF8.GetString(buffer, position, length);
+            position += length;
+        }
+
+        public bool TryBeginRead(int bytes) => position + bytes <= buffer.Length;
+        public void Dispose() { }
+    }
+
+    public class CustomMessagingManager
+    {
+        public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
+
+        private readonly NetworkManager manager;
+        private readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new Dictionary<string, HandleNamedMessageDelegate>();
+
+        internal CustomMessagingManager(NetworkManager manager) => this.manager = manager;
+
+        public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => handlers[name] = callback;
+        public void UnregisterNamedMessageHandler(string name) => handlers.Remove(name);
+
+        /// <summary>Delivers to the local handler when the target is this machine; other clients are not connected here.</summary>
+        public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+        {
+            if (clientId != manager.LocalClientId || !handlers.TryGetValue(messageName, out var handler)) return;
+            handler(manager.LocalClientId, new FastBufferReader(messageStream.ToArray()));
+        }
+
+        public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+        {
+            foreach (var id in clientIds) SendNamedMessage(messageName, id, messageStream, networkDelivery);
+        }
+
+        public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
+            SendNamedMessage(messageName, manager.ConnectedClientsIds, messageStream, networkDelivery);
+    }
+
+    [AttributeUsage(AttributeTargets.Method)] public class ServerRpcAttribute : Attribute { public bool RequireOwnership { get; set; } = true; }
+    [AttributeUsage(AttributeTargets.Method)] public class ClientRpcAttribute : Attribute { }
+}
