@@ -86,3 +86,9 @@ namespace LethalLib.Modules
         }
     }
 }
+
+// src/ opens LethalLib.Extras but names nothing in it; this keeps the namespace present.
+namespace LethalLib.Extras
+{
+    internal static class NamespaceMarker { }
+}

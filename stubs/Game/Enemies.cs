@@ -39,16 +39,75 @@ public class EnemyAI : NetworkBehaviour
     }
     public void SetDestinationToPosition(Vector3 position, bool checkForPath = false) => destination = position;
     public void SwitchToBehaviourState(int stateIndex) => currentBehaviourStateIndex = stateIndex;
+
+    public bool PlayerIsTargetable(PlayerControllerB playerScript, bool cannotBeInShip = false, bool overrideInsideFactoryCheck = false) =>
+        playerScript && playerScript.isPlayerControlled && !playerScript.isPlayerDead && (!cannotBeInShip || !playerScript.isInHangarShipRoom);
+
+    public void SetMovingTowardsTargetPlayer(PlayerControllerB playerScript)
+    {
+        targetPlayer = playerScript;
+        movingTowardsTargetPlayer = true;
+    }
+
+    public PlayerControllerB MeetsStandardPlayerCollisionConditions(Collider other, bool inKillAnimation = false, bool overrideIsInsideFactoryCheck = false)
+    {
+        PlayerControllerB player = other ? other.GetComponentInParent<PlayerControllerB>() : null;
+        return !isEnemyDead && !inKillAnimation && PlayerIsTargetable(player) ? player : null;
+    }
+
+    public virtual void OnCollideWithPlayer(Collider other) => MeetsStandardPlayerCollisionConditions(other)?.DamagePlayer(20, causeOfDeath: CauseOfDeath.Mauling);
+
+    public PlayerControllerB CheckLineOfSightForPlayer(float width = 45f, int range = 60, int proximityAwareness = -1) =>
+        CheckLineOfSightForClosestPlayer(width, range, proximityAwareness);
+
+    public PlayerControllerB CheckLineOfSightForClosestPlayer(float width = 45f, int range = 60, int proximityAwareness = -1, float bufferDistance = 0f)
+    {
+        PlayerControllerB closest = null;
+        float nearest = range;
+        foreach (PlayerControllerB player in StartOfRound.Instance ? StartOfRound.Instance.allPlayerScripts : Array.Empty<PlayerControllerB>())
+        {
+            Vector3 offset = player.transform.position - transform.position;
+            float distance = offset.magnitude;
+            bool inView = distance < proximityAwareness || Vector3.Angle(transform.forward, offset) <= width;
+            if (!PlayerIsTargetable(player) || distance >= nearest - bufferDistance || !inView ||
+                Physics.Linecast(transform.position, player.transform.position, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore)) continue;
+            closest = player;
+            nearest = distance;
+        }
+        return closest;
+    }
+}
+
+public class EnemyAICollisionDetect : MonoBehaviour
+{
+    public EnemyAI mainScript;
+    private void OnTriggerStay(Collider other) => mainScript?.OnCollideWithPlayer(other);
 }
 
 public class HoarderBugAI : EnemyAI { }
-public class BushWolfEnemy : EnemyAI { }
+public class BushWolfEnemy : EnemyAI
+{
+    public void HitByEnemyServerRpc() => HitByEnemyClientRpc();
+    public void HitByEnemyClientRpc() => HitEnemy();
+}
 public class MaskedPlayerEnemy : EnemyAI { }
 
 public class Turret : NetworkBehaviour
 {
     public bool turretActive = true;
-    public void ToggleTurretEnabled(bool enabled) => turretActive = enabled;
+    public float rotationRange = 30f;
+    public Transform centerPoint;
+    public Transform aimPoint;
+    public void ToggleTurretEnabled(bool enabled) => ToggleTurretEnabledLocalClient(enabled);
+    private void ToggleTurretEnabledLocalClient(bool enabled) => turretActive = enabled;
+    private void Update() { }
+
+    public PlayerControllerB CheckForPlayersInLineOfSight(float radius = 2f, bool angleRangeCheck = false)
+    {
+        Transform from = aimPoint ? aimPoint : transform;
+        if (!Physics.Raycast(new Ray(from.position, from.forward), out RaycastHit hit, 30f, ~0, QueryTriggerInteraction.Ignore)) return null;
+        return hit.collider.GetComponentInParent<PlayerControllerB>();
+    }
 }
 
 public class Landmine : NetworkBehaviour
@@ -56,17 +115,56 @@ public class Landmine : NetworkBehaviour
     public bool hasExploded;
     public bool mineActivated = true;
     public void ToggleMine(bool enabled) => mineActivated = enabled;
+    private void OnTriggerEnter(Collider other) { }
+    private void OnTriggerExit(Collider other)
+    {
+        if (mineActivated && !hasExploded && other.GetComponentInParent<PlayerControllerB>())
+        {
+            hasExploded = true;
+            SpawnExplosion(transform.position + Vector3.up, true, 5.7f, 6f);
+        }
+    }
+
+    public static void SpawnExplosion(Vector3 explosionPosition, bool spawnExplosionEffect = false, float killRange = 1f, float damageRange = 1f, int nonLethalDamage = 50, float physicsForce = 0f, GameObject overridePrefab = null, bool goThroughCar = false)
+    {
+        foreach (PlayerControllerB player in StartOfRound.Instance ? StartOfRound.Instance.allPlayerScripts : Array.Empty<PlayerControllerB>())
+        {
+            float distance = Vector3.Distance(player.transform.position, explosionPosition);
+            if (distance < killRange) player.KillPlayer(Vector3.up * physicsForce, true, CauseOfDeath.Blast);
+            else if (distance < damageRange) player.DamagePlayer(nonLethalDamage, causeOfDeath: CauseOfDeath.Blast);
+        }
+    }
+}
+
+public class SpikeRoofTrap : NetworkBehaviour
+{
+    private void OnTriggerStay(Collider other) => other.GetComponentInParent<PlayerControllerB>()?.KillPlayer(Vector3.down, true, CauseOfDeath.Crushing);
+}
+
+public class SandSpiderWebTrap : MonoBehaviour
+{
+    private void OnTriggerStay(Collider other) { }
 }
 
 public class WalkieTalkie : GrabbableObject
 {
     public bool isBeingUsed;
+    public void SwitchWalkieTalkieOn(bool on) => isBeingUsed = on;
+    public void SetPlayerSpeakingOnWalkieTalkieServerRpc(int playerId) { }
 }
 
 public class ShotgunItem : GrabbableObject
 {
     public int shellsLoaded;
     public bool safetyOn = true;
+
+    public void ShootGun(Vector3 shotgunPosition, Vector3 shotgunForward)
+    {
+        if (shellsLoaded <= 0) return;
+        shellsLoaded--;
+        if (Physics.Raycast(shotgunPosition, shotgunForward, out RaycastHit hit, 30f))
+            hit.collider.GetComponentInParent<PlayerControllerB>()?.DamagePlayer(100, causeOfDeath: CauseOfDeath.Gunshots);
+    }
 }
 
 public class RagdollGrabbableObject : GrabbableObject

@@ -46,11 +46,16 @@ namespace GameNetcodeStuff
         public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default)
         {
             if (isPlayerDead) return;
-            health = Math.Max(0, health - damageNumber);
+            health = Mathf.Clamp(health - damageNumber, 0, 100);
             if (health <= 0) KillPlayer(force, true, causeOfDeath, deathAnimation);
         }
 
-        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default)
+        public void DamagePlayerFromOtherClientServerRpc(int damageAmount, Vector3 hitDirection, int playerWhoHit) => DamagePlayer(damageAmount);
+
+        public void KillPlayerServerRpc(int playerId, bool spawnBody, Vector3 bodyVelocity, int causeOfDeath, int deathAnimation, Vector3 positionOffset) =>
+            KillPlayer(bodyVelocity, spawnBody, (CauseOfDeath)causeOfDeath, deathAnimation, positionOffset);
+
+        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default, bool overrideDropItems = false)
         {
             isPlayerDead = true;
             health = 0;
@@ -59,6 +64,51 @@ namespace GameNetcodeStuff
         public void MakeCriticallyInjured(bool enable) => criticallyInjured = enable;
         public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f, bool allowInteractTrigger = false, bool enableController = true) => transform.position = pos;
         public void Crouch(bool crouch) => isCrouching = crouch;
+        public void ShowNameBillboard() { }
+        public bool PlayerIsHearingOthersThroughWalkieTalkie(PlayerControllerB playerScript = null) => false;
+
+        private void Update() { }
+        private void PlayFootstepSound() { }
+        private void PlayFootstepServer() => PlayFootstepSound();
+        private void PlayFootstepLocal() => PlayFootstepSound();
+        private void Jump_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) { }
+        private void ActivateItem_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) =>
+            currentlyHeldObjectServer?.ItemActivate(true);
+        private void OnControllerColliderHit(ControllerColliderHit hit) { }
+
+        private int FirstEmptyItemSlot() => Array.IndexOf(ItemSlots, null);
+
+        private void BeginGrabObject() { }
+
+        private System.Collections.IEnumerator GrabObject()
+        {
+            yield return null;
+            carryWeight += currentlyHeldObjectServer.itemProperties.weight - 1f;
+        }
+
+        private void GrabObjectServerRpc(NetworkObjectReference grabbedObject) => GrabObjectClientRpc(true, grabbedObject);
+
+        private void GrabObjectClientRpc(bool grabValidated, NetworkObjectReference grabbedObject)
+        {
+            if (!grabValidated || !grabbedObject.TryGet(out NetworkObject item)) return;
+            int slot = FirstEmptyItemSlot();
+            if (slot < 0) return;
+            ItemSlots[slot] = currentlyHeldObjectServer = item.GetComponent<GrabbableObject>();
+            carryWeight += currentlyHeldObjectServer.itemProperties.weight - 1f;
+        }
+
+        private void DespawnHeldObjectOnClient() => DestroyItemInSlot(currentItemSlot);
+        private void SetObjectAsNoLongerHeld(bool droppedInElevator, bool droppedInShipRoom, Vector3 targetFloorPosition, GrabbableObject dropObject, int floorYRot = -1) =>
+            carryWeight -= dropObject.itemProperties.weight - 1f;
+        private void PlaceGrabbableObject(Transform parentObject, Vector3 positionOffset, bool matchRotationOfParent, GrabbableObject placeObject) =>
+            carryWeight -= placeObject.itemProperties.weight - 1f;
+
+        public void DestroyItemInSlot(int itemSlot)
+        {
+            if (ItemSlots[itemSlot] == null) return;
+            carryWeight -= ItemSlots[itemSlot].itemProperties.weight - 1f;
+            ItemSlots[itemSlot] = null;
+        }
         public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default, bool matchRotationOfParent = true)
         {
             if (currentlyHeldObjectServer != null) currentlyHeldObjectServer.isHeld = false;

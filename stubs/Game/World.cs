@@ -22,6 +22,9 @@ public class StartOfRound : NetworkBehaviour
     public int currentLevelID;
     public SelectableLevel currentLevel;
     public int connectedPlayersAmount;
+    public int collidersAndRoomMaskAndDefault = 1 | 1 << 8 | 1 << 11;
+
+    public void ShipHasLeft() => shipIsLeaving = false;
 }
 
 public class SelectableLevel : ScriptableObject
@@ -46,6 +49,29 @@ public class RoundManager : NetworkBehaviour
     public GameObject[] insideAINodes = Array.Empty<GameObject>();
     public GameObject[] outsideAINodes = Array.Empty<GameObject>();
     public DunGen.Dungeon dungeonGenerator;
+    public UnityEngine.AI.NavMeshHit navHit;
+
+    public void LoadNewLevel(int randomSeed, SelectableLevel newLevel)
+    {
+        currentLevel = newLevel;
+        LevelRandom = new System.Random(randomSeed);
+    }
+
+    public System.Collections.IEnumerator waitForScrapToSpawnToSync(NetworkObjectReference[] spawnedScrap, int[] scrapValues)
+    {
+        yield return null;
+        for (int i = 0; i < spawnedScrap.Length; i++)
+        {
+            if (spawnedScrap[i].TryGet(out NetworkObject scrap) && scrap.TryGetComponent(out GrabbableObject item)) item.SetScrapValue(scrapValues[i]);
+        }
+    }
+
+    /// <summary>A point within radius of pos, horizontally, dropped onto the floor below when there is one.</summary>
+    public Vector3 GetRandomNavMeshPositionInBoxPredictable(Vector3 pos, float radius, UnityEngine.AI.NavMeshHit navHit, System.Random randomSeed, int layerMask = -1, float verticalScale = 1f)
+    {
+        Vector3 point = pos + new Vector3((float)(randomSeed.NextDouble() * 2 - 1) * radius, 0f, (float)(randomSeed.NextDouble() * 2 - 1) * radius);
+        return UnityEngine.AI.NavMesh.SamplePosition(point, out navHit, radius * verticalScale + 1f, layerMask) ? navHit.position : pos;
+    }
 }
 
 public class GameNetworkManager : MonoBehaviour
@@ -55,6 +81,9 @@ public class GameNetworkManager : MonoBehaviour
     public string currentSaveFileName = "LCSaveFile1";
     public bool isHostingGame;
     public int gameVersionNum = 1;
+
+    private void Start() => Instance = this;
+    public void SaveItemsInShip() { }
 }
 
 public class HUDManager : NetworkBehaviour
@@ -73,4 +102,10 @@ public class Terminal : NetworkBehaviour
 {
     public int groupCredits;
     public Item[] buyableItemsList = Array.Empty<Item>();
+}
+
+public class IngamePlayerSettings : MonoBehaviour
+{
+    public static IngamePlayerSettings Instance { get; set; }
+    public UnityEngine.InputSystem.PlayerInput playerInput;
 }

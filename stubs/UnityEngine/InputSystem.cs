@@ -18,6 +18,79 @@ namespace UnityEngine.InputSystem
     }
 
     public class InputDevice { }
+
+    public class Keyboard : InputDevice
+    {
+        private readonly Dictionary<Key, Controls.KeyControl> keys = new Dictionary<Key, Controls.KeyControl>();
+        public static Keyboard current { get; set; } = new Keyboard();
+        public Controls.KeyControl this[Key key] => keys.TryGetValue(key, out var control) ? control : keys[key] = new Controls.KeyControl(key);
+        public Controls.KeyControl leftShiftKey => this[Key.LeftShift];
+        public Controls.KeyControl rightShiftKey => this[Key.RightShift];
+    }
+
+    public enum InputActionType { Value, Button, PassThrough }
+
+    /// <summary>An action bound to one path such as "&lt;Keyboard&gt;/f3"; an action without a key binding has its own button the host presses.</summary>
+    public class InputAction : IDisposable
+    {
+        private readonly Controls.ButtonControl ownButton = new Controls.ButtonControl();
+        private string bindingPath;
+        public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null)
+        {
+            this.name = name;
+            this.type = type;
+            bindingPath = binding;
+        }
+        public string name { get; }
+        public InputActionType type { get; }
+        public bool enabled { get; private set; }
+        public void Enable() => enabled = true;
+        public void Disable() => enabled = false;
+        public void Dispose() => enabled = false;
+        public void ApplyBindingOverride(int bindingIndex, string path) => bindingPath = path;
+
+        public Controls.ButtonControl control
+        {
+            get
+            {
+                string keyName = bindingPath?.StartsWith("<Keyboard>/") == true ? bindingPath.Substring("<Keyboard>/".Length) : null;
+                return keyName != null && Keyboard.current != null && Enum.TryParse(keyName, true, out Key key) ? Keyboard.current[key] : ownButton;
+            }
+        }
+
+        public bool IsPressed() => enabled && control.isPressed;
+        public bool WasPressedThisFrame() => enabled && control.wasPressedThisFrame;
+
+        public struct CallbackContext
+        {
+            public InputAction action { get; set; }
+            public bool performed => action != null && action.IsPressed();
+        }
+    }
+
+    /// <summary>The host's action set: actions found by name, each enabled.</summary>
+    public class InputActionAsset : ScriptableObject
+    {
+        private readonly List<InputAction> actions = new List<InputAction>();
+        public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
+        {
+            InputAction found = actions.Find(action => string.Equals(action.name, actionNameOrId, StringComparison.OrdinalIgnoreCase));
+            if (found == null && throwIfNotFound) throw new ArgumentException("No action " + actionNameOrId);
+            return found;
+        }
+        public InputAction AddAction(string name)
+        {
+            var action = new InputAction(name, InputActionType.Button);
+            action.Enable();
+            actions.Add(action);
+            return action;
+        }
+    }
+
+    public class PlayerInput : MonoBehaviour
+    {
+        public InputActionAsset actions { get; set; }
+    }
 }
 
 namespace UnityEngine.InputSystem.Controls
@@ -44,5 +117,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         public KeyControl(Key key) => keyCode = key;
         public Key keyCode { get; }
+        public string name => keyCode.ToString().ToLowerInvariant();
     }
 }
