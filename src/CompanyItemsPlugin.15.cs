@@ -500,8 +500,6 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         return CanReceiveGift(target) ? "Give item [Interact]" : "They are already carrying an item.";
     }
 
-    private readonly Dictionary<ulong, TapeSelection> tapeSelections = new();
-    private readonly Dictionary<int, BundleRecord> bundleRecords = new();
     private readonly Dictionary<ulong, Employee> employees = new();
     private readonly Dictionary<EnemyAI, EmployeePursuit> employeePursuits = new();
     private readonly Dictionary<Type, bool> enemyHearsEmployee = new();
@@ -510,7 +508,6 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     private readonly Dictionary<Gear, Material> fieldLabels = new();
     private readonly Dictionary<ulong, Charge> charges = new();
     private readonly List<Shot> shots = new();
-    private readonly RaycastHit[] hitBuffer = new RaycastHit[40];
     private readonly Collider[] initialOverlaps = new Collider[20];
     private readonly Dictionary<ulong, ChargeLight> chargeVisuals = new();
     private readonly Dictionary<ulong, FlightLight> flightVisuals = new();
@@ -521,7 +518,6 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     private readonly List<ulong> staleDispatches = new();
     private readonly Dictionary<ulong, HazardClamp> hazardClamps = new();
     private readonly System.Random itemRandom = new();
-    private readonly Dictionary<Gear, Item> gearItems = new();
     private readonly Dictionary<ulong, EffectState> gearEffects = new();
     private readonly Dictionary<ulong, TicketAnchor> ticketAnchors = new();
     private readonly Dictionary<ulong, ReceiptCharge> receiptCharges = new();

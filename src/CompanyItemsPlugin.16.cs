@@ -36,12 +36,6 @@ namespace PrzedmiotyKompanii
 {
     public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// Ref accessor for PlayerControllerB's private interactableObjectsMask, so the int can be
-        /// read or written without a reflection lookup on each call.
-        /// </summary>
-        private static readonly AccessTools.FieldRef<PlayerControllerB, int> PickupMask =
-            AccessTools.FieldRefAccess<PlayerControllerB, int>("interactableObjectsMask");
         private static readonly byte[] BridgeDigitMasks = [0b1111101,0b1010000,0b0110111,0b1010111,0b1011010,0b1001111,0b1101111,0b1010001,0b1111111,0b1011111];
         /// <summary>
         /// The shader property ID is cached once, so tint writes don't hash the "_UnlitColor" name
@@ -80,6 +74,18 @@ namespace PrzedmiotyKompanii
                 AccessTools.DeclaredMethod(typeof(PlayerControllerB), "SetSpecialGrabAnimationBool"));
         private static readonly string[] SpentScrapTips = ["Spent. Can still be sold."];
 
+        /// <summary>
+        /// The capacity of 3 is only an initial size; nothing here caps how many ids the list can
+        /// hold.
+        /// </summary>
+        private sealed class TapeSelection { internal ulong Owner; internal readonly List<ulong> Objects = new(3); }
+        /// <summary>
+        /// Marked [Serializable] with public fields so Unity serialization can handle it;
+        /// BundleSave holds records, and each record holds an id, a weight and its packed items.
+        /// </summary>
+        [Serializable] private sealed class PackedItem { public string Name; public string Prefab; public int Value; }
+        [Serializable] private sealed class BundleRecord { public int Id; public float Weight; public PackedItem[] Items; }
+        [Serializable] private sealed class BundleSave { public BundleRecord[] Bundles; }
         [HarmonyPatch(typeof(GameNetworkManager), "SaveItemsInShip")]
         private static class SaveBundleContents
         {
@@ -154,17 +160,22 @@ namespace PrzedmiotyKompanii
             }
         }
 
-
-        /// <summary>
-        /// Places vertex "side" of ring "ring" on a circle of radius radii[ring] in the XY plane at
-        /// z = lengths[ring]. Angle = π(2·side + 0.5)/sides, so neighbouring sides are 2π/sides
-        /// apart and rotated by a quarter of that step. For sides = 4: side 0 is at 22.5° and side
-        /// 1 at 112.5°. Both radii and lengths need at least ring + 1 entries.
-        /// </summary>
-        private static Vector3 RingVertex(int ring, int side, ref n profile)
+        private sealed class Employee
         {
-            float angle = Mathf.PI * (2 * side + .5f) / profile.sides;
-            return new Vector3(Mathf.Cos(angle) * profile.radii[ring], Mathf.Sin(angle) * profile.radii[ring], profile.lengths[ring]);
+            internal Transform Root, Inflatable, LeftArm, RightArm;
+            internal Vector3 Point;
+            internal Vector3 Facing;
+            internal double Started;
+            internal float NextPulse;
+            internal bool Outside;
+            internal bool PlayedDeflation;
+        }
+
+        private sealed class EmployeePursuit
+        {
+            internal Employee Decoy;
+            internal Vector3 Destination, PreviousDestination;
+            internal bool PreviousChase, PreviousMove;
         }
 
         private sealed class Charge { internal ulong Item; internal float Started, Duration; }
@@ -181,6 +192,13 @@ namespace PrzedmiotyKompanii
             internal float Started, Radius;
         }
         private sealed class ShatteredStaff { internal GameObject Root; internal Fragment[] Shards; internal float Started; }
+        private sealed class HazardClamp
+        {
+            internal bool Mine;
+            internal Vector3 Point, Normal;
+            internal Transform Model;
+            internal bool PlayLatch;
+        }
 
         [HarmonyPatch(typeof(Turret), nameof(Turret.ToggleTurretEnabledLocalClient))]
         private static class KeepTurretDisabled

@@ -22,42 +22,6 @@ namespace PrzedmiotyKompanii
 {
     public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// The capacity of 3 is only an initial size; nothing here caps how many ids the list can
-        /// hold.
-        /// </summary>
-        private sealed class TapeSelection { internal ulong Owner; internal readonly List<ulong> Objects = new(3); }
-        /// <summary>
-        /// Marked [Serializable] with public fields so Unity serialization can handle it;
-        /// BundleSave holds records, and each record holds an id, a weight and its packed items.
-        /// </summary>
-        [Serializable] private sealed class PackedItem { public string Name; public string Prefab; public int Value; }
-        [Serializable] private sealed class BundleRecord { public int Id; public float Weight; public PackedItem[] Items; }
-        [Serializable] private sealed class BundleSave { public BundleRecord[] Bundles; }
-        private sealed class Employee
-        {
-            internal Transform Root, Inflatable, LeftArm, RightArm;
-            internal Vector3 Point;
-            internal Vector3 Facing;
-            internal double Started;
-            internal float NextPulse;
-            internal bool Outside;
-            internal bool PlayedDeflation;
-        }
-
-        private sealed class EmployeePursuit
-        {
-            internal Employee Decoy;
-            internal Vector3 Destination, PreviousDestination;
-            internal bool PreviousChase, PreviousMove;
-        }
-        private sealed class HazardClamp
-        {
-            internal bool Mine;
-            internal Vector3 Point, Normal;
-            internal Transform Model;
-            internal bool PlayLatch;
-        }
         [HarmonyPatch(typeof(GameNetworkManager), nameof(GameNetworkManager.SaveItemsInShip))]
         private static class SaveBundleContents
         {

@@ -99,7 +99,7 @@ public class Turret : NetworkBehaviour
     public Transform centerPoint;
     public Transform aimPoint;
     public void ToggleTurretEnabled(bool enabled) => ToggleTurretEnabledLocalClient(enabled);
-    private void ToggleTurretEnabledLocalClient(bool enabled) => turretActive = enabled;
+    public void ToggleTurretEnabledLocalClient(bool enabled) => turretActive = enabled;
     private void Update() { }
 
     public PlayerControllerB CheckForPlayersInLineOfSight(float radius = 2f, bool angleRangeCheck = false)
@@ -114,15 +114,23 @@ public class Landmine : NetworkBehaviour
 {
     public bool hasExploded;
     public bool mineActivated = true;
-    public void ToggleMine(bool enabled) => mineActivated = enabled;
+    public void ToggleMine(bool enabled) => ToggleMineEnabledLocalClient(enabled);
+    public void ToggleMineEnabledLocalClient(bool enabled) => mineActivated = enabled;
     private void OnTriggerEnter(Collider other) { }
     private void OnTriggerExit(Collider other)
     {
-        if (mineActivated && !hasExploded && other.GetComponentInParent<PlayerControllerB>())
-        {
-            hasExploded = true;
-            SpawnExplosion(transform.position + Vector3.up, true, 5.7f, 6f);
-        }
+        if (mineActivated && !hasExploded && other.GetComponentInParent<PlayerControllerB>()) SetOffMineAnimation();
+    }
+    public void SetOffMineAnimation() => Detonate();
+    public void Detonate()
+    {
+        hasExploded = true;
+        SpawnExplosion(transform.position + Vector3.up, true, 5.7f, 6f);
+    }
+    private System.Collections.IEnumerator TriggerOtherMineDelayed(Landmine mine)
+    {
+        yield return null;
+        if (!mine.hasExploded) mine.SetOffMineAnimation();
     }
 
     public static void SpawnExplosion(Vector3 explosionPosition, bool spawnExplosionEffect = false, float killRange = 1f, float damageRange = 1f, int nonLethalDamage = 50, float physicsForce = 0f, GameObject overridePrefab = null, bool goThroughCar = false)

@@ -16,6 +16,7 @@ namespace GameNetcodeStuff
         public bool isPlayerControlled;
         public bool isPlayerDead;
         public int health = 100;
+        private int grabbableObjectsMask = 1 << 6;
         public GrabbableObject[] ItemSlots = new GrabbableObject[4];
         public int currentItemSlot;
         public GrabbableObject currentlyHeldObjectServer;
