@@ -175,7 +175,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
             requested.x < 2 || requested.x > EyeRange || requested.x != (int)requested.x ||
             requested.y != 0 || requested.z != 0) return;
         int meters = (int)requested.x; if (meters == held.BridgeMeters) return;
-        PublishGear(GearEvent.BridgeLengthChanged, id, 0UL, meters, 0, default, default);
+        PublishGear(GearEvent.BridgeLength, id, 0UL, meters, 0, default, default);
     }
     /// <summary>
     /// For the kit's owner, a real change resets the preview timer so the next frame redraws at the
@@ -186,7 +186,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
         if (gear && gear.Kind == Gear.PocketBridge && gear.BridgeMeters != meters && grabbable.IsOwner) {
             nextBridgePreview = 0; PlayOneShot(bridgeDialClick, grabbable.transform.position, .28f, 4f, 1f);
         }
-        ApplyGearEvent(GearEvent.BridgeLengthChanged, id, 0UL, 0, meters);
+        ApplyGearEvent(GearEvent.BridgeLength, id, 0UL, 0, meters);
     }
     /// <summary>
     /// Shown only while the local player holds a usable bridge. The 270 by 50 px card is centred
@@ -351,7 +351,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
                     // Recording the client means each bridge strikes a player at most once. The
                     // published force pushes forward along the span and down.
                     bridge.Struck.Add(target.actualClientId);
-                    PublishGear(GearEvent.BridgeStruck, target.actualClientId, 0UL, 0, 0, default,
+                    PublishGear(GearEvent.BridgeCrush, target.actualClientId, 0UL, 0, 0, default,
                         bridge.LevelRotation * Vector3.forward * 3f + Vector3.down * 4f);
                     break;
                 }

@@ -161,7 +161,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
                 if (round.shipIsLeaving || shot.Age >= PowerLifetime)
                 {
                     powerShots.RemoveAt(i);
-                    PublishGear(GearEvent.PowerExpired, shot.Id, 0, 0, 0, shot.Point, default);
+                    PublishGear(GearEvent.PowerMiss, shot.Id, 0, 0, 0, shot.Point, default);
                     continue;
                 }
                 // The step is clamped so total travel never exceeds PowerLifetime times
@@ -176,7 +176,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
                     EnemyAI enemy = ApplyPowerHit(caster, target, shot.Direction);
                     Logger.LogDebug("Power Bean shot hit " + target.name +
                         (enemy ? " (" + enemy.name + ")" : string.Empty));
-                    PublishGear(GearEvent.PowerHit, shot.Id, enemy ? enemy.NetworkObjectId : 0,
+                    PublishGear(GearEvent.PowerImpact, shot.Id, enemy ? enemy.NetworkObjectId : 0,
                         enemy && caster ? (int)caster.playerClientId + 1 : 0, 0, impact, default);
                 }
                 else
@@ -368,7 +368,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         Rect line = new((Screen.width - 420f * s) / 2, Screen.height * PowerRadius, 420f * s, 53 * s);
         if (status != null) GUI.Box(line, status);
 
-        if (!receiptHudActive && zombieProgress == GearInput.None) return;
+        if (!receiptHudActive && zombieProgress == GearInput.Use) return;
         // The progress box takes the status box's place when there is none, and otherwise sits 5
         // scaled pixels below it.
         line.y += status == null ? 0f : line.height + 5f * s;
@@ -435,7 +435,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
             // The sticker is marked spent before the mark is published.
             insuranceUsed = true;
             MarkGearSpent(policy);
-            PublishGear(GearEvent.InsuranceApply, scrap.NetworkObjectId, 0, 0, 0, default, default);
+            PublishGear(GearEvent.InsuranceMarked, scrap.NetworkObjectId, 0, 0, 0, default, default);
             NotifyGear(player.actualClientId, 44);
         }
         else NotifyGear(player.actualClientId, 42);
@@ -603,12 +603,12 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         else if (!TryFindRecoveryLocation(out Vector3 location)) notice = 51;
         else
         {
-            PublishGear(GearEvent.InsuranceReplaced, id, 0, 0, 0, location, default);
+            PublishGear(GearEvent.InsuranceRecovered, id, 0, 0, 0, location, default);
             notice = 47;
         }
         // Every outcome clears the mark and then publishes the result code in the third argument.
-        PublishGear(GearEvent.InsuranceClear, id, 0, 0, 0, default, default);
-        PublishGear(GearEvent.InsuranceFinish, id, 0, notice, 0, default, default);
+        PublishGear(GearEvent.InsuranceCleared, id, 0, 0, 0, default, default);
+        PublishGear(GearEvent.InsuranceResult, id, 0, notice, 0, default, default);
     }
 
     /// <summary>

@@ -436,8 +436,8 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
             var expired = round.shipIsLeaving || !shot.Shooter || step <= 0;
             if (!expired && TryTraceGearShot(position, shot.Direction, SmileShotRadius, step, shot.Travel == 0, shot.Shooter, out var collider, out var surface)) {
                 LandSmile(collider, surface, -shot.Direction);
-                PublishGear(GearEvent.SmileHit, shot.Id, 0UL, 1, 0, surface, default); expired = true;
-            } else if (expired) PublishGear(GearEvent.SmileHit, shot.Id, 0UL, 0, 0, position, default);
+                PublishGear(GearEvent.SmileLand, shot.Id, 0UL, 1, 0, surface, default); expired = true;
+            } else if (expired) PublishGear(GearEvent.SmileLand, shot.Id, 0UL, 0, 0, position, default);
             if (expired) smileShots.RemoveAt(i); else shot.Travel += step;
         }
     }
@@ -453,7 +453,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
         else {
             var player = collider.GetComponentInParent<PlayerControllerB>();
             if (player && player.isPlayerControlled && !player.isPlayerDead)
-                PublishGear(GearEvent.PlayerSmile, player.actualClientId, 0, 0, 8000, default, default);
+                PublishGear(GearEvent.SmileActive, player.actualClientId, 0, 0, 8000, default, default);
         }
     }
 

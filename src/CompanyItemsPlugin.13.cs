@@ -36,7 +36,7 @@ public sealed partial class CompanyItemsPlugin:BaseUnityPlugin{
   // Ids are removed after the loop so the collection is not changed while it is enumerated. The
   // server sends removal through PublishGear, with 1 marking enemy targets, while a client drops
   // only its local copy.
-  foreach(ulong id in expiredSmiles)if(net.IsServer)PublishGear(GearEvent.RemoveSmile,id,0,enemyTargets?1:0);else RemoveSmile(id,enemyTargets);
+  foreach(ulong id in expiredSmiles)if(net.IsServer)PublishGear(GearEvent.SmileEnd,id,0,enemyTargets?1:0);else RemoveSmile(id,enemyTargets);
  }
  void RemoveSmile(ulong id,bool enemy){var faces=enemy?enemySmiles:playerSmiles;if(!faces.TryGetValue(id,out var face))return;ReleaseSmileSticker(face);faces.Remove(id);}
  /// <summary>

@@ -563,7 +563,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         if (charge.Action != GearInput.Inject)
             SendZombieProgress(id, charge.Subject, charge.Action, 0f);
         if (charge.Action == GearInput.Inject || charge.Action == GearInput.BrainHeld)
-            PublishGear(GearEvent.GearCue, id, charge.Subject, (byte)GearCue.Stop, 0, default, default);
+            PublishGear(GearEvent.Cue, id, charge.Subject, (byte)GearCue.StopGesture, 0, default, default);
     }
 
     private void TickZombies()

@@ -47,7 +47,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
             MarkGearSpent(held);
             // The ulong.MaxValue brain marks a zombie with no brain jar, which is why ShowZombie
             // and RemoveZombie skip labelling for it.
-            PublishGear(GearEvent.ZombieStart, id, ulong.MaxValue, maxZombieBites.Value, 3);
+            PublishGear(GearEvent.ZombieActive, id, ulong.MaxValue, maxZombieBites.Value, 3);
             return;
         }
         PlayerControllerB target = null;
@@ -75,7 +75,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         // count unchanged.
         if (!CreateCurableZombie(target)) return;
         // Reports the biter's remaining count, for example 3 bites left becomes 2.
-        PublishGear(GearEvent.ZombieBiteServed, id, 0, zombies[id].Bites - 1);
+        PublishGear(GearEvent.ZombieBites, id, 0, zombies[id].Bites - 1);
     }
 
     private void AcceptZombieInput(PlayerControllerB player, GearInput action, ulong subject, Vector3 aim)
@@ -177,7 +177,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         // when it is placed in its hand.
         held.NetworkObject.ChangeOwnership(target.actualClientId);
         PublishGear(
-            GearEvent.ZombieGift,
+            GearEvent.ZombieGive,
             actor.actualClientId,
             held.NetworkObjectId,
             (int)target.playerClientId,
@@ -282,7 +282,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         MarkGearSpent(emptyJar);
         // A curable zombie starts with 0 bites and is tied to the jar's network id, so returning
         // that jar ends it.
-        PublishGear(GearEvent.ZombieStart, player.actualClientId, emptyJar.NetworkObjectId, 0, 2);
+        PublishGear(GearEvent.ZombieActive, player.actualClientId, emptyJar.NetworkObjectId, 0, 2);
         return true;
     }
 

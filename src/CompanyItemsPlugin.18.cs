@@ -616,9 +616,9 @@ namespace PrzedmiotyKompanii
                 ulong wearer = __instance.actualClientId;
                 // The death event carries the indoor flag and 60000, and is followed by an end
                 // event for the same item.
-                plugin.PublishGear(GearEvent.RecorderDeath, wearer, recorder.Item,
+                plugin.PublishGear(GearEvent.RecorderSignal, wearer, recorder.Item,
                     recorder.Inside ? 1 : 0, 60000, death + Vector3.up * BridgeThickness, Vector3.zero);
-                plugin.PublishGear(GearEvent.RecorderEnd, wearer, recorder.Item, 0, 0,
+                plugin.PublishGear(GearEvent.RecorderCleared, wearer, recorder.Item, 0, 0,
                     Vector3.zero, Vector3.zero);
             }
         }

@@ -191,9 +191,9 @@ namespace PrzedmiotyKompanii {
             // landing, while the insurance mark and the recovery crate are replayed as gear events
             // that carry the scrap id and, for the crate, its location.
             if (!round.inShipPhase) SendRecorderSnapshot(client);
-            if (markedScrap.HasValue) SendGearEvent(client, GearEvent.InsuranceCertified,
+            if (markedScrap.HasValue) SendGearEvent(client, GearEvent.InsuranceMarked,
                 markedScrap.Value, 0, 1, 0, Vector3.zero, Vector3.zero);
-            if (recoveredScrap.HasValue) SendGearEvent(client, GearEvent.RecoveryCrateReady,
+            if (recoveredScrap.HasValue) SendGearEvent(client, GearEvent.InsuranceRecovered,
                 recoveredScrap.Value, 0, 1, 0, recoveryLocation, Vector3.zero);
         }
 

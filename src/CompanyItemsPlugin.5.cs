@@ -185,12 +185,12 @@ namespace PrzedmiotyKompanii
         {
             StopZombieCharge(client);
             if (zombies.ContainsKey(client)) EndZombie(client);
-            if (gearEffects.ContainsKey(client)) PublishGear(GearEvent.Stop, client, 0, 0, 0, default, default);
+            if (gearEffects.ContainsKey(client)) PublishGear(GearEvent.End, client, 0, 0, 0, default, default);
             EyeState state;
-            if (eyes.TryGetValue(client, out state)) PublishGear(GearEvent.EyeStop, client, state.Item, 0, 0, default, default);
+            if (eyes.TryGetValue(client, out state)) PublishGear(GearEvent.EyeEnd, client, state.Item, 0, 0, default, default);
             ReceiptCharge receipt;
             if (receiptCharges.TryGetValue(client, out receipt)) StopReceiptCharge(client, receipt.Receipt);
-            if (playerSmiles.ContainsKey(client)) PublishGear(GearEvent.FriendClear, client, 0, 0, 0, default, default);
+            if (playerSmiles.ContainsKey(client)) PublishGear(GearEvent.SmileEnd, client, 0, 0, 0, default, default);
         }
 
         /// <summary>

@@ -367,16 +367,16 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         gearCues = new AudioClip[11];
         gearCues[(int)GearCue.EyeOpen] = GearTone("Split Eye opens", .31f, 480, 950, .045f);
         eyeClose = GearTone("Split Eye closes", .28f, 780, 350, .045f);
-        gearCues[(int)GearCue.ReceiptMark] = GearTone("Return Receipt mark", .18f, 690, 1110, .045f);
+        gearCues[(int)GearCue.MarkReceipt] = GearTone("Return Receipt mark", .18f, 690, 1110, .045f);
         // Noise fades in and out under a Sin(p·π) envelope, with a fast amplitude flutter from
         // Sin(t·119).
         gearCues[(int)GearCue.PeelTape] = Synth("Cargo Tape peel", .30f, (t, p, noise) =>
             noise * (.13f + .18f * Mathf.Abs(Mathf.Sin(t * 119))) * Mathf.Sin(p * Mathf.PI));
-        gearCues[(int)GearCue.UnwrapTape] = Synth(
+        gearCues[(int)GearCue.SealTape] = Synth(
             "Cargo Tape seal", .41f, (t, p, noise) =>
             .29f * noise * Mathf.Sin(p * Mathf.PI) * (.64f + .36f * Mathf.Sin(t * 125)) +
             .32f * Mathf.Sin(t * 583) * Mathf.Exp(-43 * Mathf.Abs(t - .30f)));
-        gearCues[(int)GearCue.BeginPeel] = GearTone("Friend Spawner switch", HitRadius, 740, 430, .46f);
+        gearCues[(int)GearCue.FriendClick] = GearTone("Friend Spawner switch", HitRadius, 740, 430, .46f);
         gearCues[(int)GearCue.LiftJar] = GearTone("Brain Jar latch", .25f, 320, 170, .48f);
         gearCues[(int)GearCue.RaiseSyringe] = Synth("Strange Syringe piston", .32f, (t, p, noise) =>
             (.18f * noise + .14f * Mathf.Sin(t * 2200f)) * Mathf.Pow(1 - p, 3) +
@@ -405,7 +405,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     private void PlayGearCue(GearCue cue, PlayerControllerB player, GrabbableObject item = null,
         float seconds = 0f)
     {
-        PublishGear(GearEvent.GearGesture, player.OwnerClientId, item ? item.NetworkObjectId : 0,
+        PublishGear(GearEvent.Cue, player.OwnerClientId, item ? item.NetworkObjectId : 0,
             (byte)cue, 0, item ? item.transform.position : player.transform.position +
                 Vector3.up * EmployeePulseSeconds, new Vector3(seconds, 0f, 0f));
     }

@@ -368,12 +368,12 @@ namespace PrzedmiotyKompanii
 				{
 					restoreResult = 1; undersizedValveCenter = kvp.Value.LastSpacious;
 				}
-				PublishGear(GearEvent.EffectEnd, kvp.Key, 0, restoreResult, 0, undersizedValveCenter, Vector3.zero);
+				PublishGear(GearEvent.End, kvp.Key, 0, restoreResult, 0, undersizedValveCenter, Vector3.zero);
 			}
 			// A ticket ends when its item is no longer spawned or its anchor is gone.
 			foreach (var kvp in ticketAnchors.ToArray())
 				if (!FindGearObject(kvp.Key) || !AnchorExists(kvp.Value))
-					PublishGear(GearEvent.TicketEnd, kvp.Key, 0, 0, 0, Vector3.zero, Vector3.zero);
+					PublishGear(GearEvent.ClearMark, kvp.Key, 0, 0, 0, Vector3.zero, Vector3.zero);
 		}
 
 		/// <summary>
@@ -452,7 +452,7 @@ namespace PrzedmiotyKompanii
 				}
 				return;
 			}
-			if (action is >= GearInput.ZombieClick and <= GearInput.ZombieSpawn) { AcceptZombieInput(player, action, id, direction); return; }
+			if (action is >= GearInput.BrainHeld and <= GearInput.ZombieGroan) { AcceptZombieInput(player, action, id, direction); return; }
 			if (IsSpeechRestricted(player) || InUseMenu(player) || !UnitVector(direction)) return;
 			if (action == GearInput.EyeAim || action == GearInput.EyeFire)
 			{
@@ -523,6 +523,6 @@ namespace PrzedmiotyKompanii
 		/// following field to 1.
 		/// </summary>
 		void MarkGearSpent(GrabbableObject item) =>
-			PublishGear(GearEvent.Value, item.NetworkObjectId, 0, item.scrapValue, 1, Vector3.zero, Vector3.zero);
+			PublishGear(GearEvent.Scrap, item.NetworkObjectId, 0, item.scrapValue, 1, Vector3.zero, Vector3.zero);
 	}
 }

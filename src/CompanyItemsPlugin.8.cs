@@ -448,7 +448,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     // Every peer checks its own display and asks to end the charge as soon as the local player
     // lets go.
     if (receiptHudActive && !StillHoldingGear(LocalPlayer, chargingReceipt))
-    { receiptHudActive = false; SendGearInput(GearInput.EndReceiptCharge, chargingReceipt, default); }
+    { receiptHudActive = false; SendGearInput(GearInput.CancelReceipt, chargingReceipt, default); }
     if (!net.IsServer || receiptCharges.Count == 0) return;
     // The loop works on a copy because StopReceiptCharge removes entries while it runs.
     foreach (var pair in receiptCharges.ToArray())

@@ -58,7 +58,7 @@ namespace PrzedmiotyKompanii
                     return;
                 }
             }
-            PublishGear(GearEvent.IncidentRecorderArmed, player.actualClientId, recorder.NetworkObjectId, 0, 0, Vector3.zero, Vector3.zero);
+            PublishGear(GearEvent.RecorderArmed, player.actualClientId, recorder.NetworkObjectId, 0, 0, Vector3.zero, Vector3.zero);
             NotifyGear(player.actualClientId, 36);
         }
 
@@ -196,7 +196,7 @@ namespace PrzedmiotyKompanii
             // Release events go out only after the enumeration of armedRecorders has finished.
             // Each owner's item is read before its event is published.
             foreach (ulong owner in staleRecorders)
-                PublishGear(GearEvent.IncidentRecorderReleased, owner, armedRecorders[owner].Item, 0, 0, Vector3.zero, Vector3.zero);
+                PublishGear(GearEvent.RecorderCleared, owner, armedRecorders[owner].Item, 0, 0, Vector3.zero, Vector3.zero);
             staleRecorders.Clear();
         }
 
@@ -234,7 +234,7 @@ namespace PrzedmiotyKompanii
         private void SendRecorderSnapshot(ulong client)
         {
             foreach (KeyValuePair<ulong, ArmedRecorder> pair in armedRecorders)
-                SendGearEvent(client, GearEvent.IncidentRecorderArmed, pair.Key, pair.Value.Item, 0, 0, Vector3.zero, Vector3.zero);
+                SendGearEvent(client, GearEvent.RecorderArmed, pair.Key, pair.Value.Item, 0, 0, Vector3.zero, Vector3.zero);
             foreach (KeyValuePair<ulong, IncidentSignal> pair in incidentSignals)
             {
                 IncidentSignal signal = pair.Value;
@@ -242,7 +242,7 @@ namespace PrzedmiotyKompanii
                 // past Until, is skipped instead of being sent with a non-positive duration.
                 int milliseconds = (int)((signal.Until - net.ServerTime.Time) * 1000d);
                 if (milliseconds > 0)
-                    SendGearEvent(client, GearEvent.IncidentRecorded, signal.Wearer, pair.Key, signal.Inside ? 1 : 0, milliseconds, signal.Point, Vector3.zero);
+                    SendGearEvent(client, GearEvent.RecorderSignal, signal.Wearer, pair.Key, signal.Inside ? 1 : 0, milliseconds, signal.Point, Vector3.zero);
             }
         }
 

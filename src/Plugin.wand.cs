@@ -80,7 +80,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
 	private void DeployEye(PlayerControllerB player, GrabbableObject item, Vector3 aim)
 	{
 		ulong owner = player.actualClientId;
-		if (eyes.ContainsKey(owner) || GearFor(player) != GearState.Free)
+		if (eyes.ContainsKey(owner) || GearFor(player) != Gear.None)
 		{
 			NotifyGear(owner, 1);
 			return;
@@ -148,7 +148,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
 		bool local = t.parent;
 		int flags = (local ? 1 : 0) | (eye.Fired ? 2 : 0);
 		Vector3 anchor = local ? t.localPosition : t.position;
-		SendGearEvent(client, GearEvent.EyeSnapshot, owner, eye.Item, flags,
+		SendGearEvent(client, GearEvent.EyeActive, owner, eye.Item, flags,
 			(int)((eye.Until - net.ServerTime.Time) * 1000d), anchor, eye.Aim);
 	}
 
@@ -166,7 +166,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
 		{
 			if (Time.unscaledTime < eye.NextAim) return;
 			eye.NextAim = Time.unscaledTime + .075f;
-			PublishGear(GearEvent.EyeAim, owner, item, aim: aim);
+			PublishGear(GearEvent.EyeAim, owner, item, vector: aim);
 		}
 		else if (!eye.Fired) FireEye(player, eye, aim);
 	}
@@ -187,7 +187,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
 		float bestDistance = EyeRange;
 		foreach (RaycastHit hit in Physics.RaycastAll(start, aim, EyeRange, mask,
 			QueryTriggerInteraction.Collide))
-			if (hit.distance < bestDistance && IsImpactCollider(hit.collider)
+			if (hit.distance < bestDistance && IsImpactCollider(hit.collider, null)
 				&& (hit.distance >= .48f
 					|| !hit.collider.transform.IsChildOf(player.transform)))
 			{
@@ -195,7 +195,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
 				bestDistance = hit.distance;
 			}
 		PublishGear(GearEvent.EyeBeam, player.actualClientId, eye.Item,
-			best.collider ? 1 : 0, start: start, end: start + aim * bestDistance);
+			best.collider ? 1 : 0, position: start, vector: start + aim * bestDistance);
 		if (!best.collider) return;
 		// Enemy colliders resolve through EnemyAICollisionDetect to their main script. An enemy
 		// that isn't spawned, is dead or can't die takes no damage, and anything that isn't an
@@ -211,8 +211,8 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
 			enemy.HitEnemyClientRpc(5, playerId, true, -1);
 			if (player.IsOwner) ConfirmOwnGearHit(enemy.NetworkObjectId,
 				playerId + 1, 5);
-			else SendGearEvent(player.actualClientId, GearEvent.HitConfirmation,
-				player.actualClientId, enemy.NetworkObjectId, playerId + 1);
+			else SendGearEvent(player.actualClientId, GearEvent.EyeHit,
+				player.actualClientId, enemy.NetworkObjectId, playerId + 1, 0, default, default);
 		}
 		else best.collider.GetComponentInParent<IHittable>()?.Hit(5,
 			aim, player, true, -1);
@@ -251,7 +251,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
 		foreach (ulong client in expiredEyes)
 		{
 			ulong item = eyes[client].Item;
-			if (net.IsServer) PublishGear(GearEvent.EyeExpired, client, item);
+			if (net.IsServer) PublishGear(GearEvent.EyeEnd, client, item);
 			else RemoveEye(client, item);
 		}
 	}
