@@ -34,7 +34,8 @@ namespace Unity.Netcode
         public List<ulong> ConnectedClientsIds { get; } = new List<ulong>();
         public CustomMessagingManager CustomMessagingManager { get; private set; }
         public NetworkSpawnManager SpawnManager { get; private set; }
-        public NetworkConfig NetworkConfig { get; } = new NetworkConfig();
+        public Dictionary<ulong, NetworkClient> ConnectedClients { get; } = new Dictionary<ulong, NetworkClient>();
+        public NetworkTime ServerTime => new NetworkTime(UnityEngine.Time.time);
 
         private void Awake() => Singleton = this;
 
@@ -45,6 +46,8 @@ namespace Unity.Netcode
             LocalClientId = ServerClientId;
             ConnectedClientsIds.Clear();
             ConnectedClientsIds.Add(ServerClientId);
+            ConnectedClients.Clear();
+            ConnectedClients[ServerClientId] = new NetworkClient { ClientId = ServerClientId };
             CustomMessagingManager = new CustomMessagingManager(this);
             SpawnManager = new NetworkSpawnManager(spawned);
             return true;
@@ -67,20 +70,15 @@ namespace Unity.Netcode
         internal void Despawn(NetworkObject networkObject) => spawned.Remove(networkObject.NetworkObjectId);
     }
 
-    public class NetworkConfig
+    public class NetworkClient
     {
-        public NetworkPrefabs Prefabs { get; } = new NetworkPrefabs();
+        public ulong ClientId;
     }
 
-    public class NetworkPrefabs
+    public readonly struct NetworkTime
     {
-        public List<NetworkPrefab> m_Prefabs { get; } = new List<NetworkPrefab>();
-        public void Add(NetworkPrefab prefab) => m_Prefabs.Add(prefab);
-    }
-
-    public class NetworkPrefab
-    {
-        public GameObject Prefab;
+        public NetworkTime(double time) => Time = time;
+        public double Time { get; }
     }
 
     public class NetworkSpawnManager

@@ -20,6 +20,13 @@ namespace TMPro
         public bool richText { get; set; } = true;
         public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
         public RectTransform rectTransform => GetComponent<RectTransform>();
+        public bool raycastTarget { get; set; } = true;
+    }
+
+    public class TMP_InputField : MonoBehaviour
+    {
+        public string text { get; set; } = "";
+        public void DeactivateInputField(bool clearSelection = false) { }
     }
 
     public class TextMeshProUGUI : TMP_Text { }

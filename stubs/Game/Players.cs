@@ -31,7 +31,7 @@ namespace GameNetcodeStuff
         public bool isCrouching;
         public bool inTerminalMenu;
         public bool isTypingChat;
-        public bool quickMenuManager;
+        public QuickMenuManager quickMenuManager;
         public float movementSpeed = 4.6f;
         public float sprintMeter = 1f;
         public bool criticallyInjured;
@@ -43,6 +43,31 @@ namespace GameNetcodeStuff
         public Transform serverItemHolder;
         public AudioSource movementAudio;
         public AudioSource itemAudio;
+        public GrabbableObject ItemOnlySlot;
+        public GameObject heldObjectServerCopy;
+        public bool twoHanded, twoHandedAnimation, activatingItem, holdingWalkieTalkie, speakingToWalkieTalkie, voiceMuffledByEnemy;
+        public bool IsInspectingItem, inSpecialInteractAnimation, inVehicleAnimation, inShockingMinigame, isClimbingLadder, clampLooking;
+        public bool disableInteract, disableLookInput, disableMoveInput, disableSyncInAnimation, freeRotationInInteractAnimation;
+        public bool isSinking, isUnderwater, isFallingFromJump, hasBeenCriticallyInjured, hasBegunSpectating, overridePoisonValue;
+        public bool parentedToElevatorLastFrame, setPositionOfDeadPlayer, snapToServerPosition;
+        public int isMovementHindered, sourcesCausingSinking;
+        public float hinderedMultiplier = 1f, sinkingValue, isInGameOverAnimation;
+        public Vector2 moveInputVector;
+        public Vector3 externalForces, externalForceAutoFade, oldPlayerPosition, placeOfDeath;
+        public EnemyAI inAnimationWithEnemy, enemyWaitingForBodyRagdoll, redirectToEnemy;
+        public DeadBodyInfo deadBody;
+        public PlayerControllerB spectatedPlayerScript;
+        public Transform overrideGameOverSpectatePivot, playerGlobalHead, thisPlayerBody, localVisor;
+        public SkinnedMeshRenderer thisPlayerModelArms, thisPlayerModelLOD1, thisPlayerModelLOD2;
+        public AudioSource currentVoiceChatAudioSource;
+        public ReverbPreset reverbPreset;
+        public Light helmetLight;
+        public Animator mapRadarDotAnimator;
+        public Canvas playerScreen;
+        public CanvasGroup usernameAlpha;
+        public TMPro.TextMeshProUGUI cursorTip;
+        public UnityEngine.UI.Image cursorIcon;
+        public PlayerActions playerActions = new PlayerActions();
 
         public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default)
         {
@@ -60,6 +85,41 @@ namespace GameNetcodeStuff
         {
             isPlayerDead = true;
             health = 0;
+        }
+
+        public void ResetFallGravity() => isFallingFromJump = false;
+        public void ResetZAndXRotation() => transform.eulerAngles = new Vector3(0f, transform.eulerAngles.y, 0f);
+        public void ResetPlayerBloodObjects(bool resetBodyBlood = true) { }
+        public void DisableJetpackControlsLocally() { }
+        public void ChangeAudioListenerToObject(GameObject addToObject) { }
+        public void SetItemInElevator(bool droppedInShipRoom, bool droppedInElevator, GrabbableObject gObject)
+        {
+            gObject.isInShipRoom = droppedInShipRoom;
+            gObject.isInElevator = droppedInElevator;
+        }
+        public void DisablePlayerModel(GameObject playerObject, bool enable = false, bool disableLocalArms = false)
+        {
+            if (thisPlayerModel) thisPlayerModel.enabled = enable;
+        }
+        public bool HasLineOfSightToPosition(Vector3 pos, float width = 45f, int range = 60)
+        {
+            Transform eye = gameplayCamera ? gameplayCamera.transform : transform;
+            return Vector3.Distance(eye.position, pos) < range && Vector3.Angle(eye.forward, pos - eye.position) < width &&
+                !Physics.Raycast(eye.position, pos - eye.position, Vector3.Distance(eye.position, pos), StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
+        }
+        /// <summary>Drops every held item where the player stands.</summary>
+        public void DropAllHeldItemsAndSync(Vector3 playerPosition, Vector3 holderPosition, Vector3 holderRotation, Vector3 cameraPosition, Vector3 cameraRotation)
+        {
+            for (int slot = 0; slot < ItemSlots.Length; slot++)
+            {
+                if (ItemSlots[slot] == null) continue;
+                ItemSlots[slot].isHeld = false;
+                ItemSlots[slot].transform.position = playerPosition;
+                carryWeight -= ItemSlots[slot].itemProperties.weight - 1f;
+                ItemSlots[slot] = null;
+            }
+            currentlyHeldObjectServer = currentlyHeldObject = null;
+            isHoldingObject = twoHanded = false;
         }
 
         public void MakeCriticallyInjured(bool enable) => criticallyInjured = enable;
@@ -119,3 +179,23 @@ namespace GameNetcodeStuff
         }
     }
 }
+
+/// <summary>The host's generated input actions; src/ reads the movement map.</summary>
+public class PlayerActions
+{
+    public MovementActions Movement = new MovementActions();
+
+    public class MovementActions
+    {
+        public UnityEngine.InputSystem.InputAction ActivateItem = new UnityEngine.InputSystem.InputAction("ActivateItem", UnityEngine.InputSystem.InputActionType.Button);
+        public UnityEngine.InputSystem.InputAction Jump = new UnityEngine.InputSystem.InputAction("Jump", UnityEngine.InputSystem.InputActionType.Button);
+        public UnityEngine.InputSystem.InputAction Move = new UnityEngine.InputSystem.InputAction("Move");
+    }
+}
+
+public class QuickMenuManager : MonoBehaviour
+{
+    public bool isMenuOpen;
+}
+
+public class ReverbPreset : ScriptableObject { }

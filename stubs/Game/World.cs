@@ -23,6 +23,19 @@ public class StartOfRound : NetworkBehaviour
     public SelectableLevel currentLevel;
     public int connectedPlayersAmount;
     public int collidersAndRoomMaskAndDefault = 1 | 1 << 8 | 1 << 11;
+    public int collidersRoomMaskDefaultAndPlayers = 1 | 1 << 3 | 1 << 8 | 1 << 11;
+    public Dictionary<ulong, int> ClientPlayerList = new Dictionary<ulong, int>();
+    public Collider shipBounds, shipInnerRoomBounds;
+    public Transform[] playerSpawnPositions = Array.Empty<Transform>();
+    public Camera activeCamera;
+    public Dissonance.DissonanceComms voiceChatModule;
+    public bool allPlayersDead, isChallengeFile;
+    public int livingPlayers, currentShipItemCount, randomMapSeed;
+
+    public void SwitchCamera(Camera newCamera) => activeCamera = newCamera;
+    public void SetSpectateCameraToGameOverMode(bool enableGameOver, PlayerControllerB localPlayer = null) { }
+    public void UpdatePlayerVoiceEffects() { }
+    public void SendChangedWeightEvent() { }
 
     public void ShipHasLeft() => shipIsLeaving = false;
 }
@@ -31,6 +44,8 @@ public class SelectableLevel : ScriptableObject
 {
     public string PlanetName;
     public int levelID;
+    public string sceneName;
+    public bool spawnEnemiesAndScrap = true;
     public List<SpawnableItemWithRarity> spawnableScrap = new List<SpawnableItemWithRarity>();
     public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
 }
@@ -50,6 +65,19 @@ public class RoundManager : NetworkBehaviour
     public GameObject[] outsideAINodes = Array.Empty<GameObject>();
     public DunGen.Dungeon dungeonGenerator;
     public UnityEngine.AI.NavMeshHit navHit;
+    public float scrapValueMultiplier = 1f;
+
+    public void PlayAudibleNoise(Vector3 noisePosition, float noiseRange = 10f, float noiseLoudness = 0.5f, int timesPlayedInSameSpot = 0, bool noiseIsInsideClosedShip = false, int noiseID = 0) { }
+
+    /// <summary>Spawns the type's prefab at the position, facing yRot, and counts it among the level's enemies.</summary>
+    public NetworkObjectReference SpawnEnemyGameObject(Vector3 spawnPosition, float yRot, int enemyNumber, EnemyType enemyType = null)
+    {
+        GameObject spawned = UnityEngine.Object.Instantiate(enemyType.enemyPrefab, spawnPosition, Quaternion.Euler(0f, yRot, 0f));
+        var networkObject = spawned.GetComponent<NetworkObject>();
+        networkObject.Spawn(true);
+        if (spawned.TryGetComponent(out EnemyAI enemy)) SpawnedEnemies.Add(enemy);
+        return new NetworkObjectReference(networkObject);
+    }
 
     public void LoadNewLevel(int randomSeed, SelectableLevel newLevel)
     {
@@ -94,6 +122,21 @@ public class HUDManager : NetworkBehaviour
         Tips.Add(headerText + ": " + bodyText);
     public void ChangeControlTipMultiple(string[] allLines, bool holdingItem = false, Item itemProperties = null) { }
     public void ShakeCamera(ScreenShakeType shakeType) { }
+    public TMPro.TextMeshProUGUI[] controlTipLines = Array.Empty<TMPro.TextMeshProUGUI>();
+    public TMPro.TMP_InputField chatTextField;
+    public UnityEngine.UI.Image[] itemSlotIcons = Array.Empty<UnityEngine.UI.Image>();
+    public UnityEngine.UI.Image itemOnlySlotIcon, holdingTwoHandedItem;
+    public Animator gameOverAnimator;
+    public AudioLowPassFilter audioListenerLowPass;
+    public float cadaverFilter;
+    public bool setUnderwaterFilter;
+    public void ClearControlTips() { foreach (var line in controlTipLines) if (line) line.text = ""; }
+    public void HideHUD(bool hide) { }
+    public void RemoveSpectateUI() { }
+    public void UpdateBoxesSpectateUI() { }
+    public void SetCracksOnVisor(float playerHealth) { }
+    public void SetNearDepthOfFieldEnabled(bool enabled) { }
+    public void UpdateHealthUI(int health, bool hurtPlayer = true) { }
 }
 
 public enum ScreenShakeType { Small, Big, Long, VeryStrong }

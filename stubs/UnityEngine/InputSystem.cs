@@ -58,6 +58,9 @@ namespace UnityEngine.InputSystem
             }
         }
 
+        /// <summary>The host's stick or axis input, read back by ReadValue.</summary>
+        public object value;
+        public T ReadValue<T>() where T : struct => enabled && value is T read ? read : default;
         public bool IsPressed() => enabled && control.isPressed;
         public bool WasPressedThisFrame() => enabled && control.wasPressedThisFrame;
 
