@@ -12,6 +12,7 @@ public class EnemyType : ScriptableObject
     public bool canDie = true;
     public bool isOutsideEnemy;
     public GameObject enemyPrefab;
+    public bool isDaytimeEnemy;
 }
 
 public class EnemyAI : NetworkBehaviour
@@ -27,6 +28,9 @@ public class EnemyAI : NetworkBehaviour
     public bool isOutside;
     public float stunNormalizedTimer;
     public Animator creatureAnimator;
+    public AudioSource creatureSFX, creatureVoice;
+    public Transform eye;
+    public bool inSpecialAnimation, isInsidePlayerShip, moveTowardsDestination = true;
 
     public virtual void Update() { }
     public virtual void DoAIInterval() { }
@@ -37,6 +41,8 @@ public class EnemyAI : NetworkBehaviour
         enemyHP -= force;
         if (enemyHP <= 0 && enemyType != null && enemyType.canDie) KillEnemy();
     }
+    public void HitEnemyClientRpc(int force, int playerWhoHit, bool playHitSFX, int hitID) =>
+        HitEnemy(force, playerWhoHit >= 0 ? StartOfRound.Instance.allPlayerScripts[playerWhoHit] : null, playHitSFX, hitID);
     public void SetDestinationToPosition(Vector3 position, bool checkForPath = false) => destination = position;
     public void SwitchToBehaviourState(int stateIndex) => currentBehaviourStateIndex = stateIndex;
 
@@ -78,19 +84,40 @@ public class EnemyAI : NetworkBehaviour
     }
 }
 
-public class EnemyAICollisionDetect : MonoBehaviour
+public class EnemyAICollisionDetect : MonoBehaviour, IHittable
 {
     public EnemyAI mainScript;
+    public bool Hit(int force, Vector3 hitDirection, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
+    {
+        mainScript?.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
+        return mainScript != null;
+    }
     private void OnTriggerStay(Collider other) => mainScript?.OnCollideWithPlayer(other);
 }
 
-public class HoarderBugAI : EnemyAI { }
+public class HoarderBugAI : EnemyAI { public AudioClip[] chitterSFX = Array.Empty<AudioClip>(); }
+public class PufferAI : EnemyAI
+{
+    public AudioClip[] footstepsSFX = Array.Empty<AudioClip>(), frightenSFX = Array.Empty<AudioClip>();
+    public AudioClip angry, rattleTail;
+}
+public class FlowermanAI : EnemyAI { public AudioSource creatureAngerVoice; }
+public class SpringManAI : EnemyAI { public AudioClip[] springNoises = Array.Empty<AudioClip>(); }
+public class CrawlerAI : EnemyAI { }
+public class MouthDogAI : EnemyAI { }
 public class BushWolfEnemy : EnemyAI
 {
+    public void DodgedEnemyHitServerRpc() { }
     public void HitByEnemyServerRpc() => HitByEnemyClientRpc();
     public void HitByEnemyClientRpc() => HitEnemy();
 }
-public class MaskedPlayerEnemy : EnemyAI { }
+public class MaskedPlayerEnemy : EnemyAI
+{
+    public bool allowSpawningWithoutPlayer, ventAnimationFinished;
+    public void SetEnemyAsHavingNoPlayerServerRpc() => allowSpawningWithoutPlayer = true;
+    public void SetEnemyOutside(bool outside = false) => isOutside = outside;
+    public void SetVisibilityOfMaskedEnemy() { }
+}
 
 public class Turret : NetworkBehaviour
 {
@@ -98,6 +125,9 @@ public class Turret : NetworkBehaviour
     public float rotationRange = 30f;
     public Transform centerPoint;
     public Transform aimPoint;
+    public PlayerControllerB targetPlayerWithRotation;
+    public AudioSource mainAudio, berserkAudio, farAudio, bulletCollisionAudio;
+    public ParticleSystem bulletParticles;
     public void ToggleTurretEnabled(bool enabled) => ToggleTurretEnabledLocalClient(enabled);
     public void ToggleTurretEnabledLocalClient(bool enabled) => turretActive = enabled;
     private void Update() { }
@@ -122,6 +152,7 @@ public class Landmine : NetworkBehaviour
         if (mineActivated && !hasExploded && other.GetComponentInParent<PlayerControllerB>()) SetOffMineAnimation();
     }
     public void SetOffMineAnimation() => Detonate();
+    public void ExplodeMineServerRpc() => SetOffMineAnimation();
     public void Detonate()
     {
         hasExploded = true;
@@ -156,7 +187,7 @@ public class SandSpiderWebTrap : MonoBehaviour
 
 public class WalkieTalkie : GrabbableObject
 {
-    public bool isBeingUsed;
+    public bool speakingIntoWalkieTalkie;
     public void SwitchWalkieTalkieOn(bool on) => isBeingUsed = on;
     public void SetPlayerSpeakingOnWalkieTalkieServerRpc(int playerId) { }
 }
@@ -178,12 +209,15 @@ public class ShotgunItem : GrabbableObject
 public class RagdollGrabbableObject : GrabbableObject
 {
     public DeadBodyInfo ragdoll;
+    public int bodyID;
+    public bool testBody;
 }
 
 public class DeadBodyInfo : MonoBehaviour
 {
     public PlayerControllerB playerScript;
     public int playerObjectId;
+    public GrabbableObject grabBodyObject;
 }
 
 public class RandomScrapSpawn : MonoBehaviour
@@ -191,4 +225,45 @@ public class RandomScrapSpawn : MonoBehaviour
     public int spawnableItems;
     public float itemSpawnRange;
     public bool spawnUsed;
+    public bool spawnedItemsCopyPosition;
+    public Transform spawnWithParent;
+}
+
+public class BoomboxItem : GrabbableObject
+{
+    public AudioClip[] musicAudios = Array.Empty<AudioClip>();
+    public AudioSource boomboxAudio;
+    public bool isPlayingMusic;
+}
+
+public class FlashlightItem : GrabbableObject
+{
+    public void SwitchFlashlight(bool on) => isBeingUsed = on;
+}
+
+public class DepositItemsDesk : NetworkBehaviour
+{
+    public System.Collections.Generic.List<GrabbableObject> itemsOnCounter = new System.Collections.Generic.List<GrabbableObject>();
+}
+
+public class PlayAudioAnimationEvent : MonoBehaviour
+{
+    public AudioClip audioToPlay, audioToPlayB;
+    public GameObject destroyObject;
+    public UnityEngine.Events.UnityEvent onAnimationEventCalled;
+    public bool playAudibleNoise;
+    public void AnimationEventA() { }
+    public void AnimationEventB() { }
+}
+
+public class SoundManager : MonoBehaviour
+{
+    public static SoundManager Instance { get; set; }
+    public float earsRingingTimer;
+    public bool alternateEarsRinging;
+}
+
+public interface IHittable
+{
+    bool Hit(int force, Vector3 hitDirection, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1);
 }

@@ -15,7 +15,9 @@ public class Item : ScriptableObject
     public int maxValue;
     public int creditsWorth;
     public float weight = 1f;
-    public bool twoHanded;
+    public bool twoHanded, twoHandedAnimation, disallowUtilitySlot, itemSpawnsOnGround = true, usableInSpecialAnimations, automaticallySetUsingPower = true;
+    public Material[] materialVariants = Array.Empty<Material>();
+    public Mesh[] meshVariants = Array.Empty<Mesh>();
     public bool canBeGrabbedBeforeGameStart;
     public bool saveItemVariable;
     public AudioClip grabSFX;
@@ -55,6 +57,8 @@ public class GrabbableObject : NetworkBehaviour
     public bool grabbableToEnemies = true;
     public bool deactivated;
     public bool hasHitGround;
+    public bool reachedFloorTarget;
+    public string customGrabTooltip;
     public bool itemUsedUp;
     public bool isBeingUsed;
     public bool wasOwnerLastFrame;
@@ -76,6 +80,11 @@ public class GrabbableObject : NetworkBehaviour
     public virtual void EquipItem() { }
     public virtual void PocketItem() { }
     public virtual void DiscardItem() { }
+    public void DiscardItemOnClient()
+    {
+        if (playerHeldBy) playerHeldBy.DiscardHeldObject();
+        DiscardItem();
+    }
     public virtual void GrabItem() { }
     public virtual void OnBroughtToShip() { }
     public virtual void OnHitGround() { }
