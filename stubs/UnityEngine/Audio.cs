@@ -49,6 +49,7 @@ namespace UnityEngine
         public AudioClip lastOneShot { get; private set; }
 
         public void Play() { isPlaying = clip != null; time = 0f; }
+        public void PlayDelayed(float delay) => Play();
         public void Stop() => isPlaying = false;
         public void Pause() => isPlaying = false;
         public void PlayOneShot(AudioClip clip) => lastOneShot = clip;

@@ -403,6 +403,7 @@ namespace UnityEngine
         }
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
+        public Vector3 InverseTransformVector(Vector3 vector) { var local = InverseTransformDirection(vector); var scale = lossyScale; return new Vector3(local.x / scale.x, local.y / scale.y, local.z / scale.z); }
         public Vector3 TransformVector(Vector3 vector) => rotation * Vector3.Scale(lossyScale, vector);
 
         public void Translate(Vector3 translation) => position += rotation * translation;
