@@ -186,7 +186,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
         if (gear && gear.Kind == Gear.PocketBridge && gear.BridgeMeters != meters && grabbable.IsOwner) {
             nextBridgePreview = 0; PlayOneShot(bridgeDialClick, grabbable.transform.position, .28f, 4f, 1f);
         }
-        ApplyGearEvent(GearEvent.BridgeLength, id, 0UL, 0, meters);
+        ApplyGearEvent(GearEvent.BridgeLength, id, 0UL, 0, meters, default, default);
     }
     /// <summary>
     /// Shown only while the local player holds a usable bridge. The 270 by 50 px card is centred

@@ -270,7 +270,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
                     gearItems[Gear.BrainJar],
                     player.transform.position + Vector3.up * 0.35f,
                     player.isInHangarShipRoom || player.isInElevator,
-                    player.isInsideFactory);
+                    player.isInsideFactory, 0, 0);
         }
         catch (Exception error)
         {

@@ -737,7 +737,7 @@ namespace PrzedmiotyKompanii
                 CompanyItemsPlugin plugin = instance;
                 if (__0.performed && __instance.IsOwner && !InUseMenu(__instance) && plugin.messenger != null)
                 {
-                    plugin.SendGearInput(IsMorphPlayer(__instance) ? GearInput.MorphCall : GearInput.ZombieGroan, 0UL);
+                    plugin.SendGearInput(IsMorphPlayer(__instance) ? GearInput.MorphCall : GearInput.ZombieGroan, 0UL, default);
                 }
                 return false;
             }

@@ -375,7 +375,7 @@ namespace PrzedmiotyKompanii
                 }
                 // Builds mipmaps and marks the texture no longer readable from script.
                 texture.SetPixels32(pixels); texture.Apply(true, true);
-                burstSmoke = Finish(new Color(0.25f, 0.21f, 0.18f, 0.44f), transparent: true);
+                burstSmoke = Finish(new Color(0.25f, 0.21f, 0.18f, 0.44f), unlit: true);
                 burstSmoke.SetFloat("_BlendMode", 0f); burstSmoke.SetFloat("_EnableFogOnTransparent", 0f);
                 HDMaterial.SetSurfaceType(burstSmoke, transparent: true);
                 burstSmoke.SetTexture("_UnlitColorMap", texture);

@@ -541,7 +541,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
 		// The null check on harmony covers an Awake that threw before the patcher was created.
 		ResetSession();
 		DisposeEyeInput();
-		harmony?.UnpatchSelf();
+		harmony?.UnpatchAll(harmony.Id);
 		instance = null;
 	}
 }

@@ -14,6 +14,8 @@ namespace UnityEngine
         public AnimationEvent[] events { get; set; } = Array.Empty<AnimationEvent>();
         public void AddEvent(AnimationEvent evt) => events = events.Append(evt).ToArray();
         public bool isLooping { get; set; }
+        /// <summary>No curves are kept here, so sampling leaves the pose as it is.</summary>
+        public void SampleAnimation(GameObject go, float time) { }
     }
 
     public class AnimationEvent
@@ -127,6 +129,8 @@ namespace UnityEngine
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) =>
             new AnimatorStateInfo { shortNameHash = state.TryGetValue(layerIndex, out var s) ? StringToHash(s) : 0 };
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) => Array.Empty<AnimatorClipInfo>();
+        public void GetCurrentAnimatorClipInfo(int layerIndex, List<AnimatorClipInfo> clips) => clips.AddRange(GetCurrentAnimatorClipInfo(layerIndex));
+        public bool fireEvents { get; set; } = true;
         public bool IsInTransition(int layerIndex) => false;
         public float GetLayerWeight(int layerIndex) => 1f;
         public void SetLayerWeight(int layerIndex, float weight) { }

@@ -52,6 +52,13 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)original.CloneObject(null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)original.CloneObject(parent);
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
+        {
+            if (!instantiateInWorldSpace) return Instantiate(original, parent);
+            var clone = (T)original.CloneObject(null);
+            (clone is GameObject go ? go.transform : (clone as Component)?.transform)?.SetParent(parent, true);
+            return clone;
+        }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             var clone = (T)original.CloneObject(null);
@@ -395,6 +402,7 @@ namespace UnityEngine
         public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
 
         public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
+        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 point)
         {
             var local = Quaternion.Inverse(rotation) * (point - position);
@@ -543,6 +551,7 @@ namespace UnityEngine.SceneManagement
         public static event UnityEngine.Events.UnityAction<Scene> sceneUnloaded;
         private static Scene active = new Scene { name = "SampleSceneRelay" };
         public static Scene GetActiveScene() => active;
+        public static Scene GetSceneByName(string name) => active.name == name ? active : default;
 
         /// <summary>The host's scene change: makes the scene active and tells the listeners.</summary>
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
@@ -550,6 +559,14 @@ namespace UnityEngine.SceneManagement
             active = new Scene { name = sceneName };
             sceneLoaded?.Invoke(active, mode);
         }
+    }
+}
+
+namespace UnityEngine
+{
+    public class MissingComponentException : Exception
+    {
+        public MissingComponentException(string message) : base(message) { }
     }
 }
 

@@ -120,6 +120,7 @@ namespace UnityEngine
         public void SetPixels32(Color32[] colors) => pixels = colors.Select(c => (Color)c).ToArray();
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+        public bool LoadImage(byte[] data, bool markNonReadable) => LoadImage(data);
         public bool LoadImage(byte[] data)
         {
             // A blank placeholder of the image's declared size is enough for src/, which only shows it.
@@ -129,6 +130,11 @@ namespace UnityEngine
             pixels = new Color[width * height];
             return true;
         }
+    }
+
+    public static class ImageConversion
+    {
+        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable) => tex.LoadImage(data, markNonReadable);
     }
 
     public class RenderTexture : Texture
@@ -159,15 +165,22 @@ namespace UnityEngine
         public Vector3[] normals { get; set; } = Array.Empty<Vector3>();
         public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
         public Color[] colors { get; set; } = Array.Empty<Color>();
-        public int[] triangles { get; set; } = Array.Empty<int>();
+        private int[][] submeshes = { Array.Empty<int>() };
+        public int[] triangles { get => submeshes.SelectMany(t => t).ToArray(); set => submeshes = new[] { value }; }
+        public int subMeshCount
+        {
+            get => submeshes.Length;
+            set { var old = submeshes.Length; Array.Resize(ref submeshes, Math.Max(1, value)); for (var i = old; i < submeshes.Length; i++) submeshes[i] = Array.Empty<int>(); }
+        }
+        public int[] GetTriangles(int submesh) => submeshes[submesh];
         public int vertexCount => vertices.Length;
         public Bounds bounds { get; set; }
         public bool isReadable => true;
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) => uv = uvs.ToArray();
-        public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
-        public void SetTriangles(int[] t, int submesh) => triangles = t;
+        public void SetTriangles(List<int> t, int submesh) => SetTriangles(t.ToArray(), submesh);
+        public void SetTriangles(int[] t, int submesh) => submeshes[submesh] = t;
         public void SetColors(List<Color> c) => colors = c.ToArray();
         public void Clear() { vertices = Array.Empty<Vector3>(); normals = Array.Empty<Vector3>(); uv = Array.Empty<Vector2>(); triangles = Array.Empty<int>(); colors = Array.Empty<Color>(); }
         public void RecalculateBounds()
@@ -226,6 +239,14 @@ namespace UnityEngine
         public Transform[] bones { get; set; } = Array.Empty<Transform>();
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
+        /// <summary>No skinning is run here: the baked mesh is the shared mesh's rest pose.</summary>
+        public void BakeMesh(Mesh mesh)
+        {
+            mesh.Clear();
+            if (sharedMesh == null) return;
+            mesh.vertices = sharedMesh.vertices; mesh.normals = sharedMesh.normals; mesh.uv = sharedMesh.uv; mesh.triangles = sharedMesh.triangles;
+            mesh.RecalculateBounds();
+        }
     }
 
     public class LineRenderer : Renderer
@@ -272,7 +293,18 @@ namespace UnityEngine
         public float depth { get; set; }
         public bool orthographic { get; set; }
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
+        public bool useOcclusionCulling { get; set; } = true;
+        public bool allowDynamicResolution { get; set; }
         public void Render() { }
+        public void ResetProjectionMatrix() { }
+        public void CopyFrom(Camera other)
+        {
+            fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; aspect = other.aspect;
+            cullingMask = other.cullingMask; targetTexture = other.targetTexture; backgroundColor = other.backgroundColor; clearFlags = other.clearFlags;
+            depth = other.depth; orthographic = other.orthographic; rect = other.rect; useOcclusionCulling = other.useOcclusionCulling;
+            allowDynamicResolution = other.allowDynamicResolution;
+            transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
+        }
 
         /// <summary>Perspective projection of a world point to screen pixels (z = distance along the view).</summary>
         public Vector3 WorldToScreenPoint(Vector3 position)
@@ -389,7 +421,32 @@ namespace UnityEngine.Rendering.HighDefinition
 
     public class HDAdditionalCameraData : MonoBehaviour
     {
+        public enum AntialiasingMode { None, FastApproximateAntialiasing, TemporalAntialiasing, SubpixelMorphologicalAntiAliasing }
         public bool customRenderingSettings { get; set; }
+        public Transform volumeAnchorOverride { get; set; }
+        public AntialiasingMode antialiasing { get; set; }
+        public bool allowDynamicResolution { get; set; }
+        public bool allowDeepLearningSuperSampling { get; set; }
+        public void CopyTo(HDAdditionalCameraData data)
+        {
+            data.customRenderingSettings = customRenderingSettings; data.volumeAnchorOverride = volumeAnchorOverride; data.antialiasing = antialiasing;
+            data.allowDynamicResolution = allowDynamicResolution; data.allowDeepLearningSuperSampling = allowDeepLearningSuperSampling;
+        }
+    }
+
+    /// <summary>HDRP's material setup: the surface choices are kept as the material's properties and keywords.</summary>
+    public static class HDMaterial
+    {
+        public static void SetSurfaceType(Material material, bool transparent) => material.SetFloat("_SurfaceType", transparent ? 1f : 0f);
+        public static void SetAlphaClipping(Material material, bool value) => material.SetFloat("_AlphaCutoffEnable", value ? 1f : 0f);
+        public static void SetAlphaCutoff(Material material, float cutoff) => material.SetFloat("_AlphaCutoff", cutoff);
+        public static void ValidateMaterial(Material material)
+        {
+            var transparent = material.GetFloat("_SurfaceType") == 1f;
+            if (transparent) material.EnableKeyword("_SURFACE_TYPE_TRANSPARENT"); else material.DisableKeyword("_SURFACE_TYPE_TRANSPARENT");
+            if (material.GetFloat("_AlphaCutoffEnable") == 1f) material.EnableKeyword("_ALPHATEST_ON"); else material.DisableKeyword("_ALPHATEST_ON");
+            material.renderQueue = transparent ? 3000 : 2000;
+        }
     }
 
     public class CustomPassVolume : MonoBehaviour { }

@@ -1,4 +1,4 @@
-// Stand-in for Unity UI (UnityEngine.UI, RectTransform, Canvas): components that keep the values set
+// Stand-in for Unity UI and IMGUI (UnityEngine.UI, RectTransform, Canvas, GUI, Event): components that keep the values set
 // on them; nothing is drawn.
 using UnityEngine;
 
@@ -7,6 +7,7 @@ namespace UnityEngine
     public class RectTransform : Transform
     {
         public Vector2 anchoredPosition { get; set; }
+        public Vector3 anchoredPosition3D { get => new Vector3(anchoredPosition.x, anchoredPosition.y, localPosition.z); set { anchoredPosition = value; localPosition = new Vector3(localPosition.x, localPosition.y, value.z); } }
         public Vector2 sizeDelta { get; set; }
         public Vector2 anchorMin { get; set; }
         public Vector2 anchorMax { get; set; }
@@ -14,6 +15,25 @@ namespace UnityEngine
         public Vector2 offsetMin { get; set; }
         public Vector2 offsetMax { get; set; }
         public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
+    }
+
+    public enum EventType { MouseDown = 0, MouseUp = 1, KeyDown = 4, KeyUp = 5, Repaint = 7, Layout = 8 }
+
+    /// <summary>The IMGUI event being handled; the host's loop sets it for each OnGUI pass.</summary>
+    public sealed class Event
+    {
+        public static Event current { get; set; } = new Event();
+        public EventType type { get; set; } = EventType.Repaint;
+    }
+
+    /// <summary>Immediate-mode drawing: the colour and depth are kept; nothing is drawn.</summary>
+    public static class GUI
+    {
+        public static Color color { get; set; } = Color.white;
+        public static int depth { get; set; }
+        public static void Box(Rect position, string text) { }
+        public static void Label(Rect position, string text) { }
+        public static void DrawTexture(Rect position, Texture image) { }
     }
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
@@ -42,6 +62,7 @@ namespace UnityEngine.UI
         public bool raycastTarget { get; set; } = true;
         public Material material { get; set; }
         public RectTransform rectTransform => GetComponent<RectTransform>();
+        public Canvas canvas => GetComponentInParent<Canvas>();
     }
 
     public class MaskableGraphic : Graphic { }
