@@ -189,6 +189,7 @@ public class WalkieTalkie : GrabbableObject
 {
     public bool speakingIntoWalkieTalkie;
     public void SwitchWalkieTalkieOn(bool on) => isBeingUsed = on;
+    public override void Update() { }
     public void SetPlayerSpeakingOnWalkieTalkieServerRpc(int playerId) { }
 }
 

@@ -77,6 +77,11 @@ public class GrabbableObject : NetworkBehaviour
     public virtual void Update() { }
     public virtual void LateUpdate() { }
     public virtual void ItemActivate(bool used, bool buttonDown = true) { }
+    public virtual void ItemInteractLeftRight(bool right) { }
+    public void ItemInteractLeftRightOnClient(bool right) => ItemInteractLeftRight(right);
+    private void InteractLeftRightServerRpc(bool right) => ItemInteractLeftRightOnClient(right);
+    public void UseItemOnClient(bool buttonDown = true) => ItemActivate(true, buttonDown);
+    public override void OnDestroy() => base.OnDestroy();
     public virtual void EquipItem() { }
     public virtual void PocketItem() { }
     public virtual void DiscardItem() { }

@@ -136,6 +136,34 @@ namespace GameNetcodeStuff
         private void ActivateItem_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) =>
             currentlyHeldObjectServer?.ItemActivate(true);
         private void OnControllerColliderHit(ControllerColliderHit hit) { }
+        private void Interact_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) { }
+        private void Crouch_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) => Crouch(!isCrouching);
+        private void Discard_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) => DiscardHeldObject();
+        private void InspectItem_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) { }
+        private void ScrollMouse_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) { }
+        private void UseUtilitySlot_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) { }
+        private void ClickHoldInteraction() { }
+        private bool CanUseItem() => isPlayerControlled && !isPlayerDead && currentlyHeldObjectServer != null;
+        private bool CheckConditionsForEmote() => isPlayerControlled && !isPlayerDead && !isHoldingObject;
+        private void SetHoverTipAndCurrentInteractTrigger() { }
+        private void LateUpdate() { }
+
+        private Vector3 walkForce;
+        private bool inputHoldingSprint;
+        private float sprintMultiplier = 1f;
+        private void CalculateGroundNormal() { }
+
+        /// <summary>Makes the given slot the held one.</summary>
+        private void SwitchToItemSlot(int slot, GrabbableObject fillSlotWithItem = null)
+        {
+            if (fillSlotWithItem != null) ItemSlots[slot] = fillSlotWithItem;
+            currentItemSlot = slot;
+            currentlyHeldObjectServer = currentlyHeldObject = ItemSlots[slot];
+            isHoldingObject = currentlyHeldObjectServer != null;
+        }
+
+        private void SetSpecialGrabAnimationBool(bool setTrue, GrabbableObject currentItem = null) =>
+            playerBodyAnimator?.SetBool("Grab", setTrue);
 
         private int FirstEmptyItemSlot() => Array.IndexOf(ItemSlots, null);
 

@@ -11,6 +11,7 @@ public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, 
 public class StartOfRound : NetworkBehaviour
 {
     public static StartOfRound Instance { get; set; }
+    public void LoadShipGrabbableItems() { }
     public AllItemsList allItemsList;
     public PlayerControllerB[] allPlayerScripts = Array.Empty<PlayerControllerB>();
     public PlayerControllerB localPlayerController;
@@ -117,6 +118,9 @@ public class GameNetworkManager : MonoBehaviour
 public class HUDManager : NetworkBehaviour
 {
     public static HUDManager Instance { get; set; }
+    public void AddPlayerChatMessageServerRpc(string chatMessage, int playerId) { }
+    private void EnableChat_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) { }
+    private void SubmitChat_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) { }
     public readonly List<string> Tips = new List<string>();
     public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1") =>
         Tips.Add(headerText + ": " + bodyText);
@@ -145,6 +149,7 @@ public class Terminal : NetworkBehaviour
 {
     public int groupCredits;
     public Item[] buyableItemsList = Array.Empty<Item>();
+    private void Awake() { }
 }
 
 public class IngamePlayerSettings : MonoBehaviour

@@ -173,8 +173,8 @@ namespace UnityEngine
         internal override void OnDestroying()
         {
             foreach (Transform child in transform.Cast<Transform>().ToArray()) DestroyImmediate(child.gameObject);
-            foreach (var component in components.ToArray().Reverse()) DestroyImmediate(component);
             transform.SetParent(null);
+            foreach (var component in components.ToArray().Reverse()) DestroyImmediate(component);
         }
 
         internal override Object CloneObject(Transform parent)
