@@ -12,7 +12,7 @@ namespace CompanyItems.Example
     public static class Host
     {
         /// <summary>
-        /// Sets up the vanilla metal sheet the items are cloned from, loads the plug-in (its Awake
+        /// Sets up the vanilla metal sheet and boombox the items are cloned from, loads the plug-in (its Awake
         /// runs) and starts the game's network manager, where the plug-in registers its items.
         /// </summary>
         public static CompanyItemsPlugin Start()
@@ -23,6 +23,11 @@ namespace CompanyItems.Example
             var prop = new GameObject("MetalSheet");
             prop.AddComponent<PhysicsProp>();
             sheet.spawnPrefab = prop;
+            var boombox = ScriptableObject.CreateInstance<Item>();
+            boombox.name = "Boombox";
+            boombox.itemName = "Boombox";
+            boombox.spawnPrefab = new GameObject("Boombox");
+            boombox.spawnPrefab.AddComponent<BoomboxItem>();
 
             var plugin = new GameObject("BepInEx_Manager").AddComponent<CompanyItemsPlugin>();
             var manager = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
