@@ -1,39 +1,228 @@
-// The example start: the host's part of loading the plug-in, as the game and BepInEx would do it.
+// The example start: the host's part of loading the plug-in and starting a round, as the game and BepInEx
+// would do it. It sets up what the game itself owns and runs the engine's frames; the plug-in does the rest.
 using System;
 using System.Linq;
 using System.Reflection;
+using Dissonance;
+using GameNetcodeStuff;
 using HarmonyLib;
 using LethalLib.Modules;
 using PrzedmiotyKompanii;
+using TMPro;
+using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
 
 namespace CompanyItems.Example
 {
     public static class Host
     {
+        /// <summary>The game's layers, named before any plug-in loads.</summary>
+        private static readonly (int layer, string name)[] Layers =
+        {
+            (0, "Default"), (3, "Player"), (6, "Props"), (8, "Room"), (11, "Colliders"), (12, "PhysicsObject"),
+            (19, "Enemies"), (21, "MapHazards"), (23, "EnemiesNotRendered"), (24, "MiscLevelGeometry"),
+            (25, "Terrain"), (28, "Railing"), (30, "Vehicle")
+        };
+
         /// <summary>
-        /// Sets up the vanilla metal sheet and boombox the items are cloned from, loads the plug-in (its Awake
-        /// runs) and starts the game's network manager, where the plug-in registers its items.
+        /// Names the layers, sets up the vanilla metal sheet and boombox the items are cloned from, loads the
+        /// plug-in (its Awake runs) and starts the game's network manager, where the plug-in registers its items.
         /// </summary>
         public static CompanyItemsPlugin Start()
         {
-            var sheet = ScriptableObject.CreateInstance<Item>();
-            sheet.name = "MetalSheet";
-            sheet.itemName = "Metal sheet";
-            var prop = new GameObject("MetalSheet");
-            prop.AddComponent<PhysicsProp>();
-            sheet.spawnPrefab = prop;
-            var boombox = ScriptableObject.CreateInstance<Item>();
-            boombox.name = "Boombox";
-            boombox.itemName = "Boombox";
-            boombox.spawnPrefab = new GameObject("Boombox");
-            boombox.spawnPrefab.AddComponent<BoomboxItem>();
+            if (plugin) return plugin;
+            foreach (var (layer, name) in Layers) LayerMask.SetLayerName(layer, name);
+            var sheet = VanillaItem("MetalSheet", "Metal sheet", typeof(PhysicsProp));
+            sheet.isScrap = true;
+            var boombox = VanillaItem("Boombox", "Boombox", typeof(BoomboxItem));
+            var speaker = boombox.spawnPrefab.AddComponent<AudioSource>();
+            boombox.spawnPrefab.GetComponent<BoomboxItem>().boomboxAudio = speaker;
 
-            var plugin = new GameObject("BepInEx_Manager").AddComponent<CompanyItemsPlugin>();
+            plugin = new GameObject("BepInEx_Manager").AddComponent<CompanyItemsPlugin>();
             var manager = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
             typeof(GameNetworkManager).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(manager, null);
             return plugin;
         }
+
+        private static CompanyItemsPlugin plugin;
+
+        /// <summary>A vanilla item: its prefab carries a NetworkObject, the item component and a collider on the props layer.</summary>
+        private static Item VanillaItem(string name, string itemName, Type component)
+        {
+            var item = ScriptableObject.CreateInstance<Item>();
+            item.name = name;
+            item.itemName = itemName;
+            var prefab = new GameObject(name) { layer = 6 };
+            prefab.AddComponent<NetworkObject>();
+            ((GrabbableObject)prefab.AddComponent(component)).itemProperties = item;
+            prefab.AddComponent<BoxCollider>().size = new Vector3(.4f, .4f, .4f);
+            prefab.MarkAsPrefab();
+            item.spawnPrefab = prefab;
+            return item;
+        }
+
+        /// <summary>The round the host starts: its players, the level's floor and the round's managers.</summary>
+        public sealed class Round
+        {
+            public NetworkManager Network;
+            public StartOfRound StartOfRound;
+            public RoundManager RoundManager;
+            public HUDManager Hud;
+            public PlayerControllerB Local, Crewmate;
+            public InputActionAsset Actions;
+        }
+
+        /// <summary>
+        /// Starts a round as the game does: a Netcode host with a crewmate connected, the round with its item
+        /// list, players and elevator, the round manager, the HUD, the player settings with their actions,
+        /// and the level, landed, with a floor.
+        /// </summary>
+        public static Round StartRound()
+        {
+            Start();
+            // Loading the round's scene ends the last one: its network stops and its objects are gone.
+            NetworkManager.Singleton?.Shutdown();
+            foreach (var old in UnityEngine.Object.FindObjectsOfType<GameObject>())
+                if (old && old.transform.parent == null && old != plugin.gameObject && !old.GetComponent<GameNetworkManager>()) UnityEngine.Object.Destroy(old);
+            var round = new Round();
+            round.Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+            round.Network.StartHost();
+            round.Network.ConnectClient(1);
+
+            var level = ScriptableObject.CreateInstance<SelectableLevel>();
+            level.PlanetName = "41 Experimentation";
+            level.sceneName = "Level1Experimentation";
+
+            var start = Spawned<StartOfRound>("StartOfRound");
+            StartOfRound.Instance = start;
+            start.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+            start.allItemsList.itemsList.AddRange(Resources.FindObjectsOfTypeAll<Item>().Where(item => item.spawnPrefab)
+                .OrderBy(item => Items.scrapItems.Any(s => s.item == item) || Items.plainItems.Any(p => p.item == item) ? 1 : 0));
+            var ship = new GameObject("HangarShip");
+            ship.transform.position = new Vector3(0f, 0f, -30f);
+            start.elevatorTransform = ship.transform;
+            start.propsContainer = new GameObject("PropsContainer").transform;
+            var room = new GameObject("ShipInnerRoomBounds").AddComponent<BoxCollider>();
+            room.transform.position = ship.transform.position + Vector3.up * 2f;
+            room.size = new Vector3(12f, 5f, 8f);
+            room.isTrigger = true;
+            start.shipBounds = start.shipInnerRoomBounds = room;
+            start.voiceChatModule = new GameObject("DissonanceSetup").AddComponent<DissonanceComms>();
+            start.currentLevel = level;
+            start.inShipPhase = false;
+            start.shipHasLanded = true;
+
+            round.RoundManager = Spawned<RoundManager>("RoundManager");
+            RoundManager.Instance = round.RoundManager;
+            round.RoundManager.currentLevel = level;
+
+            round.Hud = Spawned<HUDManager>("HUDManager");
+            HUDManager.Instance = round.Hud;
+            round.Hud.itemSlotIcons = Enumerable.Range(0, 4).Select(i => new GameObject("Slot" + i).AddComponent<Image>()).ToArray();
+            round.Hud.gameOverAnimator = new GameObject("GameOverScreen").AddComponent<Animator>();
+            round.Hud.audioListenerLowPass = new GameObject("AudioListener").AddComponent<AudioLowPassFilter>();
+            round.Hud.controlTipLines = Enumerable.Range(0, 4).Select(i => new GameObject("ControlTip" + i).AddComponent<TextMeshProUGUI>()).ToArray();
+
+            var settings = new GameObject("IngamePlayerSettings").AddComponent<IngamePlayerSettings>();
+            IngamePlayerSettings.Instance = settings;
+            settings.playerInput = settings.gameObject.AddComponent<PlayerInput>();
+            round.Actions = settings.playerInput.actions = ScriptableObject.CreateInstance<InputActionAsset>();
+            round.Actions.AddAction("ActivateItem");
+            round.Actions.AddAction("Interact");
+
+            var floor = new GameObject("Floor") { layer = 8 }.AddComponent<BoxCollider>();
+            floor.transform.position = new Vector3(0f, -.5f, 0f);
+            floor.size = new Vector3(200f, 1f, 200f);
+
+            round.Local = Player(0, "Host", new Vector3(0f, 0f, 0f));
+            round.Crewmate = Player(1, "Crewmate", new Vector3(3f, 0f, 0f));
+            start.allPlayerScripts = new[] { round.Local, round.Crewmate };
+            start.localPlayerController = round.Local;
+            start.ClientPlayerList[0] = 0;
+            start.ClientPlayerList[1] = 1;
+            start.connectedPlayersAmount = 1;
+            start.livingPlayers = 2;
+            GameNetworkManager.Instance.localPlayerController = round.Local;
+            round.StartOfRound = start;
+            return round;
+        }
+
+        private static T Spawned<T>(string name) where T : NetworkBehaviour
+        {
+            var go = new GameObject(name);
+            go.AddComponent<NetworkObject>();
+            var component = go.AddComponent<T>();
+            go.GetComponent<NetworkObject>().Spawn();
+            return component;
+        }
+
+        /// <summary>A player as the game's prefab has it: controller, camera at the eyes, item holder, body and screen.</summary>
+        private static PlayerControllerB Player(ulong client, string name, Vector3 position)
+        {
+            var go = new GameObject("Player" + client) { layer = 3 };
+            go.transform.position = position;
+            var networkObject = go.AddComponent<NetworkObject>();
+            var player = go.AddComponent<PlayerControllerB>();
+            player.playerUsername = name;
+            player.playerClientId = player.actualClientId = client;
+            player.isPlayerControlled = true;
+            player.isInsideFactory = true;
+            player.thisController = go.AddComponent<CharacterController>();
+            player.thisController.center = Vector3.up;
+            player.thisController.isGrounded = true;
+            player.playerBodyAnimator = go.AddComponent<Animator>();
+            player.thisPlayerBody = go.transform;
+            player.thisPlayerModel = Child(go.transform, "ScavengerModel", Vector3.zero).gameObject.AddComponent<SkinnedMeshRenderer>();
+            player.thisPlayerModelArms = Child(go.transform, "ScavengerModelArmsOnly", Vector3.up * 1.4f).gameObject.AddComponent<SkinnedMeshRenderer>();
+            var eye = Child(go.transform, "PlayerEye", Vector3.up * 1.6f);
+            player.playerEye = player.playerGlobalHead = eye;
+            player.gameplayCamera = Child(eye, "MainCamera", Vector3.zero).gameObject.AddComponent<Camera>();
+            player.localItemHolder = Child(player.gameplayCamera.transform, "LocalItemHolder", new Vector3(.3f, -.3f, .5f));
+            player.serverItemHolder = Child(go.transform, "ServerItemHolder", new Vector3(.3f, 1.1f, .4f));
+            player.itemAudio = go.AddComponent<AudioSource>();
+            player.movementAudio = go.AddComponent<AudioSource>();
+            player.currentVoiceChatAudioSource = Child(go.transform, "VoiceAudio", Vector3.up * 1.6f).gameObject.AddComponent<AudioSource>();
+            player.quickMenuManager = go.AddComponent<QuickMenuManager>();
+            player.playerScreen = new GameObject("PlayerScreen" + client).AddComponent<Canvas>();
+            player.cursorTip = player.playerScreen.gameObject.AddComponent<TextMeshProUGUI>();
+            if (client == 0) StartOfRound.Instance.activeCamera = Camera.main = player.gameplayCamera;
+            networkObject.SpawnWithOwnership(client);
+            return player;
+        }
+
+        private static Transform Child(Transform parent, string name, Vector3 localPosition)
+        {
+            var child = new GameObject(name).transform;
+            child.SetParent(parent, false);
+            child.localPosition = localPosition;
+            return child;
+        }
+
+        /// <summary>The engine's frames: each moves the clock on by the step and runs every behaviour's frame calls.</summary>
+        public static void Frames(int count, float step = .05f)
+        {
+            for (int i = 0; i < count; i++) Time.Advance(step);
+        }
+
+        /// <summary>Spawns the item at the position, as the level or the ship does.</summary>
+        public static GrabbableObject Spawn(Item item, Vector3 position)
+        {
+            var prop = UnityEngine.Object.Instantiate(item.spawnPrefab, position, Quaternion.identity).GetComponent<GrabbableObject>();
+            prop.NetworkObject.Spawn();
+            return prop;
+        }
+
+        /// <summary>The player picks the item up as the game's grab does: the server validates it, the player holds it.</summary>
+        public static GrabbableObject Grab(PlayerControllerB player, GrabbableObject prop)
+        {
+            AccessTools.Method(typeof(PlayerControllerB), "GrabObjectServerRpc").Invoke(player, new object[] { new NetworkObjectReference(prop.NetworkObject) });
+            return prop;
+        }
+
+        /// <summary>The registered item with this name.</summary>
+        public static Item ItemNamed(string itemName) => StartOfRound.Instance.allItemsList.itemsList.First(item => item.itemName == itemName);
 
         public static void Main()
         {
@@ -48,6 +237,10 @@ namespace CompanyItems.Example
             Console.WriteLine("Patched methods:");
             foreach (var method in Harmony.GetAllPatchedMethods().OrderBy(m => m.DeclaringType?.Name + "." + m.Name))
                 Console.WriteLine("  " + method.DeclaringType?.Name + "." + method.Name);
+            var round = StartRound();
+            Frames(3);
+            Console.WriteLine("Round started on " + round.StartOfRound.currentLevel.PlanetName + "; bound messages:");
+            foreach (var name in round.Network.CustomMessagingManager.RegisteredNames) Console.WriteLine("  " + name);
         }
     }
 }

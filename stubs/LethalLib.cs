@@ -1,5 +1,6 @@
 // Stand-in for LethalLib (the content-registration library the host's plug-ins share): Items keeps the
-// registered scrap and shop items, Levels names the moons, NetworkPrefabs clones and registers prefabs.
+// registered scrap and shop items, Levels names the moons, NetworkPrefabs clones and registers prefabs
+// (a clone is a prefab, out of the scene).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -81,6 +82,7 @@ namespace LethalLib.Modules
         {
             var clone = UnityEngine.Object.Instantiate(prefabToClone);
             clone.name = newName ?? prefabToClone.name;
+            clone.MarkAsPrefab();
             RegisterNetworkPrefab(clone);
             return clone;
         }

@@ -53,6 +53,13 @@ namespace Unity.Netcode
             return true;
         }
 
+        /// <summary>The host's side of a crewmate joining: the client is connected under its id.</summary>
+        public void ConnectClient(ulong clientId)
+        {
+            if (!ConnectedClientsIds.Contains(clientId)) ConnectedClientsIds.Add(clientId);
+            ConnectedClients[clientId] = new NetworkClient { ClientId = clientId };
+        }
+
         public void Shutdown()
         {
             IsServer = IsHost = IsClient = false;
@@ -106,7 +113,7 @@ namespace Unity.Netcode
             foreach (var behaviour in GetComponentsInChildren<NetworkBehaviour>(true)) behaviour.OnNetworkSpawn();
         }
 
-        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) { Spawn(destroyWithScene); OwnerClientId = clientId; }
+        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) { OwnerClientId = clientId; Spawn(destroyWithScene); }
 
         public void Despawn(bool destroy = true)
         {
@@ -239,10 +246,23 @@ namespace Unity.Netcode
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => handlers[name] = callback;
         public void UnregisterNamedMessageHandler(string name) => handlers.Remove(name);
 
-        /// <summary>Delivers to the local handler when the target is this machine; other clients are not connected here.</summary>
+        /// <summary>The names that have a handler on this machine.</summary>
+        public IReadOnlyCollection<string> RegisteredNames => handlers.Keys;
+
+        /// <summary>What was sent to other clients, which run in no other process here: message name, client and bytes.</summary>
+        public readonly List<(string name, ulong clientId, byte[] payload)> SentToOthers = new List<(string, ulong, byte[])>();
+
+        /// <summary>A message arriving from another client: it reaches this machine's handler for the name, if any.</summary>
+        public void Receive(string messageName, ulong senderClientId, byte[] payload)
+        {
+            if (handlers.TryGetValue(messageName, out var handler)) handler(senderClientId, new FastBufferReader(payload));
+        }
+
+        /// <summary>Delivers to the local handler when the target is this machine; what goes to another client is kept in SentToOthers.</summary>
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
-            if (clientId != manager.LocalClientId || !handlers.TryGetValue(messageName, out var handler)) return;
+            if (clientId != manager.LocalClientId) { SentToOthers.Add((messageName, clientId, messageStream.ToArray())); return; }
+            if (!handlers.TryGetValue(messageName, out var handler)) return;
             handler(manager.LocalClientId, new FastBufferReader(messageStream.ToArray()));
         }
 

@@ -235,6 +235,16 @@ public class BoomboxItem : GrabbableObject
     public AudioClip[] musicAudios = Array.Empty<AudioClip>();
     public AudioSource boomboxAudio;
     public bool isPlayingMusic;
+
+    /// <summary>Use starts one of the music clips, and the next use stops it.</summary>
+    public override void ItemActivate(bool used, bool buttonDown = true)
+    {
+        isPlayingMusic = !isPlayingMusic && musicAudios.Length > 0;
+        if (!boomboxAudio) return;
+        if (!isPlayingMusic) { boomboxAudio.Stop(); return; }
+        boomboxAudio.clip = musicAudios[UnityEngine.Random.Range(0, musicAudios.Length)];
+        boomboxAudio.Play();
+    }
 }
 
 public class FlashlightItem : GrabbableObject

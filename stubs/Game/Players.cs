@@ -78,13 +78,21 @@ namespace GameNetcodeStuff
 
         public void DamagePlayerFromOtherClientServerRpc(int damageAmount, Vector3 hitDirection, int playerWhoHit) => DamagePlayer(damageAmount);
 
-        public void KillPlayerServerRpc(int playerId, bool spawnBody, Vector3 bodyVelocity, int causeOfDeath, int deathAnimation, Vector3 positionOffset) =>
-            KillPlayer(bodyVelocity, spawnBody, (CauseOfDeath)causeOfDeath, deathAnimation, positionOffset);
-
-        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default, bool overrideDropItems = false)
+        /// <summary>The owner's death reaching the server, which marks the player dead on every machine.</summary>
+        public void KillPlayerServerRpc(int playerId, bool spawnBody, Vector3 bodyVelocity, int causeOfDeath, int deathAnimation, Vector3 positionOffset)
         {
             isPlayerDead = true;
             health = 0;
+        }
+
+        /// <summary>As the game does, only the owner of a living player dies here: it records the place of death and tells the server.</summary>
+        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default, bool overrideDropItems = false)
+        {
+            if (!IsOwner || isPlayerDead) return;
+            isPlayerDead = true;
+            health = 0;
+            placeOfDeath = transform.position;
+            KillPlayerServerRpc((int)playerClientId, spawnBody, bodyVelocity, (int)causeOfDeath, deathAnimation, positionOffset);
         }
 
         public void ResetFallGravity() => isFallingFromJump = false;
@@ -133,8 +141,15 @@ namespace GameNetcodeStuff
         private void PlayFootstepServer() => PlayFootstepSound();
         private void PlayFootstepLocal() => PlayFootstepSound();
         private void Jump_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) { }
-        private void ActivateItem_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) =>
-            currentlyHeldObjectServer?.ItemActivate(true);
+        private void ActivateItem_performed(UnityEngine.InputSystem.InputAction.CallbackContext context)
+        {
+            if (context.performed && CanUseItem()) currentlyHeldObjectServer.UseItemOnClient(true);
+        }
+        /// <summary>Releasing use: a hold-to-use item hears the button go up.</summary>
+        private void ActivateItem_canceled(UnityEngine.InputSystem.InputAction.CallbackContext context)
+        {
+            if (CanUseItem() && currentlyHeldObjectServer.itemProperties.holdButtonUse) currentlyHeldObjectServer.UseItemOnClient(false);
+        }
         private void OnControllerColliderHit(ControllerColliderHit hit) { }
         private void Interact_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) { }
         private void Crouch_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) => Crouch(!isCrouching);
@@ -177,12 +192,20 @@ namespace GameNetcodeStuff
 
         private void GrabObjectServerRpc(NetworkObjectReference grabbedObject) => GrabObjectClientRpc(true, grabbedObject);
 
+        /// <summary>A validated grab puts the item in the first empty slot, in this player's hand and ownership.</summary>
         private void GrabObjectClientRpc(bool grabValidated, NetworkObjectReference grabbedObject)
         {
             if (!grabValidated || !grabbedObject.TryGet(out NetworkObject item)) return;
             int slot = FirstEmptyItemSlot();
             if (slot < 0) return;
-            ItemSlots[slot] = currentlyHeldObjectServer = item.GetComponent<GrabbableObject>();
+            var grabbed = item.GetComponent<GrabbableObject>();
+            item.ChangeOwnership(OwnerClientId);
+            grabbed.isHeld = true;
+            grabbed.playerHeldBy = this;
+            grabbed.parentObject = localItemHolder;
+            SwitchToItemSlot(slot, grabbed);
+            grabbed.GrabItem();
+            grabbed.EquipItem();
             carryWeight += currentlyHeldObjectServer.itemProperties.weight - 1f;
         }
 

@@ -49,6 +49,16 @@ namespace UnityEngine
         public AudioClip lastOneShot { get; private set; }
 
         public void Play() { isPlaying = clip != null; time = 0f; }
+
+        /// <summary>The engine's frame: a playing source moves on through its clip, then loops or stops at its end.</summary>
+        internal void Advance(float seconds)
+        {
+            if (!isPlaying || !isActiveAndEnabled) return;
+            time += seconds * pitch;
+            if (clip == null || time < clip.length) return;
+            if (loop && clip.length > 0f) time %= clip.length;
+            else { isPlaying = false; time = 0f; }
+        }
         public void PlayDelayed(float delay) => Play();
         public void Stop() => isPlaying = false;
         public void Pause() => isPlaying = false;

@@ -2,6 +2,8 @@
 // MonoBehaviour and Transform, plus Time, Debug, Application, LayerMask and the attributes src/ uses.
 // GameObject.AddComponent creates the component and runs its Awake as the engine would; a destroyed
 // Object compares equal to null, as in Unity. Transform keeps a real parent/child hierarchy.
+// Instantiate points a copy's references into the original hierarchy at the copy's own parts; a prefab
+// (MarkAsPrefab) takes no part in the scene; Time.Advance is the engine's frame step.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -36,7 +38,13 @@ namespace UnityEngine
         public override string ToString() => name;
 
         public static void Destroy(Object obj) => DestroyImmediate(obj);
-        public static void Destroy(Object obj, float delay) => DestroyImmediate(obj);
+        public static void Destroy(Object obj, float delay)
+        {
+            if (delay <= 0f) DestroyImmediate(obj);
+            else if (obj is not null) Delayed.Add((obj, Time.time + delay));
+        }
+
+        internal static readonly List<(Object target, float at)> Delayed = new List<(Object, float)>();
 
         public static void DestroyImmediate(Object obj)
         {
@@ -83,7 +91,15 @@ namespace UnityEngine
         }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object => Live.OfType<T>().Where(o => o != null).ToArray();
+        public static T[] FindObjectsOfType<T>() where T : Object => Live.OfType<T>().Where(o => o != null && InScene(o)).ToArray();
+
+        /// <summary>As in Unity, prefabs and inactive objects are not found in the scene.</summary>
+        internal static bool InScene(Object o) => o switch
+        {
+            GameObject g => g.inScene && g.activeInHierarchy,
+            Component c => c.gameObject != null && c.gameObject.inScene && c.gameObject.activeInHierarchy,
+            _ => true
+        };
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => FindObjectsOfType<T>();
     }
 
@@ -103,6 +119,11 @@ namespace UnityEngine
             this.name = name;
             AddComponentInternal(typeof(Transform));
         }
+        private bool isPrefab;
+        /// <summary>The host's prefab asset: it and its children take no part in physics, searches or frames.</summary>
+        public void MarkAsPrefab() => isPrefab = true;
+        internal bool inScene => !transform.root.gameObject.isPrefab;
+
         public GameObject(string name, params Type[] components) : this(name)
         {
             foreach (var type in components) AddComponent(type);
@@ -130,10 +151,25 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
+            if (typeof(Transform).IsAssignableFrom(type)) return ReplaceTransform(type);
             var component = AddComponentInternal(type);
             Component.Invoke(component, "Awake");
             if (activeInHierarchy && component is Behaviour { enabled: true }) Component.Invoke(component, "OnEnable");
             return component;
+        }
+
+        /// <summary>As in Unity, a RectTransform takes the place of the plain Transform.</summary>
+        private Transform ReplaceTransform(Type type)
+        {
+            var old = transform;
+            if (type.IsInstanceOfType(old)) return old;
+            var replacement = (Transform)Activator.CreateInstance(type, true);
+            replacement.gameObject = this;
+            replacement.name = name;
+            replacement.TakeHierarchyFrom(old);
+            components[0] = replacement;
+            DestroyImmediate(old);
+            return replacement;
         }
 
         private Component AddComponentInternal(Type type)
@@ -172,6 +208,8 @@ namespace UnityEngine
 
         internal override void OnDestroying()
         {
+            // As in Unity, every OnDestroy of the hierarchy runs while the whole object is still there.
+            foreach (var component in transform.GetComponentsInChildren<Component>(true)) component.NotifyDestroy();
             foreach (Transform child in transform.Cast<Transform>().ToArray()) DestroyImmediate(child.gameObject);
             transform.SetParent(null);
             foreach (var component in components.ToArray().Reverse()) DestroyImmediate(component);
@@ -179,20 +217,60 @@ namespace UnityEngine
 
         internal override Object CloneObject(Transform parent)
         {
-            var copy = new GameObject(name + "(Clone)") { layer = layer, tag = tag };
+            var map = new Dictionary<Object, Object>();
+            var copy = CloneTree(map);
+            copy.name = name + "(Clone)";
+            foreach (var clone in map.Values.OfType<Component>()) if (clone is not Transform) RemapFields(clone, map);
+            if (parent != null) copy.transform.SetParent(parent, false);
+            foreach (var clone in map.Values.OfType<Component>().ToArray()) if (clone is not Transform) Component.Invoke(clone, "Awake");
+            return copy;
+        }
+
+        /// <summary>Copies this object, its components and children; the map pairs each original part with its copy.</summary>
+        private GameObject CloneTree(Dictionary<Object, Object> map)
+        {
+            var copy = new GameObject(name) { layer = layer, tag = tag };
             copy.activeSelf_ = activeSelf_;
             var t = copy.transform;
             t.localPosition = transform.localPosition; t.localRotation = transform.localRotation; t.localScale = transform.localScale;
+            map[this] = copy;
+            map[transform] = t;
             foreach (var component in components.Skip(1))
             {
-                var clone = (Component)component.CloneComponent();
+                var clone = component.CloneComponent();
                 clone.gameObject = copy;
                 copy.components.Add(clone);
+                Live.Add(clone);
+                map[component] = clone;
             }
-            foreach (Transform child in transform.Cast<Transform>().ToArray()) child.gameObject.CloneObject(t);
-            if (parent != null) t.SetParent(parent, false);
-            foreach (var component in copy.components.Skip(1).ToArray()) Component.Invoke(component, "Awake");
+            foreach (Transform child in transform.Cast<Transform>().ToArray()) child.gameObject.CloneTree(map).transform.SetParent(t, false);
             return copy;
+        }
+
+        /// <summary>As in Unity, a copy's references to parts of the original point at the copy's parts, and its arrays and lists are its own.</summary>
+        private static void RemapFields(Component clone, Dictionary<Object, Object> map)
+        {
+            object Remap(object value) => value is Object o && map.TryGetValue(o, out var mapped) ? mapped : value;
+            for (var type = clone.GetType(); type != typeof(Component); type = type.BaseType)
+            {
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    var value = field.GetValue(clone);
+                    if (value is Array array)
+                    {
+                        var copy = (Array)array.Clone();
+                        for (var i = 0; i < copy.Length; i++) copy.SetValue(Remap(copy.GetValue(i)), i);
+                        field.SetValue(clone, copy);
+                    }
+                    else if (value is IList list && value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>))
+                    {
+                        var copy = (IList)Activator.CreateInstance(value.GetType());
+                        foreach (var item in list) copy.Add(Remap(item));
+                        field.SetValue(clone, copy);
+                    }
+                    else if (value is Object) field.SetValue(clone, Remap(value));
+                }
+            }
         }
     }
 
@@ -240,22 +318,42 @@ namespace UnityEngine
 
         internal virtual Component CloneComponent() => (Component)MemberwiseClone();
 
+        private bool destroyNotified;
+
+        internal virtual void NotifyDestroy()
+        {
+            if (destroyNotified) return;
+            destroyNotified = true;
+            Invoke(this, "OnDestroy");
+        }
+
         internal override void OnDestroying()
         {
-            Invoke(this, "OnDestroy");
+            NotifyDestroy();
             gameObject?.components.Remove(this);
+        }
+
+        private static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
+
+        internal static bool Handles(object target, string method) => FindMessage(target.GetType(), method) != null;
+
+        private static MethodInfo FindMessage(Type targetType, string method)
+        {
+            if (Messages.TryGetValue((targetType, method), out var found)) return found;
+            for (var type = targetType; type != null && type != typeof(Component); type = type.BaseType)
+            {
+                found = type.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                if (found != null) break;
+            }
+            return Messages[(targetType, method)] = found;
         }
 
         internal static void Invoke(object target, string method)
         {
-            for (var type = target.GetType(); type != null && type != typeof(Component); type = type.BaseType)
-            {
-                var m = type.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                if (m == null) continue;
-                try { m.Invoke(target, null); }
-                catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
-                return;
-            }
+            var m = FindMessage(target.GetType(), method);
+            if (m == null) return;
+            try { m.Invoke(target, null); }
+            catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
         }
     }
 
@@ -278,6 +376,16 @@ namespace UnityEngine
     public class Coroutine : YieldInstruction
     {
         internal IEnumerator routine;
+        internal bool done;
+
+        /// <summary>True while what the routine last yielded still holds it: a wait, an unfinished routine or a custom instruction.</summary>
+        internal bool Waiting(float startedAt) => routine.Current switch
+        {
+            WaitForSeconds wait => Time.time < startedAt + wait.seconds,
+            Coroutine inner => !inner.done,
+            CustomYieldInstruction custom => custom.keepWaiting,
+            _ => false
+        };
     }
 
     public class YieldInstruction { }
@@ -311,12 +419,14 @@ namespace UnityEngine
     /// </summary>
     public class MonoBehaviour : Behaviour
     {
-        private static readonly List<(MonoBehaviour owner, Coroutine coroutine)> Running = new List<(MonoBehaviour, Coroutine)>();
+        private static readonly List<(MonoBehaviour owner, Coroutine coroutine, float yieldedAt)> Running = new List<(MonoBehaviour, Coroutine, float)>();
+        private bool started;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             var coroutine = new Coroutine { routine = routine };
-            if (routine.MoveNext()) Running.Add((this, coroutine));
+            if (routine.MoveNext()) Running.Add((this, coroutine, Time.time));
+            else coroutine.done = true;
             return coroutine;
         }
 
@@ -328,9 +438,37 @@ namespace UnityEngine
 
         internal static void StepCoroutines()
         {
-            foreach (var (owner, coroutine) in Running.ToArray())
+            foreach (var entry in Running.ToArray())
             {
-                if (owner == null || !coroutine.routine.MoveNext()) Running.RemoveAll(r => r.coroutine == coroutine);
+                var (owner, coroutine, yieldedAt) = entry;
+                if (!Running.Contains(entry) || (owner != null && coroutine.Waiting(yieldedAt))) continue;
+                if (owner == null || !coroutine.routine.MoveNext()) { coroutine.done = true; Running.Remove(entry); continue; }
+                int at = Running.IndexOf(entry);
+                if (at >= 0) Running[at] = (owner, coroutine, Time.time);
+            }
+        }
+
+        /// <summary>
+        /// The engine's frame: Start once, then Update on every live, enabled behaviour in the scene, the
+        /// coroutines, LateUpdate and OnGUI; a thrown exception is logged and the frame goes on, as in Unity.
+        /// </summary>
+        internal static void RunFrame()
+        {
+            var behaviours = Live.OfType<MonoBehaviour>().Where(b => b != null && InScene(b)).ToArray();
+            foreach (var method in new[] { "Update", null, "LateUpdate", "OnGUI" })
+            {
+                if (method == null) { StepCoroutines(); continue; }
+                if (method == "OnGUI") GUI.Shown.Clear();
+                foreach (var behaviour in behaviours)
+                {
+                    if (behaviour == null || !behaviour.isActiveAndEnabled || !behaviour.gameObject.inScene) continue;
+                    try
+                    {
+                        if (!behaviour.started) { behaviour.started = true; Invoke(behaviour, "Start"); }
+                        if (Handles(behaviour, method)) Invoke(behaviour, method);
+                    }
+                    catch (Exception e) { Debug.LogException(e); }
+                }
             }
         }
 
@@ -344,6 +482,17 @@ namespace UnityEngine
     public class Transform : Component, IEnumerable
     {
         private Transform parent_;
+
+        internal void TakeHierarchyFrom(Transform old)
+        {
+            localPosition = old.localPosition; localRotation = old.localRotation; localScale = old.localScale;
+            parent_ = old.parent_;
+            if (parent_ != null) parent_.children[parent_.children.IndexOf(old)] = this;
+            children.AddRange(old.children);
+            foreach (var child in children) child.parent_ = this;
+            old.parent_ = null;
+            old.children.Clear();
+        }
         internal readonly List<Transform> children = new List<Transform>();
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
@@ -469,13 +618,19 @@ namespace UnityEngine
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
 
-        /// <summary>The host's frame step: moves the clock on and resumes coroutines.</summary>
+        /// <summary>The engine's frame step: moves the clock on, runs the frame, plays audio on, then destroys what is due.</summary>
         public static void Advance(float seconds)
         {
             deltaTime = seconds;
             time += seconds;
             frameCount++;
-            MonoBehaviour.StepCoroutines();
+            MonoBehaviour.RunFrame();
+            foreach (var source in Object.FindObjectsOfType<AudioSource>()) source.Advance(seconds);
+            foreach (var due in Object.Delayed.Where(d => d.at <= time).ToArray())
+            {
+                Object.Delayed.Remove(due);
+                Object.DestroyImmediate(due.target);
+            }
         }
     }
 
@@ -483,8 +638,8 @@ namespace UnityEngine
     {
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.Error.WriteLine(message);
-        public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
+        public static void LogError(object message) { Console.Error.WriteLine(message); Application.Report(message?.ToString(), "", LogType.Error); }
+        public static void LogException(Exception exception) { Console.Error.WriteLine(exception); Application.Report(exception.Message, exception.StackTrace, LogType.Exception); }
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
         public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
     }
@@ -497,8 +652,13 @@ namespace UnityEngine
         public static bool isFocused => true;
         public static string version => "0";
         public static event Action quitting;
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+        public static event LogCallback logMessageReceived;
+        internal static void Report(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
         public static int targetFrameRate { get; set; } = -1;
     }
+
+    public enum LogType { Error, Assert, Warning, Log, Exception }
 
     public struct LayerMask
     {

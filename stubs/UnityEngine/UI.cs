@@ -26,13 +26,14 @@ namespace UnityEngine
         public EventType type { get; set; } = EventType.Repaint;
     }
 
-    /// <summary>Immediate-mode drawing: the colour and depth are kept; nothing is drawn.</summary>
+    /// <summary>Immediate-mode drawing: the colour and depth are kept; no pixels are drawn, but the texts of the last frame's boxes and labels are kept in Shown.</summary>
     public static class GUI
     {
         public static Color color { get; set; } = Color.white;
         public static int depth { get; set; }
-        public static void Box(Rect position, string text) { }
-        public static void Label(Rect position, string text) { }
+        public static readonly System.Collections.Generic.List<string> Shown = new System.Collections.Generic.List<string>();
+        public static void Box(Rect position, string text) => Shown.Add(text);
+        public static void Label(Rect position, string text) => Shown.Add(text);
         public static void DrawTexture(Rect position, Texture image) { }
     }
 
