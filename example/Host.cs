@@ -33,6 +33,8 @@ namespace CompanyItems.Example
         public static CompanyItemsPlugin Start()
         {
             if (plugin) return plugin;
+            // BepInEx keeps the settings under the game's folder.
+            BepInEx.Paths.ConfigPath = System.IO.Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
             foreach (var (layer, name) in Layers) LayerMask.SetLayerName(layer, name);
             var sheet = VanillaItem("MetalSheet", "Metal sheet", typeof(PhysicsProp));
             sheet.isScrap = true;
@@ -121,6 +123,8 @@ namespace CompanyItems.Example
             round.Hud = Spawned<HUDManager>("HUDManager");
             HUDManager.Instance = round.Hud;
             round.Hud.itemSlotIcons = Enumerable.Range(0, 4).Select(i => new GameObject("Slot" + i).AddComponent<Image>()).ToArray();
+            round.Hud.itemOnlySlotIcon = new GameObject("ItemOnlySlot").AddComponent<Image>();
+            round.Hud.holdingTwoHandedItem = new GameObject("HoldingTwoHandedItem").AddComponent<Image>();
             round.Hud.gameOverAnimator = new GameObject("GameOverScreen").AddComponent<Animator>();
             round.Hud.audioListenerLowPass = new GameObject("AudioListener").AddComponent<AudioLowPassFilter>();
             round.Hud.controlTipLines = Enumerable.Range(0, 4).Select(i => new GameObject("ControlTip" + i).AddComponent<TextMeshProUGUI>()).ToArray();
@@ -219,6 +223,15 @@ namespace CompanyItems.Example
         {
             AccessTools.Method(typeof(PlayerControllerB), "GrabObjectServerRpc").Invoke(player, new object[] { new NetworkObjectReference(prop.NetworkObject) });
             return prop;
+        }
+
+        /// <summary>The game's input for use: pressing calls ActivateItem_performed, releasing ActivateItem_canceled.</summary>
+        public static void Use(PlayerControllerB player, bool down = true)
+        {
+            var action = IngamePlayerSettings.Instance.playerInput.actions.FindAction("ActivateItem");
+            action.control.Set(down);
+            var context = new InputAction.CallbackContext { action = action };
+            AccessTools.Method(typeof(PlayerControllerB), down ? "ActivateItem_performed" : "ActivateItem_canceled").Invoke(player, new object[] { context });
         }
 
         /// <summary>The registered item with this name.</summary>

@@ -1,8 +1,8 @@
 /*
  * Places, previews and animates a pocket bridge, and builds the power-aura art and gear sounds for
  * the plugin. While the bridge is held, a key-driven length dial sends a BridgeLength input;
- * ChangeBridgeLength checks such a request and publishes BridgeLengthChanged, which
- * ShowBridgeLength applies. Preview and deployment share FindBridgeSpanFrom, which needs floor at
+ * ChangeBridgeLength checks such a request and publishes BridgeLength, which ShowBridgeLength
+ * applies by storing the length as the kit's saved state (a Scrap event). Preview and deployment share FindBridgeSpanFrom, which needs floor at
  * both ends, a real gap between them and room for the span to swing. Placed bridges are kept in
  * bridges by id and start raised. TickBridges lowers them; on the server it tests the swing
  * against players and publishes BridgeStruck, which CrushLocalPlayer turns into a death on the
@@ -186,7 +186,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
         if (gear && gear.Kind == Gear.PocketBridge && gear.BridgeMeters != meters && grabbable.IsOwner) {
             nextBridgePreview = 0; PlayOneShot(bridgeDialClick, grabbable.transform.position, .28f, 4f, 1f);
         }
-        ApplyGearEvent(GearEvent.BridgeLength, id, 0UL, 0, meters, default, default);
+        ApplyGearEvent(GearEvent.Scrap, id, 0UL, 0, meters, default, default);
     }
     /// <summary>
     /// Shown only while the local player holds a usable bridge. The 270 by 50 px card is centred

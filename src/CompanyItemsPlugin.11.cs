@@ -401,7 +401,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         if (!gearEffects.TryGetValue(player.OwnerClientId, out EffectState state)) return null;
         switch (state.Kind)
         {
-            case Gear.Gum: return "SHRINK GUM";
+            case Gear.Gum: case Gear.UltraGum: return "SHRINK GUM";
             case Gear.Slime: return "MUTAGEN SLIME";
             case Gear.Bean: return "POWER BEAN  •  " + player.health + " HP  •  LMB / SPACE";
             default: return null;

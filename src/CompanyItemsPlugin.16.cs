@@ -340,6 +340,16 @@ namespace PrzedmiotyKompanii
 
         private sealed partial class EffectState
         {
+            static EffectState()
+            {
+                MorphAudioEvents = new HashSet<string>
+                {
+                    "PlayAudio1", "PlayAudio1RandomClip", "PlayAudio2RandomClip", "PlayAudioB1",
+                    "PlayAudio1Oneshot", "PlayAudio2", "PlayAudioB2", "PlayAudio2Oneshot",
+                    "PlayAudio3Oneshot", "StopAudio", "PauseAudio", "PlayAudio1DefaultClip",
+                    "PlayAudio1DefaultClipIfNotPlaying",
+                };
+            }
             private static readonly HashSet<string> MorphAudioEvents;
             private Animator morph;
             private AnimatorOverrideController morphController;

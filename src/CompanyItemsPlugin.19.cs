@@ -503,30 +503,7 @@ namespace PrzedmiotyKompanii
             /// Keys are the player damage and kill methods that TargetMethods searches enemy IL
             /// for. Each value is the method in this class paired with that call.
             /// </summary>
-            private static readonly Dictionary<MethodInfo, MethodInfo> GuardedCalls = new Dictionary<MethodInfo, MethodInfo>
-            {
-                { AccessTools.Method(typeof(PlayerControllerB), nameof(PlayerControllerB.DamagePlayer)), AccessTools.Method(typeof(SmileEnemyAttacks), nameof(Damage)) },
-                { AccessTools.Method(typeof(PlayerControllerB), nameof(PlayerControllerB.DamagePlayerFromOtherClientServerRpc)), AccessTools.Method(typeof(SmileEnemyAttacks), nameof(DamageOtherClientUnlessSmile)) },
-                { AccessTools.Method(typeof(PlayerControllerB), nameof(PlayerControllerB.KillPlayerServerRpc)), AccessTools.Method(typeof(SmileEnemyAttacks), nameof(KillPlayerUnlessSmile)) }
-            };
-
-            /// <summary>The same gate as Damage, for damage that another client reports.</summary>
-            private static void DamageOtherClientUnlessSmile(PlayerControllerB player, int damageAmount, Vector3 hitDirection, int playerWhoHit, EnemyAI attacker)
-            {
-                if (CanSmileEnemyAttack(attacker))
-                {
-                    player.DamagePlayerFromOtherClientServerRpc(damageAmount, hitDirection, playerWhoHit);
-                }
-            }
-
-            /// <summary>The same gate as Kill, for the kill request sent to the server.</summary>
-            private static void KillPlayerUnlessSmile(PlayerControllerB player, int playerId, bool spawnBody, Vector3 bodyVelocity, int causeOfDeath, int deathAnimation, Vector3 positionOffset, EnemyAI attacker)
-            {
-                if (CanSmileEnemyAttack(attacker))
-                {
-                    player.KillPlayerServerRpc(playerId, spawnBody, bodyVelocity, causeOfDeath, deathAnimation, positionOffset);
-                }
-            }
+            private static readonly Dictionary<MethodInfo, MethodInfo> GuardedCalls;
 
             /// <summary>
             /// Walks every type in the game assembly that is EnemyAI or derives from it, and yields

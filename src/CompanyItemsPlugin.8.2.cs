@@ -21,16 +21,6 @@ namespace PrzedmiotyKompanii
     {
         private sealed partial class EffectState
         {
-            static EffectState()
-            {
-                MorphAudioEvents = new HashSet<string>
-                {
-                    "PlayAudio1", "PlayAudio1RandomClip", "PlayAudio2RandomClip", "PlayAudioB1",
-                    "PlayAudio1Oneshot", "PlayAudio2", "PlayAudioB2", "PlayAudio2Oneshot",
-                    "PlayAudio3Oneshot", "StopAudio", "PauseAudio", "PlayAudio1DefaultClip",
-                    "PlayAudio1DefaultClipIfNotPlaying",
-                };
-            }
             internal void Apply()
             {
                 switch (Kind)

@@ -490,12 +490,12 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
 
 	private void Awake() {
 		instance = this;
-		BindScrapSpawning();
-		BindSplitEye();
-		BindZombies();
 		// The header is checked before any Bind, since binding can save the file with the current
 		// version in its header.
 		bool upgradedOldRange = HasOldConfig();
+		BindScrapSpawning();
+		BindSplitEye();
+		BindZombies();
 		chargeSeconds = Config.Bind("Fireball Wand", "CzasLadowania", 5f, new ConfigDescription("Seconds to fully charge the wand. Set by the host.", new AcceptableValueRange<float>(1, 12)));
 		blastRadius = Config.Bind("Fireball Wand", "PromienWybuchu", 11f, new ConfigDescription("Blast radius in meters. Set by the host.", new AcceptableValueRange<float>(1, 22)));
 		// Only an old file still holding the old 5.5 default is raised to 11; any other value is

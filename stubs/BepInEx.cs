@@ -52,7 +52,7 @@ namespace BepInEx
         {
             var metadata = GetType().GetCustomAttribute<BepInPlugin>();
             Info = new PluginInfo { Metadata = metadata, Instance = this, Location = GetType().Assembly.Location };
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, (metadata?.GUID ?? GetType().Name) + ".cfg"), true);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, (metadata?.GUID ?? GetType().Name) + ".cfg"), true, metadata);
             Logger = BepInEx.Logging.Logger.CreateLogSource(metadata?.Name ?? GetType().Name);
             if (metadata != null) Bootstrap.Chainloader.PluginInfos[metadata.GUID] = Info;
         }
@@ -169,8 +169,14 @@ namespace BepInEx.Configuration
         private readonly Dictionary<(string, string), ConfigEntryBase> entries = new Dictionary<(string, string), ConfigEntryBase>();
         private readonly Dictionary<(string, string), string> stored = new Dictionary<(string, string), string>();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        private readonly BepInPlugin owner;
+
+        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
+
+        /// <summary>A file owned by a plug-in is saved under a header naming the plug-in and its version.</summary>
+        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
+            owner = ownerMetadata;
             ConfigFilePath = configPath;
             Reload();
             if (saveOnInit && !File.Exists(configPath)) Save();
@@ -215,6 +221,12 @@ namespace BepInEx.Configuration
             foreach (var entry in entries.Values) stored[(entry.Section, entry.Key)] = entry.Serialize();
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath)));
             using var writer = new StreamWriter(ConfigFilePath);
+            if (owner != null)
+            {
+                writer.WriteLine($"## Settings file was created by plugin {owner.Name} v{owner.Version}");
+                writer.WriteLine($"## Plugin GUID: {owner.GUID}");
+                writer.WriteLine();
+            }
             foreach (var group in stored.GroupBy(p => p.Key.Item1).OrderBy(g => g.Key))
             {
                 writer.WriteLine($"[{group.Key}]");

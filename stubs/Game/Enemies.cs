@@ -265,6 +265,20 @@ public class PlayAudioAnimationEvent : MonoBehaviour
     public bool playAudibleNoise;
     public void AnimationEventA() { }
     public void AnimationEventB() { }
+    // The sound events a creature's clips call by name; no clip fires them here.
+    public void PlayAudio1() { }
+    public void PlayAudio1RandomClip() { }
+    public void PlayAudio2RandomClip() { }
+    public void PlayAudioB1() { }
+    public void PlayAudio1Oneshot() { }
+    public void PlayAudio2() { }
+    public void PlayAudioB2() { }
+    public void PlayAudio2Oneshot() { }
+    public void PlayAudio3Oneshot() { }
+    public void StopAudio() { }
+    public void PauseAudio() { }
+    public void PlayAudio1DefaultClip() { }
+    public void PlayAudio1DefaultClipIfNotPlaying() { }
 }
 
 public class SoundManager : MonoBehaviour

@@ -107,12 +107,12 @@ namespace UnityEngine.InputSystem.Controls
         public bool wasReleasedThisFrame => releasedFrame == Time.frameCount;
         public float ReadValue() => pressed ? 1f : 0f;
 
-        /// <summary>The host's input: presses or releases the button in the current frame.</summary>
+        /// <summary>The host's input: presses or releases the button; as in Unity, the next frame sees it as this frame's change.</summary>
         public void Set(bool down)
         {
             if (down == pressed) return;
             pressed = down;
-            if (down) pressedFrame = Time.frameCount; else releasedFrame = Time.frameCount;
+            if (down) pressedFrame = Time.frameCount + 1; else releasedFrame = Time.frameCount + 1;
         }
     }
 
