@@ -81,13 +81,14 @@ namespace CompanyItems.Example
         /// list, players and elevator, the round manager, the HUD, the player settings with their actions,
         /// and the level, landed, with a floor.
         /// </summary>
-        public static Round StartRound()
+        public static Round StartRound(params Type[] insideEnemies)
         {
             Start();
-            // Loading the round's scene ends the last one: its network stops and its objects are gone.
+            // Loading the round's scene ends the last one: its network stops, its objects and the last level's creatures are gone.
             NetworkManager.Singleton?.Shutdown();
             foreach (var old in UnityEngine.Object.FindObjectsOfType<GameObject>())
                 if (old && old.transform.parent == null && old != plugin.gameObject && !old.GetComponent<GameNetworkManager>()) UnityEngine.Object.Destroy(old);
+            foreach (var type in Resources.FindObjectsOfTypeAll<EnemyType>()) { UnityEngine.Object.Destroy(type.enemyPrefab); UnityEngine.Object.Destroy(type); }
             var round = new Round();
             round.Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
             round.Network.StartHost();
@@ -96,6 +97,7 @@ namespace CompanyItems.Example
             var level = ScriptableObject.CreateInstance<SelectableLevel>();
             level.PlanetName = "41 Experimentation";
             level.sceneName = "Level1Experimentation";
+            foreach (var enemy in insideEnemies) level.Enemies.Add(new SpawnableEnemyWithRarity { enemyType = Creature(enemy), rarity = 10 });
 
             var start = Spawned<StartOfRound>("StartOfRound");
             StartOfRound.Instance = start;
@@ -151,6 +153,34 @@ namespace CompanyItems.Example
             GameNetworkManager.Instance.localPlayerController = round.Local;
             round.StartOfRound = start;
             return round;
+        }
+
+        /// <summary>
+        /// A creature of the level as the game's assets have it: its type and a prefab with the AI, an animated
+        /// skinned body whose walk clip calls a sound event and a footstep event, and its sound sources.
+        /// </summary>
+        private static EnemyType Creature(Type ai)
+        {
+            var type = ScriptableObject.CreateInstance<EnemyType>();
+            type.name = type.enemyName = ai.Name;
+            var prefab = new GameObject(ai.Name) { layer = 19 };
+            prefab.AddComponent<NetworkObject>();
+            var enemy = (EnemyAI)prefab.AddComponent(ai);
+            enemy.enemyType = type;
+            enemy.creatureSFX = prefab.AddComponent<AudioSource>();
+            enemy.creatureVoice = prefab.AddComponent<AudioSource>();
+            prefab.AddComponent<BoxCollider>().size = new Vector3(1f, 1.5f, 1f);
+            var body = Child(prefab.transform, "AnimContainer", Vector3.zero).gameObject;
+            enemy.creatureAnimator = body.AddComponent<Animator>();
+            var walk = new AnimationClip { name = "Walk", length = 1f };
+            walk.AddEvent(new AnimationEvent { functionName = "PlayAudio1", time = .2f });
+            walk.AddEvent(new AnimationEvent { functionName = "PlayFootstep", time = .5f });
+            enemy.creatureAnimator.runtimeAnimatorController = new RuntimeAnimatorController { animationClips = new[] { walk } };
+            body.AddComponent<PlayAudioAnimationEvent>();
+            body.AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh { name = ai.Name };
+            prefab.MarkAsPrefab();
+            type.enemyPrefab = prefab;
+            return type;
         }
 
         private static T Spawned<T>(string name) where T : NetworkBehaviour

@@ -1,0 +1,34 @@
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace CompanyItems.Tests
+{
+    public class SettingsTests
+    {
+        /// <summary>Runs the README's example start in a fresh game folder holding this config file, then reads the file back.</summary>
+        private static string StartWithConfig(string config)
+        {
+            var game = Directory.CreateTempSubdirectory("company-items-").FullName;
+            var file = Path.Combine(game, "BepInEx", "config", "galtavo.przedmiotykmp.cfg");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, config);
+            var start = new ProcessStartInfo("dotnet", typeof(CompanyItems.Example.Host).Assembly.Location)
+                { WorkingDirectory = game, RedirectStandardOutput = true, RedirectStandardError = true };
+            using var host = Process.Start(start);
+            host.StandardOutput.ReadToEnd();
+            host.WaitForExit();
+            Assert.Equal(0, host.ExitCode);
+            return File.ReadAllText(file);
+        }
+
+        [Fact]
+        public void AnOldConfigsBlastRadiusIsRaisedOnStartAndAnyOtherValueIsKept()
+        {
+            const string old = "## Settings file was created by plugin Company Items v0.1.1\n\n[Fireball Wand]\n\nPromienWybuchu = {0}\n";
+            Assert.Contains("PromienWybuchu = 11", StartWithConfig(string.Format(old, "5.5")));
+            Assert.Contains("PromienWybuchu = 6", StartWithConfig(string.Format(old, "6")));
+            Assert.Contains("PromienWybuchu = 5.5", StartWithConfig(string.Format(old.Replace("v0.1.1", "v0.11.3"), "5.5")));
+        }
+    }
+}
