@@ -255,6 +255,10 @@ namespace CompanyItems.Example
             return prop;
         }
 
+        /// <summary>The game's slot switch (scrolling): the item in that slot is held.</summary>
+        public static void SwitchSlot(PlayerControllerB player, int slot) =>
+            AccessTools.Method(typeof(PlayerControllerB), "SwitchToItemSlot").Invoke(player, new object[] { slot, null });
+
         /// <summary>The game's input for use: pressing calls ActivateItem_performed, releasing ActivateItem_canceled.</summary>
         public static void Use(PlayerControllerB player, bool down = true)
         {
@@ -263,6 +267,9 @@ namespace CompanyItems.Example
             var context = new InputAction.CallbackContext { action = action };
             AccessTools.Method(typeof(PlayerControllerB), down ? "ActivateItem_performed" : "ActivateItem_canceled").Invoke(player, new object[] { context });
         }
+
+        /// <summary>The texts the last frame drew on screen, one a line.</summary>
+        public static string OnScreen => string.Join("\n", GUI.Shown);
 
         /// <summary>The registered item with this name.</summary>
         public static Item ItemNamed(string itemName) => StartOfRound.Instance.allItemsList.itemsList.First(item => item.itemName == itemName);

@@ -9,6 +9,36 @@ namespace CompanyItems.Tests
     public class ConsumableTests
     {
         [Fact]
+        public void ShrinkGumShrinksForAMinuteRefusesASecondGumAndLeavesALowCeilingForTheLastRoomySpot()
+        {
+            var round = StartRound();
+            Frames(2);
+            var second = Grab(round.Local, Spawn(ItemNamed("Shrink Gum"), round.Local.transform.position));
+            var gum = Grab(round.Local, Spawn(ItemNamed("Shrink Gum"), round.Local.transform.position));
+            Use(round.Local);
+            Frames(2);
+            Assert.Equal(.2f, round.Local.transform.localScale.y, 3);
+            Assert.True(gum.GetComponent<CrewGear>().IsSpent);
+            Assert.Contains("SHRINK GUM", OnScreen);
+            var loose = Grab(round.Local, Spawn(ItemNamed("Metal sheet"), round.Local.transform.position));
+            Assert.DoesNotContain(loose, round.Local.ItemSlots);
+
+            SwitchSlot(round.Local, 0);
+            Use(round.Local);
+            Frames(1);
+            Assert.Contains("Wait for the current effect to end.", OnScreen);
+            Assert.False(second.GetComponent<CrewGear>().IsSpent);
+
+            var ceiling = new GameObject("LowCeiling") { layer = 8 }.AddComponent<BoxCollider>();
+            ceiling.transform.position = new Vector3(0, 1.1f, 6);
+            ceiling.size = new Vector3(2, .2f, 2);
+            round.Local.transform.position = new Vector3(0, 0, 6);
+            Frames(61, 1f);
+            Assert.Equal(1f, round.Local.transform.localScale.y, 3);
+            Assert.Equal(Vector3.zero, round.Local.transform.position);
+        }
+
+        [Fact]
         public void UltraShrinkGumShrinksItsHolderUnderTheShrinkGumLineUntilTheEffectEnds()
         {
             var round = StartRound();
@@ -16,11 +46,11 @@ namespace CompanyItems.Tests
             Grab(round.Local, Spawn(ItemNamed("Ultra Shrink Gum"), round.Local.transform.position));
             Use(round.Local);
             Frames(2);
-            Assert.Contains("SHRINK GUM", GUI.Shown);
+            Assert.Contains("SHRINK GUM", OnScreen);
             Assert.Equal(.05f, round.Local.transform.localScale.y, 3);
             Frames(61, 1f);
             Assert.Equal(1f, round.Local.transform.localScale.y, 3);
-            Assert.DoesNotContain("SHRINK GUM", GUI.Shown);
+            Assert.DoesNotContain("SHRINK GUM", OnScreen);
         }
     
 
@@ -38,7 +68,7 @@ namespace CompanyItems.Tests
             Assert.Equal(new[] { "PlayAudio1" }, played.events.Select(e => e.functionName));
             Assert.True(round.Local.thisPlayerModel.forceRenderingOff);
             Assert.True(round.StartOfRound.voiceChatModule.IsMuted);
-            Assert.Contains("MUTAGEN SLIME", GUI.Shown);
+            Assert.Contains("MUTAGEN SLIME", OnScreen);
 
             Frames(61, 1f);
             Assert.Null(round.Local.transform.Find("Mutagen morph"));
@@ -54,7 +84,7 @@ namespace CompanyItems.Tests
             var slime = Grab(round.Local, Spawn(ItemNamed("Mutagen Slime"), round.Local.transform.position));
             Use(round.Local);
             Frames(1);
-            Assert.Contains("No creature form is available.", GUI.Shown);
+            Assert.Contains("No creature form is available.", OnScreen);
             Assert.False(slime.GetComponent<CrewGear>().IsSpent);
         }
     }
