@@ -69,6 +69,7 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         public Vector3 center { get; set; }
+        public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(transform.lossyScale, new Vector3(radius * 2f, height, radius * 2f)));
         public bool isGrounded { get; set; }
         public Vector3 velocity { get; private set; }
         public CollisionFlags Move(Vector3 motion)

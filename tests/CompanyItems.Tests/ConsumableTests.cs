@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using PrzedmiotyKompanii;
 using UnityEngine;
 using Xunit;
@@ -36,6 +37,35 @@ namespace CompanyItems.Tests
             Frames(61, 1f);
             Assert.Equal(1f, round.Local.transform.localScale.y, 3);
             Assert.Equal(Vector3.zero, round.Local.transform.position);
+        }
+
+        [Fact]
+        public void AShrunkPlayerIsIgnoredByEnemiesTurretsAndMinesUntilTheEffectEnds()
+        {
+            var round = StartRound(typeof(HoarderBugAI));
+            var bug = round.RoundManager.SpawnEnemyGameObject(new Vector3(0, 0, 8), 180, 0, round.StartOfRound.currentLevel.Enemies[0].enemyType);
+            var enemy = ((Unity.Netcode.NetworkObject)bug).GetComponent<EnemyAI>();
+            var turret = new GameObject("TurretScript").AddComponent<Turret>();
+            turret.transform.position = new Vector3(0, .1f, -5);
+            var mine = new GameObject("Landmine").AddComponent<Landmine>();
+            void StepOnMine() => typeof(Landmine).GetMethod("OnTriggerExit", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(mine, new object[] { round.Local.thisController });
+            Frames(2);
+            Grab(round.Local, Spawn(ItemNamed("Shrink Gum"), round.Local.transform.position));
+            Use(round.Local);
+            Frames(2);
+
+            Assert.False(enemy.PlayerIsTargetable(round.Local));
+            enemy.SetMovingTowardsTargetPlayer(round.Local);
+            Assert.False(enemy.movingTowardsTargetPlayer);
+            Assert.Null(turret.CheckForPlayersInLineOfSight());
+            StepOnMine();
+            Assert.False(mine.hasExploded);
+
+            Frames(61, 1f);
+            Assert.True(enemy.PlayerIsTargetable(round.Local));
+            Assert.Same(round.Local, turret.CheckForPlayersInLineOfSight());
+            StepOnMine();
+            Assert.True(mine.hasExploded);
         }
 
         [Fact]
