@@ -169,7 +169,9 @@ namespace CompanyItems.Example
             enemy.enemyType = type;
             enemy.creatureSFX = prefab.AddComponent<AudioSource>();
             enemy.creatureVoice = prefab.AddComponent<AudioSource>();
-            prefab.AddComponent<BoxCollider>().size = new Vector3(1f, 1.5f, 1f);
+            var collider = prefab.AddComponent<BoxCollider>();
+            collider.center = Vector3.up;
+            collider.size = new Vector3(1f, 2f, 1f);
             var body = Child(prefab.transform, "AnimContainer", Vector3.zero).gameObject;
             enemy.creatureAnimator = body.AddComponent<Animator>();
             var walk = new AnimationClip { name = "Walk", length = 1f };
@@ -219,6 +221,7 @@ namespace CompanyItems.Example
             player.movementAudio = go.AddComponent<AudioSource>();
             player.currentVoiceChatAudioSource = Child(go.transform, "VoiceAudio", Vector3.up * 1.6f).gameObject.AddComponent<AudioSource>();
             player.quickMenuManager = go.AddComponent<QuickMenuManager>();
+            foreach (var action in new[] { player.playerActions.Movement.ActivateItem, player.playerActions.Movement.Jump, player.playerActions.Movement.Move }) action.Enable();
             player.playerScreen = new GameObject("PlayerScreen" + client).AddComponent<Canvas>();
             player.cursorTip = player.playerScreen.gameObject.AddComponent<TextMeshProUGUI>();
             if (client == 0) StartOfRound.Instance.activeCamera = Camera.main = player.gameplayCamera;
@@ -264,6 +267,7 @@ namespace CompanyItems.Example
         {
             var action = IngamePlayerSettings.Instance.playerInput.actions.FindAction("ActivateItem");
             action.control.Set(down);
+            player.playerActions.Movement.ActivateItem.control.Set(down);
             var context = new InputAction.CallbackContext { action = action };
             AccessTools.Method(typeof(PlayerControllerB), down ? "ActivateItem_performed" : "ActivateItem_canceled").Invoke(player, new object[] { context });
         }

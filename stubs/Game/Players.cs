@@ -136,7 +136,13 @@ namespace GameNetcodeStuff
         public void ShowNameBillboard() { }
         public bool PlayerIsHearingOthersThroughWalkieTalkie(PlayerControllerB playerScript = null) => false;
 
-        private void Update() { }
+        /// <summary>The owner's frame moves the controller by the forces pushing the player this frame.</summary>
+        private void Update()
+        {
+            if (IsOwner && isPlayerControlled && !isPlayerDead && thisController && externalForces != Vector3.zero)
+                thisController.Move(externalForces * Time.deltaTime);
+            externalForces = Vector3.zero;
+        }
         private void PlayFootstepSound() { }
         private void PlayFootstepServer() => PlayFootstepSound();
         private void PlayFootstepLocal() => PlayFootstepSound();

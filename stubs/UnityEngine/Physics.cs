@@ -72,11 +72,30 @@ namespace UnityEngine
         public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(transform.lossyScale, new Vector3(radius * 2f, height, radius * 2f)));
         public bool isGrounded { get; set; }
         public Vector3 velocity { get; private set; }
+        /// <summary>Moves until the capsule's sphere meets a solid collider outside its own object; that hit reaches OnControllerColliderHit, as in Unity.</summary>
         public CollisionFlags Move(Vector3 motion)
         {
+            float distance = motion.magnitude;
+            var flags = CollisionFlags.None;
+            if (distance > 0f)
+            {
+                var ray = new Ray(bounds.center, motion / distance);
+                var scale = transform.lossyScale;
+                var hit = Physics.SphereCastAll(ray, radius * Mathf.Max(scale.x, scale.z), distance, Physics.AllLayers, QueryTriggerInteraction.Ignore)
+                    .Where(h => !h.collider.transform.IsChildOf(transform.root)).OrderBy(h => h.distance).FirstOrDefault();
+                if (hit.collider != null)
+                {
+                    motion = ray.direction * Mathf.Max(0f, hit.distance - .01f);
+                    flags = hit.normal.y > .7f ? CollisionFlags.Below : hit.normal.y < -.7f ? CollisionFlags.Above : CollisionFlags.Sides;
+                    var contact = new ControllerColliderHit { controller = this, collider = hit.collider, point = hit.point, normal = hit.normal, moveDirection = ray.direction };
+                    foreach (var behaviour in GetComponents<MonoBehaviour>())
+                        behaviour.GetType().GetMethod("OnControllerColliderHit", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
+                            ?.Invoke(behaviour, new object[] { contact });
+                }
+            }
             transform.position += motion;
             velocity = Time.deltaTime > 0f ? motion / Time.deltaTime : Vector3.zero;
-            return CollisionFlags.None;
+            return flags;
         }
     }
 

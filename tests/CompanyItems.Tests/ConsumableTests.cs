@@ -69,6 +69,48 @@ namespace CompanyItems.Tests
         }
 
         [Fact]
+        public void PowerBeanGivesAThousandHealthAndPowerShotsThatHurtAnEnemyThenLeavesTheLowerHealth()
+        {
+            var round = StartRound(typeof(HoarderBugAI));
+            var bug = round.RoundManager.SpawnEnemyGameObject(new Vector3(0, 0, 8), 180, 0, round.StartOfRound.currentLevel.Enemies[0].enemyType);
+            var enemy = ((Unity.Netcode.NetworkObject)bug).GetComponent<EnemyAI>();
+            Frames(2);
+            Grab(round.Local, Spawn(ItemNamed("Power Bean"), round.Local.transform.position));
+            Use(round.Local);
+            Frames(2);
+            Assert.Equal(1000, round.Local.health);
+            Assert.Contains("POWER BEAN", OnScreen);
+            Frames(20);
+            Use(round.Local, false);
+            Assert.True(enemy.enemyHP < 3);
+
+            round.Local.DamagePlayer(150);
+            Assert.Equal(850, round.Local.health);
+            Frames(61, 1f);
+            Assert.Equal(100, round.Local.health);
+        }
+
+        [Fact]
+        public void PowerBeanFlightLiftsThePlayerForwardAndAFastCrashIntoAWallKills()
+        {
+            var round = StartRound();
+            var wall = new GameObject("Wall") { layer = 8 }.AddComponent<BoxCollider>();
+            wall.transform.position = new Vector3(0, 50, 40);
+            wall.size = new Vector3(40, 100, 1);
+            Frames(2);
+            Grab(round.Local, Spawn(ItemNamed("Power Bean"), round.Local.transform.position));
+            Use(round.Local);
+            Use(round.Local, false);
+            round.Local.playerActions.Movement.Jump.control.Set(true);
+            round.Local.playerActions.Movement.Move.value = new Vector2(0, 1);
+            Frames(10);
+            Assert.True(round.Local.transform.position.y > 1 && round.Local.transform.position.z > 1);
+            Frames(40);
+            Assert.True(round.Local.isPlayerDead);
+            Assert.True(round.Local.placeOfDeath.z > 30);
+        }
+
+        [Fact]
         public void UltraShrinkGumShrinksItsHolderUnderTheShrinkGumLineUntilTheEffectEnds()
         {
             var round = StartRound();
