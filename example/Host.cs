@@ -151,7 +151,9 @@ namespace CompanyItems.Example
             start.connectedPlayersAmount = 1;
             start.livingPlayers = 2;
             GameNetworkManager.Instance.localPlayerController = round.Local;
+            GameNetworkManager.Instance.isHostingGame = true;
             round.StartOfRound = start;
+            start.LoadShipGrabbableItems();
             return round;
         }
 
@@ -243,10 +245,14 @@ namespace CompanyItems.Example
             for (int i = 0; i < count; i++) Time.Advance(step);
         }
 
+        /// <summary>The ship, where the host saves the items that lie in it.</summary>
+        public static Vector3 ShipFloor => StartOfRound.Instance.elevatorTransform.position;
+
         /// <summary>Spawns the item at the position, as the level or the ship does.</summary>
         public static GrabbableObject Spawn(Item item, Vector3 position)
         {
             var prop = UnityEngine.Object.Instantiate(item.spawnPrefab, position, Quaternion.identity).GetComponent<GrabbableObject>();
+            prop.isInShipRoom = prop.isInElevator = StartOfRound.Instance.shipInnerRoomBounds.bounds.Contains(position);
             prop.NetworkObject.Spawn();
             return prop;
         }

@@ -11,7 +11,27 @@ public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, 
 public class StartOfRound : NetworkBehaviour
 {
     public static StartOfRound Instance { get; set; }
-    public void LoadShipGrabbableItems() { }
+    /// <summary>The server's load of the saved ship: each saved item spawns in the ship with its value and its saved data.</summary>
+    public void LoadShipGrabbableItems()
+    {
+        string slot = GameNetworkManager.Instance.currentSaveFileName;
+        if (!ES3.KeyExists("shipGrabbableItemIDs", slot)) return;
+        int[] ids = ES3.Load<int[]>("shipGrabbableItemIDs", slot);
+        float[][] positions = ES3.Load("shipGrabbableItemPos", slot, new float[ids.Length][]);
+        int[] values = ES3.Load("shipScrapValues", slot, Array.Empty<int>()), data = ES3.Load("shipItemSaveData", slot, Array.Empty<int>());
+        int nextValue = 0, nextData = 0;
+        for (int i = 0; i < ids.Length; i++)
+        {
+            Item item = allItemsList.itemsList[ids[i]];
+            Vector3 position = positions[i] is { Length: 3 } p ? new Vector3(p[0], p[1], p[2]) : elevatorTransform.position;
+            var prop = UnityEngine.Object.Instantiate(item.spawnPrefab, position, Quaternion.identity, elevatorTransform).GetComponent<GrabbableObject>();
+            prop.isInShipRoom = prop.isInElevator = true;
+            prop.scrapPersistedThroughRounds = true;
+            if (item.isScrap && nextValue < values.Length) prop.SetScrapValue(values[nextValue++]);
+            if (item.saveItemVariable && nextData < data.Length) prop.LoadItemSaveData(data[nextData++]);
+            prop.NetworkObject.Spawn();
+        }
+    }
     public AllItemsList allItemsList;
     public PlayerControllerB[] allPlayerScripts = Array.Empty<PlayerControllerB>();
     public PlayerControllerB localPlayerController;
@@ -112,7 +132,18 @@ public class GameNetworkManager : MonoBehaviour
     public int gameVersionNum = 1;
 
     private void Start() => Instance = this;
-    public void SaveItemsInShip() { }
+
+    /// <summary>The host's save of the items in the ship: catalogue ids, positions, scrap values and each item's saved data.</summary>
+    public void SaveItemsInShip()
+    {
+        var catalog = StartOfRound.Instance.allItemsList.itemsList;
+        var items = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(UnityEngine.Object.FindObjectsOfType<GrabbableObject>(),
+            item => item.isInShipRoom && item.itemProperties && !item.deactivated && catalog.Contains(item.itemProperties)));
+        ES3.Save("shipGrabbableItemIDs", Array.ConvertAll(items, item => catalog.IndexOf(item.itemProperties)), currentSaveFileName);
+        ES3.Save("shipGrabbableItemPos", Array.ConvertAll(items, item => new[] { item.transform.position.x, item.transform.position.y, item.transform.position.z }), currentSaveFileName);
+        ES3.Save("shipScrapValues", Array.ConvertAll(Array.FindAll(items, item => item.itemProperties.isScrap), item => item.scrapValue), currentSaveFileName);
+        ES3.Save("shipItemSaveData", Array.ConvertAll(Array.FindAll(items, item => item.itemProperties.saveItemVariable), item => item.GetItemDataToSave()), currentSaveFileName);
+    }
 }
 
 public class HUDManager : NetworkBehaviour

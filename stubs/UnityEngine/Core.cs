@@ -646,7 +646,8 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static string persistentDataPath => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "CompanyItemsHost");
+        /// <summary>The user's save folder; the host may point it elsewhere.</summary>
+        public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "CompanyItemsHost");
         public static string dataPath => AppContext.BaseDirectory;
         public static bool isEditor => false;
         public static bool isFocused => true;

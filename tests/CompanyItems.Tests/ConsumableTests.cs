@@ -111,6 +111,25 @@ namespace CompanyItems.Tests
         }
 
         [Fact]
+        public void ASpentItemIsSavedWithTheShipAndLoadsSpentAndTheSessionsEndRestoresEffects()
+        {
+            var round = StartRound();
+            Frames(2);
+            var gum = Grab(round.Local, Spawn(ItemNamed("Shrink Gum"), ShipFloor));
+            Use(round.Local);
+            Frames(2);
+            GameNetworkManager.Instance.SaveItemsInShip();
+            round.Network.Shutdown();
+            Frames(1);
+            Assert.Equal(1f, round.Local.transform.localScale.y, 3);
+
+            StartRound();
+            var loaded = Object.FindObjectsOfType<CrewGear>().Single(gear => gear.Kind == Gear.Gum);
+            Assert.True(loaded.IsSpent);
+            System.IO.File.Delete(System.IO.Path.Combine(Application.persistentDataPath, GameNetworkManager.Instance.currentSaveFileName));
+        }
+
+        [Fact]
         public void UltraShrinkGumShrinksItsHolderUnderTheShrinkGumLineUntilTheEffectEnds()
         {
             var round = StartRound();

@@ -8,6 +8,17 @@ using static CompanyItems.Example.Host;
 
 namespace CompanyItems.Tests
 {
+    internal static class FreshGameFolder
+    {
+        /// <summary>Each test run plays from a new game folder with its own settings and saves.</summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Use()
+        {
+            System.Environment.CurrentDirectory = System.IO.Directory.CreateTempSubdirectory("company-items-").FullName;
+            Application.persistentDataPath = System.Environment.CurrentDirectory;
+        }
+    }
+
     public class RoundTests
     {
         [Fact]
