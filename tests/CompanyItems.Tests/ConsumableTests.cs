@@ -130,6 +130,23 @@ namespace CompanyItems.Tests
         }
 
         [Fact]
+        public void ScrapDrumPlaysItsComposedTrackAndMovesItsSticksWhilePlaying()
+        {
+            var round = StartRound();
+            Frames(2);
+            var drum = (BoomboxItem)Grab(round.Local, Spawn(ItemNamed("Scrap Drum"), round.Local.transform.position));
+            var stick = drum.GetComponent<CrewGear>().Animated;
+            Assert.Single(drum.musicAudios);
+            Use(round.Local);
+            Frames(3);
+            Assert.True(drum.isPlayingMusic && drum.boomboxAudio.isPlaying);
+            Assert.Same(drum.musicAudios[0], drum.boomboxAudio.clip);
+            var before = stick.localRotation;
+            Frames(3);
+            Assert.NotEqual(before, stick.localRotation);
+        }
+
+        [Fact]
         public void UltraShrinkGumShrinksItsHolderUnderTheShrinkGumLineUntilTheEffectEnds()
         {
             var round = StartRound();
