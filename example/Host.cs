@@ -38,6 +38,7 @@ namespace CompanyItems.Example
             foreach (var (layer, name) in Layers) LayerMask.SetLayerName(layer, name);
             var sheet = VanillaItem("MetalSheet", "Metal sheet", typeof(PhysicsProp));
             sheet.isScrap = true;
+            sheet.weight = 1.2f;
             var boombox = VanillaItem("Boombox", "Boombox", typeof(BoomboxItem));
             var speaker = boombox.spawnPrefab.AddComponent<AudioSource>();
             boombox.spawnPrefab.GetComponent<BoomboxItem>().boomboxAudio = speaker;
@@ -60,6 +61,8 @@ namespace CompanyItems.Example
             prefab.AddComponent<NetworkObject>();
             ((GrabbableObject)prefab.AddComponent(component)).itemProperties = item;
             prefab.AddComponent<BoxCollider>().size = new Vector3(.4f, .4f, .4f);
+            prefab.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name };
+            prefab.AddComponent<MeshRenderer>();
             prefab.MarkAsPrefab();
             item.spawnPrefab = prefab;
             return item;
@@ -249,13 +252,18 @@ namespace CompanyItems.Example
         public static Vector3 ShipFloor => StartOfRound.Instance.elevatorTransform.position;
 
         /// <summary>Spawns the item at the position, as the level or the ship does.</summary>
-        public static GrabbableObject Spawn(Item item, Vector3 position)
+        public static GrabbableObject Spawn(Item item, Vector3 position, int value = 0)
         {
             var prop = UnityEngine.Object.Instantiate(item.spawnPrefab, position, Quaternion.identity).GetComponent<GrabbableObject>();
+            if (value > 0) prop.SetScrapValue(value);
             prop.isInShipRoom = prop.isInElevator = StartOfRound.Instance.shipInnerRoomBounds.bounds.Contains(position);
             prop.NetworkObject.Spawn();
             return prop;
         }
+
+        /// <summary>The player's look input: the camera turns to the point.</summary>
+        public static void Aim(PlayerControllerB player, Vector3 point) =>
+            player.gameplayCamera.transform.rotation = Quaternion.LookRotation(point - player.gameplayCamera.transform.position);
 
         /// <summary>The player picks the item up as the game's grab does: the server validates it, the player holds it.</summary>
         public static GrabbableObject Grab(PlayerControllerB player, GrabbableObject prop)

@@ -229,7 +229,10 @@ namespace GameNetcodeStuff
         }
         public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default, bool matchRotationOfParent = true)
         {
-            if (currentlyHeldObjectServer != null) currentlyHeldObjectServer.isHeld = false;
+            if (currentlyHeldObjectServer == null) return;
+            currentlyHeldObjectServer.isHeld = false;
+            currentlyHeldObjectServer.playerHeldBy = null;
+            SetObjectAsNoLongerHeld(isInElevator, isInHangarShipRoom, transform.position, currentlyHeldObjectServer);
             ItemSlots[currentItemSlot] = null;
             currentlyHeldObjectServer = currentlyHeldObject = null;
             isHoldingObject = false;

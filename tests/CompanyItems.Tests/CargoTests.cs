@@ -1,0 +1,73 @@
+using System.IO;
+using System.Linq;
+using PrzedmiotyKompanii;
+using UnityEngine;
+using Xunit;
+using static CompanyItems.Example.Host;
+
+namespace CompanyItems.Tests
+{
+    public class CargoTests
+    {
+        /// <summary>Three metal sheets worth 40, 25 and 60 on the ship's floor ahead of the player, taped in turn; back moves the spot back.</summary>
+        private static GrabbableObject TapeThreeSheets(Round round, float back = 0)
+        {
+            var at = ShipFloor + Vector3.back * back;
+            var sheets = new[] { 40, 25, 60 }.Select((value, i) => Spawn(ItemNamed("Metal sheet"), at + new Vector3(i - 1, .2f, 1.5f), value)).ToArray();
+            round.Local.transform.position = at;
+            var tape = Grab(round.Local, Spawn(ItemNamed("Cargo Tape"), at));
+            foreach (var sheet in sheets) { Aim(round.Local, sheet.transform.position); Use(round.Local); }
+            Frames(1);
+            Assert.All(sheets, sheet => Assert.False(sheet));
+            Assert.True(tape.GetComponent<CrewGear>().IsSpent);
+            return Object.FindObjectsOfType<CrewGear>().Last(gear => gear.Kind == Gear.Bundle).GetComponent<GrabbableObject>();
+        }
+
+        [Fact]
+        public void CargoTapeSealsThreeSheetsIntoABundleAndRefusesRepeatsAndEmptyAims()
+        {
+            var round = StartRound();
+            Frames(2);
+            var sheet = Spawn(ItemNamed("Metal sheet"), new Vector3(0, .2f, 1.5f), 30);
+            Grab(round.Local, Spawn(ItemNamed("Cargo Tape"), Vector3.zero));
+            Aim(round.Local, sheet.transform.position);
+            Use(round.Local);
+            Use(round.Local);
+            Frames(1);
+            Assert.Contains("This item is already selected.", OnScreen);
+            Aim(round.Local, new Vector3(0, 1.6f, 10));
+            Use(round.Local);
+            Frames(1);
+            Assert.Contains("Aim at a one-handed piece of scrap on the ground.", OnScreen);
+            Object.Destroy(sheet.gameObject);
+
+            var bundle = TapeThreeSheets(round);
+            Assert.Equal(125, bundle.scrapValue);
+            Assert.Equal(1.6f, bundle.GetComponent<CrewGear>().PackedWeight, 3);
+        }
+
+        [Fact]
+        public void TapedScrapWeighsItsPackAndIsSavedWithTheShipAndTheNumberingGoesOn()
+        {
+            var round = StartRound();
+            Frames(2);
+            var bundle = TapeThreeSheets(round);
+            round.Local.DiscardHeldObject();
+            float before = round.Local.carryWeight;
+            Grab(round.Local, bundle);
+            Assert.Equal(before + .6f, round.Local.carryWeight, 3);
+            round.Local.DiscardHeldObject();
+            Assert.Equal(before, round.Local.carryWeight, 3);
+
+            GameNetworkManager.Instance.SaveItemsInShip();
+            round = StartRound();
+            Frames(2);
+            var loaded = Object.FindObjectsOfType<CrewGear>().Single(gear => gear.Kind == Gear.Bundle);
+            Assert.Equal(125, loaded.GetComponent<GrabbableObject>().scrapValue);
+            Assert.Equal(1.6f, loaded.PackedWeight, 3);
+            Assert.Equal(3, loaded.Display.transform.childCount);
+            Assert.Equal(2, TapeThreeSheets(round, 3).GetComponent<CrewGear>().SaveData);
+            File.Delete(Path.Combine(Application.persistentDataPath, GameNetworkManager.Instance.currentSaveFileName));
+        }
+    }
+}
