@@ -118,6 +118,7 @@ namespace CompanyItems.Example
             start.shipBounds = start.shipInnerRoomBounds = room;
             start.voiceChatModule = new GameObject("DissonanceSetup").AddComponent<DissonanceComms>();
             start.currentLevel = level;
+            UnityEngine.SceneManagement.SceneManager.LoadScene(level.sceneName, UnityEngine.SceneManagement.LoadSceneMode.Additive);
             start.inShipPhase = false;
             start.shipHasLanded = true;
 

@@ -711,14 +711,18 @@ namespace UnityEngine.SceneManagement
         public static event UnityEngine.Events.UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static event UnityEngine.Events.UnityAction<Scene> sceneUnloaded;
         private static Scene active = new Scene { name = "SampleSceneRelay" };
+        private static readonly List<Scene> loaded = new List<Scene> { active };
         public static Scene GetActiveScene() => active;
-        public static Scene GetSceneByName(string name) => active.name == name ? active : default;
+        public static Scene GetSceneByName(string name) => loaded.Find(scene => scene.name == name);
 
-        /// <summary>The host's scene change: makes the scene active and tells the listeners.</summary>
+        /// <summary>The host's scene load: a single load replaces the loaded scenes and becomes active; an additive one joins them.</summary>
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
         {
-            active = new Scene { name = sceneName };
-            sceneLoaded?.Invoke(active, mode);
+            var scene = new Scene { name = sceneName };
+            if (mode == LoadSceneMode.Single) { loaded.Clear(); active = scene; }
+            loaded.RemoveAll(other => other.name == sceneName);
+            loaded.Add(scene);
+            sceneLoaded?.Invoke(scene, mode);
         }
     }
 }

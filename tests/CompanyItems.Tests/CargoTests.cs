@@ -69,5 +69,35 @@ namespace CompanyItems.Tests
             Assert.Equal(2, TapeThreeSheets(round, 3).GetComponent<CrewGear>().SaveData);
             File.Delete(Path.Combine(Application.persistentDataPath, GameNetworkManager.Instance.currentSaveFileName));
         }
+    
+
+        [Fact]
+        public void ReturnReceiptMarksAPointThenBringsThePlayerBackAfterItsCharge()
+        {
+            var round = StartRound();
+            Frames(2);
+            round.Local.transform.position = new Vector3(0, 5, 0);
+            var receipt = Grab(round.Local, Spawn(ItemNamed("Return Receipt"), Vector3.zero));
+            Use(round.Local);
+            Frames(1);
+            Assert.Contains("The return point is unavailable.", OnScreen);
+
+            round.Local.transform.position = new Vector3(2, 0, 2);
+            Use(round.Local);
+            Frames(1);
+            Assert.Contains("Return point marked.", OnScreen);
+            round.Local.transform.position = new Vector3(10, 0, 10);
+            Use(round.Local);
+            Frames(2);
+            round.Local.DiscardHeldObject();
+            Frames(30);
+            Assert.Equal(new Vector3(10, 0, 10), round.Local.transform.position);
+
+            Grab(round.Local, receipt);
+            Use(round.Local);
+            Frames(30);
+            Assert.Equal(new Vector3(2, 0, 2), round.Local.transform.position);
+            Assert.True(receipt.GetComponent<CrewGear>().IsSpent);
+        }
     }
 }
