@@ -111,6 +111,7 @@ namespace CompanyItems.Example
             ship.transform.position = new Vector3(0f, 0f, -30f);
             start.elevatorTransform = ship.transform;
             start.propsContainer = new GameObject("PropsContainer").transform;
+            start.playerSpawnPositions = Enumerable.Range(0, 4).Select(i => Child(ship.transform, "PlayerSpawn" + i, new Vector3(i * 1.5f - 2.25f, 0f, 2f))).ToArray();
             var room = new GameObject("ShipInnerRoomBounds").AddComponent<BoxCollider>();
             room.transform.position = ship.transform.position + Vector3.up * 2f;
             room.size = new Vector3(12f, 5f, 8f);

@@ -58,7 +58,12 @@ public class StartOfRound : NetworkBehaviour
     public void UpdatePlayerVoiceEffects() { }
     public void SendChangedWeightEvent() { }
 
-    public void ShipHasLeft() => shipIsLeaving = false;
+    /// <summary>The ship is off the moon and in orbit.</summary>
+    public void ShipHasLeft()
+    {
+        shipIsLeaving = shipHasLanded = false;
+        inShipPhase = true;
+    }
 }
 
 public class SelectableLevel : ScriptableObject

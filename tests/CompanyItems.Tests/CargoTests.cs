@@ -99,5 +99,33 @@ namespace CompanyItems.Tests
             Assert.Equal(new Vector3(2, 0, 2), round.Local.transform.position);
             Assert.True(receipt.GetComponent<CrewGear>().IsSpent);
         }
+    
+
+        [Fact]
+        public void ScrapInsuranceBringsItsScrapAboardWhenTheShipLeavesAndAllowsOnePolicyAnExpedition()
+        {
+            var round = StartRound();
+            Frames(2);
+            var sheet = Spawn(ItemNamed("Metal sheet"), new Vector3(0, .2f, 1.5f), 45);
+            var second = Spawn(ItemNamed("Metal sheet"), new Vector3(1, .2f, 1.5f), 20);
+            var spare = Grab(round.Local, Spawn(ItemNamed("Scrap Insurance"), Vector3.zero));
+            var policy = Grab(round.Local, Spawn(ItemNamed("Scrap Insurance"), Vector3.zero));
+            Aim(round.Local, sheet.transform.position);
+            Use(round.Local);
+            Frames(1);
+            Assert.True(policy.GetComponent<CrewGear>().IsSpent);
+            SwitchSlot(round.Local, 0);
+            Aim(round.Local, second.transform.position);
+            Use(round.Local);
+            Assert.False(spare.GetComponent<CrewGear>().IsSpent);
+
+            round.Local.transform.position = ShipFloor;
+            round.StartOfRound.ShipHasLeft();
+            Frames(60);
+            Assert.True(sheet.isInShipRoom && round.StartOfRound.shipInnerRoomBounds.bounds.Contains(sheet.transform.position));
+            Assert.Equal(45, round.RoundManager.scrapCollectedInLevel);
+            Assert.False(second.isInShipRoom);
+            Assert.Contains("Insurance paid out.", OnScreen);
+        }
     }
 }
