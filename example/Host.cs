@@ -146,6 +146,8 @@ namespace CompanyItems.Example
             var floor = new GameObject("Floor") { layer = 8 }.AddComponent<BoxCollider>();
             floor.transform.position = new Vector3(0f, -.5f, 0f);
             floor.size = new Vector3(200f, 1f, 200f);
+            foreach (var spot in new[] { new Vector3(6f, 0f, 6f), new Vector3(-6f, 0f, 6f) })
+                new GameObject("ScrapSpawn") { transform = { position = spot } }.AddComponent<RandomScrapSpawn>().itemSpawnRange = 2f;
 
             round.Local = Player(0, "Host", new Vector3(0f, 0f, 0f));
             round.Crewmate = Player(1, "Crewmate", new Vector3(3f, 0f, 0f));

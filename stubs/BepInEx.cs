@@ -76,6 +76,8 @@ namespace BepInEx.Configuration
     public abstract class AcceptableValueBase
     {
         public abstract object Clamp(object value);
+        /// <summary>The comment line the file shows for the accepted values.</summary>
+        public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
@@ -85,6 +87,8 @@ namespace BepInEx.Configuration
         public T MaxValue { get; }
         public override object Clamp(object value) =>
             MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
+        public override string ToDescriptionString() => "# Acceptable value range: From " + Text(MinValue) + " to " + Text(MaxValue);
+        private static string Text(T bound) => Convert.ToString(bound, System.Globalization.CultureInfo.InvariantCulture);
     }
 
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
@@ -92,6 +96,7 @@ namespace BepInEx.Configuration
         public AcceptableValueList(params T[] acceptableValues) => AcceptableValues = acceptableValues;
         public T[] AcceptableValues { get; }
         public override object Clamp(object value) => value is T t && AcceptableValues.Contains(t) ? t : AcceptableValues[0];
+        public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues);
     }
 
     public class ConfigDescription
@@ -114,6 +119,8 @@ namespace BepInEx.Configuration
         public abstract object BoxedValue { get; set; }
         public abstract string Serialize();
         public abstract void Deserialize(string text);
+        public abstract Type SettingType { get; }
+        public abstract string DefaultText { get; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -148,6 +155,8 @@ namespace BepInEx.Configuration
         private T Accept(T candidate) => Description?.AcceptableValues == null ? candidate : (T)Description.AcceptableValues.Clamp(candidate);
 
         public override string Serialize() => Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+        public override Type SettingType => typeof(T);
+        public override string DefaultText => Convert.ToString(DefaultValue, System.Globalization.CultureInfo.InvariantCulture);
 
         public override void Deserialize(string text)
         {
@@ -233,8 +242,14 @@ namespace BepInEx.Configuration
                 writer.WriteLine();
                 foreach (var pair in group)
                 {
-                    if (entries.TryGetValue(pair.Key, out var entry) && !string.IsNullOrEmpty(entry.Description?.Description))
-                        writer.WriteLine("## " + entry.Description.Description.Replace("\n", "\n## "));
+                    if (entries.TryGetValue(pair.Key, out var entry))
+                    {
+                        if (!string.IsNullOrEmpty(entry.Description?.Description))
+                            writer.WriteLine("## " + entry.Description.Description.Replace("\n", "\n## "));
+                        writer.WriteLine("# Setting type: " + entry.SettingType.Name);
+                        writer.WriteLine("# Default value: " + entry.DefaultText);
+                        if (entry.Description?.AcceptableValues != null) writer.WriteLine(entry.Description.AcceptableValues.ToDescriptionString());
+                    }
                     writer.WriteLine($"{pair.Key.Item2} = {pair.Value}");
                     writer.WriteLine();
                 }

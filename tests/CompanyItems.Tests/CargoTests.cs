@@ -127,5 +127,23 @@ namespace CompanyItems.Tests
             Assert.False(second.isInShipRoom);
             Assert.Contains("Insurance paid out.", OnScreen);
         }
+    
+
+        [Fact]
+        public void OneBonusGearItemSpawnsWithAValueInItsRangeOncePerLevel()
+        {
+            var round = StartRound();
+            Frames(2);
+            GrabbableObject[] Bonus() => Object.FindObjectsOfType<CrewGear>().Select(gear => gear.GetComponent<GrabbableObject>()).ToArray();
+            void SyncScrap() { round.RoundManager.StartCoroutine(round.RoundManager.waitForScrapToSpawnToSync(new Unity.Netcode.NetworkObjectReference[0], new int[0])); Frames(2); }
+            SyncScrap();
+            var bonus = Assert.Single(Bonus());
+            Assert.InRange(bonus.scrapValue, bonus.itemProperties.minValue, bonus.itemProperties.maxValue);
+            SyncScrap();
+            Assert.Single(Bonus());
+            round.RoundManager.LoadNewLevel(7, round.StartOfRound.currentLevel);
+            SyncScrap();
+            Assert.Equal(2, Bonus().Length);
+        }
     }
 }

@@ -30,5 +30,14 @@ namespace CompanyItems.Tests
             Assert.Contains("PromienWybuchu = 6", StartWithConfig(string.Format(old, "6")));
             Assert.Contains("PromienWybuchu = 5.5", StartWithConfig(string.Format(old.Replace("v0.1.1", "v0.11.3"), "5.5")));
         }
+    
+
+        [Fact]
+        public void ALegacyBonusCountOfTwoIsLoweredToOneAndAChosenCountIsKept()
+        {
+            const string legacy = "[Scrap Spawning]\n\n# Setting type: Int32\n# Default value: {0}\n# Acceptable value range: From 0 to 10\nBonus Spawn Count = 2\n";
+            Assert.Contains("Bonus Spawn Count = 1", StartWithConfig(string.Format(legacy, 2)));
+            Assert.Contains("Bonus Spawn Count = 2", StartWithConfig(string.Format(legacy, 1)));
+        }
     }
 }
