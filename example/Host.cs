@@ -105,8 +105,10 @@ namespace CompanyItems.Example
             var start = Spawned<StartOfRound>("StartOfRound");
             StartOfRound.Instance = start;
             start.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
-            start.allItemsList.itemsList.AddRange(Resources.FindObjectsOfTypeAll<Item>().Where(item => item.spawnPrefab)
-                .OrderBy(item => Items.scrapItems.Any(s => s.item == item) || Items.plainItems.Any(p => p.item == item) ? 1 : 0));
+            // The game's items first, then what LethalLib registered, in its order.
+            var registered = Items.scrapItems.Select(s => s.item).Concat(Items.shopItems.Select(s => s.item)).Concat(Items.plainItems.Select(p => p.item)).ToList();
+            start.allItemsList.itemsList.AddRange(Resources.FindObjectsOfTypeAll<Item>().Where(item => item.spawnPrefab && !registered.Contains(item)));
+            start.allItemsList.itemsList.AddRange(registered);
             var ship = new GameObject("HangarShip");
             ship.transform.position = new Vector3(0f, 0f, -30f);
             start.elevatorTransform = ship.transform;
