@@ -1,0 +1,55 @@
+using System.IO;
+using System.Text.RegularExpressions;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+using static CompanyItems.Example.Host;
+
+namespace CompanyItems.Tests
+{
+    public class WandTests
+    {
+        /// <summary>The player edits a setting in the plug-in's config file, and the file is read again.</summary>
+        internal static void Setting(string key, string value)
+        {
+            var config = Start().Config;
+            File.WriteAllText(config.ConfigFilePath, Regex.Replace(File.ReadAllText(config.ConfigFilePath), "(?m)^" + key + " = .*$", key + " = " + value));
+            config.Reload();
+        }
+
+        [Fact]
+        public void TheWandFiresAfterItsChargeAndItsBlastHitsWhatIsWithinTheRadiusFromTheSettings()
+        {
+            Setting("CzasLadowania", "1");
+            Setting("PromienWybuchu", "6");
+            Setting("SzansaRozpadu", "1");
+            var round = StartRound(typeof(HoarderBugAI));
+            var type = round.StartOfRound.currentLevel.Enemies[0].enemyType;
+            var near = ((NetworkObject)round.RoundManager.SpawnEnemyGameObject(new Vector3(0, 0, 12), 180, 0, type)).GetComponent<EnemyAI>();
+            var far = ((NetworkObject)round.RoundManager.SpawnEnemyGameObject(new Vector3(7, 0, 12), 180, 0, type)).GetComponent<EnemyAI>();
+            var mine = new GameObject("Landmine") { layer = 21, transform = { position = new Vector3(2, 0, 10) } };
+            mine.AddComponent<BoxCollider>().isTrigger = true;
+            mine.AddComponent<NetworkObject>();
+            var landmine = mine.AddComponent<Landmine>();
+            landmine.NetworkObject.Spawn();
+            Frames(2);
+            var wand = Grab(round.Local, Spawn(ItemNamed("Fireball Wand"), Vector3.zero));
+
+            Use(round.Local);
+            Frames(5);
+            Use(round.Local, false);
+            Frames(40);
+            Assert.False(near.isEnemyDead || landmine.hasExploded || wand.GetComponent<PrzedmiotyKompanii.CrewGear>().IsSpent);
+
+            Use(round.Local);
+            Frames(40);
+            Assert.True(near.isEnemyDead && landmine.hasExploded);
+            Assert.False(far.isEnemyDead);
+            Assert.True(wand.GetComponent<PrzedmiotyKompanii.CrewGear>().IsSpent);
+            Assert.Equal(90, round.Local.health);
+            Setting("CzasLadowania", "5");
+            Setting("PromienWybuchu", "11");
+            Setting("SzansaRozpadu", "0.5");
+        }
+    }
+}
