@@ -39,6 +39,7 @@ namespace CompanyItems.Example
             var sheet = VanillaItem("MetalSheet", "Metal sheet", typeof(PhysicsProp));
             sheet.isScrap = true;
             sheet.weight = 1.2f;
+            VanillaItem("WalkieTalkie", "Walkie-talkie", typeof(WalkieTalkie));
             var boombox = VanillaItem("Boombox", "Boombox", typeof(BoomboxItem));
             var speaker = boombox.spawnPrefab.AddComponent<AudioSource>();
             boombox.spawnPrefab.GetComponent<BoomboxItem>().boomboxAudio = speaker;
@@ -134,6 +135,7 @@ namespace CompanyItems.Example
             round.Hud.itemSlotIcons = Enumerable.Range(0, 4).Select(i => new GameObject("Slot" + i).AddComponent<Image>()).ToArray();
             round.Hud.itemOnlySlotIcon = new GameObject("ItemOnlySlot").AddComponent<Image>();
             round.Hud.holdingTwoHandedItem = new GameObject("HoldingTwoHandedItem").AddComponent<Image>();
+            round.Hud.chatTextField = new GameObject("ChatTextField").AddComponent<TMP_InputField>();
             round.Hud.gameOverAnimator = new GameObject("GameOverScreen").AddComponent<Animator>();
             round.Hud.audioListenerLowPass = new GameObject("AudioListener").AddComponent<AudioLowPassFilter>();
             round.Hud.controlTipLines = Enumerable.Range(0, 4).Select(i => new GameObject("ControlTip" + i).AddComponent<TextMeshProUGUI>()).ToArray();
@@ -314,7 +316,14 @@ namespace CompanyItems.Example
             var round = StartRound();
             Frames(3);
             Console.WriteLine("Round started on " + round.StartOfRound.currentLevel.PlanetName + "; bound messages:");
-            foreach (var name in round.Network.CustomMessagingManager.RegisteredNames) Console.WriteLine("  " + name);
+            var messages = round.Network.CustomMessagingManager;
+            foreach (var name in messages.RegisteredNames) Console.WriteLine("  " + name);
+            round.Network.Shutdown();
+            Frames(1);
+            Console.WriteLine("Network shut down; bound messages left: " + messages.RegisteredNames.Count);
+            // Closing the game destroys its objects, the plug-in's among them.
+            UnityEngine.Object.Destroy(plugin.gameObject);
+            Console.WriteLine("Game closed; the plug-in's patches " + (Harmony.HasAnyPatches(CompanyItemsPlugin.Id) ? "remain" : "are removed"));
         }
     }
 }

@@ -190,7 +190,7 @@ public class WalkieTalkie : GrabbableObject
     public bool speakingIntoWalkieTalkie;
     public void SwitchWalkieTalkieOn(bool on) => isBeingUsed = on;
     public override void Update() { }
-    public void SetPlayerSpeakingOnWalkieTalkieServerRpc(int playerId) { }
+    public void SetPlayerSpeakingOnWalkieTalkieServerRpc(int playerId) => StartOfRound.Instance.allPlayerScripts[playerId].speakingToWalkieTalkie = true;
 }
 
 public class ShotgunItem : GrabbableObject

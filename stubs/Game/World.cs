@@ -154,9 +154,23 @@ public class GameNetworkManager : MonoBehaviour
 public class HUDManager : NetworkBehaviour
 {
     public static HUDManager Instance { get; set; }
-    public void AddPlayerChatMessageServerRpc(string chatMessage, int playerId) { }
-    private void EnableChat_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) { }
-    private void SubmitChat_performed(UnityEngine.InputSystem.InputAction.CallbackContext context) { }
+    /// <summary>The chat as every machine shows it.</summary>
+    public readonly List<string> ChatMessages = new List<string>();
+    public void AddPlayerChatMessageServerRpc(string chatMessage, int playerId) => ChatMessages.Add(chatMessage);
+    /// <summary>The chat key opens the local player's chat box.</summary>
+    private void EnableChat_performed(UnityEngine.InputSystem.InputAction.CallbackContext context)
+    {
+        var local = GameNetworkManager.Instance.localPlayerController;
+        if (local && !local.isPlayerDead) local.isTypingChat = true;
+    }
+    /// <summary>Submitting sends what the chat box holds and closes it.</summary>
+    private void SubmitChat_performed(UnityEngine.InputSystem.InputAction.CallbackContext context)
+    {
+        var local = GameNetworkManager.Instance.localPlayerController;
+        if (!local || !local.isTypingChat) return;
+        local.isTypingChat = false;
+        if (chatTextField && !string.IsNullOrEmpty(chatTextField.text)) AddPlayerChatMessageServerRpc(chatTextField.text, (int)local.playerClientId);
+    }
     public readonly List<string> Tips = new List<string>();
     public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1") =>
         Tips.Add(headerText + ": " + bodyText);

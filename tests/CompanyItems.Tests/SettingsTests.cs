@@ -7,7 +7,10 @@ namespace CompanyItems.Tests
     public class SettingsTests
     {
         /// <summary>Runs the README's example start in a fresh game folder holding this config file, then reads the file back.</summary>
-        private static string StartWithConfig(string config)
+        private static string StartWithConfig(string config) => RunExample(config).config;
+
+        /// <summary>The example start's output and the config file it leaves.</summary>
+        private static (string output, string config) RunExample(string config)
         {
             var game = Directory.CreateTempSubdirectory("company-items-").FullName;
             var file = Path.Combine(game, "BepInEx", "config", "galtavo.przedmiotykmp.cfg");
@@ -16,10 +19,10 @@ namespace CompanyItems.Tests
             var start = new ProcessStartInfo("dotnet", typeof(CompanyItems.Example.Host).Assembly.Location)
                 { WorkingDirectory = game, RedirectStandardOutput = true, RedirectStandardError = true };
             using var host = Process.Start(start);
-            host.StandardOutput.ReadToEnd();
+            string output = host.StandardOutput.ReadToEnd();
             host.WaitForExit();
             Assert.Equal(0, host.ExitCode);
-            return File.ReadAllText(file);
+            return (output, File.ReadAllText(file));
         }
 
         [Fact]
@@ -38,6 +41,16 @@ namespace CompanyItems.Tests
             const string legacy = "[Scrap Spawning]\n\n# Setting type: Int32\n# Default value: {0}\n# Acceptable value range: From 0 to 10\nBonus Spawn Count = 2\n";
             Assert.Contains("Bonus Spawn Count = 1", StartWithConfig(string.Format(legacy, 2)));
             Assert.Contains("Bonus Spawn Count = 2", StartWithConfig(string.Format(legacy, 1)));
+        }
+    
+
+        [Fact]
+        public void TheSessionsEndUnbindsTheMessagesAndClosingTheGameRemovesEveryPatch()
+        {
+            string output = RunExample("").output;
+            Assert.Contains("galtavo.przedmiotykmp/7/gear-input", output);
+            Assert.Contains("bound messages left: 0", output);
+            Assert.Contains("the plug-in's patches are removed", output);
         }
     }
 }
