@@ -182,6 +182,7 @@ namespace CompanyItems.Example
             enemy.enemyType = type;
             enemy.creatureSFX = prefab.AddComponent<AudioSource>();
             enemy.creatureVoice = prefab.AddComponent<AudioSource>();
+            enemy.agent = prefab.AddComponent<UnityEngine.AI.NavMeshAgent>();
             var collider = prefab.AddComponent<BoxCollider>();
             collider.center = Vector3.up;
             collider.size = new Vector3(1f, 2f, 1f);
@@ -254,6 +255,19 @@ namespace CompanyItems.Example
         public static void Frames(int count, float step = .05f)
         {
             for (int i = 0; i < count; i++) Time.Advance(step);
+        }
+
+        /// <summary>A map hazard the level spawns (a landmine or turret): its casing on the hazards layer, spawned.</summary>
+        public static T Hazard<T>(Vector3 position) where T : NetworkBehaviour
+        {
+            var go = new GameObject(typeof(T).Name) { layer = 21, transform = { position = position } };
+            var casing = go.AddComponent<BoxCollider>();
+            casing.center = Vector3.up * .1f;
+            casing.size = new Vector3(.6f, .2f, .6f);
+            go.AddComponent<NetworkObject>();
+            var hazard = go.AddComponent<T>();
+            hazard.NetworkObject.Spawn();
+            return hazard;
         }
 
         /// <summary>The ship, where the host saves the items that lie in it.</summary>

@@ -1,5 +1,6 @@
-// Stand-in for Unity's navigation module (UnityEngine.AI). There is no baked nav mesh here: any
-// collider surface counts as walkable, found by a ray cast downwards, and a path is the straight line.
+// Stand-in for Unity's navigation module (UnityEngine.AI). There is no baked nav mesh here: the solid
+// surface of the level's geometry layers counts as walkable, found by a ray cast downwards, and a path
+// is the straight line.
 namespace UnityEngine.AI
 {
     public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
@@ -28,7 +29,9 @@ namespace UnityEngine.AI
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
             hit = default;
-            if (!Physics.Raycast(sourcePosition + Vector3.up * maxDistance, Vector3.down, out RaycastHit ground, maxDistance * 2f)) return false;
+            int walkable = LayerMask.GetMask("Default", "Room", "Colliders", "Terrain", "MiscLevelGeometry");
+            if (!Physics.Raycast(sourcePosition + Vector3.up * maxDistance, Vector3.down, out RaycastHit ground, maxDistance * 2f,
+                walkable == 0 ? Physics.DefaultRaycastLayers : walkable, QueryTriggerInteraction.Ignore)) return false;
             if (Vector3.Distance(ground.point, sourcePosition) > maxDistance) return false;
             hit = new NavMeshHit { position = ground.point, distance = Vector3.Distance(ground.point, sourcePosition), hit = true };
             return true;

@@ -41,5 +41,141 @@ namespace CompanyItems.Tests
             Assert.True(deck.enabled);
             Assert.False(kit);
         }
+    
+
+        [Fact]
+        public void ABridgeOverUnbrokenFloorOrInsideTheShipIsRefusedAndTheKitKept()
+        {
+            var round = StartRound();
+            Frames(2);
+            var kit = Grab(round.Local, Spawn(ItemNamed("Pocket Bridge"), Vector3.zero));
+            Use(round.Local);
+            Frames(1);
+            Assert.Contains("Adjust the dial", OnScreen);
+            round.Local.isInHangarShipRoom = true;
+            Use(round.Local);
+            Frames(1);
+            Assert.Contains("Use this equipment on a moon, outside the ship.", OnScreen);
+            Assert.Same(kit, round.Local.currentlyHeldObjectServer);
+        }
+
+        [Fact]
+        public void ABridgeTheCrewmateLaysCrushesThePlayerUnderItsFall()
+        {
+            var round = StartRound();
+            Chasm();
+            round.Crewmate.transform.position = new Vector3(0, 10, 0);
+            round.Local.transform.position = new Vector3(0, 10, 1.5f);
+            Frames(2);
+            var kit = Grab(round.Crewmate, Spawn(ItemNamed("Pocket Bridge"), round.Crewmate.transform.position));
+            Crewmate.Send(round, Crewmate.Use, kit.NetworkObjectId, Vector3.forward);
+            Frames(40);
+            Assert.True(round.Local.isPlayerDead);
+        }
+
+        [Fact]
+        public void AFuseClampKeepsItsMineAndTurretOffUntilTheShipIsBackInOrbit()
+        {
+            var round = StartRound();
+            var clamped = Hazard<Landmine>(new Vector3(0, 0, 1.5f));
+            var loose = Hazard<Landmine>(new Vector3(3, 0, 6));
+            var turret = Hazard<Turret>(new Vector3(-1.5f, 0, 1.5f));
+            Frames(2);
+            var second = Grab(round.Local, Spawn(ItemNamed("Fuse Clamp"), Vector3.zero));
+            Grab(round.Local, Spawn(ItemNamed("Fuse Clamp"), Vector3.zero));
+            Aim(round.Local, clamped.transform.position + Vector3.up * .1f);
+            Use(round.Local);
+            Frames(2);
+            SwitchSlot(round.Local, 0);
+            Use(round.Local);
+            Frames(1);
+            Assert.Contains("That hazard already has a clamp fitted.", OnScreen);
+            Aim(round.Local, new Vector3(0, 0, 1));
+            Use(round.Local);
+            Frames(1);
+            Assert.Contains("Aim at the casing of a nearby turret or landmine.", OnScreen);
+            Aim(round.Local, turret.transform.position + Vector3.up * .1f);
+            Use(round.Local);
+            Frames(2);
+            Assert.False(second);
+
+            void Step(Landmine mine) => typeof(Landmine).GetMethod("OnTriggerExit", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(mine, new object[] { round.Crewmate.thisController });
+            Step(clamped);
+            clamped.ExplodeMineServerRpc();
+            turret.ToggleTurretEnabled(true);
+            Assert.False(clamped.hasExploded || turret.turretActive);
+            Step(loose);
+            Assert.True(loose.hasExploded);
+
+            round.StartOfRound.ShipHasLeft();
+            Frames(2);
+            clamped.ToggleMine(true);
+            Assert.True(clamped.mineActivated);
+        }
+
+        [Fact]
+        public void EmployeeOfTheMonthDrawsAChasingEnemyUntilItDeflatesAndIsRefusedInTheShip()
+        {
+            var round = StartRound(typeof(HoarderBugAI));
+            var bug = round.RoundManager.SpawnEnemyGameObject(new Vector3(0, 0, 8), 180, 0, round.StartOfRound.currentLevel.Enemies[0].enemyType);
+            var enemy = ((Unity.Netcode.NetworkObject)bug).GetComponent<EnemyAI>();
+            enemy.SetMovingTowardsTargetPlayer(round.Local);
+            Frames(2);
+            var decoy = Grab(round.Local, Spawn(ItemNamed("Employee of the Month"), Vector3.zero));
+            round.Local.isInHangarShipRoom = true;
+            Use(round.Local);
+            Frames(1);
+            Assert.False(decoy.GetComponent<CrewGear>().IsSpent);
+            round.Local.isInHangarShipRoom = false;
+            Use(round.Local);
+            Frames(20);
+            Assert.False(enemy.movingTowardsTargetPlayer);
+            Assert.True((enemy.destination - GameObject.Find("Employee of the Month").transform.position).magnitude < .6f);
+
+            Frames(16, 1f);
+            Assert.True(enemy.movingTowardsTargetPlayer);
+            Assert.Null(GameObject.Find("Employee of the Month"));
+        }
+
+        [Fact]
+        public void AnIncidentRecorderMarksItsHoldersPlaceOfDeathForTheCrew()
+        {
+            var round = StartRound();
+            round.Crewmate.transform.position = new Vector3(0, 0, 12);
+            Frames(2);
+            var recorder = Grab(round.Crewmate, Spawn(ItemNamed("Incident Recorder"), round.Crewmate.transform.position));
+            Crewmate.Send(round, Crewmate.Use, recorder.NetworkObjectId, Vector3.forward);
+            Crewmate.Send(round, Crewmate.Use, recorder.NetworkObjectId, Vector3.forward);
+            Assert.Contains(round.Network.CustomMessagingManager.SentToOthers, sent => sent.clientId == 1);
+            round.Crewmate.KillPlayerServerRpc(1, true, Vector3.zero, (int)CauseOfDeath.Blast, 0, Vector3.zero);
+            Frames(2);
+            Assert.True(recorder.GetComponent<CrewGear>().IsSpent);
+            Assert.NotNull(GameObject.Find("Incident Recorder signal"));
+            Assert.Contains("RECORDER", OnScreen);
+            Assert.Contains("12 m", OnScreen);
+            Frames(61, 1f);
+            Assert.DoesNotContain("RECORDER", OnScreen);
+        }
+
+        [Fact]
+        public void ShiftSwapTradesPlacesWhenTheCrewmateAcceptsAndRefusesAnEmptyAim()
+        {
+            var round = StartRound();
+            round.Crewmate.transform.position = new Vector3(0, 0, 6);
+            Frames(2);
+            var device = Grab(round.Local, Spawn(ItemNamed("Shift Swap"), Vector3.zero));
+            Aim(round.Local, new Vector3(8, 1.6f, 0));
+            Use(round.Local);
+            Frames(1);
+            Assert.Contains("Aim at a crewmate within 25 m", OnScreen);
+            Aim(round.Local, round.Crewmate.transform.position + Vector3.up * 1.25f);
+            Use(round.Local);
+            Frames(1);
+            Assert.Contains("Swap requested. Waiting for your crewmate.", OnScreen);
+            Crewmate.Send(round, Crewmate.AcceptSwap, 1, Vector3.zero);
+            Frames(2);
+            Assert.True((round.Local.transform.position - new Vector3(0, 0, 6)).magnitude < .1f);
+            Assert.True(device.GetComponent<CrewGear>().IsSpent);
+        }
     }
 }

@@ -27,11 +27,7 @@ namespace CompanyItems.Tests
             var type = round.StartOfRound.currentLevel.Enemies[0].enemyType;
             var near = ((NetworkObject)round.RoundManager.SpawnEnemyGameObject(new Vector3(0, 0, 12), 180, 0, type)).GetComponent<EnemyAI>();
             var far = ((NetworkObject)round.RoundManager.SpawnEnemyGameObject(new Vector3(7, 0, 12), 180, 0, type)).GetComponent<EnemyAI>();
-            var mine = new GameObject("Landmine") { layer = 21, transform = { position = new Vector3(2, 0, 10) } };
-            mine.AddComponent<BoxCollider>().isTrigger = true;
-            mine.AddComponent<NetworkObject>();
-            var landmine = mine.AddComponent<Landmine>();
-            landmine.NetworkObject.Spawn();
+            var landmine = Hazard<Landmine>(new Vector3(2, 0, 10));
             Frames(2);
             var wand = Grab(round.Local, Spawn(ItemNamed("Fireball Wand"), Vector3.zero));
 

@@ -1,0 +1,22 @@
+using Unity.Collections;
+using Unity.Netcode;
+using UnityEngine;
+using static CompanyItems.Example.Host;
+
+namespace CompanyItems.Tests
+{
+    /// <summary>What the crewmate's plug-in sends the host: a gear input message of a code, an item id and an aim.</summary>
+    internal static class Crewmate
+    {
+        internal const byte Use = 0, ZombieInteract = 7, BiteHeld = 8, AcceptSwap = 12;
+
+        internal static void Send(Round round, byte code, ulong item, Vector3 aim)
+        {
+            using var writer = new FastBufferWriter(21, Allocator.Temp);
+            writer.WriteValueSafe(code);
+            writer.WriteValueSafe(item);
+            writer.WriteValueSafe(aim);
+            round.Network.CustomMessagingManager.Receive("galtavo.przedmiotykmp/7/gear-input", 1, writer.ToArray());
+        }
+    }
+}
