@@ -138,7 +138,13 @@ namespace CompanyItems.Example
             round.Hud.chatTextField = new GameObject("ChatTextField").AddComponent<TMP_InputField>();
             round.Hud.gameOverAnimator = new GameObject("GameOverScreen").AddComponent<Animator>();
             round.Hud.audioListenerLowPass = new GameObject("AudioListener").AddComponent<AudioLowPassFilter>();
-            round.Hud.controlTipLines = Enumerable.Range(0, 4).Select(i => new GameObject("ControlTip" + i).AddComponent<TextMeshProUGUI>()).ToArray();
+            var hudCanvas = new GameObject("HUD", typeof(RectTransform)).AddComponent<Canvas>().transform;
+            round.Hud.controlTipLines = Enumerable.Range(0, 4).Select(i =>
+            {
+                var line = new GameObject("ControlTip" + i, typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+                line.transform.SetParent(hudCanvas, false);
+                return line;
+            }).ToArray();
 
             var settings = new GameObject("IngamePlayerSettings").AddComponent<IngamePlayerSettings>();
             IngamePlayerSettings.Instance = settings;

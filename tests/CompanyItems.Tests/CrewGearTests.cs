@@ -1,0 +1,47 @@
+using System.Linq;
+using PrzedmiotyKompanii;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using static CompanyItems.Example.Host;
+
+namespace CompanyItems.Tests
+{
+    public class CrewGearTests
+    {
+        [Fact]
+        public void SplitEyeOpensAViewThatFollowsItsAimFiresOnceAndClosesAfterAMinute()
+        {
+            var round = StartRound(typeof(HoarderBugAI));
+            var enemy = ((NetworkObject)round.RoundManager.SpawnEnemyGameObject(new Vector3(0, 0, 10), 180, 0, round.StartOfRound.currentLevel.Enemies[0].enemyType)).GetComponent<EnemyAI>();
+            Frames(2);
+            var second = Grab(round.Local, Spawn(ItemNamed("Split Eye"), Vector3.zero));
+            round.StartOfRound.activeCamera = null;
+            Use(round.Local);
+            Frames(1);
+            Assert.Contains("The split view is unavailable.", OnScreen);
+            round.StartOfRound.activeCamera = round.Local.gameplayCamera;
+            var eye = Grab(round.Local, Spawn(ItemNamed("Split Eye"), Vector3.zero));
+            Use(round.Local);
+            Frames(2);
+            Assert.True(eye.GetComponent<CrewGear>().IsSpent);
+            var view = GameObject.Find("Split Eye camera").transform;
+            Aim(round.Local, new Vector3(0, 1, 10));
+            Frames(10);
+            Assert.True(Vector3.Angle(view.forward, new Vector3(0, 1, 10) - new Vector3(0, 1.6f, 0)) < 2f);
+            Keyboard.current[Key.F3].Set(true);
+            Frames(2);
+            Keyboard.current[Key.F3].Set(false);
+            Assert.True(enemy.isEnemyDead);
+
+            SwitchSlot(round.Local, 0);
+            Use(round.Local);
+            Frames(1);
+            Assert.Contains("Wait for the current effect to end.", OnScreen);
+            Assert.False(second.GetComponent<CrewGear>().IsSpent);
+            Frames(61, 1f);
+            Assert.Null(GameObject.Find("Split Eye camera"));
+        }
+    }
+}
