@@ -43,5 +43,38 @@ namespace CompanyItems.Tests
             Frames(61, 1f);
             Assert.Null(GameObject.Find("Split Eye camera"));
         }
+    
+
+        [Fact]
+        public void HoldingTheBrainJarMakesAZombieTiedToItUntilACrewmateReturnsTheBrain()
+        {
+            var round = StartRound();
+            Frames(2);
+            var jar = Grab(round.Local, Spawn(ItemNamed("Brain Jar"), Vector3.zero));
+            Use(round.Local);
+            Frames(20);
+            Use(round.Local, false);
+            Frames(60);
+            Assert.DoesNotContain("ZOMBIE", OnScreen);
+
+            Use(round.Local);
+            Frames(70);
+            Use(round.Local, false);
+            Frames(1);
+            Assert.Contains("YOU ARE A ZOMBIE", OnScreen);
+            Assert.True(jar.GetComponent<CrewGear>().IsSpent);
+            Assert.Contains("Host", jar.customGrabTooltip);
+            Assert.True(round.StartOfRound.voiceChatModule.IsMuted);
+            var sheet = Grab(round.Local, Spawn(ItemNamed("Metal sheet"), Vector3.zero));
+            Assert.DoesNotContain(sheet, round.Local.ItemSlots);
+
+            round.Local.DiscardHeldObject();
+            round.Crewmate.transform.position = new Vector3(1.5f, 0, 0);
+            Grab(round.Crewmate, jar);
+            Crewmate.Send(round, Crewmate.ZombieInteract, round.Local.OwnerClientId, (Vector3.up - round.Crewmate.playerEye.position).normalized);
+            Frames(2);
+            Assert.DoesNotContain("ZOMBIE", OnScreen);
+            Assert.False(round.StartOfRound.voiceChatModule.IsMuted);
+        }
     }
 }
