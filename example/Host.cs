@@ -304,6 +304,14 @@ namespace CompanyItems.Example
         public static void SwitchSlot(PlayerControllerB player, int slot) =>
             AccessTools.Method(typeof(PlayerControllerB), "SwitchToItemSlot").Invoke(player, new object[] { slot, null });
 
+        /// <summary>The game's input for interact: pressing calls Interact_performed; releasing lets the action go.</summary>
+        public static void Interact(PlayerControllerB player, bool down = true)
+        {
+            var action = IngamePlayerSettings.Instance.playerInput.actions.FindAction("Interact");
+            action.control.Set(down);
+            if (down) AccessTools.Method(typeof(PlayerControllerB), "Interact_performed").Invoke(player, new object[] { new InputAction.CallbackContext { action = action } });
+        }
+
         /// <summary>The game's input for use: pressing calls ActivateItem_performed, releasing ActivateItem_canceled.</summary>
         public static void Use(PlayerControllerB player, bool down = true)
         {

@@ -76,5 +76,89 @@ namespace CompanyItems.Tests
             Assert.DoesNotContain("ZOMBIE", OnScreen);
             Assert.False(round.StartOfRound.voiceChatModule.IsMuted);
         }
+    
+
+        [Fact]
+        public void StrangeSyringeMakesAnInfectiousZombieWhoseHeldBiteTurnsACrewmateUntilTheShipLeaves()
+        {
+            var round = StartRound();
+            round.Crewmate.transform.position = new Vector3(0, 0, 1.5f);
+            Frames(2);
+            Grab(round.Local, Spawn(ItemNamed("Strange Syringe"), Vector3.zero));
+            Use(round.Local);
+            Frames(20);
+            Assert.Contains("INFECTIOUS ZOMBIE", OnScreen);
+
+            Aim(round.Local, round.Crewmate.transform.position + Vector3.up);
+            Interact(round.Local);
+            Frames(60);
+            Interact(round.Local, false);
+            var jar = Object.FindObjectsOfType<CrewGear>().Single(gear => gear.Kind == Gear.BrainJar);
+            Assert.Contains("Crewmate", jar.GetComponent<GrabbableObject>().customGrabTooltip);
+            Assert.True((jar.transform.position - round.Crewmate.transform.position).magnitude < 1.5f);
+
+            round.StartOfRound.ShipHasLeft();
+            Frames(2);
+            Assert.DoesNotContain("ZOMBIE", OnScreen);
+        }
+
+        [Fact]
+        public void FriendSpawnerRevivesADeadCrewmateAheadOfTheCaller()
+        {
+            var round = StartRound();
+            Frames(2);
+            round.Crewmate.KillPlayerServerRpc(1, true, Vector3.zero, (int)CauseOfDeath.Mauling, 0, Vector3.zero);
+            var spawner = Grab(round.Local, Spawn(ItemNamed("Friend Spawner"), Vector3.zero));
+            Use(round.Local);
+            Frames(2);
+            Assert.False(round.Crewmate.isPlayerDead);
+            Assert.Equal(50, round.Crewmate.health);
+            Assert.True(round.Crewmate.transform.position.z > .5f);
+            Assert.True(spawner.GetComponent<CrewGear>().IsSpent);
+        }
+
+        [Fact]
+        public void FriendSpawnerWithNobodyDeadBringsAMaskedOnlyWhereTheLevelHasOne()
+        {
+            var round = StartRound();
+            Frames(2);
+            var spawner = Grab(round.Local, Spawn(ItemNamed("Friend Spawner"), Vector3.zero));
+            Use(round.Local);
+            Frames(2);
+            Assert.False(spawner.GetComponent<CrewGear>().IsSpent);
+
+            round = StartRound(typeof(MaskedPlayerEnemy));
+            Frames(2);
+            Grab(round.Local, Spawn(ItemNamed("Friend Spawner"), Vector3.zero));
+            Use(round.Local);
+            Frames(2);
+            var mimic = Assert.Single(Object.FindObjectsOfType<MaskedPlayerEnemy>());
+            Assert.Same(round.Local, mimic.targetPlayer);
+        }
+
+        [Fact]
+        public void ASmiledEnemyCannotHurtPlayersForAMinuteAndASmiledPlayerWearsItBriefly()
+        {
+            var round = StartRound(typeof(HoarderBugAI));
+            var enemy = ((NetworkObject)round.RoundManager.SpawnEnemyGameObject(new Vector3(0, 0, 8), 180, 0, round.StartOfRound.currentLevel.Enemies[0].enemyType)).GetComponent<EnemyAI>();
+            round.Crewmate.transform.position = new Vector3(3, 0, 4);
+            Frames(2);
+            Grab(round.Local, Spawn(ItemNamed("Smile Cannon"), Vector3.zero));
+            Grab(round.Local, Spawn(ItemNamed("Smile Cannon"), Vector3.zero));
+            Aim(round.Local, new Vector3(0, 1, 8));
+            Use(round.Local);
+            SwitchSlot(round.Local, 0);
+            Aim(round.Local, round.Crewmate.transform.position + Vector3.up);
+            Use(round.Local);
+            Frames(20);
+            enemy.OnCollideWithPlayer(round.Local.thisController);
+            Assert.Equal(100, round.Local.health);
+            Assert.NotNull(round.Crewmate.GetComponentsInChildren<Transform>(true).FirstOrDefault(part => part.name == "Smile Cannon sticker"));
+
+            Frames(61, 1f);
+            Assert.Null(round.Crewmate.GetComponentsInChildren<Transform>(true).FirstOrDefault(part => part.name == "Smile Cannon sticker"));
+            enemy.OnCollideWithPlayer(round.Local.thisController);
+            Assert.Equal(80, round.Local.health);
+        }
     }
 }
