@@ -1,7 +1,8 @@
 // Stand-in for Unity Netcode for GameObjects (Unity.Netcode) and Unity.Collections: a single-process
 // network where this machine is the host. Spawning gives objects ids, named messages written with
 // FastBufferWriter are delivered to the handlers registered for the target client, and
-// FastBufferReader reads the same bytes back.
+// FastBufferReader reads the same bytes back. Other clients connect by id; their messages arrive through
+// Receive, and what is sent to them is kept in SentToOthers.
 using System;
 using System.Collections.Generic;
 using System.Linq;

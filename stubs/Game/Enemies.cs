@@ -1,6 +1,6 @@
 // Stand-in for the host game's enemies, hazards and special items (Assembly-CSharp): EnemyAI and the
 // kinds src/ names, Turret, Landmine and the items it treats apart. They hold the fields src/ reads and
-// writes; the game's own behaviour is not rebuilt.
+// writes; the game's own behaviour is not rebuilt beyond the boombox's music and a walkie's speaker.
 using System;
 using GameNetcodeStuff;
 using Unity.Netcode;

@@ -1,5 +1,6 @@
 // Stand-in for the host game's round, HUD, network and terminal classes (Assembly-CSharp). They hold
-// the state src/ reads and writes; the game's own logic is not rebuilt.
+// the state src/ reads and writes; the game's own logic is not rebuilt beyond the ship's save and load,
+// the chat and the ship reaching orbit.
 using System;
 using System.Collections.Generic;
 using GameNetcodeStuff;

@@ -1,6 +1,7 @@
 // Stand-in for Unity's physics (UnityEngine.PhysicsModule): colliders, rigid bodies, the character
 // controller and the Physics queries. Queries test the live colliders' world bounds (boxes, spheres,
-// capsules as boxes) with real ray/sphere/box math; there is no simulation step.
+// capsules as boxes) with real ray/sphere/box math; there is no simulation step, but a character
+// controller's move stops at colliders and reports the hit.
 using System;
 using System.Collections.Generic;
 using System.Linq;

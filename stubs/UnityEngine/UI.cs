@@ -1,5 +1,5 @@
 // Stand-in for Unity UI and IMGUI (UnityEngine.UI, RectTransform, Canvas, GUI, Event): components that keep the values set
-// on them; nothing is drawn.
+// on them; nothing is drawn, but GUI keeps the last frame's texts in Shown.
 using UnityEngine;
 
 namespace UnityEngine
