@@ -189,6 +189,7 @@ namespace CompanyItems.Example
             enemy.creatureSFX = prefab.AddComponent<AudioSource>();
             enemy.creatureVoice = prefab.AddComponent<AudioSource>();
             enemy.agent = prefab.AddComponent<UnityEngine.AI.NavMeshAgent>();
+            if (enemy is HoarderBugAI bug) bug.chitterSFX = new[] { AudioClip.Create("Chitter", 22050, 1, 44100, false) };
             var collider = prefab.AddComponent<BoxCollider>();
             collider.center = Vector3.up;
             collider.size = new Vector3(1f, 2f, 1f);

@@ -177,6 +177,10 @@ namespace CompanyItems.Tests
             Assert.True(round.Local.thisPlayerModel.forceRenderingOff);
             Assert.True(round.StartOfRound.voiceChatModule.IsMuted);
             Assert.Contains("MUTAGEN SLIME", OnScreen);
+            Use(round.Local);
+            Frames(1);
+            var call = round.Local.transform.Find("Mutagen morph/Chitter").GetComponent<AudioSource>();
+            Assert.Equal("Chitter", call.lastOneShot.name);
 
             Frames(61, 1f);
             Assert.Null(round.Local.transform.Find("Mutagen morph"));

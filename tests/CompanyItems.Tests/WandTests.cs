@@ -47,5 +47,30 @@ namespace CompanyItems.Tests
             Setting("PromienWybuchu", "11");
             Setting("SzansaRozpadu", "0.5");
         }
+    
+
+        [Fact]
+        public void ACrewmatesFireballHurtsThePlayerWithinItsBlast()
+        {
+            var round = StartRound();
+            var wall = new GameObject("Wall") { layer = 8, transform = { position = new Vector3(3, 1, 8) } }.AddComponent<BoxCollider>();
+            wall.size = new Vector3(6, 4, 1);
+            round.Local.transform.position = new Vector3(0, 0, 5);
+            Frames(2);
+            var wand = Grab(round.Crewmate, Spawn(ItemNamed("Fireball Wand"), round.Crewmate.transform.position));
+            void Send(byte kind, Vector3 aim)
+            {
+                using var writer = new Unity.Netcode.FastBufferWriter(21, Unity.Collections.Allocator.Temp);
+                writer.WriteValueSafe(kind);
+                writer.WriteValueSafe(wand.NetworkObjectId);
+                writer.WriteValueSafe(aim);
+                round.Network.CustomMessagingManager.Receive("galtavo.przedmiotykmp/3/input", 1, writer.ToArray());
+            }
+            Send(1, Vector3.zero);
+            Frames(110);
+            Send(3, Vector3.forward);
+            Frames(20);
+            Assert.Equal(100 - 65, round.Local.health);
+        }
     }
 }
