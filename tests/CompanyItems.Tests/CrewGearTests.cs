@@ -51,6 +51,12 @@ namespace CompanyItems.Tests
             var round = StartRound();
             Frames(2);
             var jar = Grab(round.Local, Spawn(ItemNamed("Brain Jar"), Vector3.zero));
+            round.StartOfRound.inShipPhase = true;
+            Use(round.Local);
+            Frames(1);
+            Assert.Contains("You can use this after landing.", OnScreen);
+            Use(round.Local, false);
+            round.StartOfRound.inShipPhase = false;
             Use(round.Local);
             Frames(20);
             Use(round.Local, false);
@@ -88,6 +94,11 @@ namespace CompanyItems.Tests
             Use(round.Local);
             Frames(20);
             Assert.Contains("INFECTIOUS ZOMBIE", OnScreen);
+            round.Local.DiscardHeldObject();
+            var sheet = Grab(round.Crewmate, Spawn(ItemNamed("Metal sheet"), Vector3.zero, 20));
+            Crewmate.Send(round, Crewmate.ZombieInteract, round.Local.OwnerClientId, (Vector3.up - round.Crewmate.playerEye.position).normalized);
+            Frames(2);
+            Assert.Same(sheet, round.Local.currentlyHeldObjectServer);
 
             Aim(round.Local, round.Crewmate.transform.position + Vector3.up);
             Interact(round.Local);
@@ -96,6 +107,7 @@ namespace CompanyItems.Tests
             var jar = Object.FindObjectsOfType<CrewGear>().Single(gear => gear.Kind == Gear.BrainJar);
             Assert.Contains("Crewmate", jar.GetComponent<GrabbableObject>().customGrabTooltip);
             Assert.True((jar.transform.position - round.Crewmate.transform.position).magnitude < 1.5f);
+
 
             round.StartOfRound.ShipHasLeft();
             Frames(2);
