@@ -40,6 +40,7 @@ namespace CompanyItems.Tests
             Assert.Equal(5f, deck.size.z, 1);
             Assert.True(deck.enabled);
             Assert.False(kit);
+            Assert.True(round.Local.currentlyHeldObjectServer is null && !round.Local.isHoldingObject);
         }
     
 
@@ -176,6 +177,33 @@ namespace CompanyItems.Tests
             Frames(2);
             Assert.True((round.Local.transform.position - new Vector3(0, 0, 6)).magnitude < .1f);
             Assert.True(device.GetComponent<CrewGear>().IsSpent);
+        }
+    
+
+        [Fact]
+        public void ACrewmatesSwapOfferIsAcceptedWithTheKeyFromTheSettingsOrExpires()
+        {
+            WandTests.Setting("Accept Key", "G");
+            var round = StartRound();
+            round.Crewmate.transform.position = new Vector3(0, 0, 6);
+            Frames(2);
+            var device = Grab(round.Crewmate, Spawn(ItemNamed("Shift Swap"), round.Crewmate.transform.position));
+            void Offer() => Crewmate.Send(round, Crewmate.Use, device.NetworkObjectId, (round.Local.transform.position + Vector3.up * 1.25f - round.Crewmate.playerEye.position).normalized);
+            Offer();
+            Frames(10, 1f);
+            Keyboard.current[Key.G].Set(true);
+            Frames(1);
+            Keyboard.current[Key.G].Set(false);
+            Assert.Equal(Vector3.zero, round.Local.transform.position);
+
+            Offer();
+            Frames(2);
+            Assert.Contains("[G] Accept", OnScreen);
+            Keyboard.current[Key.G].Set(true);
+            Frames(2);
+            Keyboard.current[Key.G].Set(false);
+            Assert.True((round.Local.transform.position - new Vector3(0, 0, 6)).magnitude < .1f);
+            WandTests.Setting("Accept Key", "F4");
         }
     }
 }
