@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using PrzedmiotyKompanii;
 using UnityEngine;
 using Xunit;
@@ -43,12 +42,10 @@ namespace CompanyItems.Tests
         public void AShrunkPlayerIsIgnoredByEnemiesTurretsAndMinesUntilTheEffectEnds()
         {
             var round = StartRound(typeof(HoarderBugAI));
-            var bug = round.RoundManager.SpawnEnemyGameObject(new Vector3(0, 0, 8), 180, 0, round.StartOfRound.currentLevel.Enemies[0].enemyType);
-            var enemy = ((Unity.Netcode.NetworkObject)bug).GetComponent<EnemyAI>();
+            var enemy = Level.Enemy(round, new Vector3(0, 0, 8));
             var turret = new GameObject("TurretScript").AddComponent<Turret>();
             turret.transform.position = new Vector3(0, .1f, -5);
             var mine = new GameObject("Landmine").AddComponent<Landmine>();
-            void StepOnMine() => typeof(Landmine).GetMethod("OnTriggerExit", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(mine, new object[] { round.Local.thisController });
             Frames(2);
             Grab(round.Local, Spawn(ItemNamed("Shrink Gum"), round.Local.transform.position));
             Use(round.Local);
@@ -58,13 +55,13 @@ namespace CompanyItems.Tests
             enemy.SetMovingTowardsTargetPlayer(round.Local);
             Assert.False(enemy.movingTowardsTargetPlayer);
             Assert.Null(turret.CheckForPlayersInLineOfSight());
-            StepOnMine();
+            Level.StepOver(mine, round.Local);
             Assert.False(mine.hasExploded);
 
             Frames(61, 1f);
             Assert.True(enemy.PlayerIsTargetable(round.Local));
             Assert.Same(round.Local, turret.CheckForPlayersInLineOfSight());
-            StepOnMine();
+            Level.StepOver(mine, round.Local);
             Assert.True(mine.hasExploded);
         }
 
@@ -72,8 +69,7 @@ namespace CompanyItems.Tests
         public void PowerBeanGivesAThousandHealthAndPowerShotsThatHurtAnEnemyThenLeavesTheLowerHealth()
         {
             var round = StartRound(typeof(HoarderBugAI));
-            var bug = round.RoundManager.SpawnEnemyGameObject(new Vector3(0, 0, 8), 180, 0, round.StartOfRound.currentLevel.Enemies[0].enemyType);
-            var enemy = ((Unity.Netcode.NetworkObject)bug).GetComponent<EnemyAI>();
+            var enemy = Level.Enemy(round, new Vector3(0, 0, 8));
             Frames(2);
             Grab(round.Local, Spawn(ItemNamed("Power Bean"), round.Local.transform.position));
             Use(round.Local);

@@ -14,7 +14,7 @@ namespace CompanyItems.Tests
         public void SplitEyeOpensAViewThatFollowsItsAimFiresOnceAndClosesAfterAMinute()
         {
             var round = StartRound(typeof(HoarderBugAI));
-            var enemy = ((NetworkObject)round.RoundManager.SpawnEnemyGameObject(new Vector3(0, 0, 10), 180, 0, round.StartOfRound.currentLevel.Enemies[0].enemyType)).GetComponent<EnemyAI>();
+            var enemy = Level.Enemy(round, new Vector3(0, 0, 10));
             Frames(2);
             var second = Grab(round.Local, Spawn(ItemNamed("Split Eye"), Vector3.zero));
             round.StartOfRound.activeCamera = null;
@@ -152,7 +152,7 @@ namespace CompanyItems.Tests
         public void ASmiledEnemyCannotHurtPlayersForAMinuteAndASmiledPlayerWearsItBriefly()
         {
             var round = StartRound(typeof(HoarderBugAI));
-            var enemy = ((NetworkObject)round.RoundManager.SpawnEnemyGameObject(new Vector3(0, 0, 8), 180, 0, round.StartOfRound.currentLevel.Enemies[0].enemyType)).GetComponent<EnemyAI>();
+            var enemy = Level.Enemy(round, new Vector3(0, 0, 8));
             round.Crewmate.transform.position = new Vector3(3, 0, 4);
             Frames(2);
             Grab(round.Local, Spawn(ItemNamed("Smile Cannon"), Vector3.zero));

@@ -19,4 +19,15 @@ namespace CompanyItems.Tests
             round.Network.CustomMessagingManager.Receive("galtavo.przedmiotykmp/7/gear-input", 1, writer.ToArray());
         }
     }
+
+    /// <summary>The level's first inside creature, spawned by the round manager as the game spawns enemies, facing the player.</summary>
+    internal static class Level
+    {
+        internal static EnemyAI Enemy(Round round, Vector3 position) =>
+            ((NetworkObject)round.RoundManager.SpawnEnemyGameObject(position, 180, 0, round.StartOfRound.currentLevel.Enemies[0].enemyType)).GetComponent<EnemyAI>();
+
+        /// <summary>A player steps over the mine: the physics engine reports the player's collider leaving its trigger.</summary>
+        internal static void StepOver(Landmine mine, GameNetcodeStuff.PlayerControllerB player) =>
+            typeof(Landmine).GetMethod("OnTriggerExit", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(mine, new object[] { player.thisController });
+    }
 }

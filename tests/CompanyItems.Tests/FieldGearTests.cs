@@ -100,12 +100,11 @@ namespace CompanyItems.Tests
             Frames(2);
             Assert.False(second);
 
-            void Step(Landmine mine) => typeof(Landmine).GetMethod("OnTriggerExit", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(mine, new object[] { round.Crewmate.thisController });
-            Step(clamped);
+            Level.StepOver(clamped, round.Crewmate);
             clamped.ExplodeMineServerRpc();
             turret.ToggleTurretEnabled(true);
             Assert.False(clamped.hasExploded || turret.turretActive);
-            Step(loose);
+            Level.StepOver(loose, round.Crewmate);
             Assert.True(loose.hasExploded);
 
             round.StartOfRound.ShipHasLeft();
@@ -118,8 +117,7 @@ namespace CompanyItems.Tests
         public void EmployeeOfTheMonthDrawsAChasingEnemyUntilItDeflatesAndIsRefusedInTheShip()
         {
             var round = StartRound(typeof(HoarderBugAI));
-            var bug = round.RoundManager.SpawnEnemyGameObject(new Vector3(0, 0, 8), 180, 0, round.StartOfRound.currentLevel.Enemies[0].enemyType);
-            var enemy = ((Unity.Netcode.NetworkObject)bug).GetComponent<EnemyAI>();
+            var enemy = Level.Enemy(round, new Vector3(0, 0, 8));
             enemy.SetMovingTowardsTargetPlayer(round.Local);
             Frames(2);
             var decoy = Grab(round.Local, Spawn(ItemNamed("Employee of the Month"), Vector3.zero));

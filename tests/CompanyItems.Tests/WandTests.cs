@@ -24,9 +24,8 @@ namespace CompanyItems.Tests
             Setting("PromienWybuchu", "6");
             Setting("SzansaRozpadu", "1");
             var round = StartRound(typeof(HoarderBugAI));
-            var type = round.StartOfRound.currentLevel.Enemies[0].enemyType;
-            var near = ((NetworkObject)round.RoundManager.SpawnEnemyGameObject(new Vector3(0, 0, 12), 180, 0, type)).GetComponent<EnemyAI>();
-            var far = ((NetworkObject)round.RoundManager.SpawnEnemyGameObject(new Vector3(7, 0, 12), 180, 0, type)).GetComponent<EnemyAI>();
+            var near = Level.Enemy(round, new Vector3(0, 0, 12));
+            var far = Level.Enemy(round, new Vector3(7, 0, 12));
             var landmine = Hazard<Landmine>(new Vector3(2, 0, 10));
             Frames(2);
             var wand = Grab(round.Local, Spawn(ItemNamed("Fireball Wand"), Vector3.zero));
