@@ -333,7 +333,7 @@ namespace CompanyItems.Example
         {
             Start();
             Console.WriteLine("Scrap items:");
-            foreach (var scrap in Items.scrapItems) Console.WriteLine("  " + scrap.item.itemName);
+            foreach (var scrap in Items.scrapItems) Console.WriteLine("  " + scrap.item.itemName + " (spawn weight " + scrap.leveltypeRarity.Values.Sum() + ")");
             Console.WriteLine("Shop items:");
             foreach (var shop in Items.shopItems) Console.WriteLine("  " + shop.item.itemName + " (" + shop.price + ")");
             Console.WriteLine("Plain items:");

@@ -52,5 +52,14 @@ namespace CompanyItems.Tests
             Assert.Contains("bound messages left: 0", output);
             Assert.Contains("the plug-in's patches are removed", output);
         }
+    
+
+        [Fact]
+        public void NaturalSpawnWeightsAreTheItemsWeightsFromTheFileScaledByThePercent()
+        {
+            string output = RunExample("[Scrap Spawning]\n\nNatural Spawn Weight Percent = 50\n\n[Występowanie złomu]\n\nShrink Gum = 30\n").output;
+            Assert.Contains("Shrink Gum (spawn weight 15)", output);
+            Assert.Contains("Incident Recorder (spawn weight 0)", output);
+        }
     }
 }
