@@ -203,5 +203,26 @@ namespace CompanyItems.Tests
             Assert.True((round.Local.transform.position - new Vector3(0, 0, 6)).magnitude < .1f);
             WandTests.Setting("Accept Key", "F4");
         }
+    
+
+        [Fact]
+        public void ARecorderArmsOnceAndADroppedOneRecordsNothing()
+        {
+            var round = StartRound();
+            Frames(2);
+            var recorder = Grab(round.Local, Spawn(ItemNamed("Incident Recorder"), Vector3.zero));
+            Use(round.Local);
+            Frames(1);
+            Assert.Contains("Recorder armed. Keep it in your inventory.", OnScreen);
+            Use(round.Local);
+            Frames(1);
+            Assert.Contains("You already have an armed recorder.", OnScreen);
+            round.Local.DiscardHeldObject();
+            Frames(10);
+            round.Local.KillPlayer(Vector3.zero);
+            Frames(2);
+            Assert.Null(GameObject.Find("Incident Recorder signal"));
+            Assert.False(recorder.GetComponent<CrewGear>().IsSpent);
+        }
     }
 }
