@@ -333,26 +333,31 @@ namespace UnityEngine
             gameObject?.components.Remove(this);
         }
 
-        private static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
+        private static readonly Dictionary<(Type, string, Type), MethodInfo> Messages = new Dictionary<(Type, string, Type), MethodInfo>();
 
-        internal static bool Handles(object target, string method) => FindMessage(target.GetType(), method) != null;
+        internal static bool Handles(object target, string method) => FindMessage(target.GetType(), method, null) != null;
 
-        private static MethodInfo FindMessage(Type targetType, string method)
+        /// <summary>The engine's message method on the type or a base type, taking no parameter or the one given.</summary>
+        private static MethodInfo FindMessage(Type targetType, string method, Type parameter)
         {
-            if (Messages.TryGetValue((targetType, method), out var found)) return found;
+            if (Messages.TryGetValue((targetType, method, parameter), out var found)) return found;
+            var parameters = parameter == null ? Type.EmptyTypes : new[] { parameter };
             for (var type = targetType; type != null && type != typeof(Component); type = type.BaseType)
             {
-                found = type.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                found = type.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, parameters, null);
                 if (found != null) break;
             }
-            return Messages[(targetType, method)] = found;
+            return Messages[(targetType, method, parameter)] = found;
         }
 
-        internal static void Invoke(object target, string method)
+        internal static void Invoke(object target, string method) => Invoke(target, method, null);
+
+        /// <summary>Sends the engine's message to the target, with the argument when one is given.</summary>
+        internal static void Invoke(object target, string method, object argument)
         {
-            var m = FindMessage(target.GetType(), method);
+            var m = FindMessage(target.GetType(), method, argument?.GetType());
             if (m == null) return;
-            try { m.Invoke(target, null); }
+            try { m.Invoke(target, argument == null ? null : new[] { argument }); }
             catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
         }
     }
@@ -377,11 +382,13 @@ namespace UnityEngine
     {
         internal IEnumerator routine;
         internal bool done;
+        /// <summary>When the routine last yielded.</summary>
+        internal float yieldedAt;
 
         /// <summary>True while what the routine last yielded still holds it: a wait, an unfinished routine or a custom instruction.</summary>
-        internal bool Waiting(float startedAt) => routine.Current switch
+        internal bool Waiting => routine.Current switch
         {
-            WaitForSeconds wait => Time.time < startedAt + wait.seconds,
+            WaitForSeconds wait => Time.time < yieldedAt + wait.seconds,
             Coroutine inner => !inner.done,
             CustomYieldInstruction custom => custom.keepWaiting,
             _ => false
@@ -419,13 +426,13 @@ namespace UnityEngine
     /// </summary>
     public class MonoBehaviour : Behaviour
     {
-        private static readonly List<(MonoBehaviour owner, Coroutine coroutine, float yieldedAt)> Running = new List<(MonoBehaviour, Coroutine, float)>();
+        private static readonly List<(MonoBehaviour owner, Coroutine coroutine)> Running = new List<(MonoBehaviour, Coroutine)>();
         private bool started;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            var coroutine = new Coroutine { routine = routine };
-            if (routine.MoveNext()) Running.Add((this, coroutine, Time.time));
+            var coroutine = new Coroutine { routine = routine, yieldedAt = Time.time };
+            if (routine.MoveNext()) Running.Add((this, coroutine));
             else coroutine.done = true;
             return coroutine;
         }
@@ -440,11 +447,10 @@ namespace UnityEngine
         {
             foreach (var entry in Running.ToArray())
             {
-                var (owner, coroutine, yieldedAt) = entry;
-                if (!Running.Contains(entry) || (owner != null && coroutine.Waiting(yieldedAt))) continue;
-                if (owner == null || !coroutine.routine.MoveNext()) { coroutine.done = true; Running.Remove(entry); continue; }
-                int at = Running.IndexOf(entry);
-                if (at >= 0) Running[at] = (owner, coroutine, Time.time);
+                var (owner, coroutine) = entry;
+                if (!Running.Contains(entry) || (owner != null && coroutine.Waiting)) continue;
+                if (owner == null || !coroutine.routine.MoveNext()) { coroutine.done = true; Running.Remove(entry); }
+                else coroutine.yieldedAt = Time.time;
             }
         }
 

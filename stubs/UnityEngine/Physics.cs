@@ -89,9 +89,7 @@ namespace UnityEngine
                     motion = ray.direction * Mathf.Max(0f, hit.distance - .01f);
                     flags = hit.normal.y > .7f ? CollisionFlags.Below : hit.normal.y < -.7f ? CollisionFlags.Above : CollisionFlags.Sides;
                     var contact = new ControllerColliderHit { controller = this, collider = hit.collider, point = hit.point, normal = hit.normal, moveDirection = ray.direction };
-                    foreach (var behaviour in GetComponents<MonoBehaviour>())
-                        behaviour.GetType().GetMethod("OnControllerColliderHit", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
-                            ?.Invoke(behaviour, new object[] { contact });
+                    foreach (var behaviour in GetComponents<MonoBehaviour>()) Invoke(behaviour, "OnControllerColliderHit", contact);
                 }
             }
             transform.position += motion;
