@@ -27,7 +27,7 @@ namespace CompanyItems.Example
         };
 
         /// <summary>
-        /// Names the layers, sets up the vanilla metal sheet and boombox the items are cloned from, loads the
+        /// Names the layers, sets up the vanilla metal sheet, walkie-talkie and boombox (the items are cloned from the sheet and boombox), loads the
         /// plug-in (its Awake runs) and starts the game's network manager, where the plug-in registers its items.
         /// </summary>
         public static CompanyItemsPlugin Start()

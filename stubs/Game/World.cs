@@ -3,6 +3,7 @@
 // the chat and the ship reaching orbit.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -143,8 +144,8 @@ public class GameNetworkManager : MonoBehaviour
     public void SaveItemsInShip()
     {
         var catalog = StartOfRound.Instance.allItemsList.itemsList;
-        var items = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(UnityEngine.Object.FindObjectsOfType<GrabbableObject>(),
-            item => item.isInShipRoom && item.itemProperties && !item.deactivated && catalog.Contains(item.itemProperties)));
+        var items = UnityEngine.Object.FindObjectsOfType<GrabbableObject>()
+            .Where(item => item.isInShipRoom && item.itemProperties && !item.deactivated && catalog.Contains(item.itemProperties)).ToArray();
         ES3.Save("shipGrabbableItemIDs", Array.ConvertAll(items, item => catalog.IndexOf(item.itemProperties)), currentSaveFileName);
         ES3.Save("shipGrabbableItemPos", Array.ConvertAll(items, item => new[] { item.transform.position.x, item.transform.position.y, item.transform.position.z }), currentSaveFileName);
         ES3.Save("shipScrapValues", Array.ConvertAll(Array.FindAll(items, item => item.itemProperties.isScrap), item => item.scrapValue), currentSaveFileName);
