@@ -82,7 +82,7 @@ namespace CompanyItems.Example
 
         /// <summary>
         /// Starts a round as the game does: a Netcode host with a crewmate connected, the round with its item
-        /// list, players and elevator, the round manager, the HUD, the player settings with their actions,
+        /// list, players and elevator, the round manager, the HUD, the sound manager, the player settings with their actions,
         /// and the level, landed, with a floor.
         /// </summary>
         public static Round StartRound(params Type[] insideEnemies)
@@ -145,6 +145,8 @@ namespace CompanyItems.Example
                 line.transform.SetParent(hudCanvas, false);
                 return line;
             }).ToArray();
+
+            SoundManager.Instance = new GameObject("SoundManager").AddComponent<SoundManager>();
 
             var settings = new GameObject("IngamePlayerSettings").AddComponent<IngamePlayerSettings>();
             IngamePlayerSettings.Instance = settings;

@@ -1,6 +1,7 @@
 // Stand-in for the host game's player and round classes (Assembly-CSharp): PlayerControllerB,
 // StartOfRound, RoundManager, HUDManager, GameNetworkManager and Terminal. They hold the state src/
-// reads and writes; the game's own logic is not rebuilt.
+// reads and writes; the game's own logic is not rebuilt. A grab turns the item's physics off and a discard
+// on again; a slot switch pockets the item that was in hand.
 using System;
 using System.Collections.Generic;
 using Unity.Netcode;
@@ -121,7 +122,8 @@ namespace GameNetcodeStuff
             for (int slot = 0; slot < ItemSlots.Length; slot++)
             {
                 if (ItemSlots[slot] == null) continue;
-                ItemSlots[slot].isHeld = false;
+                ItemSlots[slot].isHeld = ItemSlots[slot].isPocketed = false;
+                ItemSlots[slot].EnablePhysics(true);
                 ItemSlots[slot].transform.position = playerPosition;
                 carryWeight -= ItemSlots[slot].itemProperties.weight - 1f;
                 ItemSlots[slot] = null;
@@ -174,13 +176,16 @@ namespace GameNetcodeStuff
         private float sprintMultiplier = 1f;
         private void CalculateGroundNormal() { }
 
-        /// <summary>Makes the given slot the held one.</summary>
+        /// <summary>Makes the given slot the held one; the item that was in hand goes into the pocket.</summary>
         private void SwitchToItemSlot(int slot, GrabbableObject fillSlotWithItem = null)
         {
+            var previous = currentlyHeldObjectServer;
             if (fillSlotWithItem != null) ItemSlots[slot] = fillSlotWithItem;
             currentItemSlot = slot;
             currentlyHeldObjectServer = currentlyHeldObject = ItemSlots[slot];
             isHoldingObject = currentlyHeldObjectServer != null;
+            if (previous != null && previous != currentlyHeldObjectServer) { previous.isPocketed = true; previous.PocketItem(); }
+            if (isHoldingObject) currentlyHeldObjectServer.isPocketed = false;
         }
 
         private void SetSpecialGrabAnimationBool(bool setTrue, GrabbableObject currentItem = null) =>
@@ -198,7 +203,7 @@ namespace GameNetcodeStuff
 
         private void GrabObjectServerRpc(NetworkObjectReference grabbedObject) => GrabObjectClientRpc(true, grabbedObject);
 
-        /// <summary>A validated grab puts the item in the first empty slot, in this player's hand and ownership.</summary>
+        /// <summary>A validated grab puts the item in the first empty slot, in this player's hand and ownership, its physics off.</summary>
         private void GrabObjectClientRpc(bool grabValidated, NetworkObjectReference grabbedObject)
         {
             if (!grabValidated || !grabbedObject.TryGet(out NetworkObject item)) return;
@@ -209,6 +214,7 @@ namespace GameNetcodeStuff
             grabbed.isHeld = true;
             grabbed.playerHeldBy = this;
             grabbed.parentObject = localItemHolder;
+            grabbed.EnablePhysics(false);
             SwitchToItemSlot(slot, grabbed);
             grabbed.GrabItem();
             grabbed.EquipItem();
@@ -232,6 +238,7 @@ namespace GameNetcodeStuff
             if (currentlyHeldObjectServer == null) return;
             currentlyHeldObjectServer.isHeld = false;
             currentlyHeldObjectServer.playerHeldBy = null;
+            currentlyHeldObjectServer.EnablePhysics(true);
             SetObjectAsNoLongerHeld(isInElevator, isInHangarShipRoom, transform.position, currentlyHeldObjectServer);
             ItemSlots[currentItemSlot] = null;
             currentlyHeldObjectServer = currentlyHeldObject = null;

@@ -2,7 +2,8 @@
 // MonoBehaviour and Transform, plus Time, Debug, Application, LayerMask and the attributes src/ uses.
 // GameObject.AddComponent creates the component and runs its Awake as the engine would; a destroyed
 // Object compares equal to null, as in Unity. Transform keeps a real parent/child hierarchy.
-// Instantiate points a copy's references into the original hierarchy at the copy's own parts; a prefab
+// Instantiate points a copy's references into the original hierarchy at the copy's own parts, and a copy of
+// a script takes only the fields Unity serializes from its original; a prefab
 // (MarkAsPrefab) takes no part in the scene; Time.Advance is the engine's frame step.
 using System;
 using System.Collections;
@@ -442,6 +443,32 @@ namespace UnityEngine
         public void StopAllCoroutines() => Running.RemoveAll(r => r.owner == this);
 
         public void Invoke(string methodName, float time) => Invoke(this, methodName);
+
+        /// <summary>
+        /// As in Unity, a copy of a script takes from its original only the fields Unity serializes (public or
+        /// [SerializeField], not readonly or [NonSerialized], of a serializable type); its other fields start from
+        /// their initializers, as a new component's do. The stand-ins' own classes keep all their state, as the
+        /// engine's native parts and the game's serialized fields do.
+        /// </summary>
+        internal override Component CloneComponent()
+        {
+            var copy = base.CloneComponent();
+            if (GetType().Assembly == typeof(MonoBehaviour).Assembly) return copy;
+            var fresh = (Object)Activator.CreateInstance(GetType(), true);
+            Live.Remove(fresh);
+            for (var type = GetType(); type.Assembly != typeof(MonoBehaviour).Assembly; type = type.BaseType)
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (field.IsInitOnly || field.IsNotSerialized || !(field.IsPublic || field.IsDefined(typeof(SerializeField))) || !Serializable(field.FieldType))
+                        field.SetValue(copy, field.GetValue(fresh));
+            return copy;
+        }
+
+        private static bool Serializable(Type type) =>
+            type.IsPrimitive || type.IsEnum || type == typeof(string) || typeof(Object).IsAssignableFrom(type) ||
+            (type.IsValueType && type.Namespace == typeof(Object).Namespace) ||
+            (type.IsArray ? Serializable(type.GetElementType()) :
+             type.IsGenericType ? type.GetGenericTypeDefinition() == typeof(List<>) && Serializable(type.GetGenericArguments()[0]) :
+             (type.Attributes & TypeAttributes.Serializable) != 0 && !typeof(Delegate).IsAssignableFrom(type) && type.Namespace?.StartsWith("System") != true);
 
         internal static void StepCoroutines()
         {

@@ -127,6 +127,14 @@ namespace CompanyItems.Tests
             Assert.Equal(50, round.Crewmate.health);
             Assert.True(round.Crewmate.transform.position.z > .5f);
             Assert.True(spawner.GetComponent<CrewGear>().IsSpent);
+
+            round.Local.KillPlayer(Vector3.zero);
+            var crewSpawner = Grab(round.Crewmate, Spawn(ItemNamed("Friend Spawner"), round.Crewmate.transform.position));
+            Crewmate.Send(round, Crewmate.Use, crewSpawner.NetworkObjectId, Vector3.forward);
+            Frames(2);
+            Assert.Equal(50, round.Local.health);
+            Assert.Contains("You have been rescued.", OnScreen);
+            Assert.Contains(round.Network.CustomMessagingManager.SentToOthers, sent => sent.clientId == 1 && sent.payload[0] == 2 && System.BitConverter.ToInt32(sent.payload, 17) == 28);
         }
 
         [Fact]
@@ -157,6 +165,10 @@ namespace CompanyItems.Tests
             Frames(2);
             Grab(round.Local, Spawn(ItemNamed("Smile Cannon"), Vector3.zero));
             Grab(round.Local, Spawn(ItemNamed("Smile Cannon"), Vector3.zero));
+            Grab(round.Crewmate, Spawn(ItemNamed("Smile Cannon"), new Vector3(3, 0, 4)));
+            Frames(3);
+            Assert.Equal(Vector3.zero, round.Local.transform.position);
+            Assert.Equal(new Vector3(3, 0, 4), round.Crewmate.transform.position);
             Aim(round.Local, new Vector3(0, 1, 8));
             Use(round.Local);
             SwitchSlot(round.Local, 0);
