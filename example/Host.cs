@@ -69,7 +69,7 @@ namespace CompanyItems.Example
             return item;
         }
 
-        /// <summary>The round the host starts: its players, the level's floor and the round's managers.</summary>
+        /// <summary>The round the host starts: its players (this machine's and the other one's), the level's floor and the round's managers.</summary>
         public sealed class Round
         {
             public NetworkManager Network;
@@ -85,7 +85,16 @@ namespace CompanyItems.Example
         /// list, players and elevator, the round manager, the HUD, the sound manager, the player settings with their actions,
         /// and the level, landed, with a floor.
         /// </summary>
-        public static Round StartRound(params Type[] insideEnemies)
+        public static Round StartRound(params Type[] insideEnemies) => StartRound(false, insideEnemies);
+
+        /// <summary>
+        /// The same round as the crewmate's machine sees it: a Netcode client (client 1) whose player is the local
+        /// one and the host's the other; what the server spawned arrives as spawned objects, and the ship's items
+        /// are the server's to load.
+        /// </summary>
+        public static Round StartCrewmateRound(params Type[] insideEnemies) => StartRound(true, insideEnemies);
+
+        private static Round StartRound(bool asCrewmate, Type[] insideEnemies)
         {
             Start();
             // Loading the round's scene ends the last one: its network stops, its objects and the last level's creatures are gone.
@@ -95,8 +104,12 @@ namespace CompanyItems.Example
             foreach (var type in Resources.FindObjectsOfTypeAll<EnemyType>()) { UnityEngine.Object.Destroy(type.enemyPrefab); UnityEngine.Object.Destroy(type); }
             var round = new Round();
             round.Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
-            round.Network.StartHost();
-            round.Network.ConnectClient(1);
+            if (asCrewmate) round.Network.StartClient();
+            else
+            {
+                round.Network.StartHost();
+                round.Network.ConnectClient(1);
+            }
 
             var level = ScriptableObject.CreateInstance<SelectableLevel>();
             level.PlanetName = "41 Experimentation";
@@ -161,18 +174,19 @@ namespace CompanyItems.Example
             foreach (var spot in new[] { new Vector3(6f, 0f, 6f), new Vector3(-6f, 0f, 6f) })
                 new GameObject("ScrapSpawn") { transform = { position = spot } }.AddComponent<RandomScrapSpawn>().itemSpawnRange = 2f;
 
-            round.Local = Player(0, "Host", new Vector3(0f, 0f, 0f));
-            round.Crewmate = Player(1, "Crewmate", new Vector3(3f, 0f, 0f));
-            start.allPlayerScripts = new[] { round.Local, round.Crewmate };
+            var host = Player(0, "Host", new Vector3(0f, 0f, 0f));
+            var crewmate = Player(1, "Crewmate", new Vector3(3f, 0f, 0f));
+            start.allPlayerScripts = new[] { host, crewmate };
+            (round.Local, round.Crewmate) = asCrewmate ? (crewmate, host) : (host, crewmate);
             start.localPlayerController = round.Local;
             start.ClientPlayerList[0] = 0;
             start.ClientPlayerList[1] = 1;
             start.connectedPlayersAmount = 1;
             start.livingPlayers = 2;
             GameNetworkManager.Instance.localPlayerController = round.Local;
-            GameNetworkManager.Instance.isHostingGame = true;
+            GameNetworkManager.Instance.isHostingGame = !asCrewmate;
             round.StartOfRound = start;
-            start.LoadShipGrabbableItems();
+            if (!asCrewmate) start.LoadShipGrabbableItems();
             return round;
         }
 
@@ -213,8 +227,15 @@ namespace CompanyItems.Example
             var go = new GameObject(name);
             go.AddComponent<NetworkObject>();
             var component = go.AddComponent<T>();
-            go.GetComponent<NetworkObject>().Spawn();
+            ServerSpawn(go.GetComponent<NetworkObject>());
             return component;
+        }
+
+        /// <summary>The server spawns the object for its owner; on the crewmate's machine, the server's spawn arrives.</summary>
+        private static void ServerSpawn(NetworkObject networkObject, ulong owner = NetworkManager.ServerClientId)
+        {
+            if (NetworkManager.Singleton.IsServer) networkObject.SpawnWithOwnership(owner);
+            else NetworkManager.Singleton.ReceiveSpawn(networkObject, owner);
         }
 
         /// <summary>A player as the game's prefab has it: controller, camera at the eyes, item holder, body and screen.</summary>
@@ -247,8 +268,8 @@ namespace CompanyItems.Example
             foreach (var action in new[] { player.playerActions.Movement.ActivateItem, player.playerActions.Movement.Jump, player.playerActions.Movement.Move }) action.Enable();
             player.playerScreen = new GameObject("PlayerScreen" + client).AddComponent<Canvas>();
             player.cursorTip = player.playerScreen.gameObject.AddComponent<TextMeshProUGUI>();
-            if (client == 0) StartOfRound.Instance.activeCamera = Camera.main = player.gameplayCamera;
-            networkObject.SpawnWithOwnership(client);
+            if (client == NetworkManager.Singleton.LocalClientId) StartOfRound.Instance.activeCamera = Camera.main = player.gameplayCamera;
+            ServerSpawn(networkObject, client);
             return player;
         }
 
@@ -275,7 +296,7 @@ namespace CompanyItems.Example
             casing.size = new Vector3(.6f, .2f, .6f);
             go.AddComponent<NetworkObject>();
             var hazard = go.AddComponent<T>();
-            hazard.NetworkObject.Spawn();
+            ServerSpawn(hazard.NetworkObject);
             return hazard;
         }
 
@@ -288,7 +309,7 @@ namespace CompanyItems.Example
             var prop = UnityEngine.Object.Instantiate(item.spawnPrefab, position, Quaternion.identity).GetComponent<GrabbableObject>();
             if (value > 0) prop.SetScrapValue(value);
             prop.isInShipRoom = prop.isInElevator = StartOfRound.Instance.shipInnerRoomBounds.bounds.Contains(position);
-            prop.NetworkObject.Spawn();
+            ServerSpawn(prop.NetworkObject);
             return prop;
         }
 

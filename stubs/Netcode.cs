@@ -1,8 +1,9 @@
 // Stand-in for Unity Netcode for GameObjects (Unity.Netcode) and Unity.Collections: a single-process
-// network where this machine is the host. Spawning gives objects ids, named messages written with
-// FastBufferWriter are delivered to the handlers registered for the target client, and
-// FastBufferReader reads the same bytes back. Other clients connect by id; their messages arrive through
-// Receive, and what is sent to them is kept in SentToOthers.
+// network where this machine is the host or a client. Spawning gives objects ids, named messages written
+// with FastBufferWriter are delivered to the handlers registered for the target client, and
+// FastBufferReader reads the same bytes back. Other clients connect by id; the messages of other machines
+// (on a client, the server's from client 0) arrive through Receive, and what is sent to them is kept in
+// SentToOthers. On a client, the objects the server spawned arrive through ReceiveSpawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -43,15 +44,35 @@ namespace Unity.Netcode
         /// <summary>Starts this machine as the host: server and client 0 at once.</summary>
         public bool StartHost()
         {
-            IsServer = IsHost = IsClient = true;
-            LocalClientId = ServerClientId;
+            IsServer = IsHost = true;
+            Begin(ServerClientId);
+            ConnectClient(ServerClientId);
+            return true;
+        }
+
+        /// <summary>Starts this machine as a client; the server, which runs in no process here, gives it the first id after its own.</summary>
+        public bool StartClient()
+        {
+            IsServer = IsHost = false;
+            Begin(ServerClientId + 1);
+            return true;
+        }
+
+        private void Begin(ulong localClientId)
+        {
+            IsClient = true;
+            LocalClientId = localClientId;
             ConnectedClientsIds.Clear();
-            ConnectedClientsIds.Add(ServerClientId);
             ConnectedClients.Clear();
-            ConnectedClients[ServerClientId] = new NetworkClient { ClientId = ServerClientId };
             CustomMessagingManager = new CustomMessagingManager(this);
             SpawnManager = new NetworkSpawnManager(spawned);
-            return true;
+        }
+
+        /// <summary>On a client: an object the server spawned arrives, owned by the given client, under the next id as the server gave them.</summary>
+        public void ReceiveSpawn(NetworkObject networkObject, ulong ownerClientId)
+        {
+            networkObject.ChangeOwnership(ownerClientId);
+            networkObject.Spawned(this);
         }
 
         /// <summary>The host's side of a crewmate joining: the client is connected under its id.</summary>
@@ -109,6 +130,11 @@ namespace Unity.Netcode
         {
             var manager = NetworkManager.Singleton;
             if (manager == null || !manager.IsServer) throw new NotServerException("Only the server can spawn NetworkObjects");
+            Spawned(manager);
+        }
+
+        internal void Spawned(NetworkManager manager)
+        {
             NetworkObjectId = manager.Spawn(this);
             IsSpawned = true;
             foreach (var behaviour in GetComponentsInChildren<NetworkBehaviour>(true)) behaviour.OnNetworkSpawn();
@@ -253,7 +279,7 @@ namespace Unity.Netcode
         /// <summary>What was sent to other clients, which run in no other process here: message name, client and bytes.</summary>
         public readonly List<(string name, ulong clientId, byte[] payload)> SentToOthers = new List<(string, ulong, byte[])>();
 
-        /// <summary>A message arriving from another client: it reaches this machine's handler for the name, if any.</summary>
+        /// <summary>A message arriving from another machine: it reaches this machine's handler for the name, if any.</summary>
         public void Receive(string messageName, ulong senderClientId, byte[] payload)
         {
             if (handlers.TryGetValue(messageName, out var handler)) handler(senderClientId, new FastBufferReader(payload));

@@ -5,18 +5,18 @@ using static CompanyItems.Example.Host;
 
 namespace CompanyItems.Tests
 {
-    /// <summary>What the crewmate's plug-in sends the host: a gear input message of a code, an item id and an aim.</summary>
+    /// <summary>What the crewmate's plug-in sends the host: a gear input (or wand input) message of a code, an item id and an aim.</summary>
     internal static class Crewmate
     {
-        internal const byte Use = 0, ZombieInteract = 7, BiteHeld = 8, AcceptSwap = 12;
+        internal const byte Use = 0, Snapshot = 2, ZombieInteract = 7, BiteHeld = 8, AcceptSwap = 12;
 
-        internal static void Send(Round round, byte code, ulong item, Vector3 aim)
+        internal static void Send(Round round, byte code, ulong item, Vector3 aim, string message = "galtavo.przedmiotykmp/7/gear-input")
         {
             using var writer = new FastBufferWriter(21, Allocator.Temp);
             writer.WriteValueSafe(code);
             writer.WriteValueSafe(item);
             writer.WriteValueSafe(aim);
-            round.Network.CustomMessagingManager.Receive("galtavo.przedmiotykmp/7/gear-input", 1, writer.ToArray());
+            round.Network.CustomMessagingManager.Receive(message, 1, writer.ToArray());
         }
     }
 
