@@ -43,7 +43,6 @@ namespace BepInEx
     {
         /// <summary>Where plug-in settings live; the host may point it elsewhere before loading.</summary>
         public static string ConfigPath { get; set; } = Path.Combine(Path.GetTempPath(), "CompanyItemsHost", "config");
-        public static string PluginPath { get; set; } = AppContext.BaseDirectory;
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -272,10 +271,8 @@ namespace BepInEx.Logging
             LogEvent?.Invoke(level, data);
             Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
         }
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }

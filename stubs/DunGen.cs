@@ -1,18 +1,6 @@
-// Stand-in for DunGen (the host's dungeon generator): the tile and dungeon types src/ names.
-using System.Collections.Generic;
-using UnityEngine;
-
+// Stand-in for DunGen (the host's dungeon generator): src/ opens the DunGen namespace but names nothing
+// in it; this keeps the namespace present.
 namespace DunGen
 {
-    public class Tile : MonoBehaviour { }
-
-    public class Dungeon : MonoBehaviour
-    {
-        public List<Tile> AllTiles { get; } = new List<Tile>();
-    }
-}
-
-namespace DunGen.Graph
-{
-    public class DungeonFlow : ScriptableObject { }
+    internal static class NamespaceMarker { }
 }

@@ -33,11 +33,4 @@ public static class ES3
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.WriteAllText(path, JsonSerializer.Serialize(data));
     }
-
-    public static void DeleteKey(string key, string filePath)
-    {
-        var data = Read(filePath);
-        if (!data.Remove(key)) return;
-        File.WriteAllText(PathOf(filePath), JsonSerializer.Serialize(data));
-    }
 }

@@ -55,13 +55,6 @@ namespace LethalLib.Modules
             NetworkPrefabs.RegisterNetworkPrefab(spawnableItem.spawnPrefab);
         }
 
-        public static void RegisterShopItem(Item shopItem, int price)
-        {
-            shopItem.creditsWorth = price;
-            shopItems.Add(new ShopItem { item = shopItem, price = price });
-            NetworkPrefabs.RegisterNetworkPrefab(shopItem.spawnPrefab);
-        }
-
         public static void RegisterItem(Item plainItem)
         {
             plainItems.Add(new PlainItem { item = plainItem });

@@ -114,7 +114,6 @@ namespace Unity.Netcode
     {
         public NetworkSpawnManager(Dictionary<ulong, NetworkObject> spawned) => SpawnedObjects = spawned;
         public Dictionary<ulong, NetworkObject> SpawnedObjects { get; }
-        public List<NetworkObject> SpawnedObjectsList => SpawnedObjects.Values.ToList();
     }
 
     public class NetworkObject : MonoBehaviour
@@ -123,8 +122,6 @@ namespace Unity.Netcode
         public ulong OwnerClientId { get; private set; }
         public bool IsSpawned { get; private set; }
         public bool IsOwner => NetworkManager.Singleton != null && OwnerClientId == NetworkManager.Singleton.LocalClientId;
-        public bool DontDestroyWithOwner { get; set; }
-        public bool AutoObjectParentSync { get; set; } = true;
 
         public void Spawn(bool destroyWithScene = false)
         {
@@ -152,7 +149,6 @@ namespace Unity.Netcode
         }
 
         public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
-        public void RemoveOwnership() => OwnerClientId = NetworkManager.ServerClientId;
         public bool TrySetParent(Transform parent, bool worldPositionStays = true) { transform.SetParent(parent, worldPositionStays); return true; }
         public bool TrySetParent(GameObject parent, bool worldPositionStays = true) => TrySetParent(parent?.transform, worldPositionStays);
     }
@@ -207,7 +203,6 @@ namespace Unity.Netcode
         }
 
         public int Length => position;
-        public int Capacity => buffer.Length;
 
         public void WriteValueSafe<T>(in T value) where T : unmanaged
         {
@@ -257,7 +252,6 @@ namespace Unity.Netcode
             position += length;
         }
 
-        public bool TryBeginRead(int bytes) => position + bytes <= buffer.Length;
         public void Dispose() { }
     }
 
@@ -297,11 +291,5 @@ namespace Unity.Netcode
         {
             foreach (var id in clientIds) SendNamedMessage(messageName, id, messageStream, networkDelivery);
         }
-
-        public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
-            SendNamedMessage(messageName, manager.ConnectedClientsIds, messageStream, networkDelivery);
     }
-
-    [AttributeUsage(AttributeTargets.Method)] public class ServerRpcAttribute : Attribute { public bool RequireOwnership { get; set; } = true; }
-    [AttributeUsage(AttributeTargets.Method)] public class ClientRpcAttribute : Attribute { }
 }

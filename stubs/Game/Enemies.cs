@@ -33,7 +33,6 @@ public class EnemyAI : NetworkBehaviour
     public bool inSpecialAnimation, isInsidePlayerShip, moveTowardsDestination = true;
 
     public virtual void Update() { }
-    public virtual void DoAIInterval() { }
     public virtual void KillEnemy(bool destroy = false) => isEnemyDead = true;
     public void KillEnemyOnOwnerClient(bool overrideDestroy = false) => KillEnemy(overrideDestroy);
     public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
@@ -43,7 +42,6 @@ public class EnemyAI : NetworkBehaviour
     }
     public void HitEnemyClientRpc(int force, int playerWhoHit, bool playHitSFX, int hitID) =>
         HitEnemy(force, playerWhoHit >= 0 ? StartOfRound.Instance.allPlayerScripts[playerWhoHit] : null, playHitSFX, hitID);
-    public void SetDestinationToPosition(Vector3 position, bool checkForPath = false) => destination = position;
     public void SwitchToBehaviourState(int stateIndex) => currentBehaviourStateIndex = stateIndex;
 
     public bool PlayerIsTargetable(PlayerControllerB playerScript, bool cannotBeInShip = false, bool overrideInsideFactoryCheck = false) =>
@@ -122,8 +120,6 @@ public class MaskedPlayerEnemy : EnemyAI
 public class Turret : NetworkBehaviour
 {
     public bool turretActive = true;
-    public float rotationRange = 30f;
-    public Transform centerPoint;
     public Transform aimPoint;
     public PlayerControllerB targetPlayerWithRotation;
     public AudioSource mainAudio, berserkAudio, farAudio, bulletCollisionAudio;
@@ -196,7 +192,6 @@ public class WalkieTalkie : GrabbableObject
 public class ShotgunItem : GrabbableObject
 {
     public int shellsLoaded;
-    public bool safetyOn = true;
 
     public void ShootGun(Vector3 shotgunPosition, Vector3 shotgunForward)
     {
@@ -217,13 +212,11 @@ public class RagdollGrabbableObject : GrabbableObject
 public class DeadBodyInfo : MonoBehaviour
 {
     public PlayerControllerB playerScript;
-    public int playerObjectId;
     public GrabbableObject grabBodyObject;
 }
 
 public class RandomScrapSpawn : MonoBehaviour
 {
-    public int spawnableItems;
     public float itemSpawnRange;
     public bool spawnUsed;
     public bool spawnedItemsCopyPosition;
@@ -263,8 +256,6 @@ public class PlayAudioAnimationEvent : MonoBehaviour
     public GameObject destroyObject;
     public UnityEngine.Events.UnityEvent onAnimationEventCalled;
     public bool playAudibleNoise;
-    public void AnimationEventA() { }
-    public void AnimationEventB() { }
     // The sound events a creature's clips call by name; no clip fires them here.
     public void PlayAudio1() { }
     public void PlayAudio1RandomClip() { }

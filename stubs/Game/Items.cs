@@ -20,9 +20,6 @@ public class Item : ScriptableObject
     public Mesh[] meshVariants = Array.Empty<Mesh>();
     public bool canBeGrabbedBeforeGameStart;
     public bool saveItemVariable;
-    public AudioClip grabSFX;
-    public AudioClip dropSFX;
-    public AudioClip pocketSFX;
     public Sprite itemIcon;
     public Vector3 positionOffset;
     public Vector3 rotationOffset;
@@ -30,11 +27,8 @@ public class Item : ScriptableObject
     public float verticalOffset;
     public string[] toolTips = Array.Empty<string>();
     public bool requiresBattery;
-    public bool isConductiveMetal;
     public bool holdButtonUse;
     public bool syncUseFunction;
-    public bool isDefensiveWeapon;
-    public int highestSalePercentage = 80;
 }
 
 public class AllItemsList : ScriptableObject
@@ -59,9 +53,7 @@ public class GrabbableObject : NetworkBehaviour
     public bool hasHitGround;
     public bool reachedFloorTarget;
     public string customGrabTooltip;
-    public bool itemUsedUp;
     public bool isBeingUsed;
-    public bool wasOwnerLastFrame;
     public GameNetcodeStuff.PlayerControllerB playerHeldBy;
     public Transform parentObject;
     public Vector3 targetFloorPosition;
@@ -92,7 +84,6 @@ public class GrabbableObject : NetworkBehaviour
     }
     public virtual void GrabItem() { }
     public virtual void OnBroughtToShip() { }
-    public virtual void OnHitGround() { }
     public virtual int GetItemDataToSave() => 0;
     public virtual void LoadItemSaveData(int saveData) { }
     public virtual void SetControlTipsForItem() { }
@@ -104,8 +95,6 @@ public class GrabbableObject : NetworkBehaviour
     }
     public void EnablePhysics(bool enable) { foreach (var c in GetComponentsInChildren<Collider>()) c.enabled = enable; }
     public void EnableItemMeshes(bool enable) { foreach (var r in GetComponentsInChildren<MeshRenderer>()) r.enabled = enable; }
-    public void FallToGround(bool randomizePosition = false) { startFallingPosition = transform.localPosition; fallTime = 0f; }
-    public Vector3 GetItemFloorPosition(Vector3 startPosition = default) => startPosition == default ? transform.position : startPosition;
 }
 
 public class Battery
@@ -123,8 +112,4 @@ public class ScanNodeProperties : MonoBehaviour
     public string subText;
     public int scrapValue;
     public int nodeType;
-    public int creatureScanID = -1;
-    public float maxRange = 13f;
-    public float minRange;
-    public bool requiresLineOfSight = true;
 }

@@ -34,7 +34,6 @@ namespace GameNetcodeStuff
         public bool isTypingChat;
         public QuickMenuManager quickMenuManager;
         public float movementSpeed = 4.6f;
-        public float sprintMeter = 1f;
         public bool criticallyInjured;
         public bool bleedingHeavily;
         public CharacterController thisController;
@@ -76,8 +75,6 @@ namespace GameNetcodeStuff
             health = Mathf.Clamp(health - damageNumber, 0, 100);
             if (health <= 0) KillPlayer(force, true, causeOfDeath, deathAnimation);
         }
-
-        public void DamagePlayerFromOtherClientServerRpc(int damageAmount, Vector3 hitDirection, int playerWhoHit) => DamagePlayer(damageAmount);
 
         /// <summary>The owner's death reaching the server, which marks the player dead on every machine.</summary>
         public void KillPlayerServerRpc(int playerId, bool spawnBody, Vector3 bodyVelocity, int causeOfDeath, int deathAnimation, Vector3 positionOffset)

@@ -71,27 +71,20 @@ public class StartOfRound : NetworkBehaviour
 public class SelectableLevel : ScriptableObject
 {
     public string PlanetName;
-    public int levelID;
     public string sceneName;
     public bool spawnEnemiesAndScrap = true;
-    public List<SpawnableItemWithRarity> spawnableScrap = new List<SpawnableItemWithRarity>();
     public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
 }
 
-public class SpawnableItemWithRarity { public Item spawnableItem; public int rarity; }
 public class SpawnableEnemyWithRarity { public EnemyType enemyType; public int rarity; }
 
 public class RoundManager : NetworkBehaviour
 {
     public static RoundManager Instance { get; set; }
     public int scrapCollectedInLevel;
-    public float totalScrapValueInLevel;
     public System.Random LevelRandom = new System.Random();
     public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
     public SelectableLevel currentLevel;
-    public GameObject[] insideAINodes = Array.Empty<GameObject>();
-    public GameObject[] outsideAINodes = Array.Empty<GameObject>();
-    public DunGen.Dungeon dungeonGenerator;
     public UnityEngine.AI.NavMeshHit navHit;
     public float scrapValueMultiplier = 1f;
 
@@ -136,7 +129,6 @@ public class GameNetworkManager : MonoBehaviour
     public PlayerControllerB localPlayerController;
     public string currentSaveFileName = "LCSaveFile1";
     public bool isHostingGame;
-    public int gameVersionNum = 1;
 
     private void Start() => Instance = this;
 
@@ -173,9 +165,6 @@ public class HUDManager : NetworkBehaviour
         local.isTypingChat = false;
         if (chatTextField && !string.IsNullOrEmpty(chatTextField.text)) AddPlayerChatMessageServerRpc(chatTextField.text, (int)local.playerClientId);
     }
-    public readonly List<string> Tips = new List<string>();
-    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1") =>
-        Tips.Add(headerText + ": " + bodyText);
     public void ChangeControlTipMultiple(string[] allLines, bool holdingItem = false, Item itemProperties = null) { }
     public void ShakeCamera(ScreenShakeType shakeType) { }
     public TMPro.TextMeshProUGUI[] controlTipLines = Array.Empty<TMPro.TextMeshProUGUI>();
@@ -199,8 +188,6 @@ public enum ScreenShakeType { Small, Big, Long, VeryStrong }
 
 public class Terminal : NetworkBehaviour
 {
-    public int groupCredits;
-    public Item[] buyableItemsList = Array.Empty<Item>();
     private void Awake() { }
 }
 

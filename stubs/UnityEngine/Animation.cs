@@ -9,11 +9,9 @@ namespace UnityEngine
     public class AnimationClip : Object
     {
         public float length { get; set; }
-        public float frameRate { get; set; } = 60f;
         public bool legacy { get; set; }
         public AnimationEvent[] events { get; set; } = Array.Empty<AnimationEvent>();
         public void AddEvent(AnimationEvent evt) => events = events.Append(evt).ToArray();
-        public bool isLooping { get; set; }
         /// <summary>No curves are kept here, so sampling leaves the pose as it is.</summary>
         public void SampleAnimation(GameObject go, float time) { }
     }
@@ -22,8 +20,6 @@ namespace UnityEngine
     {
         public string functionName { get; set; }
         public float time { get; set; }
-        public string stringParameter { get; set; }
-        public int intParameter { get; set; }
     }
 
     public class RuntimeAnimatorController : Object
@@ -75,16 +71,6 @@ namespace UnityEngine
         public float weight { get; set; }
     }
 
-    public struct AnimatorStateInfo
-    {
-        public int fullPathHash { get; set; }
-        public int shortNameHash { get; set; }
-        public float normalizedTime { get; set; }
-        public float length { get; set; }
-        public bool IsName(string name) => shortNameHash == Animator.StringToHash(name) || fullPathHash == Animator.StringToHash(name);
-        public bool IsTag(string tag) => false;
-    }
-
     public class Animator : Behaviour
     {
         private readonly Dictionary<int, float> floats = new Dictionary<int, float>();
@@ -99,7 +85,6 @@ namespace UnityEngine
         public AnimatorCullingMode cullingMode { get; set; }
         public Avatar avatar { get; set; }
         public bool isHuman => avatar != null;
-        public int layerCount { get; set; } = 1;
         public AnimatorControllerParameter[] parameters { get; set; } = Array.Empty<AnimatorControllerParameter>();
 
         public static int StringToHash(string name)
@@ -111,36 +96,19 @@ namespace UnityEngine
         public void SetFloat(int id, float value) => floats[id] = value;
         public float GetFloat(string name) => floats.TryGetValue(StringToHash(name), out var v) ? v : 0f;
         public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
-        public void SetInteger(string name, int value) => ints[StringToHash(name)] = value;
-        public void SetInteger(int id, int value) => ints[id] = value;
-        public int GetInteger(string name) => ints.TryGetValue(StringToHash(name), out var v) ? v : 0;
         public void SetBool(string name, bool value) => bools[StringToHash(name)] = value;
         public void SetBool(int id, bool value) => bools[id] = value;
-        public bool GetBool(string name) => bools.TryGetValue(StringToHash(name), out var v) && v;
-        public bool GetBool(int id) => bools.TryGetValue(id, out var v) && v;
         public void SetTrigger(string name) => bools[StringToHash(name)] = true;
         public void SetTrigger(int id) => bools[id] = true;
         public void ResetTrigger(string name) => bools[StringToHash(name)] = false;
         public void ResetTrigger(int id) => bools[id] = false;
         public void Play(string stateName, int layer = -1, float normalizedTime = 0f) => state[Math.Max(layer, 0)] = stateName;
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = 0f) => state[Math.Max(layer, 0)] = stateNameHash.ToString();
-        public void CrossFade(string stateName, float normalizedTransitionDuration) => Play(stateName);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration) => Play(stateName);
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) =>
-            new AnimatorStateInfo { shortNameHash = state.TryGetValue(layerIndex, out var s) ? StringToHash(s) : 0 };
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) => Array.Empty<AnimatorClipInfo>();
         public void GetCurrentAnimatorClipInfo(int layerIndex, List<AnimatorClipInfo> clips) => clips.AddRange(GetCurrentAnimatorClipInfo(layerIndex));
         public bool fireEvents { get; set; } = true;
-        public bool IsInTransition(int layerIndex) => false;
-        public float GetLayerWeight(int layerIndex) => 1f;
-        public void SetLayerWeight(int layerIndex, float weight) { }
-        public int GetLayerIndex(string layerName) => -1;
-        public void Rebind() { floats.Clear(); ints.Clear(); bools.Clear(); }
         public void Update(float deltaTime) { }
-        public void WriteDefaultValues() { }
 
-        /// <summary>The host's rig tells which bone stands for each humanoid body part.</summary>
-        public void SetBoneTransform(HumanBodyBones bone, Transform t) => bones[(int)bone] = t;
         public Transform GetBoneTransform(HumanBodyBones humanBoneId) => bones.TryGetValue((int)humanBoneId, out var t) ? t : null;
     }
 

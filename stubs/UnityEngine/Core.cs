@@ -19,7 +19,6 @@ namespace UnityEngine
         private bool destroyed;
         internal static readonly List<Object> Live = new List<Object>();
         public string name { get; set; } = "";
-        public HideFlags hideFlags { get; set; }
 
         protected Object() => Live.Add(this);
 
@@ -56,8 +55,6 @@ namespace UnityEngine
         }
 
         internal virtual void OnDestroying() { }
-
-        public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)original.CloneObject(null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)original.CloneObject(parent);
@@ -105,9 +102,6 @@ namespace UnityEngine
     }
 
     public enum FindObjectsSortMode { None, InstanceID }
-
-    [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 
     public sealed class GameObject : Object
     {
@@ -404,8 +398,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) => this.seconds = seconds;
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
     public class CustomYieldInstruction : IEnumerator
     {
         public virtual bool keepWaiting => false;
@@ -438,8 +430,6 @@ namespace UnityEngine
             return coroutine;
         }
 
-        public void StopCoroutine(Coroutine coroutine) { if (coroutine != null) Running.RemoveAll(r => r.coroutine == coroutine); }
-        public void StopCoroutine(IEnumerator routine) => Running.RemoveAll(r => r.coroutine.routine == routine);
         public void StopAllCoroutines() => Running.RemoveAll(r => r.owner == this);
 
         public void Invoke(string methodName, float time) => Invoke(this, methodName);
@@ -537,8 +527,6 @@ namespace UnityEngine
         public Transform GetChild(int index) => children[index];
         public int GetSiblingIndex() => parent_ == null ? 0 : parent_.children.IndexOf(this);
         public void SetSiblingIndex(int index) { if (parent_ == null) return; parent_.children.Remove(this); parent_.children.Insert(Mathf.Clamp(index, 0, parent_.children.Count), this); }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public Vector3 lossyScale => parent_ == null ? localScale : Vector3.Scale(parent_.lossyScale, localScale);
@@ -556,7 +544,6 @@ namespace UnityEngine
         }
 
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
@@ -596,18 +583,10 @@ namespace UnityEngine
         public Vector3 InverseTransformVector(Vector3 vector) { var local = InverseTransformDirection(vector); var scale = lossyScale; return new Vector3(local.x / scale.x, local.y / scale.y, local.z / scale.z); }
         public Vector3 TransformVector(Vector3 vector) => rotation * Vector3.Scale(lossyScale, vector);
 
-        public void Translate(Vector3 translation) => position += rotation * translation;
-        public void Translate(Vector3 translation, Space relativeTo) => position += relativeTo == Space.World ? translation : rotation * translation;
         public void Rotate(Vector3 eulers) => localRotation = localRotation * Quaternion.Euler(eulers);
         public void Rotate(Vector3 eulers, Space relativeTo) => rotation = relativeTo == Space.World ? Quaternion.Euler(eulers) * rotation : rotation * Quaternion.Euler(eulers);
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
         {
@@ -627,8 +606,6 @@ namespace UnityEngine
             return current;
         }
 
-        public Transform FindChild(string n) => Find(n);
-
         public bool IsChildOf(Transform ancestor)
         {
             for (var t = this; t != null; t = t.parent_) if (t == ancestor) return true;
@@ -646,8 +623,6 @@ namespace UnityEngine
         public static float deltaTime { get; private set; } = 0.02f;
         public static float unscaledTime => time;
         public static float unscaledDeltaTime => deltaTime;
-        public static float realtimeSinceStartup => time;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
 
@@ -673,23 +648,16 @@ namespace UnityEngine
         public static void LogWarning(object message) => Console.WriteLine(message);
         public static void LogError(object message) { Console.Error.WriteLine(message); Application.Report(message?.ToString(), "", LogType.Error); }
         public static void LogException(Exception exception) { Console.Error.WriteLine(exception); Application.Report(exception.Message, exception.StackTrace, LogType.Exception); }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
     }
 
     public static class Application
     {
         /// <summary>The user's save folder; the host may point it elsewhere.</summary>
         public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "CompanyItemsHost");
-        public static string dataPath => AppContext.BaseDirectory;
-        public static bool isEditor => false;
-        public static bool isFocused => true;
         public static string version => "0";
-        public static event Action quitting;
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
         internal static void Report(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
-        public static int targetFrameRate { get; set; } = -1;
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -705,7 +673,6 @@ namespace UnityEngine
         /// <summary>The host names its layers; unnamed layers answer -1 to NameToLayer.</summary>
         public static void SetLayerName(int layer, string name) => Names[layer] = name;
         public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
-        public static string LayerToName(int layer) => layer is >= 0 and < 32 ? Names[layer] ?? "" : "";
         public static int GetMask(params string[] layerNames)
         {
             var mask = 0;
@@ -715,7 +682,6 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
     [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute
     {
         public DefaultExecutionOrder(int order) => this.order = order;
@@ -725,7 +691,6 @@ namespace UnityEngine
     {
         public RequireComponent(Type type) { }
     }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
 }
 
 namespace UnityEngine.SceneManagement
@@ -734,7 +699,6 @@ namespace UnityEngine.SceneManagement
     {
         public string name { get; internal set; }
         public bool isLoaded => name != null;
-        public int buildIndex { get; internal set; }
     }
 
     public enum LoadSceneMode { Single, Additive }
@@ -742,10 +706,8 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         public static event UnityEngine.Events.UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityEngine.Events.UnityAction<Scene> sceneUnloaded;
         private static Scene active = new Scene { name = "SampleSceneRelay" };
         private static readonly List<Scene> loaded = new List<Scene> { active };
-        public static Scene GetActiveScene() => active;
         public static Scene GetSceneByName(string name) => loaded.Find(scene => scene.name == name);
 
         /// <summary>The host's scene load: a single load replaces the loaded scenes and becomes active; an additive one joins them.</summary>
@@ -777,18 +739,12 @@ namespace UnityEngine.Events
     public class UnityEvent
     {
         private readonly List<UnityAction> listeners = new List<UnityAction>();
-        public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
     }
 
     public class UnityEvent<T0>
     {
         private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
-        public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke(T0 arg0) { foreach (var l in listeners.ToArray()) l(arg0); }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for Unity's rendering types (UnityEngine.CoreModule, UnityEngine.Rendering, HDRP): renderers,
 // meshes, materials, shaders, textures, cameras and lights. No pixels are drawn: these hold the values
-// src/ sets and reads, and a camera's projection does its real math.
+// src/ sets and reads.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -44,7 +44,6 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = -1;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public bool enableInstancing { get; set; }
 
         public void SetColor(string name, Color value) => properties[name] = value;
@@ -55,20 +54,12 @@ namespace UnityEngine
         public void SetFloat(int id, float value) => SetFloat(Shader.IdToName(id), value);
         public float GetFloat(string name) => properties.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public void SetInt(string name, int value) => properties[name] = (float)value;
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetVector(string name, Vector4 value) => properties[name] = value;
         public void SetTexture(string name, Texture value) => properties[name] = value;
         public void SetTexture(int id, Texture value) => SetTexture(Shader.IdToName(id), value);
-        public Texture GetTexture(string name) => properties.TryGetValue(name, out var v) ? v as Texture : null;
         public bool HasProperty(string name) => properties.ContainsKey(name);
         public bool HasProperty(int id) => HasProperty(Shader.IdToName(id));
-        public bool HasColor(string name) => properties.TryGetValue(name, out var v) && v is Color;
-        public bool HasFloat(string name) => properties.TryGetValue(name, out var v) && v is float;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-        public void SetOverrideTag(string tag, string value) => properties["tag:" + tag] = value;
-        public void SetShaderPassEnabled(string passName, bool enabled) => properties["pass:" + passName] = enabled;
     }
 
     public sealed class MaterialPropertyBlock
@@ -112,11 +103,7 @@ namespace UnityEngine
             get { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); return t; }
         }
 
-        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public Color GetPixelBilinear(float u, float v) => GetPixel(Mathf.FloorToInt(Mathf.Repeat(u, 1f) * width), Mathf.FloorToInt(Mathf.Repeat(v, 1f) * height));
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void SetPixels32(Color32[] colors) => pixels = colors.Select(c => (Color)c).ToArray();
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
@@ -143,7 +130,6 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { this.format = format; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public bool IsCreated() => created;
         public bool Create() => created = true;
         public void Release() => created = false;
         private bool created;
@@ -172,16 +158,12 @@ namespace UnityEngine
             get => submeshes.Length;
             set { var old = submeshes.Length; Array.Resize(ref submeshes, Math.Max(1, value)); for (var i = old; i < submeshes.Length; i++) submeshes[i] = Array.Empty<int>(); }
         }
-        public int[] GetTriangles(int submesh) => submeshes[submesh];
-        public int vertexCount => vertices.Length;
         public Bounds bounds { get; set; }
         public bool isReadable => true;
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
-        public void SetNormals(List<Vector3> n) => normals = n.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) => uv = uvs.ToArray();
         public void SetTriangles(List<int> t, int submesh) => SetTriangles(t.ToArray(), submesh);
         public void SetTriangles(int[] t, int submesh) => submeshes[submesh] = t;
-        public void SetColors(List<Color> c) => colors = c.ToArray();
         public void Clear() { vertices = Array.Empty<Vector3>(); normals = Array.Empty<Vector3>(); uv = Array.Empty<Vector2>(); triangles = Array.Empty<int>(); colors = Array.Empty<Color>(); }
         public void RecalculateBounds()
         {
@@ -202,7 +184,6 @@ namespace UnityEngine
             normals = n.Select(v => v.normalized).ToArray();
         }
         public void RecalculateTangents() { }
-        public void MarkDynamic() { }
     }
 
     public sealed class MeshFilter : Component
@@ -223,11 +204,8 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public bool forceRenderingOff { get; set; }
         public int sortingOrder { get; set; }
-        public uint renderingLayerMask { get; set; } = 1;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
         public void SetPropertyBlock(MaterialPropertyBlock properties) => propertyBlock = properties;
-        public void GetPropertyBlock(MaterialPropertyBlock properties) { }
         private MaterialPropertyBlock propertyBlock;
     }
 
@@ -237,7 +215,6 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = Array.Empty<Transform>();
-        public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
         /// <summary>No skinning is run here: the baked mesh is the shared mesh's rest pose.</summary>
         public void BakeMesh(Mesh mesh)
@@ -253,28 +230,10 @@ namespace UnityEngine
     {
         private Vector3[] points = Array.Empty<Vector3>();
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
-        public void SetPositions(Vector3[] positions) => points = (Vector3[])positions.Clone();
-    }
-
-    public class TrailRenderer : Renderer
-    {
-        public float time { get; set; } = 5f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public void Clear() { }
     }
 
     public sealed class Camera : Behaviour
@@ -285,8 +244,6 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public float aspect { get; set; } = 16f / 9f;
         public int cullingMask { get; set; } = -1;
-        public int pixelWidth => targetTexture?.width ?? 1920;
-        public int pixelHeight => targetTexture?.height ?? 1080;
         public RenderTexture targetTexture { get; set; }
         public Color backgroundColor { get; set; }
         public CameraClearFlags clearFlags { get; set; }
@@ -305,32 +262,6 @@ namespace UnityEngine
             allowDynamicResolution = other.allowDynamicResolution;
             transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
         }
-
-        /// <summary>Perspective projection of a world point to screen pixels (z = distance along the view).</summary>
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            var local = transform.InverseTransformDirection(position - transform.position);
-            if (local.z == 0f) local.z = 1E-05f;
-            var tanHalf = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            var ndcX = local.x / (local.z * tanHalf * aspect);
-            var ndcY = local.y / (local.z * tanHalf);
-            return new Vector3((ndcX + 1f) * 0.5f * pixelWidth, (ndcY + 1f) * 0.5f * pixelHeight, local.z);
-        }
-
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            var s = WorldToScreenPoint(position);
-            return new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z);
-        }
-
-        public Ray ViewportPointToRay(Vector3 position)
-        {
-            var tanHalf = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            var local = new Vector3((position.x * 2f - 1f) * tanHalf * aspect, (position.y * 2f - 1f) * tanHalf, 1f);
-            return new Ray(transform.position, transform.TransformDirection(local));
-        }
-
-        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(new Vector3(position.x / pixelWidth, position.y / pixelHeight, 0f));
     }
 
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
@@ -341,11 +272,8 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; }
         public LightShadows shadows { get; set; }
         public int cullingMask { get; set; } = -1;
-        public float bounceIntensity { get; set; } = 1f;
     }
 
     public enum LightType { Spot, Directional, Point, Area }
@@ -366,39 +294,16 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
     }
 
-    public static class Cursor
-    {
-        public static bool visible { get; set; }
-        public static CursorLockMode lockState { get; set; }
-    }
-
-    public enum CursorLockMode { None, Locked, Confined }
-
     public static class Resources
     {
         public static T Load<T>(string path) where T : Object => null;
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live.OfType<T>().Where(o => o != null).ToArray();
-    }
-
-    public class AssetBundle : Object
-    {
-        private readonly Dictionary<string, Object> assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
-
-        /// <summary>Reads a bundle file; the host's bundles are not shipped, so a missing file answers null as Unity does.</summary>
-        public static AssetBundle LoadFromFile(string path) => System.IO.File.Exists(path) ? new AssetBundle { name = System.IO.Path.GetFileName(path) } : null;
-        public static AssetBundle LoadFromMemory(byte[] binary) => binary == null || binary.Length == 0 ? null : new AssetBundle();
-        public T LoadAsset<T>(string name) where T : Object => assets.TryGetValue(name, out var a) ? a as T : null;
-        public Object[] LoadAllAssets() => assets.Values.ToArray();
-        public T[] LoadAllAssets<T>() where T : Object => assets.Values.OfType<T>().ToArray();
-        public string[] GetAllAssetNames() => assets.Keys.ToArray();
-        public void Unload(bool unloadAllLoadedObjects) { }
     }
 }
 
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
     public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
     public struct ScriptableRenderContext { }
 
@@ -411,14 +316,6 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.HighDefinition
 {
-    public class HDAdditionalLightData : MonoBehaviour
-    {
-        public float intensity { get; set; }
-        public void SetIntensity(float value) => intensity = value;
-        public void SetRange(float value) => range = value;
-        public float range { get; set; }
-    }
-
     public class HDAdditionalCameraData : MonoBehaviour
     {
         public enum AntialiasingMode { None, FastApproximateAntialiasing, TemporalAntialiasing, SubpixelMorphologicalAntiAliasing }
@@ -448,6 +345,4 @@ namespace UnityEngine.Rendering.HighDefinition
             material.renderQueue = transparent ? 3000 : 2000;
         }
     }
-
-    public class CustomPassVolume : MonoBehaviour { }
 }

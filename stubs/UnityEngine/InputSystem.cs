@@ -104,7 +104,6 @@ namespace UnityEngine.InputSystem.Controls
         private int pressedFrame = -1, releasedFrame = -1;
         public bool isPressed => pressed;
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => releasedFrame == Time.frameCount;
         public float ReadValue() => pressed ? 1f : 0f;
 
         /// <summary>The host's input: presses or releases the button; as in Unity, the next frame sees it as this frame's change.</summary>

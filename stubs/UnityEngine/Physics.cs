@@ -17,18 +17,15 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; set; }
         public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public PhysicMaterial material { get; set; }
         public virtual Bounds bounds => new Bounds(transform.position, transform.lossyScale);
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
     }
 
     public class PhysicMaterial : Object { }
@@ -62,7 +59,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
     }
 
     public class CharacterController : Collider
@@ -114,27 +110,14 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
-        public float drag { get; set; }
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
-        public RigidbodyConstraints constraints { get; set; }
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(Vector3 force, ForceMode mode) => velocity += mode is ForceMode.VelocityChange or ForceMode.Acceleration ? force : force / mass;
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rotation) => transform.rotation = rotation;
     }
 
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
 
     public static class Physics
     {
@@ -277,12 +260,6 @@ namespace UnityEngine
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction).Length > 0;
 
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var b = new Bounds(start, Vector3.zero); b.Encapsulate(end); b.Expand(radius * 2f);
-            return Candidates(layerMask, queryTriggerInteraction).Any(c => c.bounds.Intersects(b));
-        }
-
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             var b = new Bounds(point0, Vector3.zero); b.Encapsulate(point1); b.Expand(radius * 2f);
@@ -291,18 +268,5 @@ namespace UnityEngine
 
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Fill(OverlapCapsule(point0, point1, radius, layerMask, queryTriggerInteraction), results);
-
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
-        public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
-        {
-            var a = new Bounds(positionA, colliderA.bounds.size);
-            var b = new Bounds(positionB, colliderB.bounds.size);
-            direction = Vector3.zero; distance = 0f;
-            if (!a.Intersects(b)) return false;
-            var delta = a.center - b.center;
-            direction = delta.sqrMagnitude > 0f ? delta.normalized : Vector3.up;
-            distance = (a.extents + b.extents).magnitude - delta.magnitude;
-            return distance > 0f;
-        }
     }
 }
