@@ -22,7 +22,7 @@ namespace CompanyItems.Example
         private static readonly (int layer, string name)[] Layers =
         {
             (0, "Default"), (3, "Player"), (6, "Props"), (8, "Room"), (11, "Colliders"), (12, "PhysicsObject"),
-            (19, "Enemies"), (21, "MapHazards"), (23, "EnemiesNotRendered"), (24, "MiscLevelGeometry"),
+            (19, "Enemies"), (21, "MapHazards"), (22, "ScanNode"), (23, "EnemiesNotRendered"), (24, "MiscLevelGeometry"),
             (25, "Terrain"), (28, "Railing"), (30, "Vehicle")
         };
 
@@ -52,7 +52,7 @@ namespace CompanyItems.Example
 
         private static CompanyItemsPlugin plugin;
 
-        /// <summary>A vanilla item: its prefab carries a NetworkObject, the item component and a collider on the props layer.</summary>
+        /// <summary>A vanilla item: its prefab carries a NetworkObject, the item component, a collider on the props layer and a scan node.</summary>
         private static Item VanillaItem(string name, string itemName, Type component)
         {
             var item = ScriptableObject.CreateInstance<Item>();
@@ -64,6 +64,10 @@ namespace CompanyItems.Example
             prefab.AddComponent<BoxCollider>().size = new Vector3(.4f, .4f, .4f);
             prefab.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name };
             prefab.AddComponent<MeshRenderer>();
+            var scanNode = new GameObject("ScanNode") { layer = 22 };
+            scanNode.transform.SetParent(prefab.transform, false);
+            scanNode.AddComponent<ScanNodeProperties>().headerText = itemName;
+            scanNode.AddComponent<BoxCollider>().isTrigger = true;
             prefab.MarkAsPrefab();
             item.spawnPrefab = prefab;
             return item;

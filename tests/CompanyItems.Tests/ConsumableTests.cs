@@ -122,6 +122,8 @@ namespace CompanyItems.Tests
             StartRound();
             var loaded = Object.FindObjectsOfType<CrewGear>().Single(gear => gear.Kind == Gear.Gum);
             Assert.True(loaded.IsSpent);
+            Assert.Equal("Shrink Gum (spent)", loaded.GetComponentInChildren<ScanNodeProperties>().headerText);
+            Assert.Equal("Shrink Gum", Spawn(ItemNamed("Shrink Gum"), Vector3.zero).GetComponentInChildren<ScanNodeProperties>().headerText);
             System.IO.File.Delete(System.IO.Path.Combine(Application.persistentDataPath, GameNetworkManager.Instance.currentSaveFileName));
         }
 
