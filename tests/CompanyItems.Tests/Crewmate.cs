@@ -9,8 +9,10 @@ namespace CompanyItems.Tests
     internal static class Crewmate
     {
         internal const byte Use = 0, Snapshot = 2, ZombieInteract = 7, BiteHeld = 8, AcceptSwap = 12;
+        internal const string Input = "galtavo.przedmiotykmp/3/input", Effect = "galtavo.przedmiotykmp/3/effect";
+        internal const string GearInput = "galtavo.przedmiotykmp/7/gear-input", GearEvent = "galtavo.przedmiotykmp/7/gear-event";
 
-        internal static void Send(Round round, byte code, ulong item, Vector3 aim, string message = "galtavo.przedmiotykmp/7/gear-input")
+        internal static void Send(Round round, byte code, ulong item, Vector3 aim, string message = GearInput)
         {
             using var writer = new FastBufferWriter(21, Allocator.Temp);
             writer.WriteValueSafe(code);

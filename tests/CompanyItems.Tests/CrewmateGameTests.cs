@@ -9,8 +9,7 @@ namespace CompanyItems.Tests
     /// <summary>The plug-in on a crewmate's machine, a Netcode client, and a crewmate joining a round in progress.</summary>
     public class CrewmateGameTests
     {
-        private const string Input = "galtavo.przedmiotykmp/3/input", Effect = "galtavo.przedmiotykmp/3/effect";
-        private const string GearInput = "galtavo.przedmiotykmp/7/gear-input", GearEvent = "galtavo.przedmiotykmp/7/gear-event";
+        private const string Input = Crewmate.Input, Effect = Crewmate.Effect, GearInput = Crewmate.GearInput, GearEvent = Crewmate.GearEvent;
 
         [Fact]
         public void ACrewmatesPlugInSendsItsInputToTheServerAndAppliesOnlyWhatTheServerSends()

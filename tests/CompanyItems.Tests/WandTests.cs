@@ -57,17 +57,9 @@ namespace CompanyItems.Tests
             round.Local.transform.position = new Vector3(0, 0, 5);
             Frames(2);
             var wand = Grab(round.Crewmate, Spawn(ItemNamed("Fireball Wand"), round.Crewmate.transform.position));
-            void Send(byte kind, Vector3 aim)
-            {
-                using var writer = new Unity.Netcode.FastBufferWriter(21, Unity.Collections.Allocator.Temp);
-                writer.WriteValueSafe(kind);
-                writer.WriteValueSafe(wand.NetworkObjectId);
-                writer.WriteValueSafe(aim);
-                round.Network.CustomMessagingManager.Receive("galtavo.przedmiotykmp/3/input", 1, writer.ToArray());
-            }
-            Send(1, Vector3.zero);
+            Crewmate.Send(round, 1, wand.NetworkObjectId, Vector3.zero, Crewmate.Input);
             Frames(110);
-            Send(3, Vector3.forward);
+            Crewmate.Send(round, 3, wand.NetworkObjectId, Vector3.forward, Crewmate.Input);
             Frames(20);
             Assert.Equal(100 - 65, round.Local.health);
         }
