@@ -1,5 +1,5 @@
-// The example start: the host's part of loading the plug-in and starting a round, as the game and BepInEx
-// would do it. It sets up what the game itself owns and runs the engine's frames; the plug-in does the rest.
+// The example start: the host's part of loading the plug-in and starting a round, on the host's machine or as
+// the crewmate's sees it, as the game and BepInEx would do it. It sets up what the game itself owns and runs the engine's frames; the plug-in does the rest.
 using System;
 using System.Linq;
 using System.Reflection;

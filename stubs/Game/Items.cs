@@ -1,5 +1,6 @@
 // Stand-in for the host game's item classes (Assembly-CSharp): Item, GrabbableObject and its subclasses,
-// AllItemsList. They hold the fields src/ reads and writes; the game's own item logic is not rebuilt.
+// AllItemsList and the scan node's properties. They hold the fields src/ reads and writes; the game's own
+// item logic is not rebuilt.
 using System;
 using System.Collections.Generic;
 using Unity.Netcode;

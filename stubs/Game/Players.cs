@@ -1,7 +1,8 @@
-// Stand-in for the host game's player and round classes (Assembly-CSharp): PlayerControllerB,
-// StartOfRound, RoundManager, HUDManager, GameNetworkManager and Terminal. They hold the state src/
-// reads and writes; the game's own logic is not rebuilt. A grab turns the item's physics off and a discard
-// on again; a slot switch pockets the item that was in hand.
+// Stand-in for the host game's player classes (Assembly-CSharp): PlayerControllerB and its input
+// actions, the quick menu and the reverb presets. They hold the state src/ reads and writes; the game's own
+// logic is not rebuilt beyond the owner's death reaching the server, a validated grab putting the item in hand
+// with its physics off (a discard turns them on again), a slot switch pocketing the item that was in hand and
+// the owner's frame applying its forces.
 using System;
 using System.Collections.Generic;
 using Unity.Netcode;
