@@ -560,7 +560,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         // The replacement may appear after the recovery was announced; show the
         // recovery site once it exists and is lying loose.
         if (item && !recoveryTray && !item.isHeld && !item.isPocketed)
-            BuildRecoveryTrayFor(item, false);
+            BuildRecoveryTrayFor(item, pendingRecoveryMove);
         // The recovery site is cleared when the item vanishes while shown, or when no site
         // appeared within the 8 s window. It is also cleared once the item is picked up or moved
         // more than 0.8 m (0.64 squared) from its elevator-relative spot.

@@ -120,12 +120,24 @@ namespace CompanyItems.Tests
             Assert.False(spare.GetComponent<CrewGear>().IsSpent);
 
             round.Local.transform.position = ShipFloor;
+            var sent = round.Network.CustomMessagingManager.SentToOthers;
+            sent.Clear();
             round.StartOfRound.ShipHasLeft();
             Frames(60);
             Assert.True(sheet.isInShipRoom && round.StartOfRound.shipInnerRoomBounds.bounds.Contains(sheet.transform.position));
             Assert.Equal(45, round.RoundManager.scrapCollectedInLevel);
             Assert.False(second.isInShipRoom);
             Assert.Contains("Insurance paid out.", OnScreen);
+
+            // On a crewmate's machine the recovery arrives before the sheet does: the sheet is brought aboard, with its arrival sound, once it appears.
+            var events = sent.Where(message => message.clientId == 1 && message.name == Crewmate.GearEvent).ToList();
+            var crewmate = StartCrewmateRound();
+            Frames(2);
+            foreach (var message in events) crewmate.Network.CustomMessagingManager.Receive(message.name, 0, message.payload);
+            var copy = Spawn(ItemNamed("Metal sheet"), new Vector3(0, .2f, 1.5f), 45);
+            Frames(1);
+            Assert.True(copy.isInShipRoom && crewmate.StartOfRound.shipInnerRoomBounds.bounds.Contains(copy.transform.position));
+            Assert.Contains(Object.FindObjectsOfType<AudioSource>(), source => source.name == "Recovered Property delivery");
         }
     
 
