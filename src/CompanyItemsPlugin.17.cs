@@ -328,12 +328,17 @@ namespace PrzedmiotyKompanii
                 }
                 if (Player.usernameAlpha) Player.usernameAlpha.alpha = 0f;
                 // The full renderer search is throttled to every 0.25 seconds. Between searches,
-                // the line below forces every known renderer off again each frame.
+                // the loop over morphHidden below forces every known renderer off again each frame.
                 if (Time.unscaledTime >= nextMorphVisibilityCheck)
                 {
                     nextMorphVisibilityCheck = Time.unscaledTime + 0.25f;
                     HideHumanModel();
                 }
+                // An item no longer held, dropped or pocketed, gets its renderers' flags back.
+                if (morphHeldItem && morphHeldItem != Player.currentlyHeldObjectServer)
+                    foreach (var renderer in morphHeldItem.GetComponentsInChildren<Renderer>(true))
+                        if (morphHidden.Remove(renderer, out var flag) && renderer) renderer.forceRenderingOff = flag;
+                morphHeldItem = Player.currentlyHeldObjectServer;
                 foreach (var renderer in morphHidden.Keys) if (renderer) renderer.forceRenderingOff = true;
                 // Held-item renderers are hidden every frame, because the held object can change
                 // between searches.
@@ -602,6 +607,10 @@ namespace PrzedmiotyKompanii
             /// the morph.
             /// </summary>
             private readonly Dictionary<Renderer, bool> morphHidden = new Dictionary<Renderer, bool>();
+            /// <summary>
+            /// The item whose renderers RenderMorph hid last frame.
+            /// </summary>
+            private GrabbableObject morphHeldItem;
             /// <summary>
             /// Clip clones owned by this state. RestoreMorph destroys them.
             /// </summary>

@@ -165,7 +165,7 @@ namespace CompanyItems.Tests
         {
             var round = StartRound(typeof(HoarderBugAI));
             Frames(2);
-            Grab(round.Local, Spawn(ItemNamed("Mutagen Slime"), round.Local.transform.position));
+            var slime = Grab(round.Local, Spawn(ItemNamed("Mutagen Slime"), round.Local.transform.position));
             Use(round.Local);
             Frames(2);
             var morph = round.Local.transform.Find("Mutagen morph").GetComponentInChildren<Animator>();
@@ -179,6 +179,12 @@ namespace CompanyItems.Tests
             Frames(1);
             var call = round.Local.transform.Find("Mutagen morph/Chitter").GetComponent<AudioSource>();
             Assert.Equal("Chitter", call.lastOneShot.name);
+            // The game drops everything the player holds (as its inverse teleporter does): the spent slime shows again.
+            var slimeModel = slime.GetComponentsInChildren<Renderer>(true);
+            Assert.All(slimeModel, part => Assert.True(part.forceRenderingOff));
+            round.Local.DropAllHeldItemsAndSync(round.Local.transform.position, default, default, default, default);
+            Frames(1);
+            Assert.All(slimeModel, part => Assert.False(part.forceRenderingOff));
 
             Frames(61, 1f);
             Assert.Null(round.Local.transform.Find("Mutagen morph"));
