@@ -91,11 +91,11 @@ namespace PrzedmiotyKompanii
                         // below is built on every machine.
                         if (Player.IsOwner)
                         {
-                            // The value is stored in maxHealthBefore only when the optional source
-                            // exists and yields an int. Otherwise maxHealthBefore keeps its
-                            // current value.
+                            // The value is stored in maxHealthBefore, and the setting raised to
+                            // 1000, only when the optional source exists and yields an int.
+                            // Otherwise maxHealthBefore keeps its current value.
                             var maxHealth = GeneralImprovementsHealth.Value?.GetValue(null);
-                            if (maxHealth is int health) maxHealthBefore = health;
+                            if (maxHealth is int health) { maxHealthBefore = health; GeneralImprovementsHealth.Value.SetValue(null, 1000); }
                             Player.health = 1000;
                             Player.MakeCriticallyInjured(false);
                             if (HUDManager.Instance) HUDManager.Instance.UpdateHealthUI(Player.health, false);

@@ -28,12 +28,14 @@ namespace PrzedmiotyKompanii
                     case Gear.Bean:
                         if (Player.IsOwner)
                         {
-                            // The previous value is read only when it is an int. maxHealthBefore
-                            // stays empty otherwise, and Restore then leaves the setting alone.
+                            // The previous value is read, and the setting raised to 1000, only when
+                            // it is an int. maxHealthBefore stays empty otherwise, and Restore then
+                            // leaves the setting alone.
                             object health = GeneralImprovementsHealth.Value?.GetValue(null);
                             if (health is int old)
                             {
                                 maxHealthBefore = old;
+                                GeneralImprovementsHealth.Value.SetValue(null, 1000);
                             }
                             Player.health = 1000;
                             // With health at 1000, the critically injured state is cleared so it

@@ -71,10 +71,12 @@ namespace CompanyItems.Tests
             var round = StartRound(typeof(HoarderBugAI));
             var enemy = Level.Enemy(round, new Vector3(0, 0, 8));
             Frames(2);
+            GeneralImprovements.Patches.PlayerControllerBPatch.CurrentMaxHealth = 100;
             Grab(round.Local, Spawn(ItemNamed("Power Bean"), round.Local.transform.position));
             Use(round.Local);
             Frames(2);
             Assert.Equal(1000, round.Local.health);
+            Assert.Equal(1000, GeneralImprovements.Patches.PlayerControllerBPatch.CurrentMaxHealth);
             Assert.Contains("POWER BEAN", OnScreen);
             Frames(20);
             Use(round.Local, false);
@@ -84,6 +86,7 @@ namespace CompanyItems.Tests
             Assert.Equal(850, round.Local.health);
             Frames(61, 1f);
             Assert.Equal(100, round.Local.health);
+            Assert.Equal(100, GeneralImprovements.Patches.PlayerControllerBPatch.CurrentMaxHealth);
         }
 
         [Fact]
@@ -203,5 +206,14 @@ namespace CompanyItems.Tests
             Assert.Contains("No creature form is available.", OnScreen);
             Assert.False(slime.GetComponent<CrewGear>().IsSpent);
         }
+    }
+}
+
+namespace GeneralImprovements.Patches
+{
+    /// <summary>Another plug-in a player may have loaded: its max-health setting, which the plug-in raises while a Power Bean lasts.</summary>
+    public static class PlayerControllerBPatch
+    {
+        public static int CurrentMaxHealth;
     }
 }
