@@ -235,9 +235,10 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     {
         var donor = PlayerByClient(donorId);
         var item = FindGearObject(itemId);
-        // receiverSlot is a player index; an out-of-range index, a missing donor or a missing item
-        // drops the event.
-        if (!donor || !item || receiverSlot < 0 || receiverSlot >= round.allPlayerScripts.Length) return;
+        // receiverSlot is a player index; an out-of-range index, a missing donor, a missing item or
+        // a donor slot that no longer holds the item drops the event.
+        if (!donor || !item || receiverSlot < 0 || receiverSlot >= round.allPlayerScripts.Length ||
+            ItemInSlot(donor, donorSlot) != item) return;
         var receiver = round.allPlayerScripts[receiverSlot];
         if (!receiver || receiver.isPlayerDead || !CanReceiveGift(receiver)) return;
         DetachZombieHeldItem(donor, item, donorSlot);

@@ -181,7 +181,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         // that arrives a little early still count.
         if (action != InputKind.Fire || !charges.TryGetValue(sender, out var charge) || charge.Item != item ||
             Time.unscaledTime - charge.Started < charge.Duration - 0.04f ||
-            !(aim.sqrMagnitude >= 0.9f) || !(aim.sqrMagnitude <= PowerLifetime)) return;
+            !(aim.sqrMagnitude >= 0.9f) || !(aim.sqrMagnitude <= 1.1f)) return;
         charges.Remove(sender); Broadcast(EffectKind.Cancel, sender);
         Vector3 origin = player.gameplayCamera.transform.position;
         // If the camera is more than 3 m from the body, 1.45 m above the feet is used instead.

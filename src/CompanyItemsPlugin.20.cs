@@ -497,7 +497,7 @@ namespace PrzedmiotyKompanii
                     {
                         BindBone(animator, HumanBodyBones.Spine, "spine");
                         BindBone(animator, HumanBodyBones.Chest, "spine.001");
-                        BindBone(animator, (HumanBodyBones)EnemyBlastForce, "spine.004");
+                        BindBone(animator, HumanBodyBones.Head, "spine.004");
                         BindBone(animator, HumanBodyBones.LeftUpperLeg, "thigh.L");
                         BindBone(animator, HumanBodyBones.RightUpperLeg, "thigh.R");
                         BindBone(animator, HumanBodyBones.RightLowerLeg, "shin.R");

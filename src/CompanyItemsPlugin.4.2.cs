@@ -174,7 +174,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     /// A vector passes only if its squared length is at least 0.9, so a zero or tiny direction is
     /// refused. Every held-item use goes through this check as well, not only power shots.
     /// </summary>
-    private static bool UnitVector(Vector3 vector) => vector.sqrMagnitude >= 0.9f && vector.sqrMagnitude <= PowerLifetime;
+    private static bool UnitVector(Vector3 vector) => vector.sqrMagnitude >= 0.9f && vector.sqrMagnitude <= 1.1f;
     private GrabbableObject FindGearObject(ulong id) => net && net.SpawnManager != null && net.SpawnManager.SpawnedObjects.TryGetValue(id, out NetworkObject network) && network ? network.GetComponent<GrabbableObject>() : null;
     private void SendGearInput(GearInput action, ulong item, Vector3 vector)
     {

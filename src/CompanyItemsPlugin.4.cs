@@ -56,9 +56,9 @@ namespace PrzedmiotyKompanii
             }
             // Fire needs a matching charge held for at least the duration minus 0.04 s: with
             // duration 1.5 started at 10.0, a fire at 11.47 passes (1.47 ≥ 1.46) but one at 11.45
-            // fails. The aim's squared length must be at least 0.9 and at most PowerLifetime.
+            // fails. The aim's squared length must be at least 0.9 and at most 1.1.
             if (action != InputKind.Fire || !charges.TryGetValue(sender, out var c) || c.Item != item ||
-                Time.unscaledTime - c.Started < c.Duration - 0.04f || !(aim.sqrMagnitude >= 0.9f) || !(aim.sqrMagnitude <= PowerLifetime)) return;
+                Time.unscaledTime - c.Started < c.Duration - 0.04f || !(aim.sqrMagnitude >= 0.9f) || !(aim.sqrMagnitude <= 1.1f)) return;
             // The charge ends before launch so that every client removes the charging orb.
             charges.Remove(sender); Broadcast(EffectKind.Cancel, sender);
             var origin = player.gameplayCamera.transform.position;
