@@ -253,6 +253,7 @@ namespace PrzedmiotyKompanii
             private readonly float originalNearClip;
             private readonly int healthBefore;
             private readonly Dictionary<Renderer, bool> morphHidden = new Dictionary<Renderer, bool>();
+            private GrabbableObject morphHeldItem;
             private readonly List<AnimationClip> clonedMorphClips = new List<AnimationClip>();
             private readonly HashSet<AnimationClip> morphSoundClips = new HashSet<AnimationClip>();
             private int? maxHealthBefore;
@@ -622,6 +623,11 @@ namespace PrzedmiotyKompanii
                 {
                     Player.usernameAlpha.alpha = 0f;
                 }
+                // An item no longer held, dropped or pocketed, gets its renderers' flags back.
+                if (morphHeldItem && morphHeldItem != Player.currentlyHeldObjectServer)
+                    foreach (Renderer renderer in morphHeldItem.GetComponentsInChildren<Renderer>(true))
+                        if (morphHidden.Remove(renderer, out bool flag) && renderer) renderer.forceRenderingOff = flag;
+                morphHeldItem = Player.currentlyHeldObjectServer;
                 if (Player.currentlyHeldObjectServer)
                 {
                     // Held items are checked every frame because the held object can change. Each
