@@ -197,7 +197,8 @@ namespace PrzedmiotyKompanii
         /// A state from 2 to 40 is used as the length, and anything else falls back to 4. For
         /// example, 25 gives 25, while 0, 1 (the spent value) and 41 all give 4.
         /// </summary>
-        internal int BridgeMeters => SaveData is >= 2 and <= 40 ? SaveData : 4;
+        internal int BridgeMeters => SaveData is >= CompanyItemsPlugin.MinimumBridgeMeters and <= CompanyItemsPlugin.MaximumBridgeMeters
+            ? SaveData : CompanyItemsPlugin.DefaultBridgeMeters;
 
         /// <summary>
         /// Cached here, and RefreshScrapLabel fetches it again if it is still missing.

@@ -530,7 +530,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         launchSound = Synth("Wystrzał Fireballa", 0.32f, (t, p, noise) =>
         {
             float body = Mathf.Sin(6.283f * (155f * t - 110f * t * t));
-            return (noise * (0.34f - HitRadius * p) + 0.11f * body) * Mathf.Sin(p * Mathf.PI) * (1f - p);
+            return (noise * (0.34f - 0.16f * p) + 0.11f * body) * Mathf.Sin(p * Mathf.PI) * (1f - p);
         });
         burstSound = Synth("Wybuch Fireballa", 0.72f, (t, p, noise) =>
         {

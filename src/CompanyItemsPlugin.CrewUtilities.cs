@@ -140,21 +140,21 @@ namespace PrzedmiotyKompanii {
                                  Mathf.Sin(Mathf.PI * p));
             // A noise burst that decays by Exp(-4p) and is ramped in linearly by the Min term, so
             // the sound does not click at its start.
-            insuranceStamp = Synth("Policy punch", InflateSeconds,
+            insuranceStamp = Synth("Policy punch", 0.24f,
                 (t, p, noise) => (noise * 0.38f + 0.18f * Mathf.Sin(t * 920f)) *
-                                 Mathf.Exp(-p * 4f) * Mathf.Min(1f, p * SwapRange));
-            insuranceArrival = GearTone("Recovered Property delivery", 0.43f, 425f, 810f, BridgeThickness);
+                                 Mathf.Exp(-p * 4f) * Mathf.Min(1f, p * 25f));
+            insuranceArrival = GearTone("Recovered Property delivery", 0.43f, 425f, 810f, 0.12f);
         }
 
         private void RegisterCrewUtilities(Item source) {
             // All three utilities are built from the same metal-sheet template; each gets its own
             // tooltip and model size vector.
             AddGear(source, Gear.IncidentRecorder, "Incident Recorder", 9, 9, 44, 76,
-                BridgeWidth, false, "Arm recorder : [LMB]", new Vector3(0.19f, 0.15f, 0.26f));
+                1.05f, false, "Arm recorder : [LMB]", new Vector3(0.19f, 0.15f, 0.26f));
             AddGear(source, Gear.ShiftSwap, "Shift Swap", 6, 6, 67, 108,
                 1.04f, false, "Aim at a crewmate to request a swap : [LMB]", new Vector3(0.15f, 0.13f, 0.26f));
             AddGear(source, Gear.ScrapInsurance, "Scrap Insurance", 5, 5, 29, 53,
-                1.015f, false, "Aim at loose scrap to insure it : [LMB]", new Vector3(HitRadius, 0.07f, InflateSeconds));
+                1.015f, false, "Aim at loose scrap to insure it : [LMB]", new Vector3(0.16f, 0.07f, 0.24f));
         }
 
         private void TickCrewUtilities() {
@@ -233,7 +233,7 @@ namespace PrzedmiotyKompanii {
             // Parts are parented under root. The shell is returned as the body, and LiveContents
             // is set to the status lamp so other code can reach that single part.
             PrepareFieldArt();
-            Transform body = Part("Orange recorder shell", root, gearBox, fieldOrange, Vector3.zero, new Vector3(CrownExtension, 0.117f, 0.223f));
+            Transform body = Part("Orange recorder shell", root, gearBox, fieldOrange, Vector3.zero, new Vector3(0.17f, 0.117f, 0.223f));
             Part("Protective bumper", root, gearBox, gearRubber, Vector3.down * 0.048f, new Vector3(0.186f, 0.039f, 0.236f));
             Part("Belt clip", root, gearBox, gearMetal, new Vector3(0f, -0.071f, 0.023f), new Vector3(0.084f, 0.019f, 0.125f));
             Panel(root, "Recorder plate", label, new Vector3(0f, 0.059f, -0.022f), 0.151f, 0.125f);
@@ -253,13 +253,13 @@ namespace PrzedmiotyKompanii {
             // Shift Swap model.
             if (!swapEnamel) {
                 // These two materials are created only when the Shift Swap model is first built.
-                swapEnamel = WornFinish(new Color32((byte)MaximumBridgeMeters, 84, 86, 255), new Color32(91, 139, 130, 255), 173);
+                swapEnamel = WornFinish(new Color32(40, 84, 86, 255), new Color32(91, 139, 130, 255), 173);
                 swapGreen = Finish(new Color(0.26f, 0.86f, 0.68f), true);
             }
             Transform body = Part("Portable swap housing", root, gearBox, swapEnamel, Vector3.zero, new Vector3(0.128f, 0.071f, 0.214f));
             Part("Insulated grip", root, gearBox, gearRubber, new Vector3(0f, -0.035f, -0.032f), new Vector3(0.143f, 0.026f, 0.142f));
             Part("Transponder face", root, gearBox, gearSilver, new Vector3(0f, 0.022f, 0.106f), new Vector3(0.128f, 0.087f, 0.042f));
-            Panel(root, "Shift Swap transfer instructions", label, new Vector3(0f, 0.037f, -0.044f), PowerRadius, 0.099f);
+            Panel(root, "Shift Swap transfer instructions", label, new Vector3(0f, 0.037f, -0.044f), 0.115f, 0.099f);
             // LiveContents is a group node here rather than a single part. Both green indicators
             // are parented to it, so acting on the group affects them together, while the dials
             // stay under root.
@@ -291,14 +291,14 @@ namespace PrzedmiotyKompanii {
             // five warning bands at x = -0.416 to 0.416 in steps of 0.104, making ten bands in
             // total.
             PrepareFieldArt();
-            Part("Recovered Property base", tray, gearBox, gearRubber, new Vector3(0f, 0.021f, 0f), new Vector3(0.62f, 0.042f, DeflateSeconds));
+            Part("Recovered Property base", tray, gearBox, gearRubber, new Vector3(0f, 0.021f, 0f), new Vector3(0.62f, 0.042f, 0.52f));
             for (int side = -1; side <= 1; side += 2) {
                 Part("Recovered Property side", tray, gearBox, fieldOlive, new Vector3(side * 0.294f, 0.076f, 0f), new Vector3(0.033f, 0.108f, 0.51f));
                 Part("Recovered Property end", tray, gearBox, fieldOlive, new Vector3(0f, 0.064f, side * 0.248f), new Vector3(0.554f, 0.083f, 0.032f));
                 for (int band = -2; band <= 2; band++)
                     Part("Recovery crate warning band", tray, gearBox, gearYellow, new Vector3(band * 0.104f, 0.074f, side * 0.267f), new Vector3(0.051f, 0.027f, 0.008f));
             }
-            Panel(tray, "Recovery slip", FieldLabel(Gear.ScrapInsurance), new Vector3(-0.208f, 0.047f, -0.155f), HitRadius, 0.112f);
+            Panel(tray, "Recovery slip", FieldLabel(Gear.ScrapInsurance), new Vector3(-0.208f, 0.047f, -0.155f), 0.16f, 0.112f);
         }
 
         private void DeployEmployee(PlayerControllerB player, GrabbableObject canister) {
@@ -308,8 +308,8 @@ namespace PrzedmiotyKompanii {
             if (!CanDeployFieldGear(player)) return;
             Vector3 forward = Vector3.ProjectOnPlane(player.transform.forward, Vector3.up).normalized;
             Vector3 origin = player.transform.position;
-            if (!TryFieldFloor(origin - forward * 0.47f, LethalPlayerRadius, PowerLifetime, out RaycastHit hit) &&
-                !TryFieldFloor(origin, LethalPlayerRadius, PowerLifetime, out hit)) {
+            if (!TryFieldFloor(origin - forward * 0.47f, 0.55f, 1.1f, out RaycastHit hit) &&
+                !TryFieldFloor(origin, 0.55f, 1.1f, out hit)) {
                 NotifyGear(player.actualClientId, 34);
                 return;
             }
@@ -361,7 +361,7 @@ namespace PrzedmiotyKompanii {
                 // Once the lifetime is reached, the deflation sound plays a single time, guarded
                 // by PlayedDeflation, and pulses stop.
                 if (age >= EmployeeLifetime) {
-                    if (!employee.PlayedDeflation) PlayOneShot(decoyDeflate, employee.Point, 0.51f, EmployeeLifetime, 1f);
+                    if (!employee.PlayedDeflation) PlayOneShot(decoyDeflate, employee.Point, 0.51f, 14f, 1f);
                     employee.PlayedDeflation = true;
                 } else if (age >= employee.NextPulse) {
                     // NextPulse moves forward by one period per frame, so a long frame yields at
@@ -474,10 +474,10 @@ namespace PrzedmiotyKompanii {
                 if (distanceSqr >= bestDistance) continue;
                 bool blocked = Physics.Linecast(eye, mouth, FieldGeometryMask, QueryTriggerInteraction.Ignore);
                 // Sight needs a clear line, and either closeness (under about 3.46 m, since 12 is
-                // the squared limit) or the decoy lying within PowerSpeed degrees of the gaze.
+                // the squared limit) or the decoy lying within 65 degrees of the gaze.
                 // MouthDogAI never notices a decoy by sight.
                 bool seen = !(enemy is MouthDogAI) && !blocked &&
-                            (distanceSqr < 12f || Vector3.Angle(gaze, offset) < PowerSpeed);
+                            (distanceSqr < 12f || Vector3.Angle(gaze, offset) < 65f);
                 // Hearing reaches 9 m through geometry and 20 m in the open, and only for enemy
                 // types that override DetectNoise. For example, an unblocked decoy 15 m away is
                 // heard (225 ≤ 400), but a blocked one at that distance is not.
@@ -486,7 +486,7 @@ namespace PrzedmiotyKompanii {
                 // The decoy point is snapped to the enemy's NavMesh areas. The decoy is rejected
                 // if no nearby point exists, or if geometry lies between the decoy and the snapped
                 // point.
-                if (!NavMesh.SamplePosition(employee.Point, out NavMeshHit sample, EmployeePulseSeconds, enemy.agent.areaMask) ||
+                if (!NavMesh.SamplePosition(employee.Point, out NavMeshHit sample, 1.45f, enemy.agent.areaMask) ||
                     Physics.Linecast(employee.Point + Vector3.up * 0.35f,
                                      sample.position + Vector3.up * 0.35f,
                                      FieldGeometryMask, QueryTriggerInteraction.Ignore)) continue;
@@ -559,16 +559,16 @@ namespace PrzedmiotyKompanii {
         private void LoadFieldGearSounds() {
             // Each clip is synthesized from a function of t, p and noise. The ratchet repeats a
             // decaying click at a rate that rises with p.
-            bridgeOpening = Synth("Pocket Bridge ratchet", BridgeDropSeconds, (t, p, noise) =>
+            bridgeOpening = Synth("Pocket Bridge ratchet", 1.25f, (t, p, noise) =>
                 noise * 0.40f * Mathf.Pow(1f - Mathf.Repeat(t * (13f + p * 10f), 1f), 7f) * Mathf.Sin(Mathf.PI * p) +
-                BridgeThickness * Mathf.Sin(t * 2150f) * (1f - p));
+                0.12f * Mathf.Sin(t * 2150f) * (1f - p));
             bridgeImpact = Synth("Pocket Bridge landing", 0.48f, (t, p, noise) =>
                 (noise * 0.39f + 0.30f * Mathf.Sin(t * 435f) + 0.18f * Mathf.Sin(t * 170f)) * Mathf.Exp(-t * 13f));
             clampLatch = Synth("Fuse Clamp latch", 0.40f, (t, p, noise) =>
-                0.44f * noise * (Mathf.Exp(-t * 55f) + Mathf.Exp(-Mathf.Abs(t - HitRadius) * PowerSpeed)) +
-                HitRadius * Mathf.Sin(t * 1450f) * Mathf.Exp(-t * 8f));
+                0.44f * noise * (Mathf.Exp(-t * 55f) + Mathf.Exp(-Mathf.Abs(t - 0.16f) * 65f)) +
+                0.16f * Mathf.Sin(t * 1450f) * Mathf.Exp(-t * 8f));
             decoyInflate = Synth("Employee inflation", 0.27f, (t, p, noise) =>
-                (noise * 0.44f + Mathf.Sin(t * (2300f + p * 740f)) * BridgeThickness) * (1f - p));
+                (noise * 0.44f + Mathf.Sin(t * (2300f + p * 740f)) * 0.12f) * (1f - p));
             // The horn wobbles in pitch through two sine terms and adds harmonics near 2 and 3
             // times its base. The gate opens over the first twentieth of p and then follows a sine
             // swell.
@@ -581,7 +581,7 @@ namespace PrzedmiotyKompanii {
             // The pitch falls from 1880 toward 780 as p goes from 0 to 1, while the amplitude
             // falls as (1 - p) squared.
             decoyDeflate = Synth("Employee deflates", 0.60f, (t, p, noise) =>
-                (noise * 0.35f + CrownExtension * Mathf.Sin(t * (1880f - p * 1100f))) * (1f - p) * (1f - p));
+                (noise * 0.35f + 0.17f * Mathf.Sin(t * (1880f - p * 1100f))) * (1f - p) * (1f - p));
         }
 
         private bool CanDeployFieldGear(PlayerControllerB player) {
@@ -604,9 +604,9 @@ namespace PrzedmiotyKompanii {
             Vector3 feet = player.transform.position;
             // Uses the camera position unless there is no camera or it sits more than 2.5 m (6.25
             // squared) from the feet. In those cases the eye falls back to the feet plus
-            // EmployeePulseSeconds upward.
-            Vector3 eye = player.gameplayCamera ? player.gameplayCamera.transform.position : feet + Vector3.up * EmployeePulseSeconds;
-            return (eye - feet).sqrMagnitude <= 6.25f ? eye : feet + Vector3.up * EmployeePulseSeconds;
+            // 1.45 m upward.
+            Vector3 eye = player.gameplayCamera ? player.gameplayCamera.transform.position : feet + Vector3.up * 1.45f;
+            return (eye - feet).sqrMagnitude <= 6.25f ? eye : feet + Vector3.up * 1.45f;
         }
         #endregion
     }

@@ -40,9 +40,9 @@ namespace PrzedmiotyKompanii
                     collision.collider.isTrigger ||
                     collision.collider.GetComponentInParent<PlayerControllerB>() ||
                     -Vector3.Dot(Thrust, collision.normal) < 83f) { return; }
-                // Exempts surfaces whose normal points up by more than LethalPlayerRadius while
+                // Exempts surfaces whose normal points up by more than 0.55 while
                 // the thrust is still rising.
-                if (collision.normal.y > LethalPlayerRadius && Thrust.y > 0f) { return; }
+                if (collision.normal.y > .55f && Thrust.y > 0f) { return; }
                 // The thrust is copied before it is cleared so the kill still gets the impact
                 // velocity, and clearing it makes further hits in the same frame fail the 83
                 // check.
@@ -84,8 +84,8 @@ namespace PrzedmiotyKompanii
                     // healthBefore 100 with current 340 gives 100; current 0 gives 1.
                     Player.health = Mathf.Max(1, Mathf.Min(healthBefore, Player.health));
                     // The critical-injury flag follows the capped health, switching on when it is
-                    // below EnemyBlastForce.
-                    Player.MakeCriticallyInjured(Player.health < EnemyBlastForce);
+                    // below 10.
+                    Player.MakeCriticallyInjured(Player.health < 10);
                     if (HUDManager.Instance)
                     { HUDManager.Instance.UpdateHealthUI(Player.health, false); }
                 }
@@ -221,9 +221,9 @@ namespace PrzedmiotyKompanii
                 for (int i = 0; i < 4; i++)
                 {
                     // Fingers spread at -0.0375, -0.0125, 0.0125 and 0.0375 across the palm; their
-                    // length shrinks by 0.009 per step of distance between i and BurstLifetime.
+                    // length shrinks by 0.009 per step of distance between i and 1.4.
                     float lateral = (i - 1.5f) * .025f;
-                    float length = .064f - Mathf.Abs(i - BurstLifetime) * .009f;
+                    float length = .064f - Mathf.Abs(i - 1.4f) * .009f;
                     Transform finger = Part("Glove finger", root, plugin.gearTube, plugin.gearRubber,
                         new Vector3(lateral, .005f, .095f + length * .22f), new Vector3(.024f, .025f, length));
                     finger.localRotation = Quaternion.Euler(12f + i * 3f, (i - 1.5f) * 8f, 0f);
@@ -241,7 +241,7 @@ namespace PrzedmiotyKompanii
             /// <summary>
             /// Picks the muzzle point for a shot: the view glove when the owner's left glove is
             /// shown, otherwise the rig hand. It returns the glove position pushed forward by
-            /// BridgeThickness along the view, but only when the glove is within √2 units of the
+            /// 0.12 along the view, but only when the glove is within √2 units of the
             /// fallback; otherwise it returns the fallback.
             /// </summary>
             internal Vector3 ShotOrigin(Vector3 fallback, bool left)
@@ -252,7 +252,7 @@ namespace PrzedmiotyKompanii
                 Vector3 forward = Player.gameplayCamera
                     ? Player.gameplayCamera.transform.forward : Player.transform.forward;
                 return glove && (glove.position - fallback).sqrMagnitude < 2f
-                    ? glove.position + forward * BridgeThickness : fallback;
+                    ? glove.position + forward * .12f : fallback;
             }
 
             /// <summary>
@@ -321,17 +321,17 @@ namespace PrzedmiotyKompanii
                 if (powerVignette)
                 {
                     powerVignette.enabled = firstPerson;
-                    // Vignette alpha pulses by 0.04 around 0.25 and rises by BridgeThickness times
+                    // Vignette alpha pulses by 0.04 around 0.25 and rises by 0.12 times
                     // the firing weight.
-                    powerVignette.color = new Color(1f, 0.67f, BridgeThickness, .25f +
-                        0.04f * Mathf.Sin(Time.time * 8f) + BridgeThickness * firing);
+                    powerVignette.color = new Color(1f, 0.67f, .12f, .25f +
+                        0.04f * Mathf.Sin(Time.time * 8f) + .12f * firing);
                 }
                 AnimateAura(firstPerson, aim, firing);
             }
 
             /// <summary>
             /// Places a glove in camera space. As firing goes from 0 to 1, it moves from 0.27 to
-            /// 0.18 sideways, from -0.22 to -0.14 up, and from 0.57 to SmileFlightTime forward, and
+            /// 0.18 sideways, from -0.22 to -0.14 up, and from 0.57 to 0.8 forward, and
             /// tips its facing from mostly forward to mostly up. A 0.01 bob is offset by side.
             /// </summary>
             private static void PoseViewGlove(Transform glove, Transform aim, int side, bool show, float firing)
@@ -342,7 +342,7 @@ namespace PrzedmiotyKompanii
                 Vector3 local = new Vector3(
                     side * Mathf.Lerp(0.27f, 0.18f, firing),
                     Mathf.Lerp(-.22f, -.14f, firing) + Mathf.Sin(Time.time * 3.5f + side) * .01f,
-                    Mathf.Lerp(.57f, SmileFlightTime, firing));
+                    Mathf.Lerp(.57f, .8f, firing));
                 Vector3 orientation = aim.forward * Mathf.Lerp(.92f, .36f, firing) +
                     aim.up * Mathf.Lerp(.36f, .93f, firing);
                 glove.SetPositionAndRotation(aim.TransformPoint(local),
@@ -448,7 +448,7 @@ namespace PrzedmiotyKompanii
                 {
                     // Each streak's age loops from 0 to 1 at its own rate, carrying it upward by
                     // 1.2 times vertical.
-                    float age = Mathf.Repeat(t * (1.04f + i % 4 * HitRadius) + i * .137f, 1f);
+                    float age = Mathf.Repeat(t * (1.04f + i % 4 * .16f) + i * .137f, 1f);
                     float x = i * 2.39996f + t * .69f;
                     Vector3 radius = new Vector3(Mathf.Cos(x), 0f, Mathf.Sin(x));
                     // Streaks grow and fade with sin(age·π), reaching full size mid-rise and
@@ -502,7 +502,7 @@ namespace PrzedmiotyKompanii
             /// <summary>
             /// Rejects joints on the wrong side, joints on a wrong branch and joints shorter than
             /// 0.045. Others score 3 if the name has "arm", 3 for "front" and 1 for "upper", plus
-            /// terms for forward and height position, minus sideways offset times SmileFlightTime.
+            /// terms for forward and height position, minus sideways offset times 0.8.
             /// </summary>
             internal float Score(Transform root)
             {
@@ -514,7 +514,7 @@ namespace PrzedmiotyKompanii
                 bool front = Joint.name.IndexOf("front", StringComparison.OrdinalIgnoreCase) >= 0;
                 bool upper = Joint.name.IndexOf("upper", StringComparison.OrdinalIgnoreCase) >= 0;
                 return (named ? 3f : 0f) + (front ? 3f : 0f) + (upper ? 1f : 0f) +
-                    shoulder.z * 5f + palm.z * .6f + shoulder.y * .5f - Mathf.Abs(shoulder.x) * SmileFlightTime;
+                    shoulder.z * 5f + palm.z * .6f + shoulder.y * .5f - Mathf.Abs(shoulder.x) * .8f;
             }
 
             internal void Wave(Transform root, float age, float amount)
@@ -525,7 +525,7 @@ namespace PrzedmiotyKompanii
                 // drive swings between -1 and 1 at 27 radians per second, phase-shifted by side.
                 float drive = Mathf.Sin(age * 27f + side * .65f);
                 Vector3 desired = root.TransformDirection(new Vector3(
-                    side * (.51f + drive * .29f), 0.74f + drive * CrownExtension, 0.62f - drive * .2f));
+                    side * (.51f + drive * .29f), 0.74f + drive * .17f, 0.62f - drive * .2f));
                 // The rotation is saved before the bend and recorded after it, so Restore can tell
                 // whether anything else has moved the joint since.
                 rest = Joint.localRotation;
@@ -617,7 +617,7 @@ namespace PrzedmiotyKompanii
                 // The death event carries the indoor flag and 60000, and is followed by an end
                 // event for the same item.
                 plugin.PublishGear(GearEvent.RecorderSignal, wearer, recorder.Item,
-                    recorder.Inside ? 1 : 0, 60000, death + Vector3.up * BridgeThickness, Vector3.zero);
+                    recorder.Inside ? 1 : 0, 60000, death + Vector3.up * .12f, Vector3.zero);
                 plugin.PublishGear(GearEvent.RecorderCleared, wearer, recorder.Item, 0, 0,
                     Vector3.zero, Vector3.zero);
             }

@@ -84,7 +84,7 @@ namespace PrzedmiotyKompanii
                         // Mathf.Min never raises the near clip above its original value. It only
                         // lowers it for the shrunken view on the owner's camera.
                         if (originalNearClip > 0f)
-                            Player.gameplayCamera.nearClipPlane = Mathf.Min(originalNearClip, stature * HitRadius);
+                            Player.gameplayCamera.nearClipPlane = Mathf.Min(originalNearClip, stature * 0.16f);
                         break;
                     case Gear.Bean:
                         // Only the owning client writes health and refreshes its HUD. The aura
@@ -116,12 +116,12 @@ namespace PrzedmiotyKompanii
                 if (!Player || Player.isPlayerDead) return;
                 if (IsShrinkGear(Kind))
                 {
-                    // Only the server samples positions, and at most once per BridgeThickness
+                    // Only the server samples positions, and at most once per 0.12
                     // seconds. LastSpacious moves only when the recorded full-size capsule fits at
                     // the current spot.
                     if (plugin.net.IsServer && Time.unscaledTime >= safePositionAt)
                     {
-                        safePositionAt = Time.unscaledTime + BridgeThickness;
+                        safePositionAt = Time.unscaledTime + 0.12f;
                         if (plugin.FitsAt(Player, Player.transform.position, Height, Radius, Center)) LastSpacious = Player.transform.position;
                     }
                     return;
@@ -391,7 +391,7 @@ namespace PrzedmiotyKompanii
                     if (CreatureForm == MorphForm.HoardingBug) WaveHoardingHands();
                     else if (morphCallAnimation) RenderMorphCall();
                     if (morphCallSource)
-                        morphCallSource.volume = Mathf.Clamp01((morphCallUntil - Time.unscaledTime) / HitRadius);
+                        morphCallSource.volume = Mathf.Clamp01((morphCallUntil - Time.unscaledTime) / 0.16f);
                 }
                 // Movement sounds pause for the whole call.
                 if (morphCallUntil == 0f) PlayMorphMovementAudio();
@@ -442,7 +442,7 @@ namespace PrzedmiotyKompanii
                 {
                     var child = new GameObject(morphCall.name);
                     child.transform.SetParent(visual.transform, false);
-                    child.transform.localPosition = Vector3.up * (CreatureForm == MorphForm.Bracken || CreatureForm == MorphForm.CoilHead ? BurstLifetime : 0.63f);
+                    child.transform.localPosition = Vector3.up * (CreatureForm == MorphForm.Bracken || CreatureForm == MorphForm.CoilHead ? 1.4f : 0.63f);
                     morphCallSource = child.AddComponent<AudioSource>();
                     morphCallSource.playOnAwake = false;
                     morphCallSource.spatialBlend = 1f;
@@ -452,7 +452,7 @@ namespace PrzedmiotyKompanii
                 }
                 morphCallSource.volume = 1f;
                 morphCallSource.PlayOneShot(morphCall, 0.88f);
-                if (morphCallAccent) morphCallSource.PlayOneShot(morphCallAccent, LethalPlayerRadius);
+                if (morphCallAccent) morphCallSource.PlayOneShot(morphCallAccent, 0.55f);
             }
 
             private void RenderMorphCall()
@@ -506,19 +506,19 @@ namespace PrzedmiotyKompanii
                 var forward = camTransform.forward;
                 var normalHeight = CreatureForm == MorphForm.HoardingBug ? 0.78f :
                     CreatureForm == MorphForm.Bracken ? 1.3f :
-                    CreatureForm == MorphForm.CoilHead ? EmployeePulseSeconds : 0.53f;
+                    CreatureForm == MorphForm.CoilHead ? 1.45f : 0.53f;
                 var headHeight = normalHeight;
                 var target = visual.transform.position + Vector3.up * headHeight;
                 // The offset points behind the view: 3 units back for heads higher than 1 and 2.45
                 // otherwise, plus fixed up and right shifts. Its height is floored at 0.34.
                 var offset = -forward * (headHeight > 1f ? 3f : 2.45f) +
-                    Vector3.up * LethalPlayerRadius + camTransform.right * InflateSeconds;
+                    Vector3.up * 0.55f + camTransform.right * 0.24f;
                 offset.y = Mathf.Max(0.34f, offset.y);
                 var direction = offset.normalized;
                 var distance = offset.magnitude;
                 // The sphere cast runs from the head point toward the camera spot. On a hit, the
                 // camera stops 0.06 short of the obstacle, and never closer than 0.09 to the head.
-                if (Physics.SphereCast(target, BridgeThickness, direction, out var hit, distance,
+                if (Physics.SphereCast(target, 0.12f, direction, out var hit, distance,
                     plugin.round.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
                     distance = Mathf.Max(0.09f, hit.distance - 0.06f);
                 movedCamera = camera;

@@ -56,7 +56,7 @@ namespace PrzedmiotyKompanii
                     case Gear.Gum:
                     case Gear.UltraGum:
                         // Example: UltraGum scales to 5% of the original size. The near clip
-                        // becomes 0.05 × HitRadius unless the original was already smaller, so
+                        // becomes 0.05 × 0.16 unless the original was already smaller, so
                         // close walls stay visible to the shrunken camera.
                         float scale = Kind == Gear.UltraGum ? .05f : .2f;
                         Player.transform.localScale = originalScale * scale;
@@ -65,7 +65,7 @@ namespace PrzedmiotyKompanii
                         if (originalNearClip > 0)
                         {
                             Player.gameplayCamera.nearClipPlane =
-                                Mathf.Min(originalNearClip, scale * HitRadius);
+                                Mathf.Min(originalNearClip, scale * .16f);
                         }
                         plugin.ShowGumBubble(Player, .22f);
                         plugin.PlayOneShot(plugin.gumPop, Player.transform.position, .62f, 12);
@@ -167,9 +167,9 @@ namespace PrzedmiotyKompanii
                 {
                     return;
                 }
-                // A surface whose normal's y exceeds LethalPlayerRadius, hit while thrust points
+                // A surface whose normal's y exceeds 0.55, hit while thrust points
                 // up, is not a crash.
-                if (collision.normal.y > LethalPlayerRadius && Thrust.y > 0)
+                if (collision.normal.y > .55f && Thrust.y > 0)
                 {
                     return;
                 }
@@ -213,7 +213,7 @@ namespace PrzedmiotyKompanii
                         new Vector3(.39f, .8f, .94f));
                     flames[index] = ribbon;
                 }
-                sparks = new Transform[Player.IsOwner ? EnemyBlastForce : 22];
+                sparks = new Transform[Player.IsOwner ? 10 : 22];
                 for (int index = 0; index < sparks.Length; index++)
                 {
                     sparks[index] = Part(
@@ -263,7 +263,7 @@ namespace PrzedmiotyKompanii
                 Transform head =
                     Player.gameplayCamera ? Player.gameplayCamera.transform : Player.transform;
                 Vector3 cast =
-                    (head.forward * .3f + head.up * HitRadius) * lift;
+                    (head.forward * .3f + head.up * .16f) * lift;
                 if (leftCast)
                 {
                     WandPose.MoveHand(Player, leftPalm, cast);
@@ -299,7 +299,7 @@ namespace PrzedmiotyKompanii
                     Vector3 outward = new Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle));
                     flames[index].localPosition =
                         outward * (.47f + wave * .11f) +
-                        Vector3.up * (.025f + index % 3 * CrownExtension);
+                        Vector3.up * (.025f + index % 3 * .17f);
                     flames[index].localRotation =
                         Quaternion.LookRotation(outward) *
                         Quaternion.Euler(-8 + wave * 16, 0, 0);
@@ -334,7 +334,7 @@ namespace PrzedmiotyKompanii
                     // The scale is zero at the start and end of each loop, so sparks never pop in
                     // or out.
                     float visibility = Mathf.Sin(life * Mathf.PI);
-                    sparks[index].localScale = new Vector3(.033f, .033f, .42f + index % 3 * HitRadius) *
+                    sparks[index].localScale = new Vector3(.033f, .033f, .42f + index % 3 * .16f) *
                         visibility;
                 }
             }
@@ -375,7 +375,7 @@ namespace PrzedmiotyKompanii
                     // Health can only drop back to the earlier value, never below 1, so ending the
                     // effect never kills the player or heals them.
                     Player.health = Mathf.Max(1, Mathf.Min(healthBefore, Player.health));
-                    Player.MakeCriticallyInjured(Player.health < EnemyBlastForce);
+                    Player.MakeCriticallyInjured(Player.health < 10);
                     if (HUDManager.Instance)
                     {
                         HUDManager.Instance.UpdateHealthUI(Player.health, false);

@@ -127,9 +127,9 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         PrepareGearArt();
         if (fieldOlive) return;
         fieldOlive = WornFinish(new Color32(76, 87, 58, 255), new Color32(154, 158, 115, 255), 171);
-        fieldOrange = WornFinish(new Color32(187, 88, (byte)EffectSize, 255), new Color32(246, 162, 86, 255), 172);
-        fieldRed = Finish(new Color(.85f, .2f, PowerRadius), true);
-        fieldLamp = Finish(new Color(.98f, .72f, InflateSeconds), true);
+        fieldOrange = WornFinish(new Color32(187, 88, 41, 255), new Color32(246, 162, 86, 255), 172);
+        fieldRed = Finish(new Color(.85f, .2f, .115f), true);
+        fieldLamp = Finish(new Color(.98f, .72f, .24f), true);
     }
 
     /// <summary>
@@ -199,20 +199,20 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     }
 
     /// <summary>
-    /// The knob turns through −140° to 140° as meters goes from 2 to EyeRange, and values outside
-    /// that range are clamped. For example, 2 m puts the knob at −140°. The second digit shows
-    /// meters % EnemyBlastForce. The first shows meters / EnemyBlastForce and stays blank (mask 0)
-    /// below EnemyBlastForce. meters must be non-negative and must keep both indexes inside
+    /// The knob turns through −140° to 140° as meters goes from MinimumBridgeMeters to
+    /// MaximumBridgeMeters, and values outside that range are clamped. For example, 2 m puts the knob at −140°. The second digit shows
+    /// meters % 10. The first shows meters / 10 and stays blank (mask 0)
+    /// below 10. meters must be non-negative and must keep both indexes inside
     /// BridgeDigitMasks.
     /// </summary>
     internal static void SetBridgeDialDisplay(Transform knob, GameObject[] digits, int meters)
     {
         knob.localRotation=Quaternion.Euler(0f,Mathf.Lerp(-140f,140f,
-            Mathf.InverseLerp(2f,EyeRange,meters)),0f);
+            Mathf.InverseLerp(MinimumBridgeMeters,MaximumBridgeMeters,meters)),0f);
         for (int i=0;i<digits.Length;i++)
         {
-            int segments=i>=7 ? BridgeDigitMasks[meters%EnemyBlastForce] :
-                meters>=EnemyBlastForce ? BridgeDigitMasks[meters/EnemyBlastForce] : 0;
+            int segments=i>=7 ? BridgeDigitMasks[meters%10] :
+                meters>=10 ? BridgeDigitMasks[meters/10] : 0;
             digits[i].SetActive((segments&(1<<(i%7)))!=0);
         }
     }
@@ -229,11 +229,11 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         Part("Anchor sole plate", root, gearBox, gearMetal, new Vector3(0,-.035f,-.12f), new Vector3(.96f,.075f,.34f));
         // The axle's z scale is BridgeWidth, and the 90° turn about Y lays that axis along the
         // anchor's x.
-        Part("Hinge axle", root, gearTube, gearSilver, Vector3.zero, new Vector3(PowerRadius,PowerRadius,BridgeWidth))
+        Part("Hinge axle", root, gearTube, gearSilver, Vector3.zero, new Vector3(.115f,.115f,BridgeWidth))
             .localRotation=Quaternion.Euler(0,90,0);
         for(int side=-1;side<=1;side+=2)
         {
-            Part("Axle bearing", root, gearBox, fieldOlive, new Vector3(side*.43f,.024f,-.088f), new Vector3(BridgeThickness,.118f,.2f));
+            Part("Axle bearing", root, gearBox, fieldOlive, new Vector3(side*.43f,.024f,-.088f), new Vector3(.12f,.118f,.2f));
             Part("Anchor marker", root, gearBox, fieldLamp, new Vector3(side*.43f,.091f,-.105f), new Vector3(.065f,.012f,.085f));
         }
     }
@@ -260,7 +260,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         Part("Landing shoe", hinge, gearBox, gearYellow, new Vector3(0,.028f,length-.092f), new Vector3(1.04f,.064f,.184f));
         // Seven caution marks spread evenly across the landing shoe, from x = −.411 to .411.
         for(int i=-3;i<=3;i++)
-            Part("Landing caution mark", hinge, gearBox, gearRubber, new Vector3(i*.137f,.063f,length-.092f), new Vector3(.057f,.007f,.171f)).localRotation=Quaternion.Euler(0,SmileSpeed,0);
+            Part("Landing caution mark", hinge, gearBox, gearRubber, new Vector3(i*.137f,.063f,length-.092f), new Vector3(.057f,.007f,.171f)).localRotation=Quaternion.Euler(0,29f,0);
     }
 
     /// <summary>
@@ -288,7 +288,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     private Transform DecoyCanisterModel(Transform root, Material label, CrewGear gear)
     {
         PrepareFieldArt();
-        Transform canister=Cylinder(root,"Pressurised employee canister",fieldOrange,Vector3.down*.012f,.153f,HitRadius,false);
+        Transform canister=Cylinder(root,"Pressurised employee canister",fieldOrange,Vector3.down*.012f,.153f,.16f,false);
         Cylinder(root,"Canister foot",gearMetal,Vector3.down*.087f,.164f,.027f,false);
         Cylinder(root,"Inflation valve collar",gearSilver,Vector3.up*.065f,.142f,.028f,false);
         Cylinder(root,"Valve",gearMetal,Vector3.up*.084f,.058f,.034f,false);
@@ -308,18 +308,18 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     {
         Cylinder(root,"Inflatable weighted stand",gearRubber,Vector3.up*.035f,.46f,.07f,false);
         Transform body=GearModelGroup(root,"Orange inflatable uniform");
-        Part("Weighted waist", body, sphere, fieldOrange, new Vector3(0,.83f,0), new Vector3(.48f,DeflateSeconds,.31f));
+        Part("Weighted waist", body, sphere, fieldOrange, new Vector3(0,.83f,0), new Vector3(.48f,.52f,.31f));
         Part("Inflatable torso", body, sphere, fieldOrange, new Vector3(0,1.13f,0), new Vector3(.59f,.7f,.36f));
         Part("Plastic dome", body, sphere, gearYellow, new Vector3(0,1.68f,0), new Vector3(.38f,.43f,.36f));
-        Part("Printed face panel", body, sphere, gearPaper, new Vector3(0,1.67f,.14f), new Vector3(.3f,.3f,BridgeThickness));
+        Part("Printed face panel", body, sphere, gearPaper, new Vector3(0,1.67f,.14f), new Vector3(.3f,.3f,.12f));
         Part("Painted collar", body, sphere, gearRubber, new Vector3(0,1.465f,0), new Vector3(.36f,.105f,.32f));
-        Part("Employee badge", body, gearBox, gearPaper, new Vector3(PowerRadius,1.17f,.168f), new Vector3(.1f,.07f,.022f));
+        Part("Employee badge", body, gearBox, gearPaper, new Vector3(.115f,1.17f,.168f), new Vector3(.1f,.07f,.022f));
         Part("Air horn grille", body, gearBox, gearRubber, new Vector3(0,.98f,.163f), new Vector3(.126f,.065f,.03f));
         for(int side=-1;side<=1;side+=2)
         {
             Part("Printed eye", body, sphere, gearRubber, new Vector3(.064f*side,1.718f,.191f), new Vector3(.039f,.065f,.022f));
             Part("Balloon leg", body, sphere, fieldOrange, new Vector3(side*.119f,.42f,0), new Vector3(.232f,.77f,.26f));
-            Part("Printed boot", body, sphere, gearRubber, new Vector3(side*.119f,.125f,.052f), new Vector3(InflateSeconds,.15f,.3f));
+            Part("Printed boot", body, sphere, gearRubber, new Vector3(side*.119f,.125f,.052f), new Vector3(.24f,.15f,.3f));
         }
         // Nine grin beads at x = i·.018 curve upward by 6x² and move back by 1.3x². For example,
         // the end bead at x = .072 sits at y ≈ 1.639 and z ≈ .188.
@@ -352,8 +352,8 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     {
         string file=Path.Combine(Paths.ConfigPath,"PrzedmiotyKompanii","I_CAST_FIREBALL.wav");
         if(File.Exists(file)) try{chargeSound=ReadWav(file);}catch(Exception error){Logger.LogWarning("Could not load I_CAST_FIREBALL.wav. "+error.Message);}
-        if(!chargeSound) chargeSound=Synth("Narastanie zaklęcia",5,(t,p,n)=>{float a=Mathf.Sin(6.283f*(62*t+18*t*t)),b=Mathf.Sin(6.283f*(164*t+13*t*t))*Mathf.Sin(6.283f*(2*t+t*t));return(a*.18f+b*.1f+n*.015f)*Mathf.Sin(p*3.1415927f)*(.2f+SmileFlightTime*p);});
-        launchSound=Synth("Wystrzał Fireballa",.32f,(t,p,n)=>(n*(.34f-HitRadius*p)+.11f*Mathf.Sin(6.283f*(155*t-110*t*t)))*Mathf.Sin(p*3.1415927f)*(1-p));
+        if(!chargeSound) chargeSound=Synth("Narastanie zaklęcia",5,(t,p,n)=>{float a=Mathf.Sin(6.283f*(62*t+18*t*t)),b=Mathf.Sin(6.283f*(164*t+13*t*t))*Mathf.Sin(6.283f*(2*t+t*t));return(a*.18f+b*.1f+n*.015f)*Mathf.Sin(p*3.1415927f)*(.2f+.8f*p);});
+        launchSound=Synth("Wystrzał Fireballa",.32f,(t,p,n)=>(n*(.34f-.16f*p)+.11f*Mathf.Sin(6.283f*(155*t-110*t*t)))*Mathf.Sin(p*3.1415927f)*(1-p));
         burstSound=Synth("Wybuch Fireballa",.72f,(t,p,n)=>(n*.32f+.43f*Mathf.Sin(6.283f*(75*t-30*t*t)))*Mathf.Min(1,t*170)*Mathf.Pow(1-p,3));
         shatterSound=Synth("Trzask kostura",.33f,(t,p,n)=>(n*.4f+.13f*Mathf.Sin(6.283f*t*1470))*Mathf.Exp(-16*t)*Mathf.Min(1,570*t));
     }
@@ -519,7 +519,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     private void SendInput(InputKind action,ulong item,Vector3 aim)
     {
         if(net.IsServer){AcceptInput(net.LocalClientId,action,item,aim);return;}
-        using(FastBufferWriter writer=new FastBufferWriter(21,Allocator.Temp))
+        using(FastBufferWriter writer=new FastBufferWriter(InputSize,Allocator.Temp))
         {
             byte kind=(byte)action;writer.WriteValueSafe(kind);writer.WriteValueSafe(item);writer.WriteValueSafe(aim);
             messenger.SendNamedMessage(InputMessage,0,writer);
@@ -528,9 +528,9 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
 
     private void ReceiveInput(ulong sender,FastBufferReader packet)
     {
-        // Drops any packet that is not exactly 21 bytes long or that comes from a sender not
+        // Drops any packet that is not exactly InputSize bytes long or that comes from a sender not
         // listed as connected.
-        if(packet.Length-packet.Position!=21||!net.ConnectedClients.ContainsKey(sender))return;
+        if(packet.Length-packet.Position!=InputSize||!net.ConnectedClients.ContainsKey(sender))return;
         packet.ReadValueSafe(out byte action);packet.ReadValueSafe(out ulong item);packet.ReadValueSafe(out Vector3 aim);
         AcceptInput(sender,(InputKind)action,item,aim);
     }

@@ -43,7 +43,7 @@ namespace PrzedmiotyKompanii
                     // The orb grows from 0.055 to 0.18 as the charge fills, for example 0.1175 at
                     // half charge.
                     visual.Orb.localScale = Vector3.one * (0.055f + progress * 0.125f);
-                    visual.Light.intensity = SmileFlightTime + progress * 2.8f;
+                    visual.Light.intensity = .8f + progress * 2.8f;
                 }
             if (flightVisuals.Count > 0)
                 foreach (var entry in flightVisuals.ToArray())
@@ -74,7 +74,7 @@ namespace PrzedmiotyKompanii
                 burst.Flash.localScale = Vector3.one * (Mathf.Sin(flash * Mathf.PI) * Mathf.Min(.94f, burst.Radius * .085f) * proximity);
                 // The light fades quadratically and reaches zero at 0.58 s.
                 burst.Light.intensity = fade * 7.5f;
-                burst.Wave.widthMultiplier = (1 - p) * BridgeThickness * burst.Radius / 11f;
+                burst.Wave.widthMultiplier = (1 - p) * .12f * burst.Radius / 11f;
                 // Rebuilds the shock ring as a horizontal circle of evenly spaced points at the
                 // current radius e × Radius.
                 for (int j = 0; j < burst.Wave.positionCount; j++)
@@ -89,7 +89,7 @@ namespace PrzedmiotyKompanii
                     // Embers fly out with ease-out over 0.34 s, and their size rises and falls as
                     // a sine hump that ends at zero.
                     ember.Part.localPosition = (Vector3)ember.Travel * (1 - (1 - ballistic) * (1 - ballistic));
-                    var proximityScale = listener ? Mathf.Clamp01(Vector3.Distance(ember.Part.position, listener.transform.position) / BridgeDropSeconds) : 1f;
+                    var proximityScale = listener ? Mathf.Clamp01(Vector3.Distance(ember.Part.position, listener.transform.position) / 1.25f) : 1f;
                     ember.Part.localScale = (Vector3)ember.Size * (Mathf.Sin(ballistic * Mathf.PI) * proximityScale);
                 }
                 // One shared property block tints every puff. Its alpha rises and falls over 1.3 s
@@ -111,9 +111,9 @@ namespace PrzedmiotyKompanii
                     puff.Part.localScale = (Vector3)puff.Size * (.4f + mist * .6f) * distanceFade;
                     puff.Renderer.SetPropertyBlock(smokeProperties);
                 }
-                var force = Mathf.Clamp01(age / PowerLifetime);
+                var force = Mathf.Clamp01(age / 1.1f);
                 // Sparks shoot out fast (square root of time), fall by 2·force² and shrink to
-                // nothing by the end of PowerLifetime.
+                // nothing by the end of 1.1 seconds.
                 foreach (var spark in burst.Sparks) { spark.Part.localPosition = (Vector3)spark.Travel * Mathf.Sqrt(force) + Vector3.down * (2 * force * force); spark.Part.localScale = (Vector3)spark.Size * (1 - force); }
             }
             for (var i = shatteredStaves.Count - 1; i >= 0; i--)
@@ -169,7 +169,7 @@ namespace PrzedmiotyKompanii
             var charge = Mathf.Clamp01((Time.unscaledTime - localStart) / localDuration);
             // GUI.color is global state, so the previous value is saved here and restored after
             // the fill is drawn.
-            var old = GUI.color; GUI.color = new Color(BridgeThickness, .07f, .045f, .92f);
+            var old = GUI.color; GUI.color = new Color(.12f, .07f, .045f, .92f);
             // The dark backing panel extends 10 pixels beyond the bar on each side (232 = 212 +
             // 20).
             GUI.DrawTexture(new Rect(width - 10, top - 4, 232, 41), Texture2D.whiteTexture); GUI.color = Color.white;
@@ -243,9 +243,9 @@ namespace PrzedmiotyKompanii
             player.holdingWalkieTalkie = player.speakingToWalkieTalkie = player.voiceMuffledByEnemy = false;
             // Location flags use bit 1 for inside the factory, bit 2 for the ship room and bit 4
             // for the elevator, matching how TryFriendArrival packs them.
-            player.isInElevator = (flags & 4) != 0;
-            player.isInHangarShipRoom = (flags & 2) != 0;
-            player.isInsideFactory = (flags & 1) != 0;
+            player.isInElevator = (flags & FriendElevator) != 0;
+            player.isInHangarShipRoom = (flags & FriendShipRoom) != 0;
+            player.isInsideFactory = (flags & FriendInterior) != 0;
             player.parentedToElevatorLastFrame = false;
             player.overrideGameOverSpectatePivot = null;
             player.isInGameOverAnimation = 0f;
@@ -318,9 +318,9 @@ namespace PrzedmiotyKompanii
         {
             var holder = proxy.playerHeldBy;
             if (!holder || holder.ItemSlots == null) return;
-            // When the corpse sits in the item-only slot, FriendHealth is used as the marker value
+            // When the corpse sits in the item-only slot, 50 is used as the marker value
             // for that slot. Otherwise the slot is its index in ItemSlots, or -1 if it is absent.
-            var slot = holder.ItemOnlySlot == proxy ? FriendHealth : Array.IndexOf(holder.ItemSlots, proxy);
+            var slot = holder.ItemOnlySlot == proxy ? 50 : Array.IndexOf(holder.ItemSlots, proxy);
             if (slot < 0) return;
             // If the corpse is the item currently in hand, the separate held-item detach path is
             // used instead of just clearing the slot.
@@ -329,7 +329,7 @@ namespace PrzedmiotyKompanii
                 DetachZombieHeldItem(holder, proxy, slot);
                 return;
             }
-            if (slot == FriendHealth) holder.ItemOnlySlot = null;
+            if (slot == 50) holder.ItemOnlySlot = null;
             else holder.ItemSlots[slot] = null;
             // Each item adds weight minus one to carry weight, so that amount is subtracted back.
             // For example, a weight of 1.3 lowers carry weight by 0.3, clamped to the range 1 to
@@ -338,7 +338,7 @@ namespace PrzedmiotyKompanii
             // Only the owner's client has HUD icons and sends the weight change.
             if (!holder.IsOwner) return;
             var hud = HUDManager.Instance;
-            if (slot == FriendHealth) hud.itemOnlySlotIcon.enabled = false;
+            if (slot == 50) hud.itemOnlySlotIcon.enabled = false;
             else hud.itemSlotIcons[slot].enabled = false;
             StartOfRound.Instance.SendChangedWeightEvent();
         }
@@ -518,7 +518,8 @@ namespace PrzedmiotyKompanii
                     arrival = candidate;
                     // Packs bit 1 for inside the factory and bit 4 for elevator from the caller's
                     // state, and bit 2 from the spot's own ship-room test.
-                    flags = (caller.isInsideFactory ? 1 : 0) | (inside ? 2 : 0) | (caller.isInElevator ? 4 : 0);
+                    flags = (caller.isInsideFactory ? FriendInterior : 0) | (inside ? FriendShipRoom : 0) |
+                        (caller.isInElevator ? FriendElevator : 0);
                     return true;
                 }
             return false;

@@ -217,7 +217,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         if (eyes.TryGetValue(id, out var beamEye) && beamEye.Item == item)
         { beamEye.Fired = true; DrawEyeBeam(position, vector, data != 0, id == net.LocalClientId); }
         break;
-      case GearEvent.EyeHit: ConfirmOwnGearHit(item, data, 5); break;
+      case GearEvent.EyeHit: ConfirmOwnGearHit(item, data, EyeForce); break;
       case GearEvent.Cue: ShowGearCue((GearCue)data, id, item, position, vector.x); break;
       case GearEvent.ZombieActive: ShowZombie(id, item, data, (extra & 1) != 0, (extra & 2) != 0); break;
       case GearEvent.ZombieEnd: RemoveZombie(id); break;
@@ -410,7 +410,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     // Each client can run one charge at a time, and a second use while charging does nothing. The
     // charge becomes due one second later.
     if (receiptCharges.ContainsKey(owner)) return;
-    receiptCharges.Add(owner, new() { Receipt = id, Due = Time.unscaledTime + 1 });
+    receiptCharges.Add(owner, new() { Receipt = id, Due = Time.unscaledTime + ReceiptChargeSeconds });
     SendReceiptUi(owner, GearEvent.ChargeReceipt, id);
   }
 

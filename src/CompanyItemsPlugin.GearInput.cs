@@ -173,7 +173,7 @@ namespace PrzedmiotyKompanii
 			var curl = Part("Zagięty narożnik", root, gearBox, gearPaper,
 				new Vector3(-.043f, .009f, .094f), new Vector3(.045f, .004f, .028f));
 			curl.localRotation = Quaternion.Euler(13f, 0f, -15f);
-			AddUsedStamp(root, gear, new Vector3(0f, .005f, -.014f), PowerRadius);
+			AddUsedStamp(root, gear, new Vector3(0f, .005f, -.014f), .115f);
 			return paper;
 		}
 
@@ -399,10 +399,10 @@ namespace PrzedmiotyKompanii
 				AcceptGearInput(net.LocalClientId, action, item, vector);
 				return;
 			}
-			// The message holds a 1-byte code, an 8-byte id and a 12-byte vector, which is the 21
-			// bytes the server expects. EyeAim uses unreliable delivery, so a newer aim can
+			// The message holds a 1-byte code, an 8-byte id and a 12-byte vector, which is the
+			// GearInputBytes the server expects. EyeAim uses unreliable delivery, so a newer aim can
 			// replace a dropped one; all other inputs are reliable.
-			using (var writer = new FastBufferWriter(1 + 8 + 12, Allocator.Temp))
+			using (var writer = new FastBufferWriter(GearInputBytes, Allocator.Temp))
 			{
 				byte code = (byte)action; writer.WriteValueSafe(ref code);
 				writer.WriteValueSafe(ref item); writer.WriteValueSafe(ref vector);
@@ -414,9 +414,9 @@ namespace PrzedmiotyKompanii
 		void ReceiveGearInput(ulong sender, FastBufferReader packet)
 		{
 			int remaining = packet.Length - packet.Position;
-			// Any payload that is not exactly 21 bytes, or comes from an unknown client, is
+			// Any payload that is not exactly GearInputBytes long, or comes from an unknown client, is
 			// ignored without reading.
-			if (remaining != 21 || !net.ConnectedClients.ContainsKey(sender)) return;
+			if (remaining != GearInputBytes || !net.ConnectedClients.ContainsKey(sender)) return;
 			packet.ReadValueSafe(out byte code); packet.ReadValueSafe(out ulong item);
 			packet.ReadValueSafe(out Vector3 vector);
 			AcceptGearInput(sender, (GearInput)code, item, vector);
@@ -447,7 +447,7 @@ namespace PrzedmiotyKompanii
 					gearEffects.TryGetValue(sender, out var source) && Time.unscaledTime < source.Until &&
 					Time.unscaledTime >= source.NextMorphCall)
 				{
-					source.NextMorphCall = Time.unscaledTime + source.MorphCallDuration + BridgeThickness;
+					source.NextMorphCall = Time.unscaledTime + source.MorphCallDuration + .12f;
 					PublishGear(GearEvent.MorphCall, sender, 0, 0, 0, Vector3.zero, Vector3.zero);
 				}
 				return;
@@ -496,7 +496,7 @@ namespace PrzedmiotyKompanii
 				case Gear.Gum: case Gear.Bean: case Gear.Slime: case Gear.UltraGum:
 					if (GearFor(player) != Gear.None || eyes.ContainsKey(sender)) { NotifyGear(sender, 1); return; }
 					int morph = gear.Kind == Gear.Slime ? ChooseMorph() : 0;
-					if (gear.Kind == Gear.Slime && morph == 0) { NotifyGear(sender, EnemyBlastForce); return; }
+					if (gear.Kind == Gear.Slime && morph == 0) { NotifyGear(sender, 10); return; }
 					MarkGearSpent(held);
 					PublishGear(GearEvent.Active, sender, held.NetworkObjectId, (byte)gear.Kind, morph,
 						player.transform.position, new Vector3(360 / 6f, 0, 0));

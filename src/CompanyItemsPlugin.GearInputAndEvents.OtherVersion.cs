@@ -19,7 +19,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     private Transform TapeModel(Transform root, Material label)
     {
         Transform coil = Cylinder(root, "Zwinięta taśma", gearYellow, Vector3.zero, 0.185f, 0.056f, true);
-        Cylinder(root, "Kartonowa tuleja", gearPaper, Vector3.zero, PowerRadius, 0.058f, true);
+        Cylinder(root, "Kartonowa tuleja", gearPaper, Vector3.zero, 0.115f, 0.058f, true);
         Part("Odstający koniec taśmy", root, gearBox, gearYellow, new Vector3(-0.052f, 0.011f, -0.072f), new Vector3(0.036f, 0.012f, 0.092f)).localRotation = Quaternion.Euler(-12f, -21f, 0f);
         Panel(root, "Etykieta taśmy", label, new Vector3(0f, 0.029f, 0.070f), 0.104f, 0.037f);
         return coil;
@@ -34,7 +34,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         GameObject mark = new("Stempel zużycia");
         mark.transform.SetParent(root, false);
         Material ink = Finish(new(0.63f, 0.12f, 0.08f), false);
-        for (int side = -1; side <= 1; side += 2) Part("Czerwony stempel", mark.transform, gearBox, ink, new(0f, 0.005f, -0.014f), new(0.012f, 0.002f, PowerRadius)).localRotation = Quaternion.Euler(0f, side * 34f, 0f);
+        for (int side = -1; side <= 1; side += 2) Part("Czerwony stempel", mark.transform, gearBox, ink, new(0f, 0.005f, -0.014f), new(0.012f, 0.002f, 0.115f)).localRotation = Quaternion.Euler(0f, side * 34f, 0f);
         gear.UsedMark = mark;
         // The used stamp stays hidden until the receipt is used.
         mark.SetActive(false);
@@ -179,7 +179,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     private void SendGearInput(GearInput action, ulong item, Vector3 vector)
     {
         if (net.IsServer) { AcceptGearInput(net.LocalClientId, action, item, vector); return; }
-        using FastBufferWriter writer = new(21, Allocator.Temp);
+        using FastBufferWriter writer = new(GearInputBytes, Allocator.Temp);
         byte value = (byte)action;
         writer.WriteValueSafe(in value); writer.WriteValueSafe(in item); writer.WriteValueSafe(in vector);
         messenger.SendNamedMessage(GearInputMessage, 0, writer);
@@ -188,7 +188,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     {
         // Input is exactly 21 bytes: a 1-byte action, an 8-byte item id and a 12-byte Vector3,
         // read in the order SendGearInput writes them.
-        if (packet.Length - packet.Position != 21 || !net.ConnectedClients.ContainsKey(sender)) return;
+        if (packet.Length - packet.Position != GearInputBytes || !net.ConnectedClients.ContainsKey(sender)) return;
         packet.ReadValueSafe(out byte action); packet.ReadValueSafe(out ulong item); packet.ReadValueSafe(out Vector3 vector);
         AcceptGearInput(sender, (GearInput)action, item, vector);
     }

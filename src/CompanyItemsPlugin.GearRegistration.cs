@@ -202,7 +202,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
             if (turret.bulletParticles) turret.bulletParticles.Stop();
             AccessTools.Method(typeof(Turret), "ToggleTurretEnabledLocalClient").Invoke(turret, new object[] { false });
         }
-        if (clamp.PlayLatch) PlayOneShot(clampLatch, clamp.Point, .56f, EmployeeLifetime, 1f);
+        if (clamp.PlayLatch) PlayOneShot(clampLatch, clamp.Point, .56f, 14f, 1f);
         // Cleared so that rebuilds from TickHazardClamps do not play the latch sound again.
         clamp.PlayLatch = false;
     }
@@ -227,11 +227,11 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         if (boombox) AddGear(boombox, Gear.Drum, "Scrap Drum", 17, 12, 53, 97, 1.09f, true,
             "Play or stop : [LMB]", new Vector3(.49f, .28f, .43f));
         else Logger.LogError("Could not find the boombox template for the drum.");
-        AddGear(propSource, Gear.Slime, "Mutagen Slime", EnemyBlastForce, 9, 60, 101, 1.06f, false,
+        AddGear(propSource, Gear.Slime, "Mutagen Slime", 10, 9, 60, 101, 1.06f, false,
             "Eat slime : [LMB]", new Vector3(.18f, .21f, .18f));
         AddGear(propSource, Gear.Tape, "Cargo Tape", 6, 8, 12, 22, 1.04f, false,
             "Aim at scrap and add it to the bundle : [LMB]", new Vector3(.19f, .08f, .19f));
-        AddGear(propSource, Gear.Receipt, "Return Receipt", EnemyBlastForce, 9, 70, 116, 1.005f, false,
+        AddGear(propSource, Gear.Receipt, "Return Receipt", 10, 9, 70, 116, 1.005f, false,
             "Mark location / Return : [LMB]", new Vector3(.15f, .043f, .25f));
         // The bundle gets zero weights and no tooltip. AddGear registers it as a plain item rather
         // than as world scrap.
@@ -242,7 +242,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     }
     private void RegisterEye(Item propSource)
     {
-        AddGear(propSource, Gear.Eye, "Split Eye", EnemyBlastForce, 13, 65, 106, 1.04f, false,
+        AddGear(propSource, Gear.Eye, "Split Eye", 10, 13, 65, 106, 1.04f, false,
             "Leave eye : [LMB]", new Vector3(.19f, .17f, .22f));
     }
 
@@ -376,7 +376,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
             "Cargo Tape seal", .41f, (t, p, noise) =>
             .29f * noise * Mathf.Sin(p * Mathf.PI) * (.64f + .36f * Mathf.Sin(t * 125)) +
             .32f * Mathf.Sin(t * 583) * Mathf.Exp(-43 * Mathf.Abs(t - .30f)));
-        gearCues[(int)GearCue.FriendClick] = GearTone("Friend Spawner switch", HitRadius, 740, 430, .46f);
+        gearCues[(int)GearCue.FriendClick] = GearTone("Friend Spawner switch", .16f, 740, 430, .46f);
         gearCues[(int)GearCue.LiftJar] = GearTone("Brain Jar latch", .25f, 320, 170, .48f);
         gearCues[(int)GearCue.RaiseSyringe] = Synth("Strange Syringe piston", .32f, (t, p, noise) =>
             (.18f * noise + .14f * Mathf.Sin(t * 2200f)) * Mathf.Pow(1 - p, 3) +
@@ -407,14 +407,14 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     {
         PublishGear(GearEvent.Cue, player.OwnerClientId, item ? item.NetworkObjectId : 0,
             (byte)cue, 0, item ? item.transform.position : player.transform.position +
-                Vector3.up * EmployeePulseSeconds, new Vector3(seconds, 0f, 0f));
+                Vector3.up * 1.45f, new Vector3(seconds, 0f, 0f));
     }
     private void ShowGearCue(GearCue cue, ulong owner, ulong item, Vector3 point, float duration)
     {
         // A cue outside the array is ignored.
         if ((int)cue >= gearCues.Length) return;
         var clip = gearCues[(int)cue];
-        if (clip) PlayOneShot(clip, point, LethalPlayerRadius, 12f, 1f);
+        if (clip) PlayOneShot(clip, point, .55f, 12f, 1f);
         // Only these cues drive a GearGesture on the owner's player. StopGesture never adds the
         // component, while the other cues add it on first use.
         if (cue == GearCue.LiftJar || cue == GearCue.RaiseSyringe ||
@@ -491,7 +491,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
                 gear.LiveContents = model.Find("Signal lights"); break;
             case Gear.Eye: mesh = EyeModel(model, paperLabel, gear); break;
             case Gear.Syringe: mesh = SyringeModel(model, paperLabel, gear); break;
-            case Gear.PocketBridge: mesh = BridgeCaseModel(model, paperLabel, gear, 4); break;
+            case Gear.PocketBridge: mesh = BridgeCaseModel(model, paperLabel, gear, DefaultBridgeMeters); break;
             case Gear.FuseClamp: mesh = FuseClampModel(model, paperLabel); break;
             case Gear.EmployeeDecoy: mesh = DecoyCanisterModel(model, paperLabel, gear); break;
             case Gear.IncidentRecorder: mesh = IncidentRecorderModel(model, paperLabel, gear); break;

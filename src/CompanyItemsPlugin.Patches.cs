@@ -387,10 +387,10 @@ namespace PrzedmiotyKompanii
             private MorphForm CreatureForm => (MorphForm)Form;
             /// <summary>
             /// Takes the longer of the call clip and call animation lengths, counting a missing one
-            /// as 0, then clamps between BridgeWidth and 2.65. Example: clip 1.2 and animation 3.0
-            /// give 3.0, clamped to 2.65. With neither present, the result is BridgeWidth.
+            /// as 0, then clamps between 1.05 and 2.65. Example: clip 1.2 and animation 3.0
+            /// give 3.0, clamped to 2.65. With neither present, the result is 1.05.
             /// </summary>
-            internal float MorphCallDuration => Mathf.Clamp(Mathf.Max(morphCall ? morphCall.length : 0f, morphCallAnimation ? morphCallAnimation.length : 0f), BridgeWidth, 2.65f);
+            internal float MorphCallDuration => Mathf.Clamp(Mathf.Max(morphCall ? morphCall.length : 0f, morphCallAnimation ? morphCallAnimation.length : 0f), 1.05f, 2.65f);
 
             /// <summary>
             /// Fixed speed per form. A coil head gets 0 while CoilWatched is set, otherwise 14.5 ×

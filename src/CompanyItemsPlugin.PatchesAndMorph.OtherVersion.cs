@@ -729,7 +729,7 @@ namespace PrzedmiotyKompanii
                     * (Form == 1 ? 0.78f : 0.53f);
                 // Place a third-person camera about 2.45 m behind, above and
                 // slightly right of the creature. A cast keeps it out of walls.
-                Vector3 desired = -forward * 2.45f + Vector3.up * LethalPlayerRadius
+                Vector3 desired = -forward * 2.45f + Vector3.up * 0.55f
                     + camera.right * 0.24f;
                 // The offset never drops below 0.34 m vertically, even when looking steeply up.
                 desired.y = Mathf.Max(0.34f, desired.y);

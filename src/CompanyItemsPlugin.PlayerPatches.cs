@@ -250,7 +250,7 @@ namespace PrzedmiotyKompanii
             /// upper from them, so the later uses are safe. The three local rotations are saved
             /// before any change so Restore can undo the pose. The wrist target is an offset in aim
             /// space: at firing 0 it is (side*0.075, -0.25, 0.4); at firing 1 it moves up by
-            /// InflateSeconds and forward to 0.71.
+            /// 0.24 and forward to 0.71.
             /// </summary>
             internal void Pose(PlayerControllerB player, Transform aim, float firing)
             {
@@ -262,7 +262,7 @@ namespace PrzedmiotyKompanii
                 forearmRotation = forearm.localRotation;
                 upperRotation = upper.localRotation;
                 posed = true;
-                Vector3 wristTip = upper.position + aim.TransformDirection(new Vector3(side * 0.075f, -0.25f + InflateSeconds * firing, 0.4f + 0.31f * firing));
+                Vector3 wristTip = upper.position + aim.TransformDirection(new Vector3(side * 0.075f, -0.25f + 0.24f * firing, 0.4f + 0.31f * firing));
                 WandPose.MoveHand(player, Hand, wristTip - Hand.position);
                 if (hasPalmAxes)
                 {

@@ -86,7 +86,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
         out Vector3 start, out Vector3 end) =>
         FindBridgeSpanFrom(player.transform.position, FieldEye(player), aim, meters, out start, out end);
     /// <summary>
-    /// Both ends stay default unless every step passes. The returned ends sit SmileShotRadius above
+    /// Both ends stay default unless every step passes. The returned ends sit 0.082 above
     /// the floor hits.
     /// </summary>
     private bool FindBridgeSpanFrom(Vector3 foot, Vector3 eye, Vector3 aim, int meters,
@@ -95,13 +95,14 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
         // Only the horizontal part of the aim counts, so looking down does not tilt the span. An
         // aim close to vertical leaves too short a route and fails.
         Vector3 route = Vector3.ProjectOnPlane(aim, Vector3.up);
-        // Lengths outside 2..MaximumBridgeMeters are rejected, the same range the dial clamps to.
-        if (route.sqrMagnitude < .02f || meters < 2 || meters > MaximumBridgeMeters) return false;
+        // Lengths outside MinimumBridgeMeters..MaximumBridgeMeters are rejected, the same range the
+        // dial clamps to.
+        if (route.sqrMagnitude < .02f || meters < MinimumBridgeMeters || meters > MaximumBridgeMeters) return false;
         route.Normalize();
         // The near anchor is sought one player radius ahead, then .18 m ahead if that misses, so a
         // player standing right at an edge can still anchor.
-        if (!TryFieldFloor(foot + route * LethalPlayerRadius, LethalPlayerRadius, .5f, out RaycastHit first) &&
-            !TryFieldFloor(foot + route * .18f, LethalPlayerRadius, .5f, out first)) return false;
+        if (!TryFieldFloor(foot + route * .55f, .55f, .5f, out RaycastHit first) &&
+            !TryFieldFloor(foot + route * .18f, .55f, .5f, out first)) return false;
         // The eye must have a clear line to a point just above the anchor, so a span cannot be
         // placed through a wall.
         if (Physics.Linecast(eye, first.point + Vector3.up * .19f, FieldGeometryMask,
@@ -113,8 +114,8 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
         // anchor.
         if (!TryFieldFloor(first.point + route * meters, probe, probe, out RaycastHit second) ||
             !SpansGap(first.point, second.point)) return false;
-        start = first.point + Vector3.up * SmileShotRadius;
-        end = second.point + Vector3.up * SmileShotRadius;
+        start = first.point + Vector3.up * .082f;
+        end = second.point + Vector3.up * .082f;
         return ClearBridgeSweep(start, end);
     }
     /// <summary>
@@ -128,7 +129,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
         int missing = 0;
         for (int index = 1; index < steps; index++)
             if (!Physics.Raycast(Vector3.Lerp(start, end, (float)index / steps) + Vector3.up * .2f, Vector3.down,
-                LethalPlayerRadius, FieldGeometryMask, QueryTriggerInteraction.Ignore)) { if ((missing = missing + 1) * length / steps >= .65f) return true; }
+                .55f, FieldGeometryMask, QueryTriggerInteraction.Ignore)) { if ((missing = missing + 1) * length / steps >= .65f) return true; }
             else missing = 0;
         return false;
     }
@@ -158,9 +159,9 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
         if (!control.wasPressedThisFrame && (nextBridgeDialRepeat == 0 || now < nextBridgeDialRepeat)) return;
         nextBridgeDialRepeat = now + (control.wasPressedThisFrame ? .33f : .11f);
         int delta = keyboard.leftShiftKey.isPressed || keyboard.rightShiftKey.isPressed ? -1 : 1;
-        // Only a real change inside 2..MaximumBridgeMeters is sent, and it travels as the x of a
-        // vector.
-        int next = Mathf.Clamp(gear.BridgeMeters + delta, 2, MaximumBridgeMeters);
+        // Only a real change inside MinimumBridgeMeters..MaximumBridgeMeters is sent, and it
+        // travels as the x of a vector.
+        int next = Mathf.Clamp(gear.BridgeMeters + delta, MinimumBridgeMeters, MaximumBridgeMeters);
         if (next != gear.BridgeMeters && messenger != null)
             SendGearInput(GearInput.BridgeLength, player.currentlyHeldObjectServer.NetworkObjectId,
                 Vector3.right * next);
@@ -172,8 +173,8 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
     private void ChangeBridgeLength(PlayerControllerB player, ulong id, Vector3 requested) {
         CrewGear held = HeldBridge(player);
         if (!held || player.currentlyHeldObjectServer.NetworkObjectId != id ||
-            requested.x < 2 || requested.x > EyeRange || requested.x != (int)requested.x ||
-            requested.y != 0 || requested.z != 0) return;
+            requested.x < MinimumBridgeMeters || requested.x > MaximumBridgeMeters ||
+            requested.x != (int)requested.x || requested.y != 0 || requested.z != 0) return;
         int meters = (int)requested.x; if (meters == held.BridgeMeters) return;
         PublishGear(GearEvent.BridgeLength, id, 0UL, meters, 0, default, default);
     }
@@ -200,7 +201,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
         DrawUtilityCard(rect, $"BRIDGE SPAN  {gear.BridgeMeters} m\n{key}", new Color(.33f, .95f, .72f));
     }
     /// <summary>
-    /// The dial is read every frame, but the preview is refreshed only every BridgeThickness
+    /// The dial is read every frame, but the preview is refreshed only every 0.12
     /// seconds of unscaled time. Ship phases, the ship room and the elevator hide it.
     /// </summary>
     private void UpdateBridgePreview() {
@@ -213,7 +214,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
             if (bridgePreview) bridgePreview.gameObject.SetActive(false); nextBridgePreview = 0; return;
         }
         if (Time.unscaledTime < nextBridgePreview) return;
-        nextBridgePreview = Time.unscaledTime + BridgeThickness;
+        nextBridgePreview = Time.unscaledTime + .12f;
         // The preview follows the camera's forward vector, which may differ from the direction
         // given to DeployBridge.
         if (!FindBridgeSpan(player, player.gameplayCamera.transform.forward, gear.BridgeMeters,
@@ -246,11 +247,11 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
     /// <summary>
     /// Fails on any geometry overlap in three tests: a small box at the hinge, the deck swept
     /// through 21 poses from raised to level, and a box whose vertical extent runs from .22 m to
-    /// 1.78 m above the span line, shortened by BridgeThickness at each end.
+    /// 1.78 m above the span line, shortened by 0.12 at each end.
     /// </summary>
     private bool ClearBridgeSweep(Vector3 start, Vector3 end) {
         Quaternion basis = Quaternion.LookRotation(end - start); float reach = Vector3.Distance(start, end);
-        if (Physics.CheckBox(start + Vector3.up * .11f, new Vector3(.29f, .1f, HitRadius),
+        if (Physics.CheckBox(start + Vector3.up * .11f, new Vector3(.29f, .1f, .16f),
             basis, FieldGeometryMask, QueryTriggerInteraction.Ignore)) return false;
         for (int step = 0; step <= 20; step++) {
             float angle = BridgeRaisedAngle * step / 20f;
@@ -262,7 +263,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
             if (Physics.CheckBox(start + rotation * (Vector3.forward * (visible * .5f)),
                 blockArea, rotation, FieldGeometryMask, QueryTriggerInteraction.Ignore)) return false;
         }
-        return !Physics.CheckBox((start + end) * .5f + Vector3.up, new Vector3(.39f, .78f, reach * .5f - BridgeThickness),
+        return !Physics.CheckBox((start + end) * .5f + Vector3.up, new Vector3(.39f, .78f, reach * .5f - .12f),
             basis, FieldGeometryMask, QueryTriggerInteraction.Ignore);
     }
     /// <summary>
@@ -272,14 +273,14 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
     private static Quaternion BridgeAngle(Quaternion basis, float angle) =>
         basis * Quaternion.Euler(-angle, 0, 0);
     /// <summary>
-    /// Full length when level. At BridgeRaisedAngle it becomes length times DeflateSeconds, and for
-    /// spans over 5 m that is capped at FlightSeconds. Longer spans use the exponent length/5, so
+    /// Full length when level. At BridgeRaisedAngle it becomes length times 0.52, and for
+    /// spans over 5 m that is capped at 2.6. Longer spans use the exponent length/5, so
     /// they shrink sooner: for 10 m at half the angle, 1 - 0.5² gives .75 of the change.
     /// </summary>
     private static float BridgeReach(float length, float angle) {
         float amount = Mathf.Clamp01(angle / BridgeRaisedAngle);
-        if (length <= 5f) return Mathf.Lerp(length, length * DeflateSeconds, amount);
-        return Mathf.Lerp(length, Mathf.Min(length * DeflateSeconds, FlightSeconds),
+        if (length <= 5f) return Mathf.Lerp(length, length * .52f, amount);
+        return Mathf.Lerp(length, Mathf.Min(length * .52f, 2.6f),
             1 - Mathf.Pow(1 - amount, length / 5f));
     }
 
@@ -304,11 +305,11 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
         if (elapsed <= .05f) PlayOneShot(bridgeOpening, start, .59f, 18f, 1f);
     }
     /// <summary>
-    /// Stays fully raised until HitRadius seconds, then falls with a cubic ease-in. At halfway,
+    /// Stays fully raised until 0.16 seconds, then falls with a cubic ease-in. At halfway,
     /// amount .5 still leaves 87.5% of the angle, so most of the fall happens near the end.
     /// </summary>
     private static float DropAngle(float elapsed) {
-        float amount = Mathf.InverseLerp(HitRadius, BridgeDropSeconds, elapsed);
+        float amount = Mathf.InverseLerp(.16f, BridgeDropSeconds, elapsed);
         return BridgeRaisedAngle * (1 - amount * amount * amount);
     }
     private static void PoseBridge(Bridge bridge, float angle) {
@@ -359,7 +360,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
     }
     /// <summary>
     /// Moves the capsule into bridge space, where the deck is a slab .525 wide and .06 thick on
-    /// each side of its centre line, running along z from InflateSeconds to length. Contact means a
+    /// each side of its centre line, running along z from 0.24 to length. Contact means a
     /// sample point lies closer to the slab than the scaled capsule radius.
     /// </summary>
     private static bool BridgeTouchesPlayer(Vector3 pivot, Quaternion rotation,
@@ -376,7 +377,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
             Vector3 point = local + axis * (half * (sample / 3f));
             float sideways = Mathf.Max(0, Mathf.Abs(point.x) - .525f);
             float above = Mathf.Max(0, Mathf.Abs(point.y) - .06f);
-            float along = point.z - Mathf.Clamp(point.z, InflateSeconds, length);
+            float along = point.z - Mathf.Clamp(point.z, .24f, length);
             if (sideways * sideways + above * above + along * along < radius * radius) return true;
         }
         return false;
@@ -400,7 +401,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
         Vector3[] points = new Vector3[16]; Vector2[] uvs = new Vector2[points.Length]; List<int> triangles = new(84);
         for (int index = 0; index < 8; index++) {
             float amount = index / 7f, width = .31f * (.42f + Mathf.Sin(amount * Mathf.PI * .88f)) * (1.02f - amount),
-                offset = amount * (.08f + BridgeThickness * Mathf.Sin(amount * 13)); int at = index * 2;
+                offset = amount * (.08f + .12f * Mathf.Sin(amount * 13)); int at = index * 2;
             points[at] = new Vector3(offset - width, amount, amount * (.08f - amount * .25f));
             points[at + 1] = new Vector3(offset + width, amount, points[at].z);
             uvs[at] = new Vector2(0, amount); uvs[at + 1] = new Vector2(1, amount);
@@ -414,13 +415,13 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
         // Opacity peaks across the middle of the width, fades in over the bottom ninth, thins
         // toward the top and ripples with flow. The texture is built premultiplied.
         Texture2D texture = AuraTexture("Feathered energy", 64, (x, y) => {
-            float body = Mathf.Sin(x * Mathf.PI), flow = .7f + .22f * Mathf.Sin(y * Speed + x * 9) +
+            float body = Mathf.Sin(x * Mathf.PI), flow = .7f + .22f * Mathf.Sin(y * 23f + x * 9) +
                 .08f * Mathf.Sin(y * 51 - x * 18);
             return Mathf.Pow(body, 1.35f) * Mathf.SmoothStep(0, 1, y * 9) * Mathf.Pow(1 - y, .58f) *
                 flow;
         }, true);
-        auraGold = AuraMaterial(texture, new Color(ZombieReach, 1.02f, .045f, 1));
-        auraWhite = AuraMaterial(texture, new Color(2.8f, 2.14f, DeflateSeconds, 1));
+        auraGold = AuraMaterial(texture, new Color(2.4f, 1.02f, .045f, 1));
+        auraWhite = AuraMaterial(texture, new Color(2.8f, 2.14f, .52f, 1));
         palmGold = AuraMaterial(texture, new Color(.94f, .42f, .08f, 1));
         palmWhite = AuraMaterial(texture, new Color(.94f, .76f, .3f, 1));
         powerSleeve = WornFinish(new Color32(127, 48, 25, 255), new Color32(205, 96, 56, 255), 163);
@@ -428,7 +429,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
         // over the last .3, with glint adding sparkle.
         auraEdges = AuraTexture("Power Bean peripheral glow", 96, (x, y) => {
             float favouriteView = Mathf.Clamp01((Mathf.Max(Mathf.Abs(2 * x - 1), Mathf.Abs(2 * y - 1)) - .7f) /
-                .3f), glint = .74f + CrownExtension * Mathf.Sin(41 * x + 16 * y) +
+                .3f), glint = .74f + .17f * Mathf.Sin(41 * x + 16 * y) +
                 .09f * Mathf.Sin(76 * x - 28 * y);
             return Mathf.Pow(favouriteView, 1.5f) * glint;
         });
@@ -471,10 +472,10 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
     /// </summary>
     private void PreparePowerArt() {
         if (powerCore) return; PrepareArt();
-        powerCore = Finish(new Color(FlightSeconds, 2.25f, 1.18f), true);
+        powerCore = Finish(new Color(2.6f, 2.25f, 1.18f), true);
         powerGold = Finish(new Color(1.69f, 1.01f, .11f), true);
         powerAmber = Finish(new Color(1.17f, .7f, .035f), true);
-        powerWake = Prism("Smuga pocisku energii", EnemyBlastForce, new[] { -1.8f, -1.1f,
+        powerWake = Prism("Smuga pocisku energii", 10, new[] { -1.8f, -1.1f,
             -.57f, -.23f, .01f, .21f, .32f }, new[] { .008f, .021f, .064f, .125f, .176f, .135f, .01f }, false);
     }
     /// <summary>
@@ -483,22 +484,22 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
     /// </summary>
     private void LoadGearSounds() {
         gumPop = Synth("Pęknięcie balona", .26f, (t, p, n) => (.39f * n +
-            HitRadius * Mathf.Sin(6.28318f * t * (480 - 240 * p))) *
+            .16f * Mathf.Sin(6.28318f * t * (480 - 240 * p))) *
             Mathf.Pow(1 - p, 3.2f) * Mathf.Min(1, t * 780));
         // The phase 94t + 600t² rises in frequency with t, and sin(pπ) swells and then fades.
-        powerCharge = Synth("Nagły wzrost energii", DeflateSeconds, (t, p, n) => (.2f * Mathf.Sin(6.28318f *
+        powerCharge = Synth("Nagły wzrost energii", .52f, (t, p, n) => (.2f * Mathf.Sin(6.28318f *
             (94 * t + 600 * t * t)) + n * .08f) * Mathf.Sin(p * Mathf.PI));
-        powerPulse = Synth("Pocisk energii", .15f, (t, p, n) => (InflateSeconds * Mathf.Sin(6.28318f * t *
+        powerPulse = Synth("Pocisk energii", .15f, (t, p, n) => (.24f * Mathf.Sin(6.28318f * t *
             (670 - 370 * p)) + n * .09f) * Mathf.Pow(1 - p, 2.2f) * Mathf.Min(1, t * 500));
         // The main tone falls from 165 to 70 as p runs to 1, under a noise layer and a higher
         // sweep.
         powerImpact = Synth("Power Bean energy impact", .34f, (t, p, n) => (.4f *
             Mathf.Sin(2 * Mathf.PI * t * (165 - 95 * p)) + .29f * n + .11f *
             Mathf.Sin(t * (2350 - 900 * p))) * Mathf.Min(1, t * 470) * Mathf.Pow(1 - p, 2.8f));
-        // The tone's phase is wobbled by a sine of t*EyeRange, its loudness is pulsed at t*110,
+        // The tone's phase is wobbled by a sine of t*40, its loudness is pulsed at t*110,
         // and the noise dies away as Exp(-4.5p).
         mutagenSplash = Synth("Mutagen Slime splash", .46f, (t, p, n) => (.23f *
-            Mathf.Sin(t * (1700 - 1300 * p) + 3 * Mathf.Sin(t * EyeRange)) *
+            Mathf.Sin(t * (1700 - 1300 * p) + 3 * Mathf.Sin(t * 40f)) *
             (.66f + .34f * Mathf.Sin(t * 110)) + .36f * n * Mathf.Exp(-p * 4.5f)) *
             Mathf.Min(1, t * 260) * Mathf.Pow(1 - p, 2.2f));
     }

@@ -86,7 +86,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     {
         PrepareArt();
         if (!bubblePink) bubblePink = Finish(new Color(0.83f, 0.29f, 0.50f), true);
-        if (!bubbleViolet) bubbleViolet = Finish(new Color(DeflateSeconds, 0.26f, 0.91f), true);
+        if (!bubbleViolet) bubbleViolet = Finish(new Color(0.52f, 0.26f, 0.91f), true);
         Material art = ultra ? bubbleViolet : bubblePink;
 
         Transform eyes = player.gameplayCamera ? player.gameplayCamera.transform : player.transform;
@@ -108,10 +108,10 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         if (!mutagenDrops) mutagenDrops = Finish(new Color(0.38f, 0.56f, 0.10f), true);
         GameObject root = new("Mutagen Slime droplets");
         root.transform.position = player.transform.position + Vector3.up * 0.91f;
-        // EnemyBlastForce sets how many drops are spawned here.
-        Transform[] drops = new Transform[EnemyBlastForce];
-        Vector3[] speeds = new Vector3[EnemyBlastForce];
-        for (int i = 0; i < EnemyBlastForce; i++)
+        // Ten drops are spawned here.
+        Transform[] drops = new Transform[10];
+        Vector3[] speeds = new Vector3[10];
+        for (int i = 0; i < 10; i++)
         {
             // Steps of 2.39996 rad (the golden angle) spread the drops around the circle without
             // two landing on the same bearing.
@@ -119,7 +119,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
             // The upward part cycles 0.65, 0.9, 1.15 with i, and the overall speed grows by 0.25
             // per step over a cycle of four, so the drops fan out unevenly.
             speeds[i] = new Vector3(Mathf.Cos(angle), 0.65f + i % 3 * 0.25f,
-                Mathf.Sin(angle)) * (PowerLifetime + i % 4 * 0.25f);
+                Mathf.Sin(angle)) * (1.1f + i % 4 * 0.25f);
             // Each drop starts where 0.1 s of flight would put it, which matches ScatterMutagen's
             // position at age zero.
             drops[i] = Part("Mutagen drop", root.transform, sphere, mutagenDrops,
@@ -295,8 +295,8 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         Part("Biały rdzeń", root.transform, sphere, powerCore, Vector3.forward * 0.204f,
             new Vector3(0.31f, 0.31f, 0.40f));
         Part("Złota fala", energy, powerWake, powerGold, Vector3.zero, Vector3.one);
-        Part("Bursztynowe obrzeże", energy, powerWake, powerAmber, -Vector3.forward * CrownExtension,
-            new Vector3(BridgeDropSeconds, BridgeDropSeconds, 1.16f));
+        Part("Bursztynowe obrzeże", energy, powerWake, powerAmber, -Vector3.forward * 0.17f,
+            new Vector3(1.25f, 1.25f, 1.16f));
         for (int i = 0; i < 6; i++)
         {
             // Six streaks sit every 60 degrees on a 0.2 m ring. They step back 0.48, 0.66 and 0.84
@@ -333,7 +333,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         {
             Vector3 direction = Random.onUnitSphere;
             Part("Iskra trafienia", root.transform, splinter, i % 3 == 0 ? powerCore : powerGold,
-                direction * 0.32f, new Vector3(0.035f, 0.035f, DeflateSeconds)).localRotation =
+                direction * 0.32f, new Vector3(0.035f, 0.035f, 0.52f)).localRotation =
                 Quaternion.LookRotation(direction);
         }
         Destroy(root, 0.18f);
@@ -365,7 +365,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         // The scale follows screen height against 1080 and is clamped to 0.75–2. At 1440 lines it
         // is 1.33, giving a box 560 wide.
         float s = Mathf.Clamp(Screen.height / 1080f, 0.75f, 2f);
-        Rect line = new((Screen.width - 420f * s) / 2, Screen.height * PowerRadius, 420f * s, 53 * s);
+        Rect line = new((Screen.width - 420f * s) / 2, Screen.height * 0.115f, 420f * s, 53 * s);
         if (status != null) GUI.Box(line, status);
 
         if (!receiptHudActive && zombieProgress == GearInput.Use) return;
@@ -375,13 +375,13 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         string progress = receiptHudActive ? "Returning to the marked location..." :
             zombieProgress == GearInput.BrainHeld ? "Removing brain..." : "Biting...";
         GUI.Box(line, progress);
-        Rect bar = new(line.x + EmployeeLifetime * s, line.y + 31 * s, line.width - 28f * s, 8f * s);
+        Rect bar = new(line.x + 14f * s, line.y + 31 * s, line.width - 28f * s, 8f * s);
         Color previous = GUI.color;
-        GUI.color = new Color(0.21f, 0.19f, HitRadius);
+        GUI.color = new Color(0.21f, 0.19f, 0.16f);
         GUI.DrawTexture(bar, Texture2D.whiteTexture);
         // The receipt charge fills over 1 s and the zombie charge over zombieChargeDuration. The
         // clamp keeps the fill inside the track.
-        float charge = receiptHudActive ? (Time.unscaledTime - receiptChargeStarted) / 1f :
+        float charge = receiptHudActive ? (Time.unscaledTime - receiptChargeStarted) / ReceiptChargeSeconds :
             (Time.unscaledTime - zombieChargeStarted) / zombieChargeDuration;
         bar.width *= Mathf.Clamp01(charge);
         GUI.color = new Color(0.94f, 0.69f, 0.28f);
@@ -523,7 +523,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         insuranceTag.position = anchor + Vector3.up * 0.021f;
 
         Panel(insuranceTag, "Applied insurance sticker", FieldLabel(Gear.ScrapInsurance),
-            Vector3.zero, 0.14f, SmileShotRadius);
+            Vector3.zero, 0.14f, 0.082f);
         Part("Seal corner", insuranceTag, gearBox, fieldLamp, new Vector3(-0.054f, 0.002f, 0.024f),
             new Vector3(0.023f, 0.009f, 0.022f));
     }
@@ -597,9 +597,9 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         // The first matching case sets the notice code: no living player aboard or everyone dead,
         // item already in the ship room, item gone or no longer insurable, or no free spot. Only
         // the last case publishes a replacement.
-        if (!someoneReturned || round.allPlayersDead) notice = FriendHealth;
+        if (!someoneReturned || round.allPlayersDead) notice = 50;
         else if (item && item.isInShipRoom) notice = 48;
-        else if (!item || !CanInsureScrap(item) || IsOnSalesCounter(item)) notice = GearEventBytes;
+        else if (!item || !CanInsureScrap(item) || IsOnSalesCounter(item)) notice = 49;
         else if (!TryFindRecoveryLocation(out Vector3 location)) notice = 51;
         else
         {
@@ -623,9 +623,9 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         Bounds room = round.shipInnerRoomBounds.bounds;
         Quaternion rotation = Quaternion.Euler(0, elevator.eulerAngles.y, 0);
         float deck = RecoveryDeckHeight(room);
-        // The grid spacing is LethalPlayerRadius, turned with the ship's yaw, and the search stops
+        // The grid spacing is 0.55, turned with the ship's yaw, and the search stops
         // after at most 16 rings.
-        int rings = Mathf.Min(16, Mathf.CeilToInt(new Vector2(room.extents.x, room.extents.z).magnitude / LethalPlayerRadius));
+        int rings = Mathf.Min(16, Mathf.CeilToInt(new Vector2(room.extents.x, room.extents.z).magnitude / 0.55f));
         int bodies = LayerMask.GetMask("Props", "PhysicsObject", "Player");
         // Floor rays skip props, physics objects and players so they land on the deck. The
         // clearance box then includes them so the spot is empty.
@@ -638,7 +638,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
                     // Only cells on the ring's edge are tested, so each cell is checked once. Ring
                     // 0 is the centre and ring 1 adds 8 cells.
                     if (Mathf.Abs(x) != ring && Mathf.Abs(z) != ring) continue;
-                    Vector3 start = room.center + rotation * new Vector3(x * LethalPlayerRadius, 0, z * LethalPlayerRadius);
+                    Vector3 start = room.center + rotation * new Vector3(x * 0.55f, 0, z * 0.55f);
                     start.y = Mathf.Min(room.center.y, deck + 0.65f);
                     if (!room.Contains(start) || !Physics.Raycast(start, Vector3.down, out RaycastHit hit, 1.8f,
                         floors, QueryTriggerInteraction.Ignore) || hit.normal.y < 0.72f || hit.point.y > deck + 0.18f)

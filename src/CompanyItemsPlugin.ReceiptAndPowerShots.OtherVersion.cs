@@ -197,11 +197,11 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     {
         if (powerCore) return;
         PrepareArt();
-        powerCore = Finish(new Color(FlightSeconds, 2.25f, 1.18f), true);
+        powerCore = Finish(new Color(2.6f, 2.25f, 1.18f), true);
         powerGold = Finish(new Color(1.69f, 1.01f, 0.11f), true);
         powerAmber = Finish(new Color(1.17f, 0.7f, 0.035f), true);
         powerFlame = CreateFlameMesh();
-        powerWake = Prism("Smuga pocisku energii", EnemyBlastForce,
+        powerWake = Prism("Smuga pocisku energii", 10,
             new[] { -1.8f, -1.1f, -0.57f, -0.23f, 0.01f, 0.21f, 0.32f },
             new[] { 0.008f, 0.021f, 0.064f, 0.125f, 0.176f, 0.135f, 0.01f }, false);
     }
@@ -214,7 +214,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
             new Vector3(-0.2f, 0f, 0f), new Vector3(0.21f, 0f, 0f),
             new Vector3(-0.19f, 0.23f, 0.02f), new Vector3(0.14f, 0.29f, 0.04f),
             new Vector3(-0.26f, 0.53f, 0.06f), new Vector3(0.09f, 0.57f, 0.04f),
-            new Vector3(-0.11f, 0.73f, 0.12f), new Vector3(HitRadius, 0.91f, 0.2f),
+            new Vector3(-0.11f, 0.73f, 0.12f), new Vector3(0.16f, 0.91f, 0.2f),
             new Vector3(0f, 1.18f, 0.27f)
         };
         // Each triangle appears a second time with reversed winding, so the flame shows from both
@@ -235,7 +235,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         // 6.28318 is 2π. The pitch sweeps from 480 down to 240 as p goes from 0 to 1. Min(1, t *
         // 780) ramps in over about 1.3 ms to avoid a click at the start.
         gumPop = Synth("Pęknięcie balona", 0.26f, (t, p, noise) =>
-            (0.39f * noise + HitRadius * Mathf.Sin(6.28318f * t * (480f - 240f * p))) * Mathf.Pow(1f - p, 3.2f)
+            (0.39f * noise + 0.16f * Mathf.Sin(6.28318f * t * (480f - 240f * p))) * Mathf.Pow(1f - p, 3.2f)
                 * Mathf.Min(1f, t * 780f));
         // Sin(p * π) swells and fades over the clip.
         powerCharge = Synth("Nagły wzrost energii", 0.52f, (t, p, noise) =>
@@ -441,7 +441,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         Part("Biały rdzeń", root.transform, sphere, powerCore, Vector3.forward * 0.204f,
             new Vector3(0.31f, 0.31f, 0.4f));
         Part("Złota fala", shell, powerWake, powerGold, Vector3.zero, Vector3.one);
-        Part("Bursztynowe obrzeże", shell, powerWake, powerAmber, -Vector3.forward * CrownExtension,
+        Part("Bursztynowe obrzeże", shell, powerWake, powerAmber, -Vector3.forward * 0.17f,
             new Vector3(1.25f, 1.25f, 1.16f));
         for (int i = 0; i < 6; i++)
         {
@@ -496,7 +496,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         if (Time.unscaledTime < gearNoticeUntil)
             effect = effect == null ? gearNotice : effect + "\n" + gearNotice;
         float scale = Mathf.Clamp(Screen.height / 1080f, 0.75f, 2f);
-        Rect box = new((Screen.width - 420f * scale) * 0.5f, Screen.height * PowerRadius,
+        Rect box = new((Screen.width - 420f * scale) * 0.5f, Screen.height * 0.115f,
             420f * scale, 53f * scale);
 
         if (effect != null) GUI.Box(box, effect);
@@ -507,7 +507,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         Rect bar = new(box.x + 14f * scale, box.y + 31f * scale,
             box.width - 28f * scale, 8f * scale);
         Color old = GUI.color;
-        GUI.color = new(0.21f, 0.19f, HitRadius);
+        GUI.color = new(0.21f, 0.19f, 0.16f);
         GUI.DrawTexture(bar, Texture2D.whiteTexture);
         // The bar fills over 1 second from the start of the charge.
         bar.width *= Mathf.Clamp01((Time.unscaledTime - receiptChargeStarted) / 1f);
@@ -531,7 +531,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     private void BindScrapSpawning()
     {
         naturalWeightPercent = Config.Bind("Scrap Spawning", "Natural Spawn Weight Percent",
-            EnemyBlastForce, new ConfigDescription(
+            10, new ConfigDescription(
                 "Percentage of each item's configured weight used by normal scrap generation. " +
                 "Set to 0 to disable normal spawning for all Company Items scrap.",
                 new AcceptableValueRange<int>(0, 100)));

@@ -74,7 +74,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
     /// </summary>
     void BindScrapSpawning() {
         var legacyCount = HasLegacyBonusCount();
-        naturalWeightPercent = Config.Bind("Scrap Spawning", "Natural Spawn Weight Percent", EnemyBlastForce, new ConfigDescription("Percentage of each item's configured weight used by normal scrap generation. Set to 0 to disable normal spawning for all Company Items scrap.", new AcceptableValueRange<int>(0, 100)));
+        naturalWeightPercent = Config.Bind("Scrap Spawning", "Natural Spawn Weight Percent", 10, new ConfigDescription("Percentage of each item's configured weight used by normal scrap generation. Set to 0 to disable normal spawning for all Company Items scrap.", new AcceptableValueRange<int>(0, 100)));
         bonusScrapEnabled = Config.Bind("Scrap Spawning", "Bonus Spawn Enabled", true, "Enable the configured extra Company Items scrap rolls per expedition, in addition to normal scrap generation.");
         bonusScrapChance = Config.Bind("Scrap Spawning", "Bonus Spawn Chance Percent", 100, new ConfigDescription("Chance for each extra Company Items scrap item per expedition, from 0 to 100. Set by the host.", new AcceptableValueRange<int>(0, 100)));
         bonusScrapCount = Config.Bind("Scrap Spawning", "Bonus Spawn Count", 1, new ConfigDescription("Number of extra Company Items scrap rolls per expedition. Each roll uses Bonus Spawn Chance Percent. Set by the host.", new AcceptableValueRange<int>(0, 10)));
@@ -248,9 +248,9 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
         float bestScore = .988f, bestDistance = float.PositiveInfinity;
         if (CanSwap(sender)) foreach (var player in round.allPlayerScripts) {
             if (player == sender || !CanSwap(player)) continue;
-            var offset = player.transform.position + Vector3.up * BridgeDropSeconds - eye;
+            var offset = player.transform.position + Vector3.up * 1.25f - eye;
             var distance = offset.sqrMagnitude; var score = Vector3.Dot(aim, offset.normalized);
-            if (distance > 25f * 25f || score < bestScore || Mathf.Approximately(score, bestScore) && distance >= bestDistance) continue;
+            if (distance > SwapRange * SwapRange || score < bestScore || Mathf.Approximately(score, bestScore) && distance >= bestDistance) continue;
             receiver = player; bestScore = score; bestDistance = distance;
         }
         if (!receiver) { NotifyGear(sender.actualClientId, 38); return; }
@@ -336,7 +336,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
         // Checks run in order and each ends the request with its own notice: state 52, timeout 41,
         // distance over 25 units 53, no perch 40.
         if (net.ServerTime.Time >= request.Until) { EndShiftSwap(request, 41); return; }
-        if ((sender.transform.position - receiver.transform.position).sqrMagnitude > 25f * 25f) { EndShiftSwap(request, 53); return; }
+        if ((sender.transform.position - receiver.transform.position).sqrMagnitude > SwapRange * SwapRange) { EndShiftSwap(request, 53); return; }
         // Each player's destination is taken at the other player's current position.
         if (!FindSwapPerch(sender, receiver, out var senderDestination) || !FindSwapPerch(receiver, sender, out var receiverDestination))
             { EndShiftSwap(request, 40); return; }
@@ -353,7 +353,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
     /// </summary>
     bool FindSwapPerch(PlayerControllerB arriving, PlayerControllerB departing, out Vector3 point) {
         point = default;
-        if (!TryFieldFloor(departing.transform.position, BridgeThickness, .32f, out var hit)) return false;
+        if (!TryFieldFloor(departing.transform.position, .12f, .32f, out var hit)) return false;
         point = hit.point + Vector3.up * .065f;
         var capsule = arriving.thisController;
         if (!FitsAt(arriving, point, capsule.height, capsule.radius, capsule.center)) return false;
@@ -417,7 +417,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
                 var travel = SmileSpeed * Mathf.Min(age, SmileFlightTime);
                 // The visual blends from the muzzle toward the shot's path point, and the blend
                 // grows with distance travelled.
-                shot.Root.position = Vector3.Lerp(shot.Muzzle, shot.Origin + shot.Direction * travel, travel / EmployeePulseSeconds);
+                shot.Root.position = Vector3.Lerp(shot.Muzzle, shot.Origin + shot.Direction * travel, travel / 1.45f);
             }
         }
         // Expired ids are gathered during the loop and removed only afterwards.

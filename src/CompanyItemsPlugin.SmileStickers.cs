@@ -61,10 +61,10 @@ public sealed partial class CompanyItemsPlugin:BaseUnityPlugin{
   smileEdge=Finish(new Color(.72f,.32f,.019f),true);
   // The phase 570t−870t² gives a pitch that falls from 570 Hz by 1740 Hz per second, (1−p)³ fades
   // it out, and min(1,t·500) ramps it in over the first 2 ms so it starts without a click.
-  smilePop=Synth("Smile Cannon pop",.23f,(t,p,noise)=>(.39f*Mathf.Sin(Mathf.PI*2f*(570f*t-870f*t*t))+HitRadius*noise)*Mathf.Pow(1-p,3)*Mathf.Min(1,t*500f));
+  smilePop=Synth("Smile Cannon pop",.23f,(t,p,noise)=>(.39f*Mathf.Sin(Mathf.PI*2f*(570f*t-870f*t*t))+.16f*noise)*Mathf.Pow(1-p,3)*Mathf.Min(1,t*500f));
   // The pitch sweeps from 240 Hz at the start to 70 Hz at the end (p=1), and the attack ramp lasts
   // about 1.7 ms.
-  smileImpact=Synth("Paint splat",.28f,(t,p,noise)=>(InflateSeconds*Mathf.Sin(Mathf.PI*2f*t*(240f-170f*p))+.26f*noise*Mathf.Cos(t*220f))*Mathf.Pow(1-p,ZombieReach)*Mathf.Min(1,t*580f));
+  smileImpact=Synth("Paint splat",.28f,(t,p,noise)=>(.24f*Mathf.Sin(Mathf.PI*2f*t*(240f-170f*p))+.26f*noise*Mathf.Cos(t*220f))*Mathf.Pow(1-p,2.4f)*Mathf.Min(1,t*580f));
  }
  Transform BuildSmileDisc(string name){
   PrepareSmileArt();
@@ -73,7 +73,7 @@ public sealed partial class CompanyItemsPlugin:BaseUnityPlugin{
   Part("Yellow face",root,gearTube,smilePaint,Vector3.forward*.06f,new Vector3(.95f,.95f,.1f));
   Part("Reflective stripe",root,sphere,gearYellow,new Vector3(-.24f,.33f,.11f),new Vector3(.22f,.055f,.025f)).localRotation=Quaternion.Euler(0,0,21);
   // side takes only −1 and 1, which mirrors one eye on each side.
-  for(int side=-1;side<=1;side+=2)Part("Ink eye",root,sphere,gearRubber,new Vector3(side*HitRadius,BridgeThickness,.114f),new Vector3(.105f,HitRadius,.025f));
+  for(int side=-1;side<=1;side+=2)Part("Ink eye",root,sphere,gearRubber,new Vector3(side*.16f,.12f,.114f),new Vector3(.105f,.16f,.025f));
   for(int i=-6;i<=6;i++){
    // There are thirteen blobs along y = −0.185 + 1.96u². For example, i = ±6 gives u = ±0.246 and
    // y ≈ −0.066, the corners of the grin, and each blob is tilted i·7°, up to ±42°.
@@ -140,7 +140,7 @@ public sealed partial class CompanyItemsPlugin:BaseUnityPlugin{
      if(radius>.95f)color=new Color(.89f,.81f,.63f,1);      // Paper edge around the print.
      else if(radius>.92f)color=new Color(.51f,.27f,.045f,1); // Dark amber die cut around the artwork.
      // The lower corner of the paper is torn off.
-     if(radius>SmileFlightTime&&u-v>1.13f)color=new Color(.98f,.9f,.72f,1);
+     if(radius>.8f&&u-v>1.13f)color=new Color(.98f,.9f,.72f,1);
      color.a=1;
     }
     pixels[y*size+x]=color;
@@ -160,7 +160,7 @@ public sealed partial class CompanyItemsPlugin:BaseUnityPlugin{
   opacity=Mathf.Clamp01((float)(face.Until-net.ServerTime.Time)/.32f);
   // The square is at least 72% of the screen width and is centred, so it can overflow the screen
   // vertically.
-  float size=Mathf.Max(Screen.height*BridgeDropSeconds,Screen.width*.72f);
+  float size=Mathf.Max(Screen.height*1.25f,Screen.width*.72f);
   rect=new Rect((Screen.width-size)/2,(Screen.height-size)/2,size,size);
   return opacity>0;
  }
@@ -169,7 +169,7 @@ public sealed partial class CompanyItemsPlugin:BaseUnityPlugin{
   if(Event.current.type!=EventType.Repaint||!TryGetSmileOverlay(out Rect rect,out float opacity))return;
   Color old=GUI.color;int depth=GUI.depth;
   GUI.depth=-100;
-  GUI.color=new Color(1,.64f,.11f,opacity*HitRadius);
+  GUI.color=new Color(1,.64f,.11f,opacity*.16f);
   GUI.DrawTexture(new Rect(0,0,Screen.width,Screen.height),Texture2D.whiteTexture);
   // The previous GUI colour and depth are restored so later OnGUI drawing is unaffected.
   GUI.color=new Color(1,1,1,opacity);GUI.DrawTexture(rect,SmileOverlayTexture());GUI.color=old;GUI.depth=depth;
@@ -191,7 +191,7 @@ public sealed partial class CompanyItemsPlugin:BaseUnityPlugin{
    Transform body=player.thisPlayerBody?player.thisPlayerBody:player.transform;
    // When the anchor falls back to the root, a fixed height of 2.32 above the body stands in for
    // the head.
-   center=bone==player.transform?body.position+Vector3.up*2.32f:bone.position+Vector3.up*InflateSeconds;
+   center=bone==player.transform?body.position+Vector3.up*2.32f:bone.position+Vector3.up*.24f;
    normal=body.forward;span=.30f;
    var playerRenderers=player.playerGlobalHead?player.playerGlobalHead.GetComponentsInChildren<Renderer>(true):new Renderer[0];
    // The skinned body is added to the head renderers, and Distinct drops it if it is already
@@ -232,7 +232,7 @@ public sealed partial class CompanyItemsPlugin:BaseUnityPlugin{
   face.Renderer.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;face.Renderer.receiveShadows=false;
  }
  static float HeadStickerDiameter(EnemyAI enemy)=>enemy switch{
-  HoarderBugAI=>.49f,PufferAI=>LethalPlayerRadius,CrawlerAI=>.56f,FlowermanAI=>.43f,
+  HoarderBugAI=>.49f,PufferAI=>.55f,CrawlerAI=>.56f,FlowermanAI=>.43f,
   SpringManAI=>.51f,MaskedPlayerEnemy=>.34f,_=>.6f
  };
  static float MonsterStickerDiameter(EnemyAI enemy,Vector3 point,Vector3 normal){
@@ -321,7 +321,7 @@ public sealed partial class CompanyItemsPlugin:BaseUnityPlugin{
     Vector3 point=outline*(diameter*.5f);
     // Where nothing lies under a point, the fallback curves the rim back by an amount that grows
     // with the square of the ring scale.
-    float raw=StickerDepth(surface,point,depth-scale*scale*diameter*CrownExtension);
+    float raw=StickerDepth(surface,point,depth-scale*scale*diameter*.17f);
     // For players, a rim point can sit at most 0.029·scale² below the centre depth. For enemies,
     // it stays within diameter·0.13 of the centre depth, with the lower bound scaled by scale².
     point.z=(player?Mathf.Max(raw,depth-scale*scale*.029f):Mathf.Clamp(raw,depth-scale*scale*diameter*.13f,depth+diameter*.13f))+lift;

@@ -33,15 +33,15 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
 		UpdateEyeBinding(null, EventArgs.Empty);
 		eyeFireKey.SettingChanged += UpdateEyeBinding;
 		eyeLaserSound = Synth("Split Eye discharge", .57f, (t, p, noise) => {
-			float cycleRate = 340f * t + 47f * (1f - Mathf.Exp(-t * SmileSpeed));
+			float cycleRate = 340f * t + 47f * (1f - Mathf.Exp(-t * 29f));
 			float phase = 2f * Mathf.PI * cycleRate;
 			float drive = (.48f * Mathf.Sin(phase + .68f * Mathf.Sin(phase * 2.15f))
 				+ .13f * Mathf.Sin(phase * 1.49f)) * Mathf.Pow(1f - p, 2.2f);
 			float discharge = (.32f * noise + .27f * Mathf.Sin(2f * Mathf.PI * t
-				* (111f - 61f * p))) * Mathf.Exp(-t * Speed);
+				* (111f - 61f * p))) * Mathf.Exp(-t * 23f);
 			return (drive + discharge) * Mathf.Min(1f, t * 675f);
 		});
-		eyeImpactSound = Synth("Split Eye impact", InflateSeconds, (t, p, noise)
+		eyeImpactSound = Synth("Split Eye impact", .24f, (t, p, noise)
 			=> (.31f * noise + .33f * Mathf.Sin(2f * Mathf.PI * t * (310f - 187f * p)))
 				* Mathf.Sin(Mathf.PI * Mathf.Min(.5f, t * 110f))
 				* Mathf.Pow(1f - p, 3.6f));
@@ -102,7 +102,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
 		bool local = round.elevatorTransform && (player.isInElevator || player.isInHangarShipRoom);
 		Vector3 localAnchor = local
 			? round.elevatorTransform.InverseTransformPoint(anchor) : anchor;
-		PublishGear(GearEvent.EyeActive, owner, item.NetworkObjectId, local ? 1 : 0,
+		PublishGear(GearEvent.EyeActive, owner, item.NetworkObjectId, local ? OnShip : 0,
 			60_000, localAnchor, aim);
 		PlayGearCue(GearCue.EyeOpen, player, item);
 		MarkGearSpent(item);
@@ -118,7 +118,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
 	{
 		if (milliseconds <= 0 || !UnitVector(aim) || round.shipIsLeaving || eyes.ContainsKey(owner)) return;
 		GameObject marker = new("Split Eye beacon");
-		if ((flags & 1) != 0 && round.elevatorTransform)
+		if ((flags & OnShip) != 0 && round.elevatorTransform)
 		{
 			marker.transform.SetParent(round.elevatorTransform, false);
 			marker.transform.localPosition = anchor;
@@ -132,7 +132,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
 		EyeModel(housing, null, null);
 		eyes.Add(owner, new EyeState { Item = item, Marker = marker, Aim = aim,
 			Rotation = marker.transform.rotation, Until = net.ServerTime.Time + milliseconds / 1000d,
-			Fired = (flags & 2) != 0, LastSentAim = aim });
+			Fired = (flags & Fired) != 0, LastSentAim = aim });
 	}
 
 	/// <summary>
@@ -146,7 +146,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
 			return;
 		Transform t = eye.Marker.transform;
 		bool local = t.parent;
-		int flags = (local ? 1 : 0) | (eye.Fired ? 2 : 0);
+		int flags = (local ? OnShip : 0) | (eye.Fired ? Fired : 0);
 		Vector3 anchor = local ? t.localPosition : t.position;
 		SendGearEvent(client, GearEvent.EyeActive, owner, eye.Item, flags,
 			(int)((eye.Until - net.ServerTime.Time) * 1000d), anchor, eye.Aim);
@@ -208,13 +208,13 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
 			if (!enemy.IsSpawned || enemy.isEnemyDead || !enemy.enemyType
 				|| !enemy.enemyType.canDie) return;
 			int playerId = (int)player.playerClientId;
-			enemy.HitEnemyClientRpc(5, playerId, true, -1);
+			enemy.HitEnemyClientRpc(EyeForce, playerId, true, -1);
 			if (player.IsOwner) ConfirmOwnGearHit(enemy.NetworkObjectId,
-				playerId + 1, 5);
+				playerId + 1, EyeForce);
 			else SendGearEvent(player.actualClientId, GearEvent.EyeHit,
 				player.actualClientId, enemy.NetworkObjectId, playerId + 1, 0, default, default);
 		}
-		else best.collider.GetComponentInParent<IHittable>()?.Hit(5,
+		else best.collider.GetComponentInParent<IHittable>()?.Hit(EyeForce,
 			aim, player, true, -1);
 	}
 
@@ -436,7 +436,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
 	}
 
 	/// <summary>
-	/// Runs on unscaled time over DeflateSeconds. Widths stay full until 27% of that time, then
+	/// Runs on unscaled time over 0.52 seconds. Widths stay full until 27% of that time, then
 	/// shrink along a smoothstep; length never changes. At age 0.635 the fade input is 0.5, so the
 	/// scale is 0.5. The beam is checked after every yield in case it was destroyed meanwhile.
 	/// </summary>
@@ -444,11 +444,11 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
 		Transform pulse, Transform flare, Light light, float length)
 	{
 		float started = Time.unscaledTime;
-		while (beam && Time.unscaledTime < started + DeflateSeconds)
+		while (beam && Time.unscaledTime < started + .52f)
 		{
 			yield return null;
 			if (!beam) yield break;
-			float age = Mathf.Clamp01((Time.unscaledTime - started) / DeflateSeconds);
+			float age = Mathf.Clamp01((Time.unscaledTime - started) / .52f);
 			float scale = 1 - Mathf.SmoothStep(0, 1, Mathf.InverseLerp(.27f, 1f, age));
 			glow.localScale = new Vector3(.23f * scale, .23f * scale, length);
 			core.localScale = new Vector3(.085f * scale, .085f * scale, length);

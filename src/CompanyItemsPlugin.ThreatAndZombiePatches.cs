@@ -643,7 +643,7 @@ namespace PrzedmiotyKompanii
                     + Vector3.down * (0.57f + stride * 0.23f);
                 upper.rotation = Quaternion.FromToRotation(lower.position - upper.position, goal) * upper.rotation;
                 lower.rotation = Quaternion.FromToRotation(hand.position - lower.position,
-                    facing.forward + Vector3.down * (BridgeThickness + stride * 0.26f)) * lower.rotation;
+                    facing.forward + Vector3.down * (0.12f + stride * 0.26f)) * lower.rotation;
             }
 
             /// <summary>

@@ -53,7 +53,7 @@ namespace PrzedmiotyKompanii
                 // along.
                 float z = upper ? UnityEngine.Random.Range(upperBase, WandTip.z) : Mathf.Lerp(StaffFoot, upperBase, (index + 0.5f) / 8f);
                 Vector3 start = new Vector3(UnityEngine.Random.Range(-0.035f, 0.035f), UnityEngine.Random.Range(-0.035f, 0.035f), z);
-                Vector3 size = upper ? new Vector3(0.066f, 0.058f, 0.13f) : new Vector3(0.08f, 0.07f, UnityEngine.Random.Range(HitRadius, 0.31f));
+                Vector3 size = upper ? new Vector3(0.066f, 0.058f, 0.13f) : new Vector3(0.08f, 0.07f, UnityEngine.Random.Range(0.16f, 0.31f));
                 // The root faces the break direction, so the forward bias pushes shards along it.
                 // Each shard then moves at 1.2 to 3.2 units per second.
                 Vector3 travel = (UnityEngine.Random.onUnitSphere + Vector3.forward * 0.2f) * UnityEngine.Random.Range(1.2f, 3.2f);
@@ -122,18 +122,18 @@ namespace PrzedmiotyKompanii
                     burst.Wave.SetPosition(point, new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * (expansion * burst.Radius));
                 }
                 float fireTime = Mathf.Clamp01(age / 0.65f);
-                // Smoke starts after a delay equal to HitRadius in seconds. It is clamped, so
+                // Smoke starts after a delay equal to 0.16 in seconds. It is clamped, so
                 // before then it stays at time 0 with zero scale.
-                float smokeTime = Mathf.Clamp01((age - HitRadius) / (BurstLifetime - 0.16f));
+                float smokeTime = Mathf.Clamp01((age - 0.16f) / (BurstLifetime - 0.16f));
                 foreach (Fragment cell in burst.Fire) {
                     cell.Part.localPosition = cell.Travel * (1f - (1f - fireTime) * (1f - fireTime));
-                    cell.Part.localScale = cell.Size * (Mathf.Sin(fireTime * Mathf.PI) * BurstLifetime);
+                    cell.Part.localScale = cell.Size * (Mathf.Sin(fireTime * Mathf.PI) * 1.4f);
                 }
                 foreach (Fragment cell in burst.Smoke) {
                     cell.Part.localPosition = cell.Travel * (0.33f + smokeTime * 0.67f) + Vector3.up * smokeTime * 2.2f;
                     cell.Part.localScale = cell.Size * Mathf.Sin(smokeTime * Mathf.PI);
                 }
-                float sparkTime = Mathf.Clamp01(age / PowerLifetime);
+                float sparkTime = Mathf.Clamp01(age / 1.1f);
                 foreach (Fragment spark in burst.Sparks) {
                     // The square root throws sparks out fast, then slows them. The quadratic term
                     // pulls them 2 units down by the end, while they shrink to nothing.
@@ -353,9 +353,9 @@ namespace PrzedmiotyKompanii
         private Transform GumModel(Transform root, Material label, bool ultra) {
             Material box = ultra ? WornFinish(new Color32(81, 40, 108, 255), new Color32(189, 139, 188, 255), 90) : WornFinish(new Color32(46, 119, 81, 255), new Color32(180, 193, 120, 255), 89);
             Material tab = Finish(ultra ? new Color(0.52f, 0.24f, 0.87f) : new Color(0.73f, 0.24f, 0.34f), false);
-            Transform body = Part("Tekturowe opakowanie", root, gearBox, box, Vector3.zero, new Vector3(CrownExtension, 0.042f, 0.25f));
+            Transform body = Part("Tekturowe opakowanie", root, gearBox, box, Vector3.zero, new Vector3(0.17f, 0.042f, 0.25f));
             Panel(root, "Nadruk na gumie", label, new Vector3(0f, 0.022f, -0.012f), 0.166f, 0.211f);
-            Part("Foliowa tacka", root, gearBox, gearSilver, new Vector3(0f, 0f, 0.108f), new Vector3(HitRadius, 0.034f, 0.061f));
+            Part("Foliowa tacka", root, gearBox, gearSilver, new Vector3(0f, 0f, 0.108f), new Vector3(0.16f, 0.034f, 0.061f));
             for (int piece = -1; piece <= 1; piece++) Part("Kawałek gumy w otwartej folii", root, sphere, tab, new Vector3(0.045f * piece, 0.017f, 0.113f), new Vector3(0.038f, 0.025f, 0.053f));
             return body;
         }
@@ -374,7 +374,7 @@ namespace PrzedmiotyKompanii
             Transform body = Cylinder(root, "Bęben ze starej puszki", shell, Vector3.zero, 0.36f, 0.225f);
             Cylinder(root, "Membrana", gearPaper, new Vector3(0f, 0.119f, 0f), 0.36f, 0.016f);
             Panel(root, "Oznaczenia membrany", label, new Vector3(0f, 0.128f, 0.028f), 0.188f, 0.094f);
-            Cylinder(root, "Górna obręcz", gearSilver, new Vector3(0f, PowerRadius, 0f), 0.39f, 0.028f, true);
+            Cylinder(root, "Górna obręcz", gearSilver, new Vector3(0f, 0.115f, 0f), 0.39f, 0.028f, true);
             Cylinder(root, "Dolna obręcz", gearMetal, new Vector3(0f, -0.113f, 0f), 0.395f, 0.026f, true);
             // Eight tension pegs stand 45 degrees apart at a radius of 0.177 around the shell.
             for (int peg = 0; peg < 8; peg++) { float angle = peg * Mathf.PI / 4f; Part("Naciąg", root, gearBox, gearSilver, new Vector3(Mathf.Cos(angle) * 0.177f, 0f, Mathf.Sin(angle) * 0.177f), new Vector3(0.017f, 0.184f, 0.019f)); }
@@ -391,7 +391,7 @@ namespace PrzedmiotyKompanii
         private Transform SlimeModel(Transform root, CrewGear gear, Material label) {
             Material tin = Finish(new Color(0.19f, 0.43f, 0.11f), false);
             Material shine = Finish(new Color(0.38f, 0.55f, 0.13f), true);
-            Transform container = Cylinder(root, "Dno pojemnika", gearMetal, new Vector3(0f, -0.085f, 0f), CrownExtension, 0.041f);
+            Transform container = Cylinder(root, "Dno pojemnika", gearMetal, new Vector3(0f, -0.085f, 0f), 0.17f, 0.041f);
             Cylinder(root, "Nakrętka z wentylacją", gearRubber, new Vector3(0f, 0.088f, 0f), 0.178f, 0.032f);
             Panel(root, "Etykieta mutagenu", label, new Vector3(0f, 0.105f, 0f), 0.145f, 0.074f);
             Cylinder(root, "Pierścień pojemnika", gearSilver, new Vector3(0f, 0.001f, 0f), 0.168f, 0.012f, true);

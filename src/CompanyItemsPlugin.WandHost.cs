@@ -130,9 +130,9 @@ namespace PrzedmiotyKompanii
             {
                 var hit = hitBuffer[i]; var collider = hit.collider;
                 if (hit.distance >= closest || !IsImpactCollider(collider, caster)) continue;
-                // The impact is pushed out from the surface by BridgeThickness along the normal;
+                // The impact is pushed out from the surface by 0.12 along the normal;
                 // hits at near-zero distance use the shot's own position.
-                closest = hit.distance; impact = hit.distance > 0.001f ? hit.point + hit.normal * BridgeThickness : shot.Position;
+                closest = hit.distance; impact = hit.distance > 0.001f ? hit.point + hit.normal * 0.12f : shot.Position;
             }
             // True only when some hit passed IsImpactCollider.
             return !float.IsPositiveInfinity(closest);
@@ -208,11 +208,11 @@ namespace PrzedmiotyKompanii
             if (!player || !player.IsOwner || player.isPlayerDead || !player.isPlayerControlled) return;
             var distance = Vector3.Distance(position, player.transform.position);
             // Screen shake is chosen from distance alone, independent of radius: Big within
-            // EmployeeLifetime, Small within SwapRange.
+            // 14 m, Small within 25 m.
             if (HUDManager.Instance)
             {
-                if (distance < EmployeeLifetime) HUDManager.Instance.ShakeCamera(ScreenShakeType.Big);
-                else if (distance < SwapRange) HUDManager.Instance.ShakeCamera(ScreenShakeType.Small);
+                if (distance < 14f) HUDManager.Instance.ShakeCamera(ScreenShakeType.Big);
+                else if (distance < 25f) HUDManager.Instance.ShakeCamera(ScreenShakeType.Small);
             }
             if (distance >= radius) return;
             var target = player.transform.position + Vector3.up * 0.3f;
@@ -279,7 +279,7 @@ namespace PrzedmiotyKompanii
             // when nothing is held.
             root.transform.localPosition = parent == player.transform ? Vector3.up * 1.3f : WandTip;
             var orb = Part("Żar podczas ładowania", root.transform, sphere, core, Vector3.zero, Vector3.one * 0.075f);
-            chargeVisuals[id] = new ChargeLight { Root = root, Orb = orb, Light = AddGlow(root, 1.65f, PowerLifetime), Start = Time.unscaledTime, Duration = duration };
+            chargeVisuals[id] = new ChargeLight { Root = root, Orb = orb, Light = AddGlow(root, 1.65f, 1.1f), Start = Time.unscaledTime, Duration = duration };
             // The last argument tells PlayCharge whether this is the local player's own charge.
             PlayCharge(root, duration, id == net.LocalClientId);
         }
@@ -302,7 +302,7 @@ namespace PrzedmiotyKompanii
         {
             PrepareArt(); var root = new GameObject("Fireball"); root.transform.SetPositionAndRotation(origin, Quaternion.LookRotation(direction));
             Part("Pomarańczowy płomień", root.transform, sphere, flame, Vector3.zero, new Vector3(0.23f, 0.23f, 0.31f));
-            Part("Rozżarzone jądro", root.transform, sphere, core, Vector3.forward * 0.105f, Vector3.one * BridgeThickness);
+            Part("Rozżarzone jądro", root.transform, sphere, core, Vector3.forward * 0.105f, Vector3.one * 0.12f);
             // Seven tail puffs spiral at 2.4-radian steps and shrink by 0.015 each, from 0.125 to
             // 0.035. The first three use flame and the rest use ember.
             for (int i = 1; i <= 7; i++)
@@ -331,7 +331,7 @@ namespace PrzedmiotyKompanii
             const int waveSegments = 56; wave.positionCount = waveSegments;
             bursts.Add(new BurstLight
             {
-                Root = root, Flash = flash, Wave = wave, Light = AddGlow(root, radius * BurstLifetime, 7.5f),
+                Root = root, Flash = flash, Wave = wave, Light = AddGlow(root, radius * 1.4f, 7.5f),
                 Fire = BurstCloud(root.transform, "Płomień", 7, flame, ember, radius * 0.28f),
                 Smoke = MakeBurstSmoke(root.transform, radius),
                 Sparks = BurstCloud(root.transform, "Iskra", 30, core, ember, radius * 0.9f, true), Started = Time.time, Radius = radius
@@ -371,7 +371,7 @@ namespace PrzedmiotyKompanii
                     // and 1.
                     var uv = new Vector2(x, y) / 47f; var edge = 1f - Mathf.Clamp01((uv - Vector2.one / 2f).magnitude * 2.05f);
                     var noise = 0.42f + 0.58f * Mathf.PerlinNoise(uv.x * 5f + 31f, uv.y * 5f);
-                    pixels[y * 48 + x] = new Color(1f, 1f, 1f, Mathf.Pow(edge, BridgeDropSeconds) * noise);
+                    pixels[y * 48 + x] = new Color(1f, 1f, 1f, Mathf.Pow(edge, 1.25f) * noise);
                 }
                 // Builds mipmaps and marks the texture no longer readable from script.
                 texture.SetPixels32(pixels); texture.Apply(true, true);
@@ -413,7 +413,7 @@ namespace PrzedmiotyKompanii
                 var crownShard = index < 7;
                 var high = UnityEngine.Random.Range(WandTip.z - 0.2f, WandTip.z);
                 var local = new Vector3(UnityEngine.Random.Range(-0.035f, 0.035f), UnityEngine.Random.Range(-0.035f, 0.035f), high);
-                var size = crownShard ? new Vector3(0.048f, 0.042f, 0.1f) : new Vector3(0.07f, 0.05f, BridgeThickness);
+                var size = crownShard ? new Vector3(0.048f, 0.042f, 0.1f) : new Vector3(0.07f, 0.05f, 0.12f);
                 var travel = (UnityEngine.Random.onUnitSphere + Vector3.forward * 0.2f) * UnityEngine.Random.Range(1.2f, 3.2f);
                 var part = Part("Wand crown fragment", root.transform, splinter, crownShard ? index % 2 == 0 ? flame : ember : staffBrass, local, size);
                 shards[index] = new Fragment { Part = part, Start = local, Travel = travel, Size = size, Spin = UnityEngine.Random.insideUnitSphere * 660f };

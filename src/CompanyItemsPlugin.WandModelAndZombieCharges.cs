@@ -593,7 +593,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
             if (state.Player && !state.Player.isPlayerDead)
             {
                 state.KeepMuted(round);
-                if (!state.Labeled && state.Brain != ulong.MaxValue)
+                if (!state.Labeled && state.Brain != NoBrain)
                     LabelBrain(state);
             }
 

@@ -376,7 +376,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         var root = new GameObject("Charging Fireball"); root.transform.SetParent(parent, false);
         root.transform.localPosition = parent == player.transform ? Vector3.up * 1.3f : WandTip;
         var orb = Part("Żar podczas ładowania", root.transform, sphere, core, Vector3.zero, Vector3.one * 0.075f);
-        chargeVisuals[id] = new ChargeLight { Root = root, Orb = orb, Light = AddGlow(root, 1.65f, PowerLifetime),
+        chargeVisuals[id] = new ChargeLight { Root = root, Orb = orb, Light = AddGlow(root, 1.65f, 1.1f),
             Start = Time.unscaledTime, Duration = duration };
         PlayCharge(root, duration, id == net.LocalClientId);
     }
@@ -409,8 +409,8 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         var flash = Part("Błysk wybuchu", root.transform, sphere, core, Vector3.zero, Vector3.one * 0.25f);
         var wave = root.AddComponent<LineRenderer>();
         wave.useWorldSpace = false; wave.loop = true; wave.sharedMaterial = flame; wave.positionCount = 56;
-        bursts.Add(new BurstLight { Root = root, Flash = flash, Wave = wave, Light = AddGlow(root, radius * BurstLifetime, 14),
-            Fire = BurstCloud(root.transform, "Płomień", EnemyBlastForce, flame, ember, radius * 0.36f, false),
+        bursts.Add(new BurstLight { Root = root, Flash = flash, Wave = wave, Light = AddGlow(root, radius * 1.4f, 14),
+            Fire = BurstCloud(root.transform, "Płomień", 10, flame, ember, radius * 0.36f, false),
             Smoke = BurstCloud(root.transform, "Dym", 11, smoke, smoke, radius * 0.32f, false),
             Sparks = BurstCloud(root.transform, "Iskra", 26, core, ember, radius * 0.9f, true),
             Started = Time.time, Radius = radius });

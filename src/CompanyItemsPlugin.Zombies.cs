@@ -45,9 +45,9 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
             if (!ready) return;
             PlayGearCue(GearCue.Inject, actor, held);
             MarkGearSpent(held);
-            // The ulong.MaxValue brain marks a zombie with no brain jar, which is why ShowZombie
+            // The NoBrain brain marks a zombie with no brain jar, which is why ShowZombie
             // and RemoveZombie skip labelling for it.
-            PublishGear(GearEvent.ZombieActive, id, ulong.MaxValue, maxZombieBites.Value, 3);
+            PublishGear(GearEvent.ZombieActive, id, NoBrain, maxZombieBites.Value, 3);
             return;
         }
         PlayerControllerB target = null;
@@ -342,7 +342,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
             ShowGearNotice(infectious ? 21 : 22);
         }
         zombie.KeepMuted(round);
-        if (brain != ulong.MaxValue) LabelBrain(zombie);
+        if (brain != NoBrain) LabelBrain(zombie);
     }
 
     private void EndZombie(ulong id)
@@ -360,7 +360,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         // exists.
         if (!zombies.TryGetValue(id, out var zombie)) return;
         zombies.Remove(id);
-        var brain = zombie.Brain == ulong.MaxValue ? null : GearOf(FindGearObject(zombie.Brain));
+        var brain = zombie.Brain == NoBrain ? null : GearOf(FindGearObject(zombie.Brain));
         if (brain) brain.SetBrainLabel(null);
         zombie.Restore();
     }

@@ -89,10 +89,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
 	
 	private const int FriendHealth = 50;
 	
-	/// <summary>
-	/// Equal to ulong.MaxValue, the same value as NoBrain.
-	/// </summary>
-	private const ulong NoCorpse = 18446744073709551615UL;
+	private const ulong NoCorpse = ulong.MaxValue;
 	/// <summary>
 	/// Each flag is a distinct bit, so the values can be combined with OR.
 	/// </summary>
@@ -309,10 +306,10 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
 		ulong playerId = player.actualClientId;
 		Vector3 origin = player.gameplayCamera
 			? player.gameplayCamera.transform.position
-			: player.transform.position + Vector3.up * EmployeePulseSeconds;
+			: player.transform.position + Vector3.up * 1.45f;
 		// An origin more than 3 m from the feet (squared distance 9) falls back to the feet plus
 		// 1.45 m.
-		if ((origin - player.transform.position).sqrMagnitude > 9f) origin = player.transform.position + Vector3.up * EmployeePulseSeconds;
+		if ((origin - player.transform.position).sqrMagnitude > 9f) origin = player.transform.position + Vector3.up * 1.45f;
 		int mask = round.collidersAndRoomMaskAndDefault | additionalHitLayers | PickupMask(player);
 		GrabbableObject item = null;
 		// Triggers are included so that trigger colliders of items register. Triggers that do not
@@ -467,7 +464,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
 			var slot = new GameObject("Złożony złom").transform;
 			slot.SetParent(gear.Display.transform, false);
 			// The three slots sit at x = -0.17, 0 and 0.17, with the middle one set back 0.055 m.
-			slot.localPosition = new(index * CrownExtension - CrownExtension, CrownExtension, index % 2 * -.055f);
+			slot.localPosition = new(index * .17f - .17f, .17f, index % 2 * -.055f);
 			slot.localRotation = Quaternion.Euler(13 + index * 19, 31 * index, 21 - index * 16);
 			// Offsetting by the scaled bounds centre centres the mesh on its slot; the full
 			// material set then replaces the single material.
