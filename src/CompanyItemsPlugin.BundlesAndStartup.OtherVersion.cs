@@ -57,7 +57,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
     private const string GearInputMessage = Id + "/4/gear-input";
     private const string GearEventMessage = Id + "/4/gear-event";
     private const int GearInputBytes = 21, GearEventBytes = 49;
-    private const float PotionDuration = 60f;
+    private const float GearEffectDuration = 60f;
     private const float ReceiptChargeSeconds = 1f;
     private float nextGearCheck, snapshotAt;
     private string gearNotice;

@@ -227,7 +227,7 @@ namespace PrzedmiotyKompanii {
         }
 
         #endregion
-        #region Survival stockpile kit
+        #region Crew utility models, the inflatable decoy and field gear sounds
 
         private Transform IncidentRecorderModel(Transform root, Material label, CrewGear gear) {
             // Parts are parented under root. The shell is returned as the body, and LiveContents

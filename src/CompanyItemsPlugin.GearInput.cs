@@ -499,7 +499,7 @@ namespace PrzedmiotyKompanii
 					if (gear.Kind == Gear.Slime && morph == 0) { NotifyGear(sender, 10); return; }
 					MarkGearSpent(held);
 					PublishGear(GearEvent.Active, sender, held.NetworkObjectId, (byte)gear.Kind, morph,
-						player.transform.position, new Vector3(360 / 6f, 0, 0));
+						player.transform.position, new Vector3(GearEffectDuration, 0, 0));
 					return;
 				case Gear.Tape: AddToTape(player, held, direction); return;
 				case Gear.Receipt: UseReceipt(player, held); return;

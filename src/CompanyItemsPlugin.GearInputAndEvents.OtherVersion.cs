@@ -225,7 +225,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
                 // Form 0 from ChooseMorph means no creature form is available, so the slime is
                 // kept and notice 10 is shown.
                 if (gear.Kind == Gear.Slime && form == 0) { NotifyGear(sender, 10); return; }
-                PublishGear(GearEvent.Active, sender, 0, (byte)gear.Kind, form, player.transform.position, new Vector3(PotionDuration, 0f, 0f));
+                PublishGear(GearEvent.Active, sender, 0, (byte)gear.Kind, form, player.transform.position, new Vector3(GearEffectDuration, 0f, 0f));
                 // Despawn after PublishGear, so the effect exists on every peer before the item
                 // disappears.
                 item.NetworkObject.Despawn(); break;

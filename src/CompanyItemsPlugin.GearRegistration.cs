@@ -140,7 +140,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
         if (hazardClamps.ContainsKey(id)) { NotifyGear(player.actualClientId, 33); return; }
         // The hit point and normal go with the event so that receivers can place the model. The
         // kit is despawned only after the event is published.
-        PublishGear(GearEvent.HazardClamped, id, 0, mine ? (byte)1 : (byte)0, 0, aim.point, aim.normal);
+        PublishGear(GearEvent.HazardClamped, id, 0, mine ? 1 : 0, 0, aim.point, aim.normal);
         kit.NetworkObject.Despawn();
     }
     /// <summary>

@@ -104,7 +104,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
 	private const string GearInputMessage = Id + "/7/gear-input";
 	private const string GearEventMessage = Id + "/7/gear-event";
 	private const int GearInputBytes = 21, GearEventBytes = 49;
-	private const float PotionDuration = 60f, ReceiptChargeSeconds = 1f;
+	private const float GearEffectDuration = 60f, ReceiptChargeSeconds = 1f;
 	private float nextGearCheck, snapshotAt;
 	private string gearNotice;
 	private float gearNoticeUntil;
@@ -337,8 +337,8 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
 		// Earlier picks that can no longer be packed, or that are more than 7 m from the player,
 		// are dropped before the new pick is counted.
 		selection.Objects.RemoveAll(objectId => {
-			var object_ = FindGearObject(objectId);
-			return !CanPack(object_, tape) || (object_.transform.position - player.transform.position).sqrMagnitude > 7f * 7f;
+			var picked = FindGearObject(objectId);
+			return !CanPack(picked, tape) || (picked.transform.position - player.transform.position).sqrMagnitude > 7f * 7f;
 		});
 
 		ulong itemId = item.NetworkObjectId;
@@ -356,17 +356,17 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
 		// 1 and gains each item's weight above 1. Example: 1.05, 1.2 and 0.9 give 1 + 0.05 + 0.2 +
 		// 0 = 1.25.
 		BundleRecord record = new() { Id = ++bundleSequence, Weight = 1, Items = new PackedItem[3] };
-		foreach (var object_ in objects) {
+		foreach (var picked in objects) {
 			// This is the same 7 m limit (49 is 7 squared) as the pruning above. Any stale pick
 			// clears the whole selection.
-			if (!CanPack(object_, tape) || (object_.transform.position - player.transform.position).sqrMagnitude > 49f) {
+			if (!CanPack(picked, tape) || (picked.transform.position - player.transform.position).sqrMagnitude > 49f) {
 				selection.Objects.Clear(); NotifyGear(playerId, 9); return;
 			}
-			record.Weight += Mathf.Max(0, object_.itemProperties.weight - 1);
+			record.Weight += Mathf.Max(0, picked.itemProperties.weight - 1);
 		}
 		for (int index = 0; index < objects.Length; index++) {
-			var object_ = objects[index];
-			record.Items[index] = new PackedItem { Name = object_.itemProperties.name, Prefab = object_.itemProperties.spawnPrefab.name, Value = object_.scrapValue };
+			var picked = objects[index];
+			record.Items[index] = new PackedItem { Name = picked.itemProperties.name, Prefab = picked.itemProperties.spawnPrefab.name, Value = picked.scrapValue };
 		}
 		GrabbableObject bundle;
 		try {
@@ -386,7 +386,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
 		GearOf(bundle).PackedWeight = record.Weight;
 
 		// The items are despawned only after the bundle exists, so a failed spawn loses nothing.
-		foreach (var object_ in objects) object_.NetworkObject.Despawn();
+		foreach (var picked in objects) picked.NetworkObject.Despawn();
 		tapeSelections.Remove(tape.NetworkObjectId);
 		MarkGearSpent(tape);
 		// Clients receive the item indices and the packed weight in the x of the last vector;
