@@ -124,7 +124,7 @@ namespace PrzedmiotyKompanii
 		{
 			Material lime = Finish(new Color(.19f, .43f, .11f), false);
 			Material gleam = Finish(new Color(.38f, .55f, .13f), true);
-			var lab = Cylinder(root, "Dno pojemnika", gearMetal, new Vector3(0f, -.085f, 0f), .17f, .041f, false);
+			var container = Cylinder(root, "Dno pojemnika", gearMetal, new Vector3(0f, -.085f, 0f), .17f, .041f, false);
 			Cylinder(root, "Nakrętka z wentylacją", gearRubber, new Vector3(0f, .088f, 0f), .178f, .032f, false);
 			Panel(root, "Etykieta mutagenu", label, new Vector3(0f, .105f, 0f), .145f, .074f);
 			Cylinder(root, "Pierścień pojemnika", gearSilver, new Vector3(0f, .001f, 0f), .168f, .012f, true);
@@ -140,7 +140,7 @@ namespace PrzedmiotyKompanii
 				var position = new Vector3(Mathf.Cos(angle) * .074f, 0f, Mathf.Sin(angle) * .074f);
 				Part("Żebro pojemnika", root, gearBox, gearSilver, position, new Vector3(.013f, .167f, .013f));
 			}
-			return lab;
+			return container;
 		}
 
 		/// <summary>

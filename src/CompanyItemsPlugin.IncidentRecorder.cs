@@ -1,7 +1,7 @@
 /*
  * Manages the incident recorder and builds the procedural gadget models. A player arms a recorder
- * by publishing an event; the shown code fills `armedRecorders` only in ShowArmedRecorder and
- * empties it in RemoveRecorder and ClearIncidentRecorders. On the server, TickIncidentRecorders
+ * by publishing an event; `armedRecorders` is filled only in ShowArmedRecorder and emptied
+ * in RemoveRecorder and ClearIncidentRecorders. On the server, TickIncidentRecorders
  * runs TickArmedRecorders, which tracks each wearer and publishes a release once the recorder is
  * no longer carried. `incidentSignals` holds placed beacon lights that blink, ping and expire on
  * server time, and DrawIncidentCompass points at the nearest one. SendRecorderSnapshot sends both
