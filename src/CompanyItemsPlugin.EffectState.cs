@@ -18,7 +18,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using Dissonance;
-using DunGen;
 using GameNetcodeStuff;
 using HarmonyLib;
 using LethalLib.Modules;

@@ -7,7 +7,6 @@ using System.Reflection.Emit;
 using BepInEx;
 using BepInEx.Configuration;
 using Dissonance;
-using DunGen;
 using GameNetcodeStuff;
 using HarmonyLib;
 using LethalLib.Modules;

@@ -2,12 +2,6 @@
  * Declares two byte-backed enumerations: the kinds of company gear, with None as the zero value,
  * and the named action cues the gear uses.
  */
-using System;
-using DunGen;
-using LethalLib.Modules;
-using UnityEngine;
-using Random = UnityEngine.Random;
-
 namespace PrzedmiotyKompanii;
 
 internal enum Gear : byte
