@@ -88,9 +88,9 @@ namespace PrzedmiotyKompanii
                 {
                     // Embers fly out with ease-out over 0.34 s, and their size rises and falls as
                     // a sine hump that ends at zero.
-                    ember.Part.localPosition = (Vector3)ember.Travel * (1 - (1 - ballistic) * (1 - ballistic));
+                    ember.Part.localPosition = ember.Travel * (1 - (1 - ballistic) * (1 - ballistic));
                     var proximityScale = listener ? Mathf.Clamp01(Vector3.Distance(ember.Part.position, listener.transform.position) / 1.25f) : 1f;
-                    ember.Part.localScale = (Vector3)ember.Size * (Mathf.Sin(ballistic * Mathf.PI) * proximityScale);
+                    ember.Part.localScale = ember.Size * (Mathf.Sin(ballistic * Mathf.PI) * proximityScale);
                 }
                 // One shared property block tints every puff. Its alpha rises and falls over 1.3 s
                 // after a 0.07 s delay, with a peak of 0.48.
@@ -99,7 +99,7 @@ namespace PrzedmiotyKompanii
                 {
                     // Puffs start at 23% of their travel, drift out to the full distance and rise
                     // 1.6 units as the mist phase runs.
-                    puff.Part.localPosition = (Vector3)puff.Travel * (.23f + mist * .77f) + Vector3.up * mist * 1.6f;
+                    puff.Part.localPosition = puff.Travel * (.23f + mist * .77f) + Vector3.up * mist * 1.6f;
                     var viewer = listener ? puff.Part.position - listener.transform.position : Vector3.forward;
                     // The puff is turned to face the camera. The check skips LookRotation when the
                     // puff sits at the camera position, where the direction vector would be near
@@ -108,13 +108,13 @@ namespace PrzedmiotyKompanii
                     // Puffs closer than 0.42 units to the camera vanish and reach full size at
                     // 1.35 units, so smoke does not cover the screen when standing inside it.
                     var distanceFade = Mathf.SmoothStep(0, 1, Mathf.InverseLerp(.42f, 1.35f, viewer.magnitude));
-                    puff.Part.localScale = (Vector3)puff.Size * (.4f + mist * .6f) * distanceFade;
+                    puff.Part.localScale = puff.Size * (.4f + mist * .6f) * distanceFade;
                     puff.Renderer.SetPropertyBlock(smokeProperties);
                 }
                 var force = Mathf.Clamp01(age / 1.1f);
                 // Sparks shoot out fast (square root of time), fall by 2·force² and shrink to
                 // nothing by the end of 1.1 seconds.
-                foreach (var spark in burst.Sparks) { spark.Part.localPosition = (Vector3)spark.Travel * Mathf.Sqrt(force) + Vector3.down * (2 * force * force); spark.Part.localScale = (Vector3)spark.Size * (1 - force); }
+                foreach (var spark in burst.Sparks) { spark.Part.localPosition = spark.Travel * Mathf.Sqrt(force) + Vector3.down * (2 * force * force); spark.Part.localScale = spark.Size * (1 - force); }
             }
             for (var i = shatteredStaves.Count - 1; i >= 0; i--)
             {
@@ -131,9 +131,9 @@ namespace PrzedmiotyKompanii
                 var fade = 1 - Mathf.InverseLerp(.42f, .92f, p);
                 foreach (var shard in wreckage.Shards)
                 {
-                    shard.Part.localPosition = (Vector3)shard.Start + (Vector3)shard.Travel * p + gravity;
-                    shard.Part.localRotation = Quaternion.Euler((Vector3)shard.Spin * p);
-                    shard.Part.localScale = (Vector3)shard.Size * fade;
+                    shard.Part.localPosition = shard.Start + shard.Travel * p + gravity;
+                    shard.Part.localRotation = Quaternion.Euler(shard.Spin * p);
+                    shard.Part.localScale = shard.Size * fade;
                 }
             }
         }
@@ -436,7 +436,7 @@ namespace PrzedmiotyKompanii
             var type = FriendMimicType();
             // An enemy is never summoned from the ship room or elevator, and TryFriendArrival also
             // rejects ship-interior spots when given an enemy type.
-            if (!type || caller.isInHangarShipRoom || caller.isInElevator || !TryFriendArrival(caller, caller, direction, type, out var position, out var mimicFlags))
+            if (!type || caller.isInHangarShipRoom || caller.isInElevator || !TryFriendArrival(caller, caller, direction, type, out var position, out _))
             { NotifyGear(caller.actualClientId, 27); return; }
             var mimic = SpawnFriendMimic(manager, type, position, -direction);
             if (!mimic) { NotifyGear(caller.actualClientId, 27); return; }

@@ -43,7 +43,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin {
             // Floor target and fall start are set to the same ship-local point, and with fallTime
             // 1 and the ground flags set, the item is treated as already landed rather than
             // dropping.
-            var resting = item.targetFloorPosition = item.startFallingPosition = ship.InverseTransformPoint(position);
+            item.targetFloorPosition = item.startFallingPosition = ship.InverseTransformPoint(position);
             item.fallTime = 1f; item.hasHitGround = item.reachedFloorTarget = true; item.EnablePhysics(true);
             round.currentShipItemCount++;
             // Scrap kept from earlier rounds is not counted again toward the level's collected

@@ -60,7 +60,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
             rune.localRotation = Quaternion.Euler(13f, 0f, -15f);
         }
 
-        ((GrabbableObject)parent.GetComponent<PhysicsProp>()).mainObjectRenderer = Profile(w, "Korpus zapalnika", oak, Vector3.zero, new[] { .034f, .077f, .106f, .300f, .450f, .569f }, new[] { .038f, .055f, .059f, .051f, .030f, .022f });
+        parent.GetComponent<PhysicsProp>().mainObjectRenderer = Profile(w, "Korpus zapalnika", oak, Vector3.zero, new[] { .034f, .077f, .106f, .300f, .450f, .569f }, new[] { .038f, .055f, .059f, .051f, .030f, .022f });
         Profile(w, "Pomarańczowy kołnierz", groove, Vector3.zero, new[] { .083f, .097f, .126f, .135f }, new[] { .057f, .063f, .062f, .057f });
 
         // The crown and crystal pieces all sit at this offset, so the crystal tip lands at WandTip
@@ -488,7 +488,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
             return;
         }
         if (CanStartZombieItem(player))
-            StartZombieCharge(player, GearInput.BrainHeld, jar.NetworkObjectId, 3f, default);
+            StartZombieCharge(player, GearInput.BrainHeld, jar.NetworkObjectId, BrainRemovalTime, default);
     }
 
     private void InjectZombieSyringe(PlayerControllerB player, GrabbableObject syringe)

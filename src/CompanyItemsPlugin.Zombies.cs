@@ -137,7 +137,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
             // Only one charge per biter may exist, so repeated interact presses do not restart the
             // 2 s bite timer.
             if (zombieCharges.ContainsKey(actor.actualClientId)) return;
-            StartZombieCharge(actor, GearInput.BiteHeld, target.actualClientId, 2f, aim);
+            StartZombieCharge(actor, GearInput.BiteHeld, target.actualClientId, BiteTime, aim);
             NotifyGear(target.actualClientId, 17);
             return;
         }
