@@ -200,9 +200,9 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
 
     /// <summary>
     /// The knob turns through −140° to 140° as meters goes from MinimumBridgeMeters to
-    /// MaximumBridgeMeters, and values outside that range are clamped. For example, 2 m puts the knob at −140°. The second digit shows
-    /// meters % 10. The first shows meters / 10 and stays blank (mask 0)
-    /// below 10. meters must be non-negative and must keep both indexes inside
+    /// MaximumBridgeMeters, and values outside that range are clamped. For example, 2 m puts the
+    /// knob at −140°. The second digit shows meters % 10. The first shows meters / 10 and stays
+    /// blank (mask 0) below 10. meters must be non-negative and must keep both indexes inside
     /// BridgeDigitMasks.
     /// </summary>
     internal static void SetBridgeDialDisplay(Transform knob, GameObject[] digits, int meters)
@@ -528,8 +528,8 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
 
     private void ReceiveInput(ulong sender,FastBufferReader packet)
     {
-        // Drops any packet that is not exactly InputSize bytes long or that comes from a sender not
-        // listed as connected.
+        // Drops any packet that is not exactly InputSize bytes long or that comes from a sender
+        // not listed as connected.
         if(packet.Length-packet.Position!=InputSize||!net.ConnectedClients.ContainsKey(sender))return;
         packet.ReadValueSafe(out byte action);packet.ReadValueSafe(out ulong item);packet.ReadValueSafe(out Vector3 aim);
         AcceptInput(sender,(InputKind)action,item,aim);

@@ -399,9 +399,9 @@ namespace PrzedmiotyKompanii
 				AcceptGearInput(net.LocalClientId, action, item, vector);
 				return;
 			}
-			// The message holds a 1-byte code, an 8-byte id and a 12-byte vector, which is the
-			// GearInputBytes the server expects. EyeAim uses unreliable delivery, so a newer aim can
-			// replace a dropped one; all other inputs are reliable.
+			// The message holds a 1-byte code, an 8-byte id and a 12-byte vector, which make the
+			// GearInputBytes the server expects. EyeAim uses unreliable delivery, so a newer aim
+			// can replace a dropped one; all other inputs are reliable.
 			using (var writer = new FastBufferWriter(GearInputBytes, Allocator.Temp))
 			{
 				byte code = (byte)action; writer.WriteValueSafe(ref code);

@@ -45,7 +45,7 @@ public sealed partial class CompanyItemsPlugin : BaseUnityPlugin
             if (!ready) return;
             PlayGearCue(GearCue.Inject, actor, held);
             MarkGearSpent(held);
-            // The NoBrain brain marks a zombie with no brain jar, which is why ShowZombie
+            // A brain id of NoBrain marks a zombie with no brain jar, which is why ShowZombie
             // and RemoveZombie skip labelling for it.
             PublishGear(GearEvent.ZombieActive, id, NoBrain, maxZombieBites.Value, 3);
             return;
